@@ -175,7 +175,7 @@ namespace TelneNia.Util
                 Color32[] px = t.GetPixels32();
                 Map(px, p, f, tint);
                 t.SetPixels32(px);
-                t.Apply(generateMipMaps: true);
+                t.Apply(updateMipmaps: true);
                 VanillaRecolor.Done[key] = t;
                 return t;
             }

@@ -13,7 +13,7 @@ internal class SE_AmberEntomb : SE_Stats
 {
     /// <summary>Seconds the entomb lasts (config).</summary>
     public static float Duration => BlackForestConfig.EntombDuration.Value;
-    /// <summary>Blunt force dealt the instant a foe caught inside is killed (config).</summary>
+    /// <summary>Blunt damage added to the next blow on a foe caught inside, times Power (config).</summary>
     public static float ShatterBlunt => BlackForestConfig.ShatterBlunt.Value;
     /// <summary>Pierce force dealt with it (config).</summary>
     public static float ShatterPierce => BlackForestConfig.ShatterPierce.Value;
@@ -85,5 +85,21 @@ internal class SE_AmberEntomb : SE_Stats
             if (anim != null) anim.speed = 1f;
         }
         BlackForestSpells.Kill(_shell); _shell = null;
+    }
+
+    /// <summary>The next blow on an entombed foe shatters the amber: the bonus joins that blow and the entomb ends.</summary>
+    [HarmonyPatch(typeof(Character), nameof(Character.Damage))]
+    private static class Shatter
+    {
+        private static void Prefix(Character __instance, HitData hit)
+        {
+            var se = hit == null ? null : __instance.GetSEMan()?.GetStatusEffect(BlackForestSpells.EntombHash) as SE_AmberEntomb;
+            if (se == null || se.Shattered) return;
+            se.Shattered = true;
+            hit.m_damage.m_blunt += ShatterBlunt * se.Power;
+            hit.m_damage.m_pierce += ShatterPierce * se.Power;
+            SpellFx.Burst("amberentomb_shatter", __instance.GetCenterPoint(), Quaternion.identity, 1f, 2f);
+            __instance.GetSEMan().RemoveStatusEffect(BlackForestSpells.EntombHash);
+        }
     }
 }

@@ -91,7 +91,7 @@ namespace TelneNia.Biomes.Meadows
                 // Read once, outside the Live block. Toggling HerdwardAura changes only
                 // registrations made after the change, not this effect.
                 GameObject line = MeadowsConfig.HerdwardAura.Value
-                    ? SpellFx.LocalEffectPrefab("MagicFx_HerdwardAura", "vfx_herdward_setbonus")
+                    ? SpellFx.LocalEffectPrefab("MagicFx_HerdwardAura", "vfx_herdward_setbonus", null, 0f)
                     : null;
                 if (line != null)
                 {

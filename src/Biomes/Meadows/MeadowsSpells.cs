@@ -24,7 +24,7 @@ internal static class MeadowsSpells
     public static void Register()
     {
         // --- the thorn seed (Bramble Dart's payload) ---
-        Seed = SpellFx.EmptyPrefab("MagicBrambleSeed");
+        Seed = SpellFx.EmptyPrefab("MagicBrambleSeed", true);
         // Non-persistent, so seeds are never saved with the world.
         Seed.GetComponent<ZNetView>().m_persistent = false;
         Seed.AddComponent<BrambleSeed>();
@@ -39,6 +39,7 @@ internal static class MeadowsSpells
         {
             var z = DartProjectile.GetComponent<ZNetView>();
             if (z != null) z.m_persistent = false;
+            PrefabManager.Instance.AddPrefab(DartProjectile);
             var p = DartProjectile.GetComponent<Projectile>();
             // The Wand fires a Dawnfeather thorn, not a metal arrow: a clean shape, a flatter line, a brief range,
             // the seed mounting where it strikes, a short fall before the seed drops it. Damage comes from the seed
@@ -94,7 +95,7 @@ internal static class MeadowsSpells
         Cfg.Live(() => { HartsBound.Eitr = MeadowsConfig.HartsEitr.Value; HartsBound.GrimoireCooldown = MeadowsConfig.HartsCooldown.Value; });
 
         // --- Hivecall's thrown hive (a full bee nest, HiveBomb -> FlungHive when it lands) ---
-        Hive = SpellFx.EmptyPrefab("MagicHivecallHive");
+        Hive = SpellFx.EmptyPrefab("MagicHivecallHive", true);
         Hive.GetComponent<ZNetView>().m_persistent = false;
         // Position and rotation are synced so that other clients see the flung hive's flight and
         // tumble.

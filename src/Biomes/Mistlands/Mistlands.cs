@@ -98,8 +98,8 @@ namespace TelneNia.Biomes.Mistlands
                 var effects = new List<GameObject>();
                 if (MistlandsConfig.AuraVisible.Value)
                 {
-                    effects.Add(SpellFx.LocalEffectPrefab("MagicFx_ClearSightAura", "vfx_clearsight_aura", "sfx_clearsight_aura", loop: true));
-                    effects.Add(SpellFx.LocalEffectPrefab("MagicFx_ClearSightBurst", "vfx_clearsight_burst", "sfx_clearsight_burst", distance: 2.5f, loop: true));
+                    effects.Add(SpellFx.LocalEffectPrefab("MagicFx_ClearSightAura", "vfx_clearsight_aura", "sfx_clearsight_aura", 0f));
+                    effects.Add(SpellFx.LocalEffectPrefab("MagicFx_ClearSightBurst", "vfx_clearsight_burst", "sfx_clearsight_burst", 2.5f));
                 }
                 se.m_startEffects = SpellFx.Effects(effects.ToArray());
             });
@@ -434,7 +434,7 @@ namespace TelneNia.Biomes.Mistlands
         {
             // Not live; the craft amount is updated separately in the block below.
             var rc = Cfg.Recipe("Mistlands.RoyalMistCustard.Recipe", CraftingStations.Cauldron, 4,
-                new[] { ItemKit.R("RoyalJelly", 3), ItemKit.R("MushroomMagecap", 3), ItemKit.R("Sap", 2), ItemKit.R(Mistheart, 1) }, live: false);
+                new[] { ItemKit.R("RoyalJelly", 3), ItemKit.R("MushroomMagecap", 3), ItemKit.R("Sap", 2), ItemKit.R(Mistheart, 1) }, false);
 
             var custard = ItemKit.Clone(Custard, "SeekerAspic", rc.Station, rc.Level.Value, rc.Requirements, (s) =>
             {
@@ -475,7 +475,7 @@ namespace TelneNia.Biomes.Mistlands
         private static void RegisterGrimoire()
         {
             var rc = Cfg.Recipe("Grimoire.Tier6.Recipe", CraftingStations.GaldrTable, 2,
-                new[] { ItemKit.R("TrophySeekerQueen", 1), ItemKit.R(Mistheart, 10), ItemKit.R("ScaleHide", 6), ItemKit.R("QueenDrop", 2) }, live: false);
+                new[] { ItemKit.R("TrophySeekerQueen", 1), ItemKit.R(Mistheart, 10), ItemKit.R("ScaleHide", 6), ItemKit.R("QueenDrop", 2) }, false);
 
             ModelSwap.Matte.Add("itm_grimoire6");
             var tier = new GrimoireBook.Tier
@@ -509,7 +509,7 @@ namespace TelneNia.Biomes.Mistlands
 
         private static void Page(string prefab, string spell, string section, RequirementConfig[] recipe, string icon)
         {
-            var rc = Cfg.Recipe(section, CraftingStations.GaldrTable, 1, recipe, live: false);
+            var rc = Cfg.Recipe(section, CraftingStations.GaldrTable, 1, recipe, false);
             var item = GrimoireBook.AddPage(prefab, spell, rc.Station, rc.Level.Value, rc.Requirements, icon);
             // The page recipe is bound to the config only after the page item exists.
             Cfg.BindRecipe(item, rc);

@@ -3,7 +3,6 @@ using HarmonyLib;
 using Jotunn.Entities;
 using Jotunn.Managers;
 using TelneNia.Biomes.BlackForest;
-using TelneNia.Effects;
 using TelneNia.Fx;
 using TelneNia.Spells;
 using TelneNia.Util;

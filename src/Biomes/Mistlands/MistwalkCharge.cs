@@ -147,7 +147,7 @@ namespace TelneNia.Biomes.Mistlands
         }
 
         // While charging, movement is slowed to the configured factor.
-        [HarmonyPatch(typeof(Humanoid), nameof(Humanoid.GetAttackSpeedFactorMovement))]
+        [HarmonyPatch(typeof(Humanoid), "GetAttackSpeedFactorMovement")]
         [HarmonyPostfix]
         private static void ChargeSlow(Humanoid __instance, ref float __result)
         {

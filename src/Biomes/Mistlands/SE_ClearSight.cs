@@ -1,5 +1,4 @@
 using TelneNia.Fx;
-using TelneNia.System;
 using UnityEngine;
 using Object = UnityEngine.Object;
 

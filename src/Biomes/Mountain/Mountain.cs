@@ -609,7 +609,7 @@ namespace TelneNia.Biomes.Mountain
         private static void ArmorPlaceholder(CustomItem item, Material paint)
         {
             var shared = item.ItemDrop.m_itemData.m_shared;
-            Placeholder.Tint(item.ItemPrefab.transform, StormGrey, SkyGlow, textureFloor: 0.15f);
+            Placeholder.Tint(item.ItemPrefab.transform, StormGrey, SkyGlow, 0.15f);
             // The darkened vanilla paint is preferred; otherwise the item's own armour material is
             // dimmed.
             var material = paint ?? shared.m_armorMaterial;
@@ -660,7 +660,7 @@ namespace TelneNia.Biomes.Mountain
             ModelSwap.Matte.Add("itm_skyfrostchowder");
             if (!ModelSwap.ApplyRigid(chowder.ItemPrefab, "itm_skyfrostchowder",
                     new ModelSwap.Rigid { Parent = "", HideAll = true, ReplaceColliders = true, Emission = 1.5f }))
-                Placeholder.Tint(chowder.ItemPrefab.transform, new Color(0.78f, 0.80f, 0.76f), SkyGlow, textureFloor: 0.3f);
+                Placeholder.Tint(chowder.ItemPrefab.transform, new Color(0.78f, 0.80f, 0.76f), SkyGlow, 0.3f);
             ModelSwap.SetIcon(chowder.ItemDrop, "itm_skyfrostchowder");
             Items.ItemKit.Add(chowder);
         }

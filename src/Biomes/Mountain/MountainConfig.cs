@@ -70,12 +70,12 @@ namespace TelneNia.Biomes.Mountain
                                                                   "Off = the earlier procedural spirit wolf.", false);
             WolfVanillaSounds = Cfg.B(wand, "VanillaWolfSounds", true, "Spirit Howl uses the game's own wolf sounds (growl on cast, snarl on each bite, howl as it fades). " +
                                                                        "Off = the mod's own howl sounds.", false);
-            // This entry and the next are bound with configSync off, unlike most others here.
-            WolfOpacity = Cfg.F(wand, "WolfOpacity", 0.55f, "How solid the spirit wolf looks (0 = invisible, 1 = solid colour).", 0f, 1f, configSync: false);
+            // This entry and the next are bound with synced off, unlike most others here.
+            WolfOpacity = Cfg.F(wand, "WolfOpacity", 0.55f, "How solid the spirit wolf looks (0 = invisible, 1 = solid colour).", 0f, 1f, synced: false);
             // This multiplies on top of the speed match described in the text, so 1 leaves the
             // matched pace unchanged.
             WolfRunAnimSpeed = Cfg.F(wand, "WolfRunAnimationSpeed", 1f, "Extra speed of the run animation (the legs are already matched to WolfSpeed, within 0.8x to 1.8x).",
-                0.25f, 3f, configSync: false);
+                0.25f, 3f, synced: false);
             WolfLunge = Cfg.B(wand, "WolfBiteLunge", true, "The wolf plays its own bite animation on each foe it bites.", false);
             WolfSpiritMist = Cfg.B(wand, "WolfSpiritMist", true, "Keep the spirit mist and trail around the wolf.", false);
             StaffBlunt = Cfg.F(staff, "StaffBlunt", 20f, "The staff's own blunt damage (tooltip and the shatter's base).", 0, 500);

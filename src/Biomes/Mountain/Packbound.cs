@@ -1,7 +1,6 @@
 using HarmonyLib;
 using TelneNia.Fx;
 using TelneNia.Spells;
-using TelneNia.System;
 using System;
 using System.Collections.Generic;
 using UnityEngine;

@@ -1,6 +1,5 @@
 using HarmonyLib;
 using TelneNia.Fx;
-using TelneNia.System;
 using System.Reflection;
 using UnityEngine;
 

@@ -1,5 +1,4 @@
 using TelneNia.Fx;
-using TelneNia.System;
 using System;
 using System.Collections.Generic;
 using UnityEngine;

@@ -90,9 +90,9 @@ namespace TelneNia.Biomes.Plains
                 if (PlainsConfig.AuraVisible.Value)
                 {
                     fx.Add(SpellFx.LocalEffectPrefab("MagicFx_SunswornAura", "vfx_sunsworn_aura",
-                        "sfx_sunsworn_aura", 0f, -1f, localPlayer: true));
+                        "sfx_sunsworn_aura", 0f, -1f));
                     fx.Add(SpellFx.LocalEffectPrefab("MagicFx_SunswornBurst", "vfx_sunsworn_burst",
-                        "sfx_sunsworn_burst", 2.5f, 0.6f, localPlayer: true));
+                        "sfx_sunsworn_burst", 2.5f, 0.6f));
                 }
 
                 se.m_startEffects = SpellFx.Effects(fx.ToArray());

@@ -167,7 +167,7 @@ namespace TelneNia.Biomes.Swamp
             }
             ModelSwap.SetIcon(crystal.ItemDrop, "itm_mireglass", null);
 
-            _ = ItemKit.Add(crystal);
+            ItemKit.Add(crystal);
             // Set only after the crystal was added, so a non-null value means registration
             // finished.
             MireglassPrefab = crystal.ItemPrefab;
@@ -215,7 +215,7 @@ namespace TelneNia.Biomes.Swamp
                 return;
             }
 
-            _ = Cfg.BindRecipe(wand, recipe);
+            Cfg.BindRecipe(wand, recipe);
             var shared = wand.ItemDrop.m_itemData.m_shared;
             Cfg.Live(() =>
             {
@@ -257,7 +257,7 @@ namespace TelneNia.Biomes.Swamp
                 TriggerTime = 0.42f,
             });
 
-            _ = ItemKit.Add(wand);
+            ItemKit.Add(wand);
         }
 
         static void TipLight(GameObject prefab, string stem, Color color, float range, float intensity)
@@ -326,7 +326,7 @@ namespace TelneNia.Biomes.Swamp
                 return;
             }
 
-            _ = Cfg.BindRecipe(staff, recipe);
+            Cfg.BindRecipe(staff, recipe);
             var shared = staff.ItemDrop.m_itemData.m_shared;
             Cfg.Live(() =>
             {
@@ -359,7 +359,7 @@ namespace TelneNia.Biomes.Swamp
 
             Meadows.Meadows.WeaponFx(staff, "wpn_bogtidestaff", "vfx_bogtide_tip_idle", "vfx_bogtide_equip", "sfx_bogtide_equip");
             SpellBook.Bind(shared.m_name, SwampSpells.GraveTide.Id, SwampSpells.RotBloom.Id);
-            _ = ItemKit.Add(staff);
+            ItemKit.Add(staff);
         }
 
         // --- Armour ------------------------------------------------------------
@@ -445,7 +445,7 @@ namespace TelneNia.Biomes.Swamp
                     continue;
                 }
 
-                _ = Cfg.BindRecipe(armor, section);
+                Cfg.BindRecipe(armor, section);
                 var shared = armor.ItemDrop.m_itemData.m_shared;
                 // piece and shared are per-iteration variables, so each closure updates its own
                 // item.
@@ -520,7 +520,7 @@ namespace TelneNia.Biomes.Swamp
                     firstIcon = shared.m_icons[0];
                 }
 
-                _ = ItemKit.Add(armor);
+                ItemKit.Add(armor);
             }
 
             if (SetBonus.m_icon == null)
@@ -706,7 +706,7 @@ namespace TelneNia.Biomes.Swamp
                 return;
             }
 
-            _ = Cfg.BindRecipe(brew, recipe);
+            Cfg.BindRecipe(brew, recipe);
             var ds = brew.ItemDrop.m_itemData.m_shared;
             var item = brew;
             Cfg.Live(() =>
@@ -732,7 +732,7 @@ namespace TelneNia.Biomes.Swamp
             }
             ModelSwap.SetIcon(brew.ItemDrop, "itm_mireturnipbrew", null);
 
-            _ = ItemKit.Add(brew);
+            ItemKit.Add(brew);
         }
 
         // --- Grimoire ---------------------------------------------------------------
@@ -793,7 +793,7 @@ namespace TelneNia.Biomes.Swamp
             var cfg = Cfg.Recipe(section, CraftingStations.Workbench, 3, recipe, false);
             // The recipe is bound to whatever AddPage returns, so config changes reach the page's
             // recipe.
-            _ = Cfg.BindRecipe(GrimoireBook.AddPage(prefab, spell, cfg.Station, cfg.Level.Value, cfg.Requirements, icon), cfg);
+            Cfg.BindRecipe(GrimoireBook.AddPage(prefab, spell, cfg.Station, cfg.Level.Value, cfg.Requirements, icon), cfg);
         }
 
         [HarmonyPatch]

@@ -18,14 +18,14 @@ namespace TelneNia.Biomes.Swamp
 
         public static void Register()
         {
-            TetherPrefab = SpellFx.EmptyPrefab("MagicSiphonTether");
+            TetherPrefab = SpellFx.EmptyPrefab("MagicSiphonTether", true);
             // With m_persistent off, a tether is not saved with the world and does not come back
             // after a reload. The same holds for the totem below.
             TetherPrefab.GetComponent<ZNetView>().m_persistent = false;
             TetherPrefab.AddComponent<SiphonTetherObject>();
             PrefabManager.Instance.AddPrefab(TetherPrefab);
 
-            BloomPrefab = SpellFx.EmptyPrefab("MagicRotBloom");
+            BloomPrefab = SpellFx.EmptyPrefab("MagicRotBloom", true);
             BloomPrefab.GetComponent<ZNetView>().m_persistent = false;
             BloomPrefab.AddComponent<RotBloomObject>();
             PrefabManager.Instance.AddPrefab(BloomPrefab);
