@@ -31,8 +31,8 @@ internal static class Commands
         Add("key", "key <KeyCode> down|up", a => Input.SetKey(Key(a[1]), a.Length < 3 || a[2] == "down"));
         Add("tap", "tap <KeyCode>: press and release", a => { var k = Key(a[1]); Input.SetKey(k, true); s.Frames(1); Input.SetKey(k, false); s.Frames(1); });
         Add("look", "look <yaw> <pitch>: turn the view", a => Look(F(a, 1, 0f), F(a, 2, 0f)));
-        Add("biome", "biome <name>: the biome under the player", a => Heightmap.StandInBiome = (Heightmap.Biome)Enum.Parse(typeof(Heightmap.Biome), a[1], true));
-        Add("tod", "tod <0..1>: the time of day", a => StandInGame.SetDayFraction(F(a, 1, 0.5f)));
+        Add("biome", "biome <name>: the biome under the player", a => StandInGame.SetBiome((Heightmap.Biome)Enum.Parse(typeof(Heightmap.Biome), a[1], true)));
+        Add("tod", "tod <0..1>: the time of day", a => StandInGame.SetTimeOfDay(F(a, 1, 0.5f)));
         Add("status", "status: the player", a => Session.Print(Status(P)));
         Add("near", "near [radius]: creatures and objects near the player", a => Session.Print(Near(F(a, 1, 20f))));
         Add("hud", "hud: the labels drawn in the last frame", a => Session.Print(string.Join("\n", GUI.Drawn.Select(d => d.text))));
@@ -93,8 +93,9 @@ internal static class Commands
     {
         var item = Find(name);
         if (item == null) { Session.Print("no " + name + " in the inventory"); return; }
-        bool done = on ? P.EquipItem(item) : P.UnequipItem(item) is var _ && !item.m_equipped;
-        Session.Print((on ? "equipped " : "unequipped ") + name + (done ? "" : " (refused)"));
+        if (on) P.EquipItem(item);
+        else P.UnequipItem(item);
+        Session.Print((item.m_equipped ? "equipped " : "unequipped ") + name);
     }
 
     private static void Craft(string name)

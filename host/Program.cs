@@ -13,12 +13,12 @@ public static class Program
     {
         string root = args.Length > 0 ? args[0] : Path.Combine(Directory.GetCurrentDirectory(), "game");
         var session = Session.Start(root);
-        TextReader input = args.Length > 1 ? new StreamReader(args[1]) : Console.In;
+        TextReader input = args.Length > 1 ? new StreamReader(args[1]) : System.Console.In;
         string line;
         while (!session.Quit && (line = input.ReadLine()) != null)
         {
             if (line.Trim().Length == 0 || line.TrimStart().StartsWith("#")) continue;
-            Console.WriteLine("> " + line);
+            System.Console.WriteLine("> " + line);
             session.Run(line);
         }
         return 0;
