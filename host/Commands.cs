@@ -126,8 +126,9 @@ internal static class Commands
 
     private static void Config(string[] a)
     {
-        ConfigFile cfg = ((BaseUnityPlugin)Chainloader.PluginInfos.Values.First().Instance).Config;
-        var entry = cfg[a[1], a[2]];
+        var entry = Chainloader.PluginInfos.Values.Select(i => ((BaseUnityPlugin)i.Instance).Config)
+            .Where(c => c.ContainsKey(new ConfigDefinition(a[1], a[2]))).Select(c => c[a[1], a[2]]).FirstOrDefault();
+        if (entry == null) { Session.Print("config: no setting [" + a[1] + "] " + a[2]); return; }
         if (a.Length > 3) entry.SetSerializedValue(string.Join(" ", a.Skip(3)));
         Session.Print("[" + a[1] + "] " + a[2] + " = " + entry.GetSerializedValue());
     }

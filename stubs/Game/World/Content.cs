@@ -206,6 +206,9 @@ public static class Content
     public static void Build()
     {
         if (Holder != null) return;
+        foreach (var (k, v) in new[] { ("msg_added", "Added"), ("msg_cantconsume", "You can't eat that right now"), ("msg_eitrrequired", "Not enough eitr"),
+                     ("msg_isfull", "is full"), ("msg_nomore", "No more"), ("msg_skillup", "Skill improved"), ("msg_staminarequired", "Not enough stamina"), ("msg_youdied", "You died") })
+            Words[k] = v;
         Holder = new GameObject("StandInContent");
         Holder.SetActive(false);
         UnityEngine.Object.DontDestroyOnLoad(Holder);

@@ -207,12 +207,17 @@ public class MessageHud : MonoBehaviour
     public enum MessageType { TopLeft = 1, Center = 2 }
     public static MessageHud instance;
     public readonly List<string> m_shown = new List<string>();
+    private string m_center;
+    private float m_centerUntil;
     private void Awake() { instance = this; }
 
     public void ShowMessage(MessageType type, string text, int amount = 0, Sprite icon = null, bool insertFront = false)
     {
         string msg = Localization.instance.Localize(text);
         if (amount > 1) msg += " x" + amount;
+        // A centre message already showing is not shown again, as on screen.
+        if (type == MessageType.Center && msg == m_center && Time.time < m_centerUntil) return;
+        if (type == MessageType.Center) { m_center = msg; m_centerUntil = Time.time + 2f; }
         m_shown.Add(msg);
         if (m_shown.Count > 100) m_shown.RemoveAt(0);
         System.Console.Out.WriteLine("[Message " + type + "] " + msg);
