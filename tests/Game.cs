@@ -49,7 +49,7 @@ public static class Game
     public static string Printed(int since) { lock (Out) return Out.ToString(since, Out.Length - since); }
     public static int Mark() { _ = S; lock (Out) return Out.Length; }
 
-    /// <summary>The player as new: nothing worn or carried, full health, no effects, keys up, creatures gone.</summary>
+    /// <summary>The player as new: nothing worn or carried, skills at 0, full health, no effects, keys up, creatures gone.</summary>
     public static Player Fresh(float eitr = 200f)
     {
         Player p = P;
@@ -63,6 +63,7 @@ public static class Game
             p.GetInventory().RemoveItem(i);
         }
         p.GetSEMan().RemoveAllStatusEffects();
+        foreach (var skill in p.GetSkills().GetSkillList()) { skill.m_level = 0f; skill.m_accumulator = 0f; }
         p.transform.position = new Vector3(0f, ZoneSystem.instance.GetGroundHeight(Vector3.zero), 0f);
         p.SetLook(0f, 0f);
         p.GetFoods().Clear();

@@ -209,6 +209,8 @@ public static class Content
         foreach (var (k, v) in new[] { ("msg_added", "Added"), ("msg_cantconsume", "You can't eat that right now"), ("msg_eitrrequired", "Not enough eitr"),
                      ("msg_isfull", "is full"), ("msg_nomore", "No more"), ("msg_skillup", "Skill improved"), ("msg_staminarequired", "Not enough stamina"), ("msg_youdied", "You died") })
             Words[k] = v;
+        foreach (Skills.SkillType t in Enum.GetValues(typeof(Skills.SkillType)))
+            Words["skill_" + t.ToString().ToLowerInvariant()] = Regex.Replace(t.ToString(), "(?<=[a-z])(?=[A-Z])", " ");
         Holder = new GameObject("StandInContent");
         Holder.SetActive(false);
         UnityEngine.Object.DontDestroyOnLoad(Holder);
