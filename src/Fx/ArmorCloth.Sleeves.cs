@@ -37,41 +37,8 @@ namespace TelneNia.Fx
 			var outp = new List<KeyValuePair<Mesh, VertexAttribute[]>>();
 			if (tri[0].Count > 0 && tri[1].Count > 0)
 			{
-				var v0 = m.vertices;
-				var n0 = m.normals;
-				var t0 = m.tangents;
-				var u0 = m.uv;
-				for (int b = 0; b < 2; b++)
-				{
-					var remap = new Dictionary<int, int>();
-					var keep = new List<int>();
-					var triIdx = new List<int>();
-					foreach (int id in tri[b])
-					{
-						if (!remap.TryGetValue(id, out int r))
-						{
-							r = keep.Count;
-							remap[id] = r;
-							keep.Add(id);
-						}
-						triIdx.Add(r);
-					}
-					var mesh = new Mesh { name = m.name + (b == 0 ? "" : "_sleeves") };
-					if (keep.Count > 65000)
-						mesh.indexFormat = UnityEngine.Rendering.IndexFormat.UInt32;
-					mesh.vertices = keep.Select(i => v0[i]).ToArray();
-					if (n0 != null && n0.Length == n)
-						mesh.normals = keep.Select(i => n0[i]).ToArray();
-					if (t0 != null && t0.Length == n)
-						mesh.tangents = keep.Select(i => t0[i]).ToArray();
-					if (u0 != null && u0.Length == n)
-						mesh.uv = keep.Select(i => u0[i]).ToArray();
-					mesh.boneWeights = keep.Select(i => bw[i]).ToArray();
-					mesh.bindposes = m.bindposes;
-					mesh.SetTriangles(triIdx, 0);
-					mesh.RecalculateBounds();
-					outp.Add(new KeyValuePair<Mesh, VertexAttribute[]>(mesh, keep.Select(i => sp.Attrs[i]).ToArray()));
-				}
+				outp.Add(PartMesh(sp, tri[0], m.name));
+				outp.Add(PartMesh(sp, tri[1], m.name + "_sleeves"));
 			}
 			SleeveSplits[sp.Part] = outp;
 			return outp;

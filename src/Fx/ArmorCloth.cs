@@ -633,10 +633,6 @@ namespace TelneNia.Fx
 				MantleSplits[sp.Part] = s;
 				return s;
 			}
-			var v0 = m.vertices;
-			var n0 = m.normals;
-			var t0 = m.tangents;
-			var u0 = m.uv;
 			var outp = new List<KeyValuePair<Mesh, VertexAttribute[]>>();
 			for (int b = 0; b < 3; b++)
 			{
@@ -645,34 +641,7 @@ namespace TelneNia.Fx
 					outp.Add(default);
 					continue;
 				}
-				var remap = new Dictionary<int, int>();
-				var keep = new List<int>();
-				var triIdx = new List<int>();
-				foreach (int id in tri[b])
-				{
-					if (!remap.TryGetValue(id, out int r))
-					{
-						r = keep.Count;
-						remap[id] = r;
-						keep.Add(id);
-					}
-					triIdx.Add(r);
-				}
-				var mesh = new Mesh { name = m.name + (b == 0 ? "" : b == 1 ? "_sleeves" : "_mantle") };
-				if (keep.Count > 65000)
-					mesh.indexFormat = UnityEngine.Rendering.IndexFormat.UInt32;
-				mesh.vertices = keep.Select(i => v0[i]).ToArray();
-				if (n0 != null && n0.Length == n)
-					mesh.normals = keep.Select(i => n0[i]).ToArray();
-				if (t0 != null && t0.Length == n)
-					mesh.tangents = keep.Select(i => t0[i]).ToArray();
-				if (u0 != null && u0.Length == n)
-					mesh.uv = keep.Select(i => u0[i]).ToArray();
-				mesh.boneWeights = keep.Select(i => bw[i]).ToArray();
-				mesh.bindposes = m.bindposes;
-				mesh.SetTriangles(triIdx, 0);
-				mesh.RecalculateBounds();
-				outp.Add(new KeyValuePair<Mesh, VertexAttribute[]>(mesh, keep.Select(i => sp.Attrs[i]).ToArray()));
+				outp.Add(PartMesh(sp, tri[b], m.name + (b == 0 ? "" : b == 1 ? "_sleeves" : "_mantle")));
 			}
 			// No body triangles left: the empty result makes the caller hang the whole part as one
 			// cloth.
@@ -684,6 +653,46 @@ namespace TelneNia.Fx
 			}
 			MantleSplits[sp.Part] = outp;
 			return outp;
+		}
+
+		/// <summary>One group of a split part: its triangles' vertices with their data and cloth flags.</summary>
+		private static KeyValuePair<Mesh, VertexAttribute[]> PartMesh(Split sp, List<int> tri, string name)
+		{
+			var m = sp.Part;
+			int n = m.vertexCount;
+			var bw = m.boneWeights;
+			var v0 = m.vertices;
+			var n0 = m.normals;
+			var t0 = m.tangents;
+			var u0 = m.uv;
+			var remap = new Dictionary<int, int>();
+			var keep = new List<int>();
+			var triIdx = new List<int>();
+			foreach (int id in tri)
+			{
+				if (!remap.TryGetValue(id, out int r))
+				{
+					r = keep.Count;
+					remap[id] = r;
+					keep.Add(id);
+				}
+				triIdx.Add(r);
+			}
+			var mesh = new Mesh { name = name };
+			if (keep.Count > 65000)
+				mesh.indexFormat = UnityEngine.Rendering.IndexFormat.UInt32;
+			mesh.vertices = keep.Select(i => v0[i]).ToArray();
+			if (n0 != null && n0.Length == n)
+				mesh.normals = keep.Select(i => n0[i]).ToArray();
+			if (t0 != null && t0.Length == n)
+				mesh.tangents = keep.Select(i => t0[i]).ToArray();
+			if (u0 != null && u0.Length == n)
+				mesh.uv = keep.Select(i => u0[i]).ToArray();
+			mesh.boneWeights = keep.Select(i => bw[i]).ToArray();
+			mesh.bindposes = m.bindposes;
+			mesh.SetTriangles(triIdx, 0);
+			mesh.RecalculateBounds();
+			return new KeyValuePair<Mesh, VertexAttribute[]>(mesh, keep.Select(i => sp.Attrs[i]).ToArray());
 		}
 
 
