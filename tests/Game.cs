@@ -57,6 +57,13 @@ public static class Game
         S.Frames(2);
         foreach (var c in Character.GetAllCharacters().Where(c => c != p).ToList())
             ZNetScene.instance.Destroy(c.gameObject);
+        // Spell objects (hives, lanterns, walls, pools, tethers, effect carriers) outlive their cast.
+        foreach (var b in UnityEngine.Object.FindObjectsOfType<MonoBehaviour>())
+            if (b != null && b.GetType().Namespace?.StartsWith("TelneNia.Biomes") == true && b.GetComponent<Character>() == null)
+                UnityEngine.Object.Destroy(b.gameObject);
+        foreach (var z in UnityEngine.Object.FindObjectsOfType<ZNetView>())
+            if (z.name.StartsWith("Magic") && !z.name.Contains("Formation") && z.GetComponent<ItemDrop>() == null)
+                ZNetScene.instance.Destroy(z.gameObject);
         foreach (var i in p.GetInventory().GetAllItems().ToList())
         {
             if (i.m_equipped) p.UnequipItem(i, false);
@@ -66,7 +73,8 @@ public static class Game
         foreach (var skill in p.GetSkills().GetSkillList()) { skill.m_level = 0f; skill.m_accumulator = 0f; }
         p.transform.position = new Vector3(0f, ZoneSystem.instance.GetGroundHeight(Vector3.zero), 0f);
         p.SetLook(0f, 0f);
-        p.GetFoods().Clear();
+        foreach (var food in p.GetFoods()) food.m_time = 0f;
+        S.Frames(1);
         p.m_baseEitr = eitr;
         p.AddEitr(eitr);
         p.AddStamina(1000f);
@@ -78,9 +86,9 @@ public static class Game
     /// <summary>Spawns a creature in front of the player and returns it.</summary>
     public static Character Spawn(string prefab, float distance = 4f)
     {
+        var before = Character.GetAllCharacters().ToList();
         Run($"spawn {prefab} 1 {distance}");
-        S.Frames(1);
-        return Character.GetAllCharacters().Where(c => c != P).OrderByDescending(c => c.GetInstanceID()).First();
+        return Character.GetAllCharacters().Except(before).Single();
     }
 
     /// <summary>Gives and equips an item; returns it.</summary>

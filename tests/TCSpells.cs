@@ -5,31 +5,278 @@ using Xunit;
 
 namespace Tests;
 
-public class TCSpells
+public class TCSpells : System.IDisposable
 {
-    /// <summary>Spell power the mod gives the player for this weapon now (skills are 0 after Fresh).</summary>
+    public void Dispose() => Clean();
+
+    /// <summary>Removes what spells leave in the world (hives, lanterns, walls, wells, tethers, waves).</summary>
+    internal static void Clean()
+    {
+        foreach (var b in Object.FindObjectsOfType<MonoBehaviour>())
+        {
+            var t = b.GetType();
+            if (b == null || t.Namespace == null || !t.Namespace.StartsWith("TelneNia.Biomes") || b.GetComponent<Character>() != null) continue;
+            Object.Destroy(b.gameObject);
+        }
+        Game.S.Frames(2);
+    }
+
+    /// <summary>Spell power the mod gives the player for this weapon's spell now.</summary>
     internal static float Power(Player p, ItemDrop.ItemData w, bool secondary = false)
     {
         Spell s = SpellBook.ForWeapon(w, secondary);
-        return SpellBook.PowerFor(p, s.Skill, w) * Balance.DamageFactor(s.Id);
+        return SpellBook.PowerFor(p, s?.Skill ?? Skills.SkillType.ElementalMagic, w) * (s != null ? Balance.DamageFactor(s.Id) : 1f);
     }
 
-
-
     internal static bool Has(Character c, string se) => c.GetSEMan().GetStatusEffects().Any(e => e.name == se);
+
+    /// <summary>Casts by the player's way and returns the eitr paid.</summary>
+    internal static float Cast(Player p, bool secondary = false)
+    {
+        float e0 = p.GetEitr();
+        Game.Run(secondary ? "tap Mouse2" : "tap Mouse0");
+        Game.S.Frames(2);
+        return e0 - p.GetEitr();
+    }
+
+    private static (Player p, ItemDrop.ItemData w, Character foe, float power) Setup(string weapon, string foe, float dist, bool secondary = false)
+    {
+        Clean();
+        Game.Wait(0.7f);
+        var p = Game.Fresh();
+        var w = Game.Equip(weapon);
+        var c = Spawn(foe, dist);
+        return (p, w, c, Power(p, w, secondary));
+    }
+
+    /// <summary>Spawns in front of the player and returns the new creature (Game.Spawn can return an older one).</summary>
+    internal static Character Spawn(string prefab, float dist)
+    {
+        var before = Character.GetAllCharacters().ToList();
+        Game.Run($"spawn {prefab} 1 {dist}");
+        return Character.GetAllCharacters().Except(before).Single();
+    }
+
+    private static float Cost(ItemDrop.ItemData w, bool secondary = false) => SpellBook.ForWeapon(w, secondary).Eitr;
+
+    [Fact]
+    public void P1_BrambleDart_SeedBurstsAndBleeds()
+    {
+        var (p, w, troll, power) = Setup("MagicDawnfeatherWand", "Troll", 6f);
+        Assert.Equal(5f, Cast(p), 2);
+        Game.Wait(0.5f);
+        float afterDart = troll.GetHealth();
+        Assert.True(afterDart < 600f);
+        Assert.False(Has(troll, "SE_MagicBleed"));
+        Game.Wait(1.2f);
+        Assert.True(Has(troll, "SE_MagicBleed"));
+        Assert.True(troll.GetHealth() <= afterDart - 10f * power + 0.01f);
+    }
+
+    [Fact]
+    public void P2_HartsBound_LeapsAndLandsAShockwave()
+    {
+        var (p, w, troll, power) = Setup("MagicStagcrownStaff", "Troll", 25f);
+        Assert.Equal(Cost(w), Cast(p), 2);
+        Game.Wait(0.4f);
+        Assert.True(Has(p, "SE_MagicHartsLeap"));
+        Assert.False(p.IsOnGround());
+        Game.Wait(3f);
+        Assert.InRange(p.transform.position.z, 20f, 27f);
+        Assert.Equal(p.GetMaxHealth(), p.GetHealth());
+        Assert.InRange(troll.GetHealth(), 600f - 16f * power * 3f, 600f - 16f * power * 1.1f);
+    }
+
+    [Fact]
+    public void P3_Hivecall_StingsFoesNearTheLandedHive()
+    {
+        var (p, w, troll, power) = Setup("MagicStagcrownStaff", "Troll", 12f, true);
+        Assert.Equal(Cost(w, true), Cast(p, true), 2);
+        Game.Wait(3f);
+        float perSting = 2f * power;
+        float lost = 600f - troll.GetHealth();
+        Assert.True(lost >= 2 * perSting - 0.01f, "lost " + lost);
+    }
+
+    [Fact]
+    public void P4_WispSeeker_HomesOnTheFoe()
+    {
+        var (p, w, troll, power) = Setup("MagicWispwoodWand", "Troll", 8f);
+        Assert.Equal(Cost(w), Cast(p), 2);
+        Game.Wait(2f);
+        Assert.Equal(600f - (22f + 3f * 10f) * power, troll.GetHealth(), 1);
+    }
+
+    [Fact]
+    public void P5_AmberEntomb_HitsAndEntombs()
+    {
+        var (p, w, troll, power) = Setup("MagicAmbersapStaff", "Troll", 10f);
+        Assert.Equal(Cost(w), Cast(p), 2);
+        Game.Wait(1.5f);
+        Assert.Equal(600f - 10f * power, troll.GetHealth(), 1);
+        Assert.True(Has(troll, "SE_MagicAmberEntomb"));
+    }
+
+    [Fact]
+    public void P6_BarrowLantern_DrainsUndeadAndHealsTheCaster()
+    {
+        var (p, w, skel, power) = Setup("MagicAmbersapStaff", "Skeleton", 8f, true);
+        var troll = Spawn("Troll", 11f);
+        p.SetHealth(5f);
+        Assert.Equal(Cost(w, true), Cast(p, true), 2);
+        Game.Wait(2.5f);
+        Assert.True(skel.GetHealth() <= 40f - 2f * 4f * power + 0.01f);
+        Assert.Equal(600f, troll.GetHealth());
+        Assert.True(p.GetHealth() >= 5f + 1.5f * power - 0.01f);
+    }
+
+    [Fact]
+    public void P7_K5_SiphonTether_DrainsWhileHeldAndEndsOnRelease()
+    {
+        var (p, w, troll, power) = Setup("MagicLeechfangWand", "Troll", 6f);
+        p.SetHealth(5f);
+        Game.Run("key Mouse0 down");
+        Game.Wait(2f);
+        Assert.True(TelneNia.Biomes.Swamp.SiphonTetherObject.Channeling(p));
+        float lost = 600f - troll.GetHealth();
+        Assert.InRange(lost, 14f * power * 1.2f, 14f * power * 2.2f);
+        Assert.Equal(5f + lost * 0.5f, p.GetHealth(), 1);
+        // 3 to start and 5/s, no second attack while channelling
+        Assert.InRange(200f - p.GetEitr(), 3f + 5f * 1.2f, 3f + 5f * 2.2f);
+        Game.Run("key Mouse0 up");
+        Game.Wait(0.5f);
+        Assert.False(TelneNia.Biomes.Swamp.SiphonTetherObject.Channeling(p));
+        float h = troll.GetHealth();
+        Game.Wait(1f);
+        Assert.Equal(h, troll.GetHealth());
+    }
 
     [Fact]
     public void P8_GraveTide_HitsEachFoeOnceAndSoaksIt()
     {
-        var p = Game.Fresh();
-        var w = Game.Equip("MagicBogtideStaff");
-        var troll = Game.Spawn("Troll", 5f);
-        float power = Power(p, w);
-        Game.Run("tap Mouse0");
+        var (p, w, troll, power) = Setup("MagicBogtideStaff", "Troll", 5f);
+        Assert.Equal(Cost(w), Cast(p), 2);
         Game.Wait(2f);
         Assert.Equal(600f - TelneNia.Biomes.Swamp.SwampConfig.TideBlunt.Value * power, troll.GetHealth(), 2);
         Assert.True(Has(troll, "SE_MagicSoaked"));
         Assert.True(Has(troll, "Wet"));
-        Assert.InRange(p.GetEitr(), 174f, 176f);
+    }
+
+    [Fact]
+    public void P9_RotBloom_PulsesDamageAndPullsFoes()
+    {
+        var (p, w, troll, power) = Setup("MagicBogtideStaff", "Troll", 14f, true);
+        Assert.Equal(Cost(w, true), Cast(p, true), 2);
+        float z0 = troll.transform.position.z;
+        Game.Wait(2f);
+        Assert.True(troll.GetHealth() <= 600f - 6f * power + 0.01f, "health " + troll.GetHealth());
+        Assert.True(troll.transform.position.z < z0);
+    }
+
+    [Fact]
+    public void P10_SpiritHowl_WolfBitesEachFoeOnce()
+    {
+        var (p, w, troll, power) = Setup("MagicWolfcallWand", "Troll", 6f);
+        Assert.Equal(Cost(w), Cast(p), 2);
+        Game.Wait(2f);
+        Assert.Equal(600f - 42f * power, troll.GetHealth(), 1);
+    }
+
+    [Fact]
+    public void P11_CrystalBastion_WallShattersIntoTheFan()
+    {
+        var (p, w, troll, power) = Setup("MagicGolemheartStaff", "Troll", 6f);
+        Assert.Equal(Cost(w), Cast(p), 2);
+        Game.Wait(3f);
+        Assert.Equal(600f, troll.GetHealth());
+        Game.Wait(3f);
+        Assert.Equal(600f - 65f * power, troll.GetHealth(), 1);
+    }
+
+    [Fact]
+    public void P12_GaleStep_GustsFoesAndThrowsTheCasterBack()
+    {
+        var (p, w, troll, power) = Setup("MagicGolemheartStaff", "Troll", 4f, true);
+        Assert.Equal(Cost(w, true), Cast(p, true), 2);
+        Game.Wait(0.6f);
+        Assert.Equal(600f - 6f * power, troll.GetHealth(), 1);
+        Assert.True(Has(p, "SE_MagicGaleStep"));
+        Game.Wait(2f);
+        Assert.True(p.transform.position.z < -1f);
+        Assert.False(Has(p, "SE_MagicGaleStep"));
+        Assert.Equal(p.GetMaxHealth(), p.GetHealth());
+    }
+
+    [Fact]
+    public void P13_NeedleVolley_ThreeStingersHit()
+    {
+        var (p, w, troll, power) = Setup("MagicSquitoneedleWand", "Troll", 5f);
+        Assert.Equal(Cost(w), Cast(p), 2);
+        Game.Wait(1.5f);
+        Assert.Equal(600.0 - 3f * 15f * power, troll.GetHealth(), 0.05);
+    }
+
+    [Fact]
+    public void P14_PitchGeyser_EruptsUnderTheFoeAndGluesIt()
+    {
+        var (p, w, troll, power) = Setup("MagicKingbrandStaff", "Troll", 10f);
+        Game.Run("look 0 5");
+        Assert.Equal(Cost(w), Cast(p), 2);
+        Game.Wait(1.5f);
+        Assert.Equal(600f - 60f * power, troll.GetHealth(), 1);
+        Assert.True(Has(troll, "SE_MagicPitchGlued"));
+    }
+
+    [Fact]
+    public void P15_Kingbrand_NoFoeMessageThenFlaresOnDeath()
+    {
+        var (p, w, neck, power) = Setup("MagicKingbrandStaff", "Neck", 8f, true);
+        Game.Run("look 180 0");
+        int m = Game.Mark();
+        Assert.Equal(Cost(w, true), Cast(p, true), 2);
+        Game.Wait(1f);
+        Assert.Contains("No foe to brand", Game.Printed(m));
+        Game.Run("look 0 0");
+        p.AddEitr(100f);
+        power = Power(p, w, true);
+        Cast(p, true);
+        Game.Wait(1f);
+        var troll = Spawn("Troll", 10f);
+        Combat.Hit(p, neck, new HitData.DamageTypes { m_damage = 100f }, neck.GetCenterPoint(), Vector3.forward, 0f, 0f, Skills.SkillType.BloodMagic);
+        Game.Wait(0.5f);
+        Assert.Equal(600f - 80f * power, troll.GetHealth(), 1);
+        Assert.True(Has(troll, "SE_MagicSunBlind"));
+    }
+
+    [Fact]
+    public void P16_EchoPulse_WaveHitsAlongTheAim()
+    {
+        var (p, w, troll, power) = Setup("MagicEchochitinWand", "Troll", 8f);
+        Assert.Equal(Cost(w), Cast(p), 2);
+        Game.Wait(1.5f);
+        Assert.Equal(600f - 34f * power, troll.GetHealth(), 1);
+    }
+
+    [Fact]
+    public void P17_GravityWell_PullsThenCollapses()
+    {
+        var (p, w, troll, power) = Setup("MagicRunelanternStaff", "Troll", 12f);
+        Game.Run("look 0 5");
+        Assert.Equal(Cost(w), Cast(p), 2);
+        Game.Wait(4f);
+        float lost = 600f - troll.GetHealth();
+        Assert.InRange(lost, 110f * power - 0.1f, 220f * power);
+    }
+
+    [Fact]
+    public void P18_Mistwalk_TapDashesAndShovesFoesOnThePath()
+    {
+        var (p, w, troll, power) = Setup("MagicRunelanternStaff", "Troll", 5f, true);
+        Assert.Equal(Cost(w, true), Cast(p, true), 2);
+        Game.Wait(0.35f);
+        Assert.True(Has(p, "SE_MagicMistwalk"));
+        Game.Wait(1.5f);
+        Assert.InRange(p.transform.position.z, 10f, 14f);
+        Assert.Equal(600f - 12f * power, troll.GetHealth(), 1);
     }
 }

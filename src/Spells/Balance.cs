@@ -124,7 +124,7 @@ namespace TelneNia.Spells
             float hi = PowerAtSkill100 != null ? PowerAtSkill100.Value : 1.25f;
             // Without a caster the skill part is x1. Lerp clamps its factor to 0..1, so at 0.5
             // with the defaults the skill part is 0.9.
-            float skillFactor = caster != null ? Mathf.Lerp(lo, hi, caster.GetRandomSkillFactor(skill)) : 1f;
+            float skillFactor = caster != null ? Mathf.Lerp(lo, hi, caster.GetSkillFactor(skill)) : 1f;
 
             // Quality below 1 counts as 1, so only levels above the first add damage: quality 3 at
             // 0.12 per level gives x1.24.

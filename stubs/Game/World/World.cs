@@ -98,14 +98,17 @@ public class Pickable : MonoBehaviour, Hoverable, Interactable
         if (!z.GetBool("pick_init", false))
         {
             z.Set("pick_init", true);
+            // One that starts picked counts as picked when it is made, so it grows back after its minutes.
             bool picked = m_defaultPicked;
+            long pickedAt = Now();
             if (m_respawnTimeInitMax > 0f)
             {
                 picked = true;
                 float wait = UnityEngine.Random.Range(m_respawnTimeInitMin, m_respawnTimeInitMax);
-                z.Set("picked_time", Now() - (long)((m_respawnTimeMinutes - wait) * SecondsPerMinute * TimeSpan.TicksPerSecond));
+                pickedAt -= (long)((m_respawnTimeMinutes - wait) * SecondsPerMinute * TimeSpan.TicksPerSecond);
             }
             z.Set("picked", picked);
+            if (picked) z.Set("picked_time", pickedAt);
         }
         SetPicked(z.GetBool("picked", m_defaultPicked));
     }
