@@ -90,7 +90,6 @@ public class TBVisuals
     public void V10_CameraShake_ScaledBySetting_ZeroTurnsItOff()
     {
         var p = Game.Fresh();
-        var cam = new GameObject("TBCamera").AddComponent<GameCamera>();
         Game.Wait(1.5f);
         Assert.Equal(0f, GameCamera.instance.GetShake());
         SpellFx.Shake(p.transform.position, 0.5f, 14f);
@@ -105,6 +104,6 @@ public class TBVisuals
             SpellFx.Shake(p.transform.position, 0.5f, 14f);
             Assert.Equal(1f, GameCamera.instance.GetShake(), 3);
         }
-        finally { Set("Effects", "CameraShake", "1"); Object.Destroy(cam.gameObject); Game.S.Frames(1); }
+        finally { Set("Effects", "CameraShake", "1"); }
     }
 }

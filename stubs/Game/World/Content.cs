@@ -465,6 +465,7 @@ public static class StandInGame
         Make<Minimap>("_Minimap");
         Make<StoreGui>("_StoreGui");
         Make<TextInput>("_TextInput");
+        Make<GameCamera>("_GameCamera");
         if (File.Exists(WorldFile)) LoadWorld();
         else ZNet.instance.SetNetTime(EnvMan.instance.m_dayLengthSec * 0.5);
     }

@@ -241,7 +241,7 @@ public class Destructible : MonoBehaviour, IDestructible
         if (m_destroyed || (m_nview != null && !m_nview.IsOwner())) return;
         if (hit.m_toolTier < m_minToolTier) return;
         hit.ApplyResistance(m_damages, out _);
-        float dmg = hit.GetTotalDamage();
+        float dmg = hit.GetTotalDamage() + hit.m_damage.m_chop + hit.m_damage.m_pickaxe;
         if (dmg <= m_minDamageTreshold) return;
         m_hitEffect.Create(hit.m_point, Quaternion.identity, transform);
         float health = (m_nview != null ? m_nview.GetZDO().GetFloat("health", m_health) : m_health) - dmg;
@@ -307,7 +307,7 @@ public class MineRock5 : MonoBehaviour, IDestructible
         for (int i = 0; i < m_areas.Length; i++) if (m_areas[i] > 0f) { area = i; break; }
         if (area < 0) return;
         hit.ApplyResistance(m_damageModifiers, out _);
-        float dmg = hit.GetTotalDamage();
+        float dmg = hit.GetTotalDamage() + hit.m_damage.m_chop + hit.m_damage.m_pickaxe;
         if (dmg <= 0f) return;
         m_hitEffect.Create(hit.m_point, Quaternion.identity, transform);
         m_areas[area] -= dmg;
@@ -338,7 +338,7 @@ public class MineRock : MonoBehaviour, IDestructible
 
     public void Damage(HitData hit)
     {
-        float h = (m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetFloat("health", m_health) : m_health) - hit.GetTotalDamage();
+        float h = (m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetFloat("health", m_health) : m_health) - hit.GetTotalDamage() - hit.m_damage.m_chop - hit.m_damage.m_pickaxe;
         if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set("health", h); else m_health = h;
         if (h > 0f) return;
         foreach (var go in m_dropItems.GetDropList()) Instantiate(go, transform.position + Vector3.up, Quaternion.identity);
