@@ -7,10 +7,8 @@ using Xunit;
 
 namespace Tests;
 
-public class TCSetsControls : System.IDisposable
+public class TCSetsControls
 {
-    public void Dispose() => TCSpells.Clean();
-
     private static void Wear(string set, string chest)
     {
         foreach (var piece in new[] { set + "Hood", set + chest, set + "Leggings" }) Game.Equip(piece);
@@ -43,7 +41,7 @@ public class TCSetsControls : System.IDisposable
     {
         var p = Game.Fresh();
         Wear("MagicMirebound", "Tunic");
-        var troll = TCSpells.Spawn("Troll", 30f);
+        var troll = Game.Spawn("Troll", 30f);
         p.SetHealth(5f);
         Combat.Hit(p, troll, new HitData.DamageTypes { m_blunt = 20f }, troll.GetCenterPoint(), Vector3.forward, 0f, 0f, Skills.SkillType.BloodMagic);
         Assert.Equal(5f + 20f * 0.15f, p.GetHealth(), 2);
@@ -133,12 +131,12 @@ public class TCSetsControls : System.IDisposable
     public void Combat_FoesNearBestFoeAndHitEvents()
     {
         var p = Game.Fresh();
-        var near = TCSpells.Spawn("Troll", 5f);
-        var far = TCSpells.Spawn("Troll", 12f);
+        var near = Game.Spawn("Troll", 5f);
+        var far = Game.Spawn("Troll", 12f);
         far.transform.position += Vector3.right;
-        var tame = TCSpells.Spawn("Boar", 8f);
+        var tame = Game.Spawn("Boar", 8f);
         tame.SetTamed(true);
-        var side = TCSpells.Spawn("Greyling", 2f);
+        var side = Game.Spawn("Greyling", 2f);
         side.transform.position += Vector3.right * 3f;
         Vector3 eye = p.GetCenterPoint();
         var foes = Combat.FoesNear(p, p.transform.position, 10f);

@@ -5,22 +5,8 @@ using Xunit;
 
 namespace Tests;
 
-public class TCSpells : System.IDisposable
+public class TCSpells
 {
-    public void Dispose() => Clean();
-
-    /// <summary>Removes what spells leave in the world (hives, lanterns, walls, wells, tethers, waves).</summary>
-    internal static void Clean()
-    {
-        foreach (var b in Object.FindObjectsOfType<MonoBehaviour>())
-        {
-            var t = b.GetType();
-            if (b == null || t.Namespace == null || !t.Namespace.StartsWith("TelneNia.Biomes") || b.GetComponent<Character>() != null) continue;
-            Object.Destroy(b.gameObject);
-        }
-        Game.S.Frames(2);
-    }
-
     /// <summary>Spell power the mod gives the player for this weapon's spell now.</summary>
     internal static float Power(Player p, ItemDrop.ItemData w, bool secondary = false)
     {
@@ -41,20 +27,11 @@ public class TCSpells : System.IDisposable
 
     private static (Player p, ItemDrop.ItemData w, Character foe, float power) Setup(string weapon, string foe, float dist, bool secondary = false)
     {
-        Clean();
-        Game.Wait(0.7f);
         var p = Game.Fresh();
+        Game.Wait(0.7f);
         var w = Game.Equip(weapon);
-        var c = Spawn(foe, dist);
+        var c = Game.Spawn(foe, dist);
         return (p, w, c, Power(p, w, secondary));
-    }
-
-    /// <summary>Spawns in front of the player and returns the new creature (Game.Spawn can return an older one).</summary>
-    internal static Character Spawn(string prefab, float dist)
-    {
-        var before = Character.GetAllCharacters().ToList();
-        Game.Run($"spawn {prefab} 1 {dist}");
-        return Character.GetAllCharacters().Except(before).Single();
     }
 
     private static float Cost(ItemDrop.ItemData w, bool secondary = false) => SpellBook.ForWeapon(w, secondary).Eitr;
@@ -121,7 +98,7 @@ public class TCSpells : System.IDisposable
     public void P6_BarrowLantern_DrainsUndeadAndHealsTheCaster()
     {
         var (p, w, skel, power) = Setup("MagicAmbersapStaff", "Skeleton", 8f, true);
-        var troll = Spawn("Troll", 11f);
+        var troll = Game.Spawn("Troll", 11f);
         p.SetHealth(5f);
         Assert.Equal(Cost(w, true), Cast(p, true), 2);
         Game.Wait(2.5f);
@@ -241,7 +218,7 @@ public class TCSpells : System.IDisposable
         power = Power(p, w, true);
         Cast(p, true);
         Game.Wait(1f);
-        var troll = Spawn("Troll", 10f);
+        var troll = Game.Spawn("Troll", 10f);
         Combat.Hit(p, neck, new HitData.DamageTypes { m_damage = 100f }, neck.GetCenterPoint(), Vector3.forward, 0f, 0f, Skills.SkillType.BloodMagic);
         Game.Wait(0.5f);
         Assert.Equal(600f - 80f * power, troll.GetHealth(), 1);

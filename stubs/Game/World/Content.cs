@@ -186,7 +186,7 @@ public static class Content
         var child = new GameObject(sound ? "sfx" : "particles");
         child.transform.SetParent(go.transform, false);
         if (sound) child.AddComponent<AudioSource>();
-        else { child.AddComponent<ParticleSystem>(); child.AddComponent<ParticleSystemRenderer>().sharedMaterial = Mat(name); }
+        else { child.AddComponent<ParticleSystem>(); child.AddComponent<ParticleSystemRenderer>().sharedMaterial = new Material(Shader.Find("Particles/Standard Unlit")) { name = name + "_mat" }; }
         go.AddComponent<TimedDestruction>().m_timeout = sound ? 2f : 3f;
         return go;
     }
