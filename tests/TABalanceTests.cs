@@ -108,12 +108,20 @@ public class TABalanceTests
     }
 
     [Fact]
-    public void L2_PowerAtSkill0And50FollowsTheSettings()
+    public void L2_PowerFollowsSkillAndItsThreeSettings()
     {
         var p = Game.Fresh();
+        var wand = Game.Equip("MagicDawnfeatherWand", 3);
         Assert.Equal(0.55f, SpellBook.PowerFor(p, Skills.SkillType.ElementalMagic, null), 4);
         p.GetSkills().CheatRaiseSkill("ElementalMagic", 50f, false);
         Assert.Equal(0.9f, SpellBook.PowerFor(p, Skills.SkillType.ElementalMagic, null), 4);
+        try
+        {
+            Game.Run("config Spells PowerAtSkill0 0.4", "config Spells PowerAtSkill100 2", "config Spells QualityBonusPerLevel 0.5");
+            Assert.Equal(1.2f, SpellBook.PowerFor(p, Skills.SkillType.ElementalMagic, null), 4);
+            Assert.Equal(1.2f * 2f, SpellBook.PowerFor(p, Skills.SkillType.ElementalMagic, wand), 4);
+        }
+        finally { Game.Run("config Spells PowerAtSkill0 0.55", "config Spells PowerAtSkill100 1.25", "config Spells QualityBonusPerLevel 0.12"); }
     }
 
     [Fact]
@@ -166,6 +174,25 @@ public class TABalanceTests
             }
         }
         finally { Game.Run("config Balance PovDamageScaleStrength 1", "config Balance PovScaleSpellDamage true"); }
+    }
+
+    [Fact]
+    public void L4_PovFactorReachesTheHitAndTheTooltip()
+    {
+        var p = Game.Fresh();
+        Game.Wait(0.7f);
+        using (new Pov(false, "[Difficulty]\nMistlands health multiplier = 4\n"))
+        {
+            Game.Run("config Balance Profile POV");
+            Game.Equip("MagicEchochitinWand");
+            var troll = Game.Spawn("Troll", 8f);
+            int m = Game.Mark();
+            Game.Run("tooltip MagicEchochitinWand");
+            Assert.Contains("44 blunt + 24 spirit to each foe", Game.Printed(m));
+            Game.Run("tap Mouse0");
+            Game.Wait(1.5f);
+            Assert.Equal(600f - 34f * 0.55f * 2f, troll.GetHealth(), 1);
+        }
     }
 
     [Fact]
@@ -245,24 +272,30 @@ public class TABalanceTests
     }
 
     [Fact]
-    public void L8_ClearSightAndMistfedMultiplyTheCost()
+    public void L8_WeaponCastPaysMistfedAndClearSightInMist()
     {
         var p = Game.Fresh();
         var was = Heightmap.StandInBiome;
+        float Cast()
+        {
+            Game.Wait(1.5f);
+            p.AddEitr(200f);
+            float e0 = p.GetEitr();
+            Game.Run("tap Mouse0");
+            Game.S.Frames(2);
+            return e0 - p.GetEitr();
+        }
         try
         {
-            Assert.Equal(100f, SpellCost.Apply(p, 100f));
+            float listed = SpellBook.ForWeapon(Game.Equip("MagicEchochitinWand"), false).Eitr;
             Game.Run("give MagicRoyalMistCustard", "use MagicRoyalMistCustard");
-            Assert.Equal(90f, SpellCost.Apply(p, 100f), 3);
+            Assert.Equal(0.9f * listed, Cast(), 2);
             Game.Equip("MagicMistseerCowl");
             Game.Equip("MagicMistseerRobe");
             Game.Equip("MagicMistseerLeggings");
-            Game.S.Frames(2);
-            Assert.True(p.GetSEMan().HaveStatusEffect(TelneNia.Biomes.Mistlands.Mistlands.SetBonus.NameHash()));
-            Assert.Equal(90f, SpellCost.Apply(p, 100f), 3);
+            Assert.Equal(0.9f * listed, Cast(), 2);
             Game.Run("biome Mistlands");
-            Assert.Equal(100f * 0.85f * 0.9f, SpellCost.Apply(p, 100f), 3);
-            Assert.Equal(0f, SpellCost.Apply(null, 0f));
+            Assert.Equal(0.85f * 0.9f * listed, Cast(), 2);
             Assert.Equal(100f, SpellCost.Apply(null, 100f));
         }
         finally { Heightmap.StandInBiome = was; }

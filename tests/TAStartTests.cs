@@ -115,6 +115,20 @@ public class TAStartTests
         int pass = boot.IndexOf("balance pass 1:", StringComparison.Ordinal);
         Assert.True(formations >= 0 && formations < pass && pass < boot.IndexOf(summary, StringComparison.Ordinal));
         Assert.DoesNotContain("failed", boot);
+        // The steps as the registration runs them: each Step's name with the method it is handed.
+        string last = null;
+        var steps = new System.Collections.Generic.List<string>();
+        foreach (var i in PatchProcessor.GetOriginalInstructions(AccessTools.Method(typeof(MagicPlugin), "OnVanillaPrefabsAvailable")))
+            if (i.operand is string s) last = s;
+            else if (i.opcode == System.Reflection.Emit.OpCodes.Ldftn && last != null)
+            {
+                steps.Add(last + " " + ((MethodInfo)i.operand).DeclaringType.Name + "." + ((MethodInfo)i.operand).Name);
+                last = null;
+            }
+        Assert.Equal(new[] { "asset bundles Bundles.Load", "spell effects SpellFx.Register", "cast steps CastSteps.Bind", "balance settings Balance.Bind",
+            "Meadows Meadows.Register", "Black Forest BlackForest.Register", "Swamp Swamp.Register", "Mountain Mountain.Register", "Plains Plains.Register",
+            "Mistlands Mistlands.Register", "wand size WandSize.Apply", "crystal formations CrystalFormations.Register", "Grimoire GrimoireBook.Register",
+            "balance Balance.Register" }, steps);
         Assert.True(File_.SaveOnConfigSet);
         string file = File.ReadAllText(File_.ConfigFilePath);
         Assert.Contains("AppliedBalancePass = 1", file);
@@ -185,6 +199,8 @@ public class TAStartTests
         Game.Fresh();
         Recipe tea = RecipeOf("MagicHoneyedTea"), wand = RecipeOf("MagicDawnfeatherWand");
         Piece.Requirement Req(Recipe r, string item) => r.m_resources.Single(q => q.m_resItem.name.EndsWith(item));
+        // A station this game does not have: its prefab can't be found by name.
+        var prep = ZNetScene.instance.m_prefabs.Single(g => g.name == "piece_preptable");
         try
         {
             Game.Run("config Meadows.HoneyedTea.Recipe Raspberry 7", "config Meadows.HoneyedTea.Recipe StationLevel 3",
@@ -193,11 +209,15 @@ public class TAStartTests
             Assert.Equal(3, Req(tea, "Dandelion").m_amount);
             Assert.Equal(3, tea.m_minStationLevel);
             Assert.Equal("piece_cauldron", tea.m_craftingStation.name);
+            prep.name = "ta_gone";
+            Game.Run("config Meadows.HoneyedTea.Recipe Station piece_preptable");
+            Assert.Equal("piece_cauldron", tea.m_craftingStation?.name);
             Assert.Equal(5, Req(wand, "Flint").m_amountPerLevel);
             Assert.Equal(3, Req(wand, "Flint").m_amount);
         }
         finally
         {
+            prep.name = "piece_preptable";
             Game.Run("config Meadows.HoneyedTea.Recipe Raspberry 4", "config Meadows.HoneyedTea.Recipe StationLevel 1",
                 "config Meadows.HoneyedTea.Recipe Station piece_workbench", "config Meadows.DawnfeatherWand.Recipe FlintPerLevel 1");
         }

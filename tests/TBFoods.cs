@@ -94,17 +94,22 @@ public class TBFoods
     }
 
     [Fact]
-    public void Foods_RecipesAtTheirStationsMakeTwo()
+    public void F1_F2_F3_F4_F5_F6_RecipesAtTheirStationsWithTheirIngredientsMakeTwo()
     {
-        _ = Game.S;
-        foreach (var (food, station, level) in new[] { ("MagicHoneyedTea", "piece_workbench", 1), ("MagicWispEyeBroth", "piece_cauldron", 1),
-                     ("MagicMireTurnipBrew", "piece_cauldron", 1), ("MagicSkyfrostChowder", "piece_cauldron", 2),
-                     ("MagicCloudberrySunTart", "piece_cauldron", 3), ("MagicRoyalMistCustard", "piece_cauldron", 4) })
+        Game.Fresh();
+        foreach (var (food, station, level, needs) in new[]
+                 {
+                     ("MagicHoneyedTea", "piece_workbench", 1, "Honey 1, Dandelion 3, Raspberry 4"),
+                     ("MagicWispEyeBroth", "piece_cauldron", 1, "GreydwarfEye 1, Blueberries 4, Carrot 2, Amber 1"),
+                     ("MagicMireTurnipBrew", "piece_cauldron", 1, "Turnip 3, Ooze 1, Bloodbag 2, MagicMireglass 1"),
+                     ("MagicSkyfrostChowder", "piece_cauldron", 2, "Onion 3, WolfMeat 1, FreezeGland 1, MagicSkyfrostShard 1"),
+                     ("MagicCloudberrySunTart", "piece_cauldron", 3, "BarleyFlour 2, Cloudberry 4, ChickenEgg 1, MagicSunglass 1"),
+                     ("MagicRoyalMistCustard", "piece_cauldron", 4, "RoyalJelly 3, MushroomMagecap 3, Sap 2, MagicMistheart 1"),
+                 })
         {
             var r = ObjectDB.instance.m_recipes.Single(x => x.m_item != null && x.m_item.name == food);
-            Assert.Equal(station, r.m_craftingStation.name);
-            Assert.Equal(level, r.m_minStationLevel);
-            Assert.Equal(2, r.m_amount);
+            Assert.Equal((station, level, 2), (r.m_craftingStation.name, r.m_minStationLevel, r.m_amount));
+            Assert.Equal(needs, string.Join(", ", r.m_resources.Select(q => q.m_resItem.name.Replace("JVLmock_", "") + " " + q.m_amount)));
         }
     }
 }

@@ -125,6 +125,15 @@ public class TBWorld
             for (int i = 0; i < 10 && done != null; i++) done.Damage(Hit(done));
             Game.S.Frames(1);
             Assert.Equal(0, Lying("MagicMireglass"));
+
+            Game.Run("config Resources MudPileMireglassChance 0");
+            for (int n = 0; n < 3; n++)
+            {
+                var none = Spawned<MineRock5>("mudpile");
+                for (int i = 0; i < 10 && none != null; i++) none.Damage(Hit(none));
+            }
+            Game.S.Frames(1);
+            Assert.Equal(0, Lying("MagicMireglass"));
         }, ("Resources", "MudPileMireglassChance", "1"));
 
     [Fact]
@@ -196,7 +205,7 @@ public class TBWorld
     [Fact]
     public void W9_GrownFormation_CultivatorPieceCostsTenInItsBiomeOnGround()
     {
-        _ = Game.S;
+        Game.Fresh();
         var table = ObjectDB.instance.GetItemPrefab("Cultivator").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces;
         for (int i = 0; i < Formations.Length; i++)
         {
@@ -206,11 +215,14 @@ public class TBWorld
             Assert.Equal(Crystals[i], piece.m_resources.Single().m_resItem.name);
             Assert.Equal(10, piece.m_resources[0].m_amount);
             Assert.True(piece.m_resources[0].m_recover);
-            Assert.True(piece.m_noInWater && piece.m_groundOnly && !piece.m_allowedInDungeons && !piece.m_cultivatedGroundOnly);
+            Assert.True(piece.m_noInWater && piece.m_groundOnly && !piece.m_allowedInDungeons && !piece.m_cultivatedGroundOnly && piece.m_canBeRemoved);
             Assert.NotNull(piece.m_icon);
             Assert.Equal(180f, go.GetComponent<Pickable>().m_respawnTimeMinutes);
         }
-        Assert.Equal(Heightmap.Biome.Swamp, ZNetScene.instance.GetPrefab("MagicMireglassFormationGrown").GetComponent<Piece>().m_onlyInBiome);
+        var swamp = ZNetScene.instance.GetPrefab("MagicMireglassFormationGrown").GetComponent<Piece>();
+        Assert.Equal(Heightmap.Biome.Swamp, swamp.m_onlyInBiome);
+        With(() => Assert.Equal(25, swamp.m_resources[0].m_amount), ("Formations.Swamp", "GrowCost", "25"));
+        Assert.Equal(10, swamp.m_resources[0].m_amount);
     }
 
     [Fact]
@@ -267,12 +279,19 @@ public class TBWorld
     [Fact]
     public void W12_OldCrystalClusters_AreDeletedNotSpawned()
     {
+        Game.Fresh();
+        string[] old = { "MagicDawnquartzCluster", "MagicBurialAmberCluster", "MagicBurialAmberClusterSmall", "MagicMireglassCluster",
+            "MagicMireglassClusterSmall", "MagicSkyfrostCluster", "MagicSkyfrostClusterSmall", "MagicSunglassCluster",
+            "MagicSunglassClusterSmall", "MagicMistheartCluster", "MagicMistheartClusterSmall" };
         int mark = Game.Mark();
-        var zdo = ZDOMan.instance.CreateNewZDO(new Vector3(0f, 0f, 60f), "MagicMireglassClusterSmall".GetStableHashCode());
+        var zdos = old.Select((n, i) => ZDOMan.instance.CreateNewZDO(new Vector3(i, 0f, 60f), n.GetStableHashCode())).ToList();
         var keep = ZDOMan.instance.CreateNewZDO(new Vector3(0f, 0f, 62f), "MagicMireglassFormation".GetStableHashCode());
         Game.S.Frames(2);
-        Assert.Null(ZDOMan.instance.GetZDO(zdo.m_uid));
-        Assert.Null(ZNetScene.instance.FindInstance(zdo.m_uid));
+        foreach (var zdo in zdos)
+        {
+            Assert.Null(ZDOMan.instance.GetZDO(zdo.m_uid));
+            Assert.Null(ZNetScene.instance.FindInstance(zdo.m_uid));
+        }
         Assert.NotNull(ZNetScene.instance.FindInstance(keep.m_uid));
         Assert.Contains("Removing old crystal clusters", Game.Printed(mark));
         ZNetScene.instance.Destroy(ZNetScene.instance.FindInstance(keep.m_uid));

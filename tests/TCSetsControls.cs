@@ -52,6 +52,29 @@ public class TCSetsControls
     }
 
     [Fact]
+    public void B3_BogBlooded_WetDoesNotLowerTheWearersEitrRegen()
+    {
+        var p = Game.Fresh();
+        int wet = "Wet".GetStableHashCode();
+        float Regen(bool isWet)
+        {
+            p.GetSEMan().RemoveStatusEffect(wet);
+            if (isWet) p.GetSEMan().AddStatusEffect(wet, true);
+            p.UseEitr(100f);
+            Game.Wait(1.1f);
+            float e = p.GetEitr();
+            Game.Wait(1f);
+            return p.GetEitr() - e;
+        }
+        float dry = Regen(false);
+        Assert.Equal(dry * 0.85f, Regen(true), 2);
+        Wear("MagicMirebound", "Tunic");
+        dry = Regen(false);
+        Assert.True(dry > 2f);
+        Assert.Equal(dry, Regen(true), 2);
+    }
+
+    [Fact]
     public void K1_K4_CycleKeyStepsToTheSecondaryAndLeftClickCastsIt()
     {
         var p = Game.Fresh();
@@ -66,8 +89,13 @@ public class TCSetsControls
         Game.S.Frames(2);
         Assert.Equal(SpellBook.ForWeapon(w, true).Eitr, e0 - p.GetEitr(), 2);
         Game.Wait(0.7f);
+        Assert.Single(UnityEngine.Object.FindObjectsOfType<TelneNia.Biomes.Meadows.HiveBomb>());
+        Assert.False(TCSpells.Has(p, "SE_MagicHartsLeap"));
         Game.Run("tap G");
         Assert.Equal(0, CycleCast.Active(CycleCast.Options(p, out _), w));
+        Game.Run("tap Mouse0", "wait 0.4");
+        Assert.True(TCSpells.Has(p, "SE_MagicHartsLeap"));
+        Game.Wait(3f);
         Game.Equip("MagicDawnfeatherWand");
         int m = Game.Mark();
         Game.Run("tap G");

@@ -1,9 +1,34 @@
+using System.Collections.Generic;
 using System.Linq;
+using HarmonyLib;
 using TelneNia.Spells;
 using UnityEngine;
 using Xunit;
 
 namespace Tests;
+
+/// <summary>Every hit a character takes, as Character.Damage hands it on (before resistances).</summary>
+internal static class Hits
+{
+    private static readonly List<(Character c, HitData h)> Log = new();
+
+    public static int Mark()
+    {
+        if (Log.Count == 0 && !Harmony.HasAnyPatches("tests.hits"))
+            new Harmony("tests.hits").Patch(AccessTools.Method(typeof(Character), "RPC_Damage"), prefix: new HarmonyMethod(typeof(Hits), nameof(Prefix)));
+        return Log.Count;
+    }
+
+    public static HitData[] On(Character c, int mark) => Log.Skip(mark).Where(e => e.c == c).Select(e => e.h).ToArray();
+
+    public static void Is(HitData h, float blunt = 0f, float slash = 0f, float pierce = 0f, float push = 0f, float stagger = 0f)
+    {
+        var got = new[] { h.m_damage.m_blunt, h.m_damage.m_slash, h.m_damage.m_pierce, h.m_pushForce, h.m_staggerMultiplier };
+        Assert.Equal(new[] { blunt, slash, pierce, push, stagger }.Select(v => System.Math.Round(v, 3)), got.Select(v => System.Math.Round(v, 3)));
+    }
+
+    private static void Prefix(Character __instance, HitData hit) { if (hit != null) Log.Add((__instance, hit.Clone())); }
+}
 
 public class TCSpells
 {
@@ -37,17 +62,25 @@ public class TCSpells
     private static float Cost(ItemDrop.ItemData w, bool secondary = false) => SpellBook.ForWeapon(w, secondary).Eitr;
 
     [Fact]
-    public void P1_BrambleDart_SeedBurstsAndBleeds()
+    public void P1_BrambleDart_SeedBurstsPushesStaggersAndBleeds()
     {
         var (p, w, troll, power) = Setup("MagicDawnfeatherWand", "Troll", 6f);
+        int mark = Hits.Mark();
         Assert.Equal(5f, Cast(p), 2);
         Game.Wait(0.5f);
         float afterDart = troll.GetHealth();
         Assert.True(afterDart < 600f);
         Assert.False(Has(troll, "SE_MagicBleed"));
         Game.Wait(1.2f);
+        power = Power(p, w);
+        var burst = Hits.On(troll, mark).Single(h => h.m_damage.m_slash > 0f);
+        Hits.Is(burst, slash: 6f * power, pierce: 4f * power, push: 5f, stagger: 0.6f);
         Assert.True(Has(troll, "SE_MagicBleed"));
-        Assert.True(troll.GetHealth() <= afterDart - 10f * power + 0.01f);
+        Game.Wait(4f);
+        Assert.False(Has(troll, "SE_MagicBleed"));
+        // A tick each full second; the fourth would fall a frame after the 4 s run out, as in the game.
+        Assert.Equal(new[] { 3f, 3f, 3f }, Hits.On(troll, mark).Where(h => h.m_hitType == HitData.HitType.Self).Select(h => h.m_damage.m_damage));
+        Assert.Equal(afterDart - 10f * power - 9f, troll.GetHealth(), 2);
     }
 
     [Fact]
@@ -85,13 +118,33 @@ public class TCSpells
     }
 
     [Fact]
-    public void P5_AmberEntomb_HitsAndEntombs()
+    public void P5_AmberEntomb_EntombsAndTheNextBlowShattersItBossesAndPlayersAreSapBound()
     {
         var (p, w, troll, power) = Setup("MagicAmbersapStaff", "Troll", 10f);
         Assert.Equal(Cost(w), Cast(p), 2);
         Game.Wait(1.5f);
         Assert.Equal(600f - 10f * power, troll.GetHealth(), 1);
         Assert.True(Has(troll, "SE_MagicAmberEntomb"));
+        int mark = Hits.Mark();
+        for (int i = 0; i < 2; i++)
+            Combat.Hit(p, troll, new HitData.DamageTypes { m_blunt = 5f }, troll.GetCenterPoint(), Vector3.forward, 0f, 0f, Skills.SkillType.ElementalMagic);
+        var blows = Hits.On(troll, mark);
+        Hits.Is(blows[0], blunt: 5f + 22f * power, pierce: 8f * power);
+        Hits.Is(blows[1], blunt: 5f);
+        Assert.False(Has(troll, "SE_MagicAmberEntomb"));
+        Assert.Equal(600f - 10f * power - 10f - 30f * power, troll.GetHealth(), 1);
+
+        ZNetScene.instance.Destroy(troll.gameObject);
+        var boss = Game.Spawn("Eikthyr", 10f);
+        p.AddEitr(100f);
+        Cast(p);
+        Game.Wait(1.5f);
+        Assert.True(Has(boss, "SE_MagicAmberSlow"));
+        Assert.False(Has(boss, "SE_MagicAmberEntomb"));
+        var other = Game.Spawn("Player", 30f);
+        TelneNia.Biomes.BlackForest.AmberEntombSpell.Apply(p, other, power);
+        Assert.True(Has(other, "SE_MagicAmberSlow"));
+        Assert.False(Has(other, "SE_MagicAmberEntomb"));
     }
 
     [Fact]
@@ -132,11 +185,17 @@ public class TCSpells
     public void P8_GraveTide_HitsEachFoeOnceAndSoaksIt()
     {
         var (p, w, troll, power) = Setup("MagicBogtideStaff", "Troll", 5f);
+        int mark = Hits.Mark();
         Assert.Equal(Cost(w), Cast(p), 2);
         Game.Wait(2f);
+        var hit = Hits.On(troll, mark).Single();
+        Hits.Is(hit, blunt: 26f * power, push: 70f, stagger: 1f);
         Assert.Equal(600f - TelneNia.Biomes.Swamp.SwampConfig.TideBlunt.Value * power, troll.GetHealth(), 2);
         Assert.True(Has(troll, "SE_MagicSoaked"));
         Assert.True(Has(troll, "Wet"));
+        float speed = 7f;
+        troll.GetSEMan().ModifySpeed(7f, ref speed);
+        Assert.Equal(7f * 0.65f, speed, 3);
     }
 
     [Fact]
@@ -160,14 +219,34 @@ public class TCSpells
     }
 
     [Fact]
-    public void P11_CrystalBastion_WallShattersIntoTheFan()
+    public void P11_CrystalBastion_WallShattersAtFiveSecondsIntoTheFan()
     {
         var (p, w, troll, power) = Setup("MagicGolemheartStaff", "Troll", 6f);
+        var side = Game.Spawn("Troll", 5f);
+        side.transform.position += Vector3.right * 5f;
         Assert.Equal(Cost(w), Cast(p), 2);
-        Game.Wait(3f);
+        var wall = Wait(() => UnityEngine.Object.FindObjectsOfType<TelneNia.Biomes.Mountain.CrystalBastionObject>().FirstOrDefault(), 2f);
+        Assert.NotNull(wall);
+        float t0 = Time.time;
+        var zdo = wall.GetComponent<ZNetView>().GetZDO();
+        Assert.True(Wait(() => zdo.GetBool("shattered", false) ? "yes" : null, 6f) != null);
+        Assert.InRange(Time.time - t0, 4.97f, 5.05f);
         Assert.Equal(600f, troll.GetHealth());
-        Game.Wait(3f);
+        Game.Wait(0.5f);
         Assert.Equal(600f - 65f * power, troll.GetHealth(), 1);
+        Assert.Equal(600f - 65f * power, side.GetHealth(), 1);
+    }
+
+    /// <summary>Runs frames until the probe gives something, at most the given seconds.</summary>
+    internal static T Wait<T>(System.Func<T> probe, float seconds) where T : class
+    {
+        for (int i = 0; i < seconds * 50f; i++)
+        {
+            var r = probe();
+            if (r != null) return r;
+            Game.S.Frames(1);
+        }
+        return probe();
     }
 
     [Fact]

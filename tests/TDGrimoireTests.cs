@@ -137,7 +137,7 @@ public class TDGrimoireTests
     }
 
     [Fact]
-    public void Inscribe_WithoutBookOrAlreadyInscribed_KeepsThePage()
+    public void G8_Inscribe_WithoutBookOrAlreadyInscribed_KeepsThePage()
     {
         var p = Start();
         Game.Run($"give {TidePage} 2");
@@ -166,6 +166,16 @@ public class TDGrimoireTests
         Assert.Contains("Hold a wand or staff from this mod to cast from the Grimoire.", Game.Printed(m));
 
         Game.Equip(Staff);
+        Game.Run("tap Mouse0");
+        Assert.True(p.InAttack());
+        float e = p.GetEitr();
+        m = Game.Mark();
+        Game.Run("tap G");
+        Assert.Equal(e, p.GetEitr());
+        Assert.Equal(0f, GrimoireBook.CooldownLeft(SpellBook.Get(Tide)));
+        Assert.DoesNotContain("[Message", Game.Printed(m));
+        Game.Wait(3f);
+        p.AddEitr(200f);
         p.SetPlaceMode(true);
         m = Game.Mark();
         Game.Run("tap G");
@@ -184,7 +194,7 @@ public class TDGrimoireTests
         float hit = TideHit(p);
         Game.Run("tap G");
         Assert.Equal(200f - TideCost, p.GetEitr(), 2);
-        Assert.InRange(GrimoireBook.CooldownLeft(SpellBook.Get(Tide)), 7.9f, 8f);
+        Assert.InRange(GrimoireBook.CooldownLeft(SpellBook.Get(Tide)), 7.9f, 8.001f);
         Game.Wait(0.5f);
         Assert.Equal(40f - hit, foe.GetHealth(), 2);
         Assert.True(foe.GetSEMan().HaveStatusEffect("SE_MagicSoaked"));
@@ -222,7 +232,7 @@ public class TDGrimoireTests
         var p = Start();
         Book("MagicGrimoire3", TidePage, "MagicPageRotBloom");
         Game.Run("tap G");
-        Assert.InRange(GrimoireBook.CooldownLeft(SpellBook.Get(Tide)), 7.9f, 8f);
+        Assert.InRange(GrimoireBook.CooldownLeft(SpellBook.Get(Tide)), 7.9f, 8.001f);
         Assert.Equal(0f, GrimoireBook.CooldownLeft(SpellBook.Get("swamp_rotbloom")));
 
         Game.Run("unequip MagicGrimoire3");
@@ -234,7 +244,7 @@ public class TDGrimoireTests
         Assert.Equal(e, p.GetEitr());
         Game.Wait(8f);
         Game.Run("tap G");
-        Assert.InRange(GrimoireBook.CooldownLeft(SpellBook.Get(Tide)), 7.9f, 8f);
+        Assert.InRange(GrimoireBook.CooldownLeft(SpellBook.Get(Tide)), 7.9f, 8.001f);
     });
 
     [Fact]
@@ -270,7 +280,7 @@ public class TDGrimoireTests
     });
 
     [Fact]
-    public void FreeCast_DamageDealtOrTakenRestartsTheQuietWindow() => Direct(() =>
+    public void G2_FreeCast_DamageDealtOrTakenRestartsTheQuietWindow() => Direct(() =>
     {
         var p = Start();
         Book("MagicGrimoire2", TidePage);

@@ -1,4 +1,7 @@
+using System.Collections;
 using System.Collections.Generic;
+using System.IO;
+using System.Reflection;
 using System.Linq;
 using TelneNia.Grimoire;
 using TelneNia.Spells;
@@ -33,6 +36,18 @@ namespace Tests
             return GUI.Drawn.ToList();
         }
 
+        // Balance caches what it read of Path of Valheiman; forget it so the file is read again.
+        private static void PovReset()
+        {
+            const BindingFlags F = BindingFlags.Static | BindingFlags.NonPublic;
+            var b = typeof(Balance);
+            b.GetField("_povLoaded", F).SetValue(null, null);
+            b.GetField("_pov", F).SetValue(null, null);
+            b.GetField("_fileRead", F).SetValue(null, System.DateTime.MinValue);
+            ((IDictionary)b.GetField("ValueCache", F).GetValue(null)).Clear();
+            ((IDictionary)b.GetField("FileCache", F).GetValue(null)).Clear();
+        }
+
         [Fact]
         public void G12_BookInAnotherModsSlot_CountsForRegenInscribingAndCasting() => Direct(() =>
         {
@@ -63,7 +78,17 @@ namespace Tests
             string staff = Tooltip("MagicBogtideStaff");
             Assert.Contains("Primary, Grave Tide: 26 eitr, 26 blunt wave (10 m), Soaked 6 s, 8 s Grimoire cooldown", staff);
             Assert.Contains("Secondary, Rot Bloom: 32 eitr, totem for 20 s, every 1.5 s pulls with 2 blunt + 3 poison, 25 s Grimoire cooldown", staff);
-            Assert.Contains("\nBramble Dart: ", Tooltip("MagicDawnfeatherWand"));
+            Assert.Contains("\nBramble Dart: 5 eitr, 9 pierce hit, then a 2.5 m burst of 6 slash + 4 pierce and 3 bleed/s for 4 s", Tooltip("MagicDawnfeatherWand"));
+            string pov = Path.Combine(BepInEx.Paths.ConfigPath, "ts2.PathOfValheiman.cfg");
+            File.WriteAllText(pov, "[Difficulty]\nSwamp health multiplier = 4\nMeadows health multiplier = 2.25\n");
+            try
+            {
+                PovReset();
+                Game.Run("config Balance Profile POV");
+                Assert.Contains("Primary, Grave Tide: 26 eitr, 52 blunt wave (10 m)", Tooltip("MagicBogtideStaff"));
+                Assert.Contains("burst of 9 slash + 6 pierce and 3 bleed/s", Tooltip("MagicDawnfeatherWand"));
+            }
+            finally { Game.Run("config Balance Profile Auto"); File.Delete(pov); PovReset(); Balance.Register(); TelneNia.Cfg.ApplyAll(); }
 
             p.GetSEMan().AddStatusEffect(TelneNia.Biomes.Mistlands.Mistlands.Mistfed.NameHash());
             string page = Tooltip("MagicPageGraveTide");

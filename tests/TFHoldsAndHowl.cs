@@ -112,6 +112,8 @@ public class TFHoldsAndHowl
             Assert.NotEqual(SpellBook.ForWeapon(w, false).Eitr, hive.Eitr);
             Assert.False(p.InAttack());
             Assert.InRange(GrimoireBook.CooldownLeft(hive), hive.GrimoireCooldown - 0.2f, hive.GrimoireCooldown);
+            Game.Wait(0.4f);
+            Assert.Single(UnityEngine.Object.FindObjectsOfType<TelneNia.Biomes.Meadows.HiveBomb>());
             int m = Game.Mark();
             e0 = p.GetEitr();
             Game.Run("tap Mouse0");

@@ -169,8 +169,6 @@ namespace BepInEx.Configuration
         public event EventHandler ConfigReloaded;
         public event EventHandler<SettingChangedEventArgs> SettingChanged;
 
-        public ConfigFile(string configPath, bool saveOnInit) : this(configPath, saveOnInit, null) { }
-
         public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata)
         {
             if (configPath == null) throw new ArgumentNullException(nameof(configPath));
@@ -181,20 +179,10 @@ namespace BepInEx.Configuration
         }
 
         public ICollection<ConfigDefinition> Keys { get { lock (_ioLock) return _entries.Keys.ToList(); } }
-        public int Count { get { lock (_ioLock) return _entries.Count; } }
         public ConfigEntryBase this[ConfigDefinition key] { get { lock (_ioLock) return _entries[key]; } }
         public ConfigEntryBase this[string section, string key] => this[new ConfigDefinition(section, key)];
         public bool ContainsKey(ConfigDefinition key) { lock (_ioLock) return _entries.ContainsKey(key); }
         public bool Remove(ConfigDefinition key) { lock (_ioLock) return _entries.Remove(key); }
-
-        public bool TryGetEntry<T>(ConfigDefinition configDefinition, out ConfigEntry<T> entry)
-        {
-            lock (_ioLock)
-            {
-                entry = _entries.TryGetValue(configDefinition, out ConfigEntryBase e) ? e as ConfigEntry<T> : null;
-                return entry != null;
-            }
-        }
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) =>
             Bind(new ConfigDefinition(section, key), defaultValue, new ConfigDescription(description));
@@ -304,8 +292,6 @@ namespace BepInEx.Configuration
             if (valueType.IsEnum || CanConvert(valueType)) return value?.ToString() ?? "";
             throw new InvalidOperationException("Cannot convert from type " + valueType);
         }
-
-        public static T ConvertToValue<T>(string value) => (T)ConvertToValue(value, typeof(T));
 
         public static object ConvertToValue(string value, Type valueType)
         {

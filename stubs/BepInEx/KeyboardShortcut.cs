@@ -10,9 +10,6 @@ namespace BepInEx.Configuration
     {
         public static readonly KeyboardShortcut Empty = new KeyboardShortcut();
 
-        private static readonly KeyCode[] ModifierKeys =
-            { KeyCode.LeftShift, KeyCode.RightShift, KeyCode.LeftControl, KeyCode.RightControl, KeyCode.LeftAlt, KeyCode.RightAlt };
-
         private readonly KeyCode[] _allKeys;
 
         public KeyboardShortcut(KeyCode mainKey, params KeyCode[] modifiers)
@@ -39,18 +36,6 @@ namespace BepInEx.Configuration
                 Logging.Logger.Source.LogError("Failed to read keybind from settings: " + e.Message);
                 return Empty;
             }
-        }
-
-        /// <summary>True on the frame the main key went down with exactly the modifiers held.</summary>
-        public bool IsDown() => MainKey != KeyCode.None && Input.GetKeyDown(MainKey) && ModifiersHeld();
-        public bool IsPressed() => MainKey != KeyCode.None && Input.GetKey(MainKey) && ModifiersHeld();
-        public bool IsUp() => MainKey != KeyCode.None && Input.GetKeyUp(MainKey) && ModifiersHeld();
-
-        private bool ModifiersHeld()
-        {
-            KeyCode main = MainKey;
-            var mods = Modifiers.ToList();
-            return mods.All(Input.GetKey) && ModifierKeys.Where(k => k != main && !mods.Contains(k)).All(k => !Input.GetKey(k));
         }
 
         /// <summary>Display form: modifiers first ("LeftControl + G"), "Not set" when empty.</summary>

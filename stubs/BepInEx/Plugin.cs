@@ -51,7 +51,6 @@ namespace BepInEx
         public static string GameRootPath { get; private set; } = Directory.GetCurrentDirectory();
         public static string BepInExRootPath => Path.Combine(GameRootPath, "BepInEx");
         public static string ConfigPath => Path.Combine(BepInExRootPath, "config");
-        public static string PluginPath => Path.Combine(BepInExRootPath, "plugins");
 
         /// <summary>True once the host has set the root; the log file is written only then.</summary>
         internal static bool RootSet { get; private set; }

@@ -40,10 +40,6 @@ namespace Jotunn.Configs
         public bool Recover { get; set; }
 
         public RequirementConfig() { }
-        public RequirementConfig(string item, int amount = 1, int amountPerLevel = 0, bool recover = false)
-        {
-            Item = item; Amount = amount; AmountPerLevel = amountPerLevel; Recover = recover;
-        }
 
         public bool IsValid() => !string.IsNullOrEmpty(Item) && (Amount > 0 || AmountPerLevel > 0);
 

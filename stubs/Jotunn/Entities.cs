@@ -118,9 +118,6 @@ namespace Jotunn.Entities
             LocalizationManager.Instance.Feed(this);
         }
 
-        public void AddTranslation(string language, string key, string value) =>
-            AddTranslation(language, new Dictionary<string, string> { { key, value } });
-
     }
 
     public abstract class ConsoleCommand

@@ -28,7 +28,6 @@ namespace Jotunn
     internal static class Logger
     {
         private static readonly ManualLogSource Source = BepInEx.Logging.Logger.CreateLogSource(Main.ModName);
-        public static void LogInfo(object data) => Source.LogInfo(data);
         public static void LogWarning(object data) => Source.LogWarning(data);
         public static void LogError(object data) => Source.LogError(data);
     }

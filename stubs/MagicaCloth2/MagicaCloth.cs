@@ -52,8 +52,6 @@ namespace MagicaCloth2
         [JsonIgnore] public AnimationCurve curve;
         public CurveSerializeData() { }
         public CurveSerializeData(float value) { this.value = value; }
-        /// <summary>The value at a 0..1 depth along the cloth.</summary>
-        public float Evaluate(float t) => useCurve && curve != null ? value * curve.Evaluate(t) : value;
     }
 
     [Serializable]
@@ -195,12 +193,11 @@ namespace MagicaCloth2
         public VertexAttribute[] attributes;
         public float maxConnectionDistance;
         public bool userEdit;
-        public int Count => positions?.Length ?? 0;
         public bool IsValid() => positions != null && attributes != null && positions.Length > 0 && positions.Length == attributes.Length;
     }
 
     [Serializable] public class PreBuildSerializeData { public bool enabled; }
-    [Serializable] public class ClothInitSerializeData { public int initVersion; }
+    [Serializable] public class ClothInitSerializeData { }
 
     /// <summary>Data kept beside the settings: the painted selection and build caches.</summary>
     [Serializable]
@@ -259,7 +256,6 @@ namespace MagicaCloth2
         public ClothSerializeData SerializeData => serializeData;
         public ClothSerializeData2 GetSerializeData2() => serializeData2;
         public ClothProcess Process { get; private set; }
-        public bool IsValid() => Process != null && Process.IsRunning;
 
         public void Initialize() => Process ??= new ClothProcess(this);
         public void DisableAutoBuild() => _autoBuild = false;
@@ -281,7 +277,6 @@ namespace MagicaCloth2
     {
         public Vector3 center;
         protected Vector3 size;
-        public Vector3 GetSize() => size;
         /// <summary>Marks the shape changed; here it only keeps the size non-negative.</summary>
         public void UpdateParameters() => size = new Vector3(Mathf.Max(0f, size.x), Mathf.Max(0f, size.y), Mathf.Max(0f, size.z));
     }

@@ -17,19 +17,8 @@ namespace UnityEngine
         public static Event current { get; set; }
         public EventType type { get; set; } = EventType.Ignore;
         public Vector2 mousePosition { get; set; }
-        public Vector2 delta { get; set; }
         public int button { get; set; }
-        public int clickCount { get; set; }
-        public KeyCode keyCode { get; set; }
         public char character { get; set; }
-        public EventModifiers modifiers { get; set; }
-        public bool shift => (modifiers & EventModifiers.Shift) != 0;
-        public bool control => (modifiers & EventModifiers.Control) != 0;
-        public bool alt => (modifiers & EventModifiers.Alt) != 0;
-        public bool isKey => type == EventType.KeyDown || type == EventType.KeyUp;
-        public bool isMouse => type <= EventType.MouseDrag || type == EventType.ContextClick;
-        public bool isScrollWheel => type == EventType.ScrollWheel;
-        public EventType rawType => type;
         public void Use() => type = EventType.Used;
     }
 
@@ -38,11 +27,9 @@ namespace UnityEngine
         public int left, right, top, bottom;
         public RectOffset() { }
         public RectOffset(int left, int right, int top, int bottom) { this.left = left; this.right = right; this.top = top; this.bottom = bottom; }
-        public int horizontal => left + right;
-        public int vertical => top + bottom;
     }
 
-    public class Font : Object { public int fontSize = 14; public Font() { } public Font(string name) { this.name = name; } }
+    public class Font : Object { public Font() { } }
 
     public class GUIStyleState { public Color textColor = Color.black; public Texture2D background; }
 
@@ -75,7 +62,6 @@ namespace UnityEngine
             RectOffset R(RectOffset r) => new RectOffset(r.left, r.right, r.top, r.bottom);
             padding = R(other.padding); margin = R(other.margin); border = R(other.border); overflow = R(other.overflow);
         }
-        internal int Size => fontSize > 0 ? fontSize : font != null ? font.fontSize : 14;
         internal static string Plain(string t)
         {
             if (t == null) return "";
@@ -92,51 +78,13 @@ namespace UnityEngine
             }
             return sb.ToString();
         }
-        /// <summary>Width from the longest line's length times about half the font size, height from the line count.</summary>
-        public Vector2 CalcSize(GUIContent content)
-        {
-            string[] lines = (richText ? Plain(content?.text) : content?.text ?? "").Split('\n');
-            int longest = 0; foreach (string l in lines) longest = Math.Max(longest, l.Length);
-            return new Vector2(longest * Size * 0.55f + padding.horizontal, lines.Length * Size * 1.2f + padding.vertical);
-        }
-        public float CalcHeight(GUIContent content, float width)
-        {
-            Vector2 s = CalcSize(content);
-            float inner = Math.Max(1f, width - padding.horizontal);
-            int rows = wordWrap ? Math.Max(1, (int)Math.Ceiling((s.x - padding.horizontal) / inner)) : 1;
-            return (s.y - padding.vertical) * rows + padding.vertical;
-        }
-        public void CalcMinMaxWidth(GUIContent content, out float minWidth, out float maxWidth) { minWidth = maxWidth = CalcSize(content).x; }
-        public float lineHeight => Size * 1.2f;
-        public static implicit operator GUIStyle(string str) => new GUIStyle { name = str };
     }
 
-    public class GUIContent
-    {
-        public string text = "", tooltip = "";
-        public Texture image;
-        public static GUIContent none => new GUIContent("");
-        public GUIContent() { }
-        public GUIContent(string text) { this.text = text ?? ""; }
-        public GUIContent(string text, string tooltip) : this(text) { this.tooltip = tooltip ?? ""; }
-        public GUIContent(Texture image) { this.image = image; }
-        public GUIContent(string text, Texture image) : this(text) { this.image = image; }
-        public GUIContent(GUIContent src) { text = src.text; tooltip = src.tooltip; image = src.image; }
-    }
 
     public sealed class GUISkin : Object
     {
-        public Font font;
-        public GUIStyle box = S("box"), label = S("label"), textField = S("textfield"), textArea = S("textarea"), button = S("button"), toggle = S("toggle"), window = S("window"),
-            horizontalSlider = S("horizontalslider"), horizontalSliderThumb = S("horizontalsliderthumb"), verticalSlider = S("verticalslider"), verticalSliderThumb = S("verticalsliderthumb"),
-            horizontalScrollbar = S("horizontalscrollbar"), verticalScrollbar = S("verticalscrollbar"), scrollView = S("scrollview");
+        public GUIStyle box = S("box"), label = S("label"), button = S("button"), toggle = S("toggle"), window = S("window");
         private static GUIStyle S(string n) => new GUIStyle { name = n, normal = { textColor = new Color(0.9f, 0.9f, 0.9f, 1f) }, wordWrap = n == "label" || n == "textarea", alignment = n == "button" || n == "box" ? TextAnchor.MiddleCenter : TextAnchor.UpperLeft };
-        public GUIStyle GetStyle(string styleName) => FindStyle(styleName) ?? new GUIStyle { name = styleName };
-        public GUIStyle FindStyle(string styleName)
-        {
-            foreach (GUIStyle s in new[] { box, label, textField, textArea, button, toggle, window, scrollView }) if (string.Equals(s.name, styleName, StringComparison.OrdinalIgnoreCase)) return s;
-            return null;
-        }
     }
 
     /// <summary>Immediate-mode GUI. Each text drawn during the frame's repaint lands in Drawn (stand-in API).</summary>
@@ -149,7 +97,7 @@ namespace UnityEngine
         private static GUISkin _skin;
         public static Color color = Color.white, backgroundColor = Color.white, contentColor = Color.white;
         public static int depth;
-        public static bool enabled = true, changed;
+        public static bool enabled = true;
         public static Matrix4x4 matrix = Matrix4x4.identity;
         public static string tooltip = "";
 
@@ -164,41 +112,8 @@ namespace UnityEngine
         }
         internal static void Record(Rect r, string text) { if (Repaint && !string.IsNullOrEmpty(text)) Drawn.Add((Place(r), GUIStyle.Plain(text))); }
 
-        public static void Label(Rect position, string text) => Record(position, text);
         public static void Label(Rect position, string text, GUIStyle style) => Record(position, text);
-        public static void Label(Rect position, GUIContent content) => Record(position, content?.text);
-        public static void Label(Rect position, GUIContent content, GUIStyle style) => Record(position, content?.text);
-        public static void Label(Rect position, Texture image) { }
-        public static void Box(Rect position, string text) => Record(position, text);
-        public static void Box(Rect position, string text, GUIStyle style) => Record(position, text);
-        public static void Box(Rect position, GUIContent content) => Record(position, content?.text);
-        public static void Box(Rect position, GUIContent content, GUIStyle style) => Record(position, content?.text);
-        private static bool Click(Rect r)
-        {
-            Event e = Event.current;
-            if (e == null || e.type != EventType.MouseDown || !enabled || !Place(r).Contains(e.mousePosition)) return false;
-            e.Use(); changed = true; return true;
-        }
-        public static bool Button(Rect position, string text) { Record(position, text); return Click(position); }
-        public static bool Button(Rect position, string text, GUIStyle style) { Record(position, text); return Click(position); }
-        public static bool Button(Rect position, GUIContent content) { Record(position, content?.text); return Click(position); }
-        public static bool Button(Rect position, GUIContent content, GUIStyle style) { Record(position, content?.text); return Click(position); }
-        public static bool Toggle(Rect position, bool value, string text) { Record(position, text); return Click(position) ? !value : value; }
-        public static string TextField(Rect position, string text) { Record(position, text); return text; }
-        public static string TextField(Rect position, string text, GUIStyle style) { Record(position, text); return text; }
-        public static float HorizontalSlider(Rect position, float value, float leftValue, float rightValue) => value;
         public static void DrawTexture(Rect position, Texture image) { }
-        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode) { }
-        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend) { }
-        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend, float imageAspect) { }
-        public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords) { }
-        public static void BeginGroup(Rect position) => _groups.Push(position.position);
-        public static void EndGroup() { if (_groups.Count > 0) _groups.Pop(); }
-        public static Rect Window(int id, Rect clientRect, GUI.WindowFunction func, string text) { Record(clientRect, text); _groups.Push(clientRect.position); try { func?.Invoke(id); } finally { _groups.Pop(); } return clientRect; }
-        public delegate void WindowFunction(int id);
-        public static void DragWindow() { }
-        public static void FocusControl(string name) { }
-        public static void SetNextControlName(string name) { }
     }
 
 

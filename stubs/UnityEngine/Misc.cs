@@ -11,21 +11,15 @@ namespace UnityEngine
         private static float _fixed = 0.02f;
         internal static bool _inFixed;
         public static float time { get; private set; }
-        public static double timeAsDouble => time;
         public static float deltaTime => _inFixed ? _fixed : _dt;
         private static float _dt;
         public static float unscaledDeltaTime { get; private set; }
         public static float unscaledTime { get; private set; }
-        public static float smoothDeltaTime => _dt;
         public static float fixedDeltaTime { get => _fixed; set => _fixed = value; }
-        public static float fixedUnscaledDeltaTime => _fixed;
         public static float fixedTime { get; private set; }
-        public static float maximumDeltaTime = 0.3333333f;
         public static float timeScale = 1f;
         public static int frameCount { get; private set; }
         public static float realtimeSinceStartup { get; private set; }
-        public static double realtimeSinceStartupAsDouble => realtimeSinceStartup;
-        public static float timeSinceLevelLoad => time;
 
         internal static void Advance(float dt)
         {
@@ -65,46 +59,19 @@ namespace UnityEngine
         private static readonly Dictionary<string, float> _axes = new Dictionary<string, float>();
         public static Vector3 mousePosition { get; set; }
         public static Vector2 mouseScrollDelta { get; set; }
-        public static bool mousePresent => true;
         public static string inputString { get; set; } = "";
-        public static bool imeIsSelected => false;
 
         public static void SetKey(KeyCode key, bool down)
         {
             if (down && _held.Add(key)) { _down.Add(key); _up.Remove(key); }
             else if (!down && _held.Remove(key)) { _up.Add(key); _down.Remove(key); }
         }
-        public static void SetAxis(string axisName, float value) => _axes[axisName] = value;
         internal static void EndFrame() { _down.Clear(); _up.Clear(); mouseScrollDelta = Vector2.zero; inputString = ""; }
         internal static void Clear() { _held.Clear(); _down.Clear(); _up.Clear(); _axes.Clear(); }
 
         public static bool GetKey(KeyCode key) => _held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => _down.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => _up.Contains(key);
-        private static KeyCode Parse(string name)
-        {
-            name = name.Trim();
-            if (name.Length == 1 && char.IsLetter(name[0])) return KeyCode.A + (char.ToLowerInvariant(name[0]) - 'a');
-            if (name.Length == 1 && char.IsDigit(name[0])) return KeyCode.Alpha0 + (name[0] - '0');
-            if (name.StartsWith("mouse ")) return KeyCode.Mouse0 + int.Parse(name.Substring(6));
-            string n = name switch { "space" => "Space", "left shift" => "LeftShift", "right shift" => "RightShift", "left ctrl" => "LeftControl", "right ctrl" => "RightControl", "left alt" => "LeftAlt", "right alt" => "RightAlt", "return" => "Return", "escape" => "Escape", "tab" => "Tab", _ => name };
-            if (Enum.TryParse(n, true, out KeyCode k)) return k;
-            throw new ArgumentException("Input Key named: " + name + " is unknown");
-        }
-        public static bool GetKey(string name) => GetKey(Parse(name));
-        public static bool GetKeyDown(string name) => GetKeyDown(Parse(name));
-        public static bool GetKeyUp(string name) => GetKeyUp(Parse(name));
-        public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
         public static float GetAxis(string axisName) => _axes.TryGetValue(axisName, out float v) ? v : 0f;
-        public static float GetAxisRaw(string axisName) => GetAxis(axisName);
-        public static bool GetButton(string buttonName) => GetAxis(buttonName) != 0f;
-        public static bool GetButtonDown(string buttonName) => false;
-        public static bool GetButtonUp(string buttonName) => false;
-        public static bool anyKey => _held.Count > 0;
-        public static bool anyKeyDown => _down.Count > 0;
-        public static void ResetInputAxes() { _axes.Clear(); }
     }
 
 
@@ -112,15 +79,12 @@ namespace UnityEngine
     {
         public static int width { get; set; } = 1920;
         public static int height { get; set; } = 1080;
-        public static float dpi => 96f;
-        public static bool fullScreen { get; set; } = true;
     }
 
     public enum LogType { Error, Assert, Warning, Log, Exception }
 
     public static class Debug
     {
-        public static bool isDebugBuild => false;
         private static void Write(LogType type, string text)
         {
             string tag = type switch { LogType.Warning => "Warning", LogType.Error => "Error", LogType.Exception => "Exception", _ => "Log" };
@@ -128,18 +92,9 @@ namespace UnityEngine
         }
         public static void Log(object message) => Write(LogType.Log, message?.ToString() ?? "Null");
         public static void Log(object message, Object context) => Log(message);
-        public static void LogFormat(string format, params object[] args) => Log(string.Format(format, args));
         public static void LogWarning(object message) => Write(LogType.Warning, message?.ToString() ?? "Null");
-        public static void LogWarning(object message, Object context) => LogWarning(message);
-        public static void LogWarningFormat(string format, params object[] args) => LogWarning(string.Format(format, args));
         public static void LogError(object message) => Write(LogType.Error, message?.ToString() ?? "Null");
-        public static void LogError(object message, Object context) => LogError(message);
-        public static void LogErrorFormat(string format, params object[] args) => LogError(string.Format(format, args));
         public static void LogException(Exception exception) => Write(LogType.Exception, exception?.ToString() ?? "Null");
-        public static void LogException(Exception exception, Object context) => LogException(exception);
-        public static void Assert(bool condition, string message = null) { if (!condition) Write(LogType.Assert, "Assertion failed" + (message != null ? ": " + message : "")); }
-        public static void DrawLine(Vector3 start, Vector3 end, Color color = default, float duration = 0f, bool depthTest = true) { }
-        public static void DrawRay(Vector3 start, Vector3 dir, Color color = default, float duration = 0f, bool depthTest = true) { }
     }
 
 
@@ -148,26 +103,12 @@ namespace UnityEngine
     {
         private AssetBundle() { }
         public static AssetBundle LoadFromMemory(byte[] binary) => Load(binary != null && binary.Length > 0 ? "memory" : null);
-        public static AssetBundle LoadFromMemory(byte[] binary, uint crc) => LoadFromMemory(binary);
         public static AssetBundle LoadFromFile(string path) => Load(path != null && File.Exists(path) ? path : null);
-        public static AssetBundle LoadFromFile(string path, uint crc) => LoadFromFile(path);
-        public static AssetBundle LoadFromStream(Stream stream) => Load(stream != null ? "stream" : null);
         private static AssetBundle Load(string source)
         {
             if (source != null) Debug.LogError("Unable to read header from archive file: " + source);
             return null;
         }
-        public static IEnumerable<AssetBundle> GetAllLoadedAssetBundles() => Enumerable.Empty<AssetBundle>();
-        public bool isStreamedSceneAssetBundle => false;
         public T LoadAsset<T>(string name) where T : Object => null;
-        public Object LoadAsset(string name) => null;
-        public Object LoadAsset(string name, Type type) => null;
-        public T[] LoadAllAssets<T>() where T : Object => new T[0];
-        public Object[] LoadAllAssets() => new Object[0];
-        public Object[] LoadAllAssets(Type type) => new Object[0];
-        public string[] GetAllAssetNames() => new string[0];
-        public string[] GetAllScenePaths() => new string[0];
-        public bool Contains(string name) => false;
-        public void Unload(bool unloadAllLoadedObjects) => DestroyImmediate(this);
     }
 }

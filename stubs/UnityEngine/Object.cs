@@ -34,7 +34,6 @@ namespace UnityEngine
         internal static bool Gone(Object o) => o is null || o._dead;
         public static bool operator ==(Object x, Object y) => Gone(x) || Gone(y) ? Gone(x) && Gone(y) : ReferenceEquals(x, y);
         public static bool operator !=(Object x, Object y) => !(x == y);
-        public static implicit operator bool(Object o) => !Gone(o);
 
         public static void Destroy(Object obj) => Destroy(obj, 0f);
         public static void Destroy(Object obj, float t)
@@ -51,20 +50,10 @@ namespace UnityEngine
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)StandIn.Clone(original, parent, false, null, null);
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => (T)StandIn.Clone(original, parent, worldPositionStays, null, null);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)StandIn.Clone(original, null, false, position, rotation);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => (T)StandIn.Clone(original, parent, false, position, rotation);
-        public static Object Instantiate(Object original) => StandIn.Clone(original, null, false, null, null);
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) => StandIn.Clone(original, null, false, position, rotation);
 
-        public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
-        public static T FindObjectOfType<T>(bool includeInactive) where T : Object => FindObjectsOfType<T>(includeInactive).FirstOrDefault();
         public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsOfType<T>(false);
         public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object => FindObjectsOfType(typeof(T), includeInactive).Cast<T>().ToArray();
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => FindObjectsOfType<T>(false);
-        public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode) where T : Object => FindObjectsOfType<T>(findObjectsInactive == FindObjectsInactive.Include);
-        public static T FindFirstObjectByType<T>() where T : Object => FindObjectOfType<T>();
-        public static T FindAnyObjectByType<T>() where T : Object => FindObjectOfType<T>();
-        public static Object FindObjectOfType(Type type) => FindObjectsOfType(type).FirstOrDefault();
-        public static Object[] FindObjectsOfType(Type type) => FindObjectsOfType(type, false);
         public static Object[] FindObjectsOfType(Type type, bool includeInactive)
         {
             var res = new List<Object>();
@@ -85,16 +74,12 @@ namespace UnityEngine
     {
         public static T[] FindObjectsOfTypeAll<T>() where T : Object => FindObjectsOfTypeAll(typeof(T)).Cast<T>().ToArray();
         public static Object[] FindObjectsOfTypeAll(Type type) { if (type.IsAssignableFrom(typeof(Shader))) Shader.Find(""); return Object.FindObjectsOfType(type, true); }
-        public static T Load<T>(string path) where T : Object => null;
-        public static AsyncOperation UnloadUnusedAssets() => new AsyncOperation();
     }
 
-    public class AsyncOperation : YieldInstruction { public bool isDone => true; public float progress => 1f; }
     public class YieldInstruction { }
     public sealed class WaitForSeconds : YieldInstruction { internal float _seconds; public WaitForSeconds(float seconds) { _seconds = seconds; } }
-    public sealed class WaitForSecondsRealtime : YieldInstruction { internal float _seconds; public WaitForSecondsRealtime(float time) { _seconds = time; } }
+    public sealed class WaitForSecondsRealtime : YieldInstruction { internal float _seconds; }
     public sealed class WaitForEndOfFrame : YieldInstruction { }
-    public sealed class WaitForFixedUpdate : YieldInstruction { }
 
     public sealed class Coroutine : YieldInstruction
     {
@@ -126,12 +111,10 @@ namespace UnityEngine
         }
         internal GameObject(bool bare) { StandIn.GameObjects.Add(this); }
 
-        public GameObject gameObject => this;
         public Transform transform => (Transform)_components[0];
         public int layer { get => _layer; set => _layer = value; }
         public bool activeSelf => _activeSelf;
         public bool activeInHierarchy => _activeSelf && !_dead && (transform._parent == null || transform._parent.gameObject.activeInHierarchy);
-        public Scene scene => default;
 
         public void SetActive(bool value)
         {
@@ -155,28 +138,17 @@ namespace UnityEngine
 
         public T GetComponent<T>() => (T)(object)GetComponent(typeof(T));
         public Component GetComponent(Type type) { foreach (Component c in _components) if (!c._dead && type.IsInstanceOfType(c)) return c; return null; }
-        public Component GetComponent(string type) { foreach (Component c in _components) if (!c._dead && c.GetType().Name == type) return c; return null; }
-        public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
         public T[] GetComponents<T>() => _components.Where(c => !c._dead && c is T).Cast<T>().ToArray();
-        public Component[] GetComponents(Type type) => _components.Where(c => !c._dead && type.IsInstanceOfType(c)).ToArray();
-        public void GetComponents<T>(List<T> results) { results.Clear(); results.AddRange(GetComponents<T>()); }
 
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => (T)(object)GetComponentInChildren(typeof(T), includeInactive);
-        public Component GetComponentInChildren(Type type) => GetComponentInChildren(type, false);
         public Component GetComponentInChildren(Type type, bool includeInactive) => Walk(includeInactive).SelectMany(g => g._components).FirstOrDefault(c => !c._dead && type.IsInstanceOfType(c));
-        public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => GetComponentsInChildren(typeof(T), includeInactive).Cast<T>().ToArray();
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> result) { result.Clear(); result.AddRange(GetComponentsInChildren<T>(includeInactive)); }
-        public void GetComponentsInChildren<T>(List<T> results) => GetComponentsInChildren(false, results);
         public Component[] GetComponentsInChildren(Type type, bool includeInactive = false) => Walk(includeInactive).SelectMany(g => g._components).Where(c => !c._dead && type.IsInstanceOfType(c)).ToArray();
 
         public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
         public T GetComponentInParent<T>(bool includeInactive) => (T)(object)GetComponentInParent(typeof(T), includeInactive);
-        public Component GetComponentInParent(Type type) => GetComponentInParent(type, false);
         public Component GetComponentInParent(Type type, bool includeInactive) => GetComponentsInParent(type, includeInactive).FirstOrDefault();
-        public T[] GetComponentsInParent<T>() => GetComponentsInParent<T>(false);
-        public T[] GetComponentsInParent<T>(bool includeInactive) => GetComponentsInParent(typeof(T), includeInactive).Cast<T>().ToArray();
         public Component[] GetComponentsInParent(Type type, bool includeInactive = false)
         {
             var res = new List<Component>();
@@ -194,10 +166,6 @@ namespace UnityEngine
                 foreach (GameObject g in c.gameObject.Walk(includeInactive)) yield return g;
         }
 
-        public bool CompareTag(string tag) => this.tag == tag;
-        public void SendMessage(string methodName, object value = null) => StandIn.Send(this, methodName, value, false);
-        public void BroadcastMessage(string methodName, object parameter = null) { foreach (GameObject g in Walk(false).ToArray()) StandIn.Send(g, methodName, parameter, false); }
-
         public static GameObject Find(string name)
         {
             if (name == null) return null;
@@ -211,11 +179,7 @@ namespace UnityEngine
             }
             return null;
         }
-        public static GameObject FindWithTag(string tag) => StandIn.GameObjects.FirstOrDefault(g => !g._dead && g.activeInHierarchy && g.tag == tag);
-        public static GameObject[] FindGameObjectsWithTag(string tag) => StandIn.GameObjects.Where(g => !g._dead && g.activeInHierarchy && g.tag == tag).ToArray();
     }
-
-    public struct Scene { public string name => "main"; public bool IsValid() => true; public bool isLoaded => true; }
 
     public enum FindObjectsSortMode { None, InstanceID }
     public enum FindObjectsInactive { Exclude, Include }
@@ -227,29 +191,12 @@ namespace UnityEngine
         public GameObject gameObject => _go;
         public Transform transform => _go?.transform;
         public override string name { get => _go?.name ?? ""; set { if (_go != null) _go.name = value; } }
-        public string tag { get => _go.tag; set => _go.tag = value; }
-        public bool CompareTag(string tag) => _go.tag == tag;
         public T GetComponent<T>() => _go.GetComponent<T>();
-        public Component GetComponent(Type type) => _go.GetComponent(type);
-        public bool TryGetComponent<T>(out T component) => _go.TryGetComponent(out component);
         public T[] GetComponents<T>() => _go.GetComponents<T>();
-        public Component[] GetComponents(Type type) => _go.GetComponents(type);
-        public void GetComponents<T>(List<T> results) => _go.GetComponents(results);
         public T GetComponentInChildren<T>() => _go.GetComponentInChildren<T>();
         public T GetComponentInChildren<T>(bool includeInactive) => _go.GetComponentInChildren<T>(includeInactive);
-        public Component GetComponentInChildren(Type t, bool includeInactive = false) => _go.GetComponentInChildren(t, includeInactive);
-        public T[] GetComponentsInChildren<T>() => _go.GetComponentsInChildren<T>();
         public T[] GetComponentsInChildren<T>(bool includeInactive) => _go.GetComponentsInChildren<T>(includeInactive);
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> result) => _go.GetComponentsInChildren(includeInactive, result);
-        public void GetComponentsInChildren<T>(List<T> results) => _go.GetComponentsInChildren(results);
-        public Component[] GetComponentsInChildren(Type t, bool includeInactive = false) => _go.GetComponentsInChildren(t, includeInactive);
         public T GetComponentInParent<T>() => _go.GetComponentInParent<T>();
-        public T GetComponentInParent<T>(bool includeInactive) => _go.GetComponentInParent<T>(includeInactive);
-        public Component GetComponentInParent(Type t) => _go.GetComponentInParent(t);
-        public T[] GetComponentsInParent<T>() => _go.GetComponentsInParent<T>();
-        public T[] GetComponentsInParent<T>(bool includeInactive) => _go.GetComponentsInParent<T>(includeInactive);
-        public void SendMessage(string methodName, object value = null) => _go.SendMessage(methodName, value);
-        public void BroadcastMessage(string methodName, object parameter = null) => _go.BroadcastMessage(methodName, parameter);
     }
 
     public class Behaviour : Component
@@ -266,15 +213,8 @@ namespace UnityEngine
 
     public class MonoBehaviour : Behaviour
     {
-        public bool useGUILayout = true;
-        public static void print(object message) => Debug.Log(message);
-
-        public void Invoke(string methodName, float time) => StandIn.AddInvoke(this, methodName, time, -1f);
         public void InvokeRepeating(string methodName, float time, float repeatRate) => StandIn.AddInvoke(this, methodName, time, repeatRate);
         public void CancelInvoke() => StandIn.Invokes.RemoveAll(i => i.Owner == this);
-        public void CancelInvoke(string methodName) => StandIn.Invokes.RemoveAll(i => i.Owner == this && i.Method == methodName);
-        public bool IsInvoking() => StandIn.Invokes.Any(i => i.Owner == this);
-        public bool IsInvoking(string methodName) => StandIn.Invokes.Any(i => i.Owner == this && i.Method == methodName);
 
         public Coroutine StartCoroutine(IEnumerator routine)
         {
@@ -285,13 +225,6 @@ namespace UnityEngine
             StandIn.Step(co);
             return co;
         }
-        public Coroutine StartCoroutine(string methodName) => StartCoroutine((IEnumerator)StandIn.Method(GetType(), methodName)?.Invoke(this, null));
-        public void StopCoroutine(Coroutine routine) { if (routine != null) { routine._done = true; StandIn.Coroutines.Remove(routine); } }
-        public void StopCoroutine(IEnumerator routine)
-        {
-            foreach (Coroutine c in StandIn.Coroutines.ToArray()) if (c._owner == this && c._stack.Contains(routine)) StopCoroutine(c);
-        }
-        public void StopAllCoroutines() { foreach (Coroutine c in StandIn.Coroutines.ToArray()) if (c._owner == this) StopCoroutine(c); }
     }
 
     public class ScriptableObject : Object
@@ -307,15 +240,4 @@ namespace UnityEngine
     }
 
     [AttributeUsage(AttributeTargets.Field)] public sealed class SerializeField : Attribute { }
-    [AttributeUsage(AttributeTargets.Field)] public sealed class SerializeReference : Attribute { }
-    [AttributeUsage(AttributeTargets.Field)] public sealed class HideInInspector : Attribute { }
-    [AttributeUsage(AttributeTargets.Field)] public sealed class HeaderAttribute : Attribute { public readonly string header; public HeaderAttribute(string header) { this.header = header; } }
-    [AttributeUsage(AttributeTargets.Field)] public sealed class TooltipAttribute : Attribute { public readonly string tooltip; public TooltipAttribute(string tooltip) { this.tooltip = tooltip; } }
-    [AttributeUsage(AttributeTargets.Field)] public sealed class RangeAttribute : Attribute { public readonly float min, max; public RangeAttribute(float min, float max) { this.min = min; this.max = max; } }
-    [AttributeUsage(AttributeTargets.Field)] public sealed class TextAreaAttribute : Attribute { }
-    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)] public sealed class RequireComponent : Attribute { public Type m_Type0; public RequireComponent(Type requiredComponent) { m_Type0 = requiredComponent; } }
-    [AttributeUsage(AttributeTargets.Class)] public sealed class DisallowMultipleComponent : Attribute { }
-    [AttributeUsage(AttributeTargets.Class)] public sealed class DefaultExecutionOrder : Attribute { public int order { get; } public DefaultExecutionOrder(int order) { this.order = order; } }
-    [AttributeUsage(AttributeTargets.Class)] public sealed class ExecuteAlways : Attribute { }
-    [AttributeUsage(AttributeTargets.Class)] public sealed class CreateAssetMenuAttribute : Attribute { public string fileName, menuName; public int order; }
 }

@@ -23,10 +23,7 @@ namespace UnityEngine
             Array.Copy(n, Names, 32);
         }
         public int value { get => m_Mask; set => m_Mask = value; }
-        public static implicit operator int(LayerMask mask) => mask.m_Mask;
-        public static implicit operator LayerMask(int intVal) => new LayerMask { m_Mask = intVal };
         public static int NameToLayer(string layerName) => string.IsNullOrEmpty(layerName) ? -1 : Array.IndexOf(Names, layerName);
-        public static string LayerToName(int layer) => layer >= 0 && layer < 32 ? Names[layer] : "";
         public static int GetMask(params string[] layerNames)
         {
             int m = 0;
@@ -42,9 +39,6 @@ namespace UnityEngine
         public Vector3 normal { get; set; }
         public float distance { get; set; }
         public Collider collider => m_Collider;
-        public Transform transform => m_Collider != null ? m_Collider.transform : null;
-        public Rigidbody rigidbody => m_Collider != null ? m_Collider.attachedRigidbody : null;
-        public int triangleIndex => -1;
     }
 
     public abstract class Collider : Component
@@ -52,8 +46,6 @@ namespace UnityEngine
         [NonSerialized] internal bool _enabled = true;
         public bool enabled { get => _enabled; set => _enabled = value; }
         public bool isTrigger;
-        public float contactOffset = 0.01f;
-        public bool providesContacts;
         public Rigidbody attachedRigidbody => _go?.GetComponentInParent<Rigidbody>(true);
         public abstract Bounds bounds { get; }
         internal bool Usable => _enabled && !_dead && _go != null && _go.activeInHierarchy;
@@ -61,29 +53,7 @@ namespace UnityEngine
         /// <summary>Ray (unit dir) against the shape grown by pad; origin inside gives no hit.</summary>
         internal abstract bool Cast(Vector3 o, Vector3 d, float max, float pad, out float t, out Vector3 n);
         internal abstract Vector3 Closest(Vector3 p);
-        public Vector3 ClosestPoint(Vector3 position) => Closest(position);
-        public Vector3 ClosestPointOnBounds(Vector3 position) => bounds.ClosestPoint(position);
-        public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
-        {
-            hitInfo = default;
-            if (!Cast(ray.origin, ray.direction, maxDistance, 0f, out float t, out Vector3 n)) return false;
-            hitInfo = new RaycastHit { m_Collider = this, distance = t, point = ray.GetPoint(t), normal = n };
-            return true;
-        }
-        internal float Scale { get { Vector3 s = transform.lossyScale; return Mathf.Max(Mathf.Abs(s.x), Mathf.Max(Mathf.Abs(s.y), Mathf.Abs(s.z))); } }
 
-        internal static bool SphereHit(Vector3 c, float r, Vector3 o, Vector3 d, float max, out float t, out Vector3 n)
-        {
-            Vector3 m = o - c; float b = Vector3.Dot(m, d), cc = m.sqrMagnitude - r * r;
-            t = 0f; n = Vector3.up;
-            if (cc <= 0f) return false;
-            float disc = b * b - cc;
-            if (b > 0f || disc < 0f) return false;
-            t = -b - Mathf.Sqrt(disc);
-            if (t > max) return false;
-            n = (o + d * t - c).normalized;
-            return true;
-        }
         internal static bool BoxHit(Vector3 c, Quaternion rot, Vector3 half, Vector3 o, Vector3 d, float max, out float t, out Vector3 n)
         {
             Quaternion inv = Quaternion.Inverse(rot);
@@ -114,20 +84,6 @@ namespace UnityEngine
         {
             Vector3 ab = b - a; float s = ab.sqrMagnitude;
             return s < 1e-12f ? a : a + ab * Mathf.Clamp01(Vector3.Dot(p - a, ab) / s);
-        }
-    }
-
-    public class SphereCollider : Collider
-    {
-        public Vector3 center;
-        public float radius = 0.5f;
-        internal float R => radius * Scale;
-        public override Bounds bounds => new Bounds(transform.TransformPoint(center), Vector3.one * (R * 2f));
-        internal override bool Cast(Vector3 o, Vector3 d, float max, float pad, out float t, out Vector3 n) => SphereHit(transform.TransformPoint(center), R + pad, o, d, max, out t, out n);
-        internal override Vector3 Closest(Vector3 p)
-        {
-            Vector3 c = transform.TransformPoint(center), v = p - c;
-            return v.magnitude <= R ? p : c + v.normalized * R;
         }
     }
 
@@ -194,7 +150,6 @@ namespace UnityEngine
     public class MeshCollider : Collider
     {
         public Mesh sharedMesh;
-        public bool convex;
         private Bounds Local => sharedMesh != null ? sharedMesh.bounds : new Bounds(Vector3.zero, Vector3.zero);
         private Vector3 Half { get { Vector3 s = transform.lossyScale, e = Local.extents; return new Vector3(Mathf.Abs(e.x * s.x), Mathf.Abs(e.y * s.y), Mathf.Abs(e.z * s.z)); } }
         public override Bounds bounds => BoxCollider.WorldBox(transform, Local.center, Half);
@@ -239,53 +194,15 @@ namespace UnityEngine
 
     public class Joint : Component
     {
-        public Rigidbody connectedBody;
-        public Vector3 anchor, connectedAnchor, axis = Vector3.right;
-        public bool autoConfigureConnectedAnchor = true, enableCollision, enablePreprocessing = true;
-        public float breakForce = float.PositiveInfinity, breakTorque = float.PositiveInfinity, massScale = 1f, connectedMassScale = 1f;
     }
 
     public class Rigidbody : Component
     {
         public Vector3 linearVelocity, angularVelocity;
-        public Vector3 velocity { get => linearVelocity; set => linearVelocity = value; }
-        public float mass = 1f, linearDamping, angularDamping = 0.05f, maxAngularVelocity = 7f, maxDepenetrationVelocity = 1e10f, sleepThreshold = 0.005f;
-        public float drag { get => linearDamping; set => linearDamping = value; }
-        public float angularDrag { get => angularDamping; set => angularDamping = value; }
+        public float mass = 1f, linearDamping, angularDamping = 0.05f;
         public bool isKinematic, useGravity = true, detectCollisions = true, freezeRotation;
         public RigidbodyConstraints constraints;
-        public RigidbodyInterpolation interpolation;
-        public CollisionDetectionMode collisionDetectionMode;
-        public Vector3 centerOfMass;
         public Vector3 position { get => transform.position; set => transform.position = value; }
-        public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
-        public Vector3 worldCenterOfMass => transform.TransformPoint(centerOfMass);
-        public void MovePosition(Vector3 position) => transform.position = position;
-        public void MoveRotation(Quaternion rot) => transform.rotation = rot;
-        public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force)
-        {
-            if (isKinematic) return;
-            float m = Mathf.Max(mass, 1e-6f), dt = Time.fixedDeltaTime;
-            linearVelocity += mode switch { ForceMode.Force => force * (dt / m), ForceMode.Acceleration => force * dt, ForceMode.Impulse => force / m, _ => force };
-        }
-        public void AddForce(float x, float y, float z, ForceMode mode = ForceMode.Force) => AddForce(new Vector3(x, y, z), mode);
-        public void AddTorque(Vector3 torque, ForceMode mode = ForceMode.Force)
-        {
-            if (isKinematic) return;
-            float m = Mathf.Max(mass, 1e-6f), dt = Time.fixedDeltaTime;
-            angularVelocity += mode switch { ForceMode.Force => torque * (dt / m), ForceMode.Acceleration => torque * dt, ForceMode.Impulse => torque / m, _ => torque };
-        }
-        public void AddExplosionForce(float explosionForce, Vector3 explosionPosition, float explosionRadius, float upwardsModifier = 0f, ForceMode mode = ForceMode.Force)
-        {
-            Vector3 d = position - explosionPosition; float dist = d.magnitude;
-            if (explosionRadius > 0f && dist > explosionRadius) return;
-            float f = explosionRadius > 0f ? 1f - dist / explosionRadius : 1f;
-            AddForce((d.normalized + Vector3.up * upwardsModifier).normalized * explosionForce * f, mode);
-        }
-        public Vector3 GetPointVelocity(Vector3 worldPoint) => linearVelocity + Vector3.Cross(angularVelocity, worldPoint - worldCenterOfMass);
-        public void Sleep() { linearVelocity = Vector3.zero; angularVelocity = Vector3.zero; }
-        public void WakeUp() { }
-        public bool IsSleeping() => linearVelocity.sqrMagnitude < sleepThreshold * sleepThreshold;
 
         internal void Step(float dt)
         {
@@ -316,8 +233,8 @@ namespace UnityEngine
     public static class Physics
     {
         public static Vector3 gravity = new Vector3(0f, -9.81f, 0f);
-        public static bool queriesHitTriggers = true, queriesHitBackfaces, autoSyncTransforms;
-        public const int DefaultRaycastLayers = -5, AllLayers = -1, IgnoreRaycastLayer = 4;
+        public static bool queriesHitTriggers = true;
+        public const int DefaultRaycastLayers = -5;
 
         internal static IEnumerable<Collider> Live() => StandIn.Colliders.Where(c => c.Usable).ToArray();
         private static IEnumerable<Collider> Query(int mask, QueryTriggerInteraction q)
@@ -328,7 +245,6 @@ namespace UnityEngine
         }
 
         internal static void Simulate(float dt) { foreach (Rigidbody rb in StandIn.Bodies.ToArray()) if (!rb._dead) rb.Step(dt); }
-        public static void SyncTransforms() { }
 
         private static List<RaycastHit> Cast(Vector3 o, float pad, Vector3 dir, float max, int mask, QueryTriggerInteraction q)
         {
@@ -344,37 +260,16 @@ namespace UnityEngine
             return hits;
         }
         private static bool First(List<RaycastHit> hits, out RaycastHit hit) { hit = hits.Count > 0 ? hits[0] : default; return hits.Count > 0; }
-        private static int Fill(List<RaycastHit> hits, RaycastHit[] results) { int n = Math.Min(hits.Count, results.Length); for (int i = 0; i < n; i++) results[i] = hits[i]; return n; }
 
         public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => Cast(origin, 0f, direction, maxDistance, layerMask, queryTriggerInteraction).Count > 0;
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => First(Cast(origin, 0f, direction, maxDistance, layerMask, queryTriggerInteraction), out hitInfo);
-        public static bool Raycast(Ray ray, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Raycast(ray.origin, ray.direction, maxDistance, layerMask, queryTriggerInteraction);
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Raycast(ray.origin, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
         public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => Cast(origin, 0f, direction, maxDistance, layerMask, queryTriggerInteraction).ToArray();
-        public static RaycastHit[] RaycastAll(Ray ray, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => RaycastAll(ray.origin, ray.direction, maxDistance, layerMask, queryTriggerInteraction);
-        public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Fill(Cast(origin, 0f, direction, maxDistance, layerMask, queryTriggerInteraction), results);
-        public static int RaycastNonAlloc(Ray ray, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => RaycastNonAlloc(ray.origin, ray.direction, results, maxDistance, layerMask, queryTriggerInteraction);
 
         public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => First(Cast(origin, radius, direction, maxDistance, layerMask, queryTriggerInteraction), out hitInfo);
-        public static bool SphereCast(Ray ray, float radius, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => SphereCast(ray.origin, radius, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
-        public static bool SphereCast(Ray ray, float radius, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => SphereCast(ray.origin, radius, ray.direction, out _, maxDistance, layerMask, queryTriggerInteraction);
-        public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Cast(origin, radius, direction, maxDistance, layerMask, queryTriggerInteraction).ToArray();
-        public static RaycastHit[] SphereCastAll(Ray ray, float radius, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => SphereCastAll(ray.origin, radius, ray.direction, maxDistance, layerMask, queryTriggerInteraction);
-        public static int SphereCastNonAlloc(Vector3 origin, float radius, Vector3 direction, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Fill(Cast(origin, radius, direction, maxDistance, layerMask, queryTriggerInteraction), results);
 
         public static bool Linecast(Vector3 start, Vector3 end, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => Linecast(start, end, out _, layerMask, queryTriggerInteraction);
@@ -384,19 +279,5 @@ namespace UnityEngine
             if (d.sqrMagnitude < 1e-12f) { hitInfo = default; return false; }
             return Raycast(start, d, out hitInfo, d.magnitude, layerMask, queryTriggerInteraction);
         }
-
-        private static List<Collider> Overlap(Vector3 p, float r, int mask, QueryTriggerInteraction q) =>
-            Query(mask, q).Where(c => (c.Closest(p) - p).sqrMagnitude <= r * r).ToList();
-        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Overlap(position, radius, layerMask, queryTriggerInteraction).ToArray();
-        public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            List<Collider> l = Overlap(position, radius, layerMask, queryTriggerInteraction);
-            int n = Math.Min(l.Count, results.Length);
-            for (int i = 0; i < n; i++) results[i] = l[i];
-            return n;
-        }
-        public static bool CheckSphere(Vector3 position, float radius, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Overlap(position, radius, layerMask, queryTriggerInteraction).Count > 0;
     }
 }

@@ -32,9 +32,7 @@ namespace UnityEngine.Rendering
         public int indexStart { get; set; }
         public int indexCount { get; set; }
         public int baseVertex { get; set; }
-        public int firstVertex { get; set; }
         public int vertexCount { get; set; }
-        public Bounds bounds { get; set; }
         public MeshTopology topology { get; set; }
         public SubMeshDescriptor(int indexStart, int indexCount, MeshTopology topology = MeshTopology.Triangles) : this()
         { this.indexStart = indexStart; this.indexCount = indexCount; this.topology = topology; }
@@ -76,16 +74,8 @@ namespace UnityEngine
     public class MaterialPropertyBlock
     {
         internal readonly Dictionary<string, object> _p = new Dictionary<string, object>();
-        public bool isEmpty => _p.Count == 0;
         public void Clear() => _p.Clear();
         public void SetColor(string name, Color value) => _p[name] = value;
-        public void SetFloat(string name, float value) => _p[name] = value;
-        public void SetVector(string name, Vector4 value) => _p[name] = value;
-        public void SetTexture(string name, Texture value) => _p[name] = value;
-        public void SetColor(int nameID, Color value) => _p[Shader.NameOf(nameID)] = value;
-        public void SetFloat(int nameID, float value) => _p[Shader.NameOf(nameID)] = value;
-        public Color GetColor(string name) => _p.TryGetValue(name, out object v) && v is Color c ? c : default;
-        public float GetFloat(string name) => _p.TryGetValue(name, out object v) && v is float f ? f : 0f;
     }
 
     public class Renderer : Component
@@ -93,31 +83,15 @@ namespace UnityEngine
         [NonSerialized] internal bool _enabled = true;
         internal Material[] _mats = new Material[0];
         public bool enabled { get => _enabled; set => _enabled = value; }
-        public bool isVisible => _enabled && gameObject.activeInHierarchy;
         public ShadowCastingMode shadowCastingMode = ShadowCastingMode.On;
-        public bool receiveShadows = true, forceRenderingOff, allowOcclusionWhenDynamic = true;
-        public int sortingOrder, sortingLayerID, rendererPriority;
-        public string sortingLayerName = "Default";
-        public uint renderingLayerMask = 1;
-        public MotionVectorGenerationMode motionVectorGenerationMode;
+        public bool receiveShadows = true;
         private MaterialPropertyBlock _block;
         [NonSerialized] private bool _owned;
 
         public Material sharedMaterial { get => _mats.Length > 0 ? _mats[0] : null; set { if (_mats.Length == 0) _mats = new Material[1]; else _mats = (Material[])_mats.Clone(); _mats[0] = value; _owned = false; } }
         public Material[] sharedMaterials { get => (Material[])_mats.Clone(); set { _mats = value != null ? (Material[])value.Clone() : new Material[0]; _owned = false; } }
-        public Material material { get { Own(); return sharedMaterial; } set => sharedMaterial = value; }
-        public Material[] materials { get { Own(); return sharedMaterials; } set => sharedMaterials = value; }
-        private void Own()
-        {
-            if (_owned) return;
-            _owned = true;
-            _mats = _mats.Select(m => m == null ? null : new Material(m) { name = m.name + " (Instance)" }).ToArray();
-        }
-        public void GetSharedMaterials(List<Material> m) { m.Clear(); m.AddRange(_mats); }
-        public void GetMaterials(List<Material> m) { Own(); GetSharedMaterials(m); }
         public void SetPropertyBlock(MaterialPropertyBlock properties) { _block = new MaterialPropertyBlock(); if (properties != null) foreach (var kv in properties._p) _block._p[kv.Key] = kv.Value; }
         public void GetPropertyBlock(MaterialPropertyBlock dest) { dest.Clear(); if (_block != null) foreach (var kv in _block._p) dest._p[kv.Key] = kv.Value; }
-        public bool HasPropertyBlock() => _block != null && !_block.isEmpty;
         internal virtual Bounds LocalBounds => new Bounds(Vector3.zero, Vector3.zero);
         public virtual Bounds bounds
         {
@@ -137,7 +111,6 @@ namespace UnityEngine
 
     public class MeshRenderer : Renderer
     {
-        public Mesh additionalVertexStreams;
         internal override Bounds LocalBounds => _localBounds ?? (GetComponent<MeshFilter>()?.sharedMesh?.bounds ?? new Bounds(Vector3.zero, Vector3.zero));
     }
 
@@ -146,9 +119,8 @@ namespace UnityEngine
         public Mesh sharedMesh;
         public Transform[] bones = new Transform[0];
         public Transform rootBone;
-        public bool updateWhenOffscreen, skinnedMotionVectors = true;
+        public bool updateWhenOffscreen;
         public SkinQuality quality;
-        private readonly Dictionary<int, float> _blend = new Dictionary<int, float>();
         internal override Bounds LocalBounds => _localBounds ?? sharedMesh?.bounds ?? new Bounds(Vector3.zero, Vector3.zero);
         public override Bounds bounds
         {
@@ -163,8 +135,6 @@ namespace UnityEngine
             }
             set { }
         }
-        public float GetBlendShapeWeight(int index) => _blend.TryGetValue(index, out float w) ? w : 0f;
-        public void SetBlendShapeWeight(int index, float value) => _blend[index] = value;
 
         /// <summary>Skins the mesh with the current bone poses into mesh, in this renderer's local space.</summary>
         public void BakeMesh(Mesh mesh) => BakeMesh(mesh, false);
@@ -196,12 +166,6 @@ namespace UnityEngine
     public class MeshFilter : Component
     {
         public Mesh sharedMesh;
-        [NonSerialized] private bool _owned;
-        public Mesh mesh
-        {
-            get { if (!_owned && sharedMesh != null) { sharedMesh = Object.Instantiate(sharedMesh); sharedMesh.name = sharedMesh.name.Replace("(Clone)", " Instance"); } _owned = true; return sharedMesh; }
-            set { sharedMesh = value; _owned = true; }
-        }
     }
 
     public class GraphicsBuffer : IDisposable
@@ -212,7 +176,6 @@ namespace UnityEngine
         internal GraphicsBuffer(byte[] data, int stride) { _data = data; this.stride = stride; count = stride > 0 ? data.Length / stride : 0; }
         public void GetData(Array data) => Buffer.BlockCopy(_data, 0, data, 0, Math.Min(Buffer.ByteLength(data), _data.Length));
         public void Dispose() { }
-        public void Release() { }
     }
 
     public sealed class Mesh : Object
@@ -249,14 +212,9 @@ namespace UnityEngine
         public Vector3[] normals { get => Get(_n); set => _n = value != null ? (Vector3[])value.Clone() : new Vector3[0]; }
         public Vector4[] tangents { get => Get(_t); set => _t = value != null ? (Vector4[])value.Clone() : new Vector4[0]; }
         public Vector2[] uv { get => Get(_uv[0]); set => _uv[0] = value != null ? (Vector2[])value.Clone() : new Vector2[0]; }
-        public Vector2[] uv2 { get => Get(_uv[1]); set => _uv[1] = value != null ? (Vector2[])value.Clone() : new Vector2[0]; }
-        public Vector2[] uv3 { get => Get(_uv[2]); set => _uv[2] = value != null ? (Vector2[])value.Clone() : new Vector2[0]; }
-        public Vector2[] uv4 { get => Get(_uv[3]); set => _uv[3] = value != null ? (Vector2[])value.Clone() : new Vector2[0]; }
         public Color[] colors { get => Get(_c); set => _c = value != null ? (Color[])value.Clone() : new Color[0]; }
-        public Color32[] colors32 { get => Get(_c).Select(c => (Color32)c).ToArray(); set => _c = value != null ? value.Select(c => (Color)c).ToArray() : new Color[0]; }
         public BoneWeight[] boneWeights { get => Get(_bw); set => _bw = value != null ? (BoneWeight[])value.Clone() : new BoneWeight[0]; }
         public Matrix4x4[] bindposes { get => (Matrix4x4[])_bp.Clone(); set => _bp = value != null ? (Matrix4x4[])value.Clone() : new Matrix4x4[0]; }
-        public int blendShapeCount => 0;
         public int vertexBufferCount => 1;
 
         public int subMeshCount
@@ -283,11 +241,7 @@ namespace UnityEngine
             for (int i = 0; i < r.Length; i++) r[i] = _ib[d.indexStart + i] + d.baseVertex;
             return r;
         }
-        public uint GetIndexCount(int submesh) => (uint)_subs[submesh].indexCount;
-        public uint GetIndexStart(int submesh) => (uint)_subs[submesh].indexStart;
-        public MeshTopology GetTopology(int submesh) => _subs[submesh].topology;
         public void SetTriangles(int[] triangles, int submesh) => SetIndices(triangles, MeshTopology.Triangles, submesh);
-        public void SetTriangles(int[] triangles, int submesh, bool calculateBounds) => SetIndices(triangles, MeshTopology.Triangles, submesh, calculateBounds);
         public void SetTriangles(List<int> triangles, int submesh, bool calculateBounds = true) => SetIndices(triangles.ToArray(), MeshTopology.Triangles, submesh, calculateBounds);
         public void SetIndices(int[] indices, MeshTopology topology, int submesh, bool calculateBounds = true)
         {
@@ -307,18 +261,6 @@ namespace UnityEngine
             _subs[index] = desc;
         }
 
-        public void SetVertices(List<Vector3> inVertices) => vertices = inVertices.ToArray();
-        public void SetVertices(Vector3[] inVertices) => vertices = inVertices;
-        public void SetNormals(List<Vector3> inNormals) => normals = inNormals.ToArray();
-        public void SetTangents(List<Vector4> inTangents) => tangents = inTangents.ToArray();
-        public void SetColors(List<Color> inColors) => colors = inColors.ToArray();
-        public void SetUVs(int channel, List<Vector2> uvs) => _uv[channel] = uvs.ToArray();
-        public void SetUVs(int channel, Vector2[] uvs) => _uv[channel] = (Vector2[])uvs.Clone();
-        public void GetVertices(List<Vector3> vertices) { vertices.Clear(); vertices.AddRange(Get(_v)); }
-        public void GetNormals(List<Vector3> normals) { normals.Clear(); normals.AddRange(Get(_n)); }
-        public void GetUVs(int channel, List<Vector2> uvs) { uvs.Clear(); uvs.AddRange(Get(_uv[channel])); }
-        public void GetBindposes(List<Matrix4x4> b) { b.Clear(); b.AddRange(_bp); }
-
         public void Clear() => Clear(true);
         public void Clear(bool keepVertexLayout)
         {
@@ -335,37 +277,6 @@ namespace UnityEngine
             foreach (Vector3 p in _v) b.Encapsulate(p);
             bounds = b;
         }
-        public void RecalculateNormals()
-        {
-            var n = new Vector3[_v.Length];
-            for (int s = 0; s < _subs.Count; s++)
-            {
-                if (_subs[s].topology != MeshTopology.Triangles) continue;
-                int[] t = GetIndices(s);
-                for (int i = 0; i + 2 < t.Length; i += 3)
-                {
-                    Vector3 f = Vector3.Cross(_v[t[i + 1]] - _v[t[i]], _v[t[i + 2]] - _v[t[i]]);
-                    n[t[i]] += f; n[t[i + 1]] += f; n[t[i + 2]] += f;
-                }
-            }
-            for (int i = 0; i < n.Length; i++) n[i] = n[i].normalized;
-            _n = n;
-        }
-        public void RecalculateTangents()
-        {
-            var t = new Vector4[_v.Length];
-            for (int i = 0; i < t.Length; i++)
-            {
-                Vector3 nn = i < _n.Length ? _n[i] : Vector3.up;
-                Vector3 tt = Vector3.Cross(nn, Mathf.Abs(nn.y) < 0.99f ? Vector3.up : Vector3.right).normalized;
-                t[i] = new Vector4(tt.x, tt.y, tt.z, 1f);
-            }
-            _t = t;
-        }
-        public void Optimize() { }
-        public void MarkDynamic() { }
-        public void MarkModified() { }
-        public void UploadMeshData(bool markNoLongerReadable) { if (markNoLongerReadable) _readable = false; }
 
         // Raw buffer access: one interleaved stream, 32-bit floats, indices as 32-bit in the blend-index slot.
         public VertexAttributeDescriptor[] GetVertexAttributes()
@@ -382,8 +293,6 @@ namespace UnityEngine
             }
             return l.ToArray();
         }
-        public int GetVertexAttributeDimension(VertexAttribute attr) => GetVertexAttributes().FirstOrDefault(a => a.attribute == attr).dimension;
-        public bool HasVertexAttribute(VertexAttribute attr) => GetVertexAttributes().Any(a => a.attribute == attr);
         public void SetVertexBufferParams(int vertexCount, params VertexAttributeDescriptor[] attributes)
         {
             _layout = attributes;
@@ -469,10 +378,8 @@ namespace UnityEngine
     public sealed class Shader : Object
     {
         private static readonly Dictionary<string, Shader> _byName = new Dictionary<string, Shader>();
-        private static readonly List<string> _ids = new List<string>();
         internal readonly HashSet<string> _props;
         public int renderQueue = 2000;
-        public int maximumLOD = 600;
 
         private static readonly string[] Lit = { "_Color", "_MainTex", "_Cutoff", "_Glossiness", "_GlossMapScale", "_SmoothnessTextureChannel", "_Metallic", "_MetallicGlossMap", "_SpecularHighlights", "_GlossyReflections", "_BumpScale", "_BumpMap", "_Parallax", "_ParallaxMap", "_OcclusionStrength", "_OcclusionMap", "_EmissionColor", "_EmissionMap", "_DetailMask", "_DetailAlbedoMap", "_DetailNormalMapScale", "_DetailNormalMap", "_UVSec", "_Mode", "_SrcBlend", "_DstBlend", "_ZWrite", "_Cull" };
         private static readonly string[] Particle = { "_MainTex", "_Color", "_TintColor", "_Cutoff", "_BumpScale", "_BumpMap", "_EmissionColor", "_EmissionMap", "_DistortionStrength", "_DistortionBlend", "_SoftParticlesNearFadeDistance", "_SoftParticlesFarFadeDistance", "_CameraNearFadeDistance", "_CameraFarFadeDistance", "_Mode", "_ColorMode", "_FlipbookMode", "_LightingEnabled", "_DistortionEnabled", "_EmissionEnabled", "_BlendOp", "_SrcBlend", "_DstBlend", "_ZWrite", "_Cull", "_SoftParticlesEnabled", "_CameraFadingEnabled", "_SoftParticleFadeParams", "_CameraFadeParams", "_ColorAddSubDiff", "_InvFade" };
@@ -499,7 +406,6 @@ namespace UnityEngine
         /// <summary>A shader from the engine's known set, or null.</summary>
         public static Shader Find(string name) { Init(); return name != null && _byName.TryGetValue(name, out Shader s) ? s : null; }
         public bool isSupported => true;
-        public int passCount => 1;
         public int GetPropertyCount() => _props.Count;
         public string GetPropertyName(int propertyIndex) => _props.ElementAt(propertyIndex);
         public ShaderPropertyType GetPropertyType(int propertyIndex)
@@ -508,18 +414,6 @@ namespace UnityEngine
             return n.EndsWith("Color") ? ShaderPropertyType.Color : n.EndsWith("Tex") || n.EndsWith("Map") || n.EndsWith("Albedo") ? ShaderPropertyType.Texture
                 : n.EndsWith("Params") ? ShaderPropertyType.Vector : ShaderPropertyType.Float;
         }
-        public int FindPropertyIndex(string propertyName) => _props.ToList().IndexOf(propertyName);
-        public static int PropertyToID(string name)
-        {
-            lock (_ids) { int i = _ids.IndexOf(name); if (i < 0) { _ids.Add(name); i = _ids.Count - 1; } return i + 1; }
-        }
-        internal static string NameOf(int id) { lock (_ids) return id > 0 && id <= _ids.Count ? _ids[id - 1] : "#" + id; }
-        public static void EnableKeyword(string keyword) { }
-        public static void DisableKeyword(string keyword) { }
-        public static void SetGlobalFloat(string name, float value) { }
-        public static void SetGlobalColor(string name, Color value) { }
-        public static void SetGlobalTexture(string name, Texture value) { }
-        public static void SetGlobalVector(string name, Vector4 value) { }
     }
 
     public class Material : Object
@@ -529,7 +423,6 @@ namespace UnityEngine
         private readonly HashSet<string> _kw = new HashSet<string>();
         private int _queue = -1;
         public MaterialGlobalIlluminationFlags globalIlluminationFlags = MaterialGlobalIlluminationFlags.EmissiveIsBlack;
-        public bool enableInstancing, doubleSidedGI;
 
         public Material(Shader shader) { _shader = shader; name = ""; }
         public Material(Material source) { CopyPropertiesFromMaterial(source); _shader = source._shader; name = source.name; _queue = source._queue; hideFlags = source.hideFlags; }
@@ -537,65 +430,31 @@ namespace UnityEngine
 
         public Shader shader { get => _shader; set => _shader = value; }
         public int renderQueue { get => _queue >= 0 ? _queue : _shader?.renderQueue ?? 2000; set => _queue = value; }
-        public int passCount => 1;
         public string[] shaderKeywords { get => _kw.ToArray(); set { _kw.Clear(); if (value != null) foreach (string k in value) _kw.Add(k); } }
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
-        public Vector2 mainTextureScale { get => GetTextureScale("_MainTex"); set => SetTextureScale("_MainTex", value); }
-        public Vector2 mainTextureOffset { get => GetTextureOffset("_MainTex"); set => SetTextureOffset("_MainTex", value); }
 
         public bool HasProperty(string name) => name != null && (_p.ContainsKey(name) || (_shader != null && _shader._props.Contains(name)));
-        public bool HasProperty(int nameID) => HasProperty(Shader.NameOf(nameID));
-        public bool HasColor(string name) => HasProperty(name);
-        public bool HasFloat(string name) => HasProperty(name);
-        public bool HasTexture(string name) => HasProperty(name);
-        public bool HasInt(string name) => HasProperty(name);
-        public bool HasVector(string name) => HasProperty(name);
         private T Get<T>(string name, T def) => name != null && _p.TryGetValue(name, out object v) && v is T t ? t : def;
         private static Color DefColor(string name) => name == "_EmissionColor" ? Color.black : name == "_TintColor" ? new Color(0.5f, 0.5f, 0.5f, 0.5f) : Color.white;
         private void Set(string name, object v) { if (name != null) _p[name] = v; }
 
         public Color GetColor(string name) => _p.TryGetValue(name ?? "", out object v) ? v is Color c ? c : v is Vector4 q ? (Color)q : DefColor(name) : DefColor(name);
-        public Color GetColor(int nameID) => GetColor(Shader.NameOf(nameID));
         public void SetColor(string name, Color value) => Set(name, value);
-        public void SetColor(int nameID, Color value) => Set(Shader.NameOf(nameID), value);
         public float GetFloat(string name) => Get<float>(name, name == "_Glossiness" ? 0.5f : name == "_DstBlend" ? 0f : name == "_SrcBlend" ? 1f : name == "_ZWrite" ? 1f : 0f);
-        public float GetFloat(int nameID) => GetFloat(Shader.NameOf(nameID));
         public void SetFloat(string name, float value) => Set(name, value);
-        public void SetFloat(int nameID, float value) => Set(Shader.NameOf(nameID), value);
-        public int GetInt(string name) => (int)GetFloat(name);
-        public void SetInt(string name, int value) => Set(name, (float)value);
-        public int GetInteger(string name) => (int)GetFloat(name);
-        public void SetInteger(string name, int value) => Set(name, (float)value);
         public Vector4 GetVector(string name) => _p.TryGetValue(name ?? "", out object v) ? v is Vector4 q ? q : v is Color c ? (Vector4)c : default : default;
-        public Vector4 GetVector(int nameID) => GetVector(Shader.NameOf(nameID));
-        public void SetVector(string name, Vector4 value) => Set(name, value);
-        public void SetVector(int nameID, Vector4 value) => Set(Shader.NameOf(nameID), value);
         public Texture GetTexture(string name) => Get<Texture>(name, null);
-        public Texture GetTexture(int nameID) => GetTexture(Shader.NameOf(nameID));
         public void SetTexture(string name, Texture value) => Set(name, value);
-        public void SetTexture(int nameID, Texture value) => Set(Shader.NameOf(nameID), value);
-        public Vector2 GetTextureScale(string name) => Get(name + "_ST_scale", Vector2.one);
-        public void SetTextureScale(string name, Vector2 value) => Set(name + "_ST_scale", value);
-        public Vector2 GetTextureOffset(string name) => Get(name + "_ST_offset", Vector2.zero);
-        public void SetTextureOffset(string name, Vector2 value) => Set(name + "_ST_offset", value);
         public string[] GetTexturePropertyNames() => (_shader?._props ?? new HashSet<string>()).Where(p => p.EndsWith("Tex") || p.EndsWith("Map")).Union(_p.Where(kv => kv.Value is Texture).Select(kv => kv.Key)).ToArray();
-        public void GetTexturePropertyNames(List<string> outNames) { outNames.Clear(); outNames.AddRange(GetTexturePropertyNames()); }
 
         public void EnableKeyword(string keyword) => _kw.Add(keyword);
         public void DisableKeyword(string keyword) => _kw.Remove(keyword);
         public bool IsKeywordEnabled(string keyword) => _kw.Contains(keyword);
-        public void SetOverrideTag(string tag, string val) => Set("tag:" + tag, val);
-        public string GetTag(string tag, bool searchFallbacks, string defaultValue = "") => Get("tag:" + tag, defaultValue);
-        public void SetShaderPassEnabled(string passName, bool enabled) { }
         public void CopyPropertiesFromMaterial(Material mat)
         {
             foreach (var kv in mat._p) _p[kv.Key] = kv.Value;
             foreach (string k in mat._kw) _kw.Add(k);
-        }
-        public void CopyMatchingPropertiesFromMaterial(Material mat)
-        {
-            foreach (var kv in mat._p) if (HasProperty(kv.Key)) _p[kv.Key] = kv.Value;
         }
     }
 
@@ -607,12 +466,8 @@ namespace UnityEngine
         internal Color[] _px = new Color[0];
         public virtual int width { get => _w; set { _w = value; } }
         public virtual int height { get => _h; set { _h = value; } }
-        public TextureWrapMode wrapMode, wrapModeU, wrapModeV;
-        public FilterMode filterMode = FilterMode.Bilinear;
-        public int anisoLevel = 1;
-        public float mipMapBias;
+        public TextureWrapMode wrapMode;
         public virtual bool isReadable => true;
-        public int mipmapCount => 1;
         internal Color Sample(int x, int y)
         {
             if (_px.Length == 0 || _w <= 0 || _h <= 0) return Color.white;
@@ -627,12 +482,6 @@ namespace UnityEngine
     {
         private bool _readable = true;
         public TextureFormat format { get; private set; } = TextureFormat.RGBA32;
-        public bool alphaIsTransparency;
-        public static Texture2D whiteTexture => Solid("UnityWhite", Color.white);
-        public static Texture2D blackTexture => Solid("UnityBlack", Color.black);
-        public static Texture2D grayTexture => Solid("UnityGrey", Color.gray);
-        public static Texture2D normalTexture => Solid("UnityNormalMap", new Color(0.5f, 0.5f, 1f, 1f));
-        private static Texture2D Solid(string n, Color c) { var t = new Texture2D(4, 4) { name = n }; t.SetPixels(Enumerable.Repeat(c, 16).ToArray()); t.Apply(); return t; }
 
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height, textureFormat, mipChain, false) { }
@@ -641,20 +490,9 @@ namespace UnityEngine
             format = textureFormat; Resize(width, height);
         }
         internal void Resize(int w, int h) { _w = Math.Max(0, w); _h = Math.Max(0, h); _px = Enumerable.Repeat(new Color(1f, 1f, 1f, 1f), _w * _h).ToArray(); }
-        public bool Reinitialize(int width, int height) { Resize(width, height); return true; }
-        public bool Reinitialize(int width, int height, TextureFormat format, bool hasMipMap) { this.format = format; Resize(width, height); return true; }
         public override bool isReadable => _readable;
         private void Check() { if (!_readable) throw new UnityException("Texture '" + name + "' is not readable, the texture memory can not be accessed from scripts."); }
 
-        public Color GetPixel(int x, int y) { Check(); return Sample(x, y); }
-        public Color GetPixelBilinear(float u, float v)
-        {
-            Check();
-            float fx = u * _w - 0.5f, fy = v * _h - 0.5f; int x = Mathf.FloorToInt(fx), y = Mathf.FloorToInt(fy); float tx = fx - x, ty = fy - y;
-            return Color.Lerp(Color.Lerp(Sample(x, y), Sample(x + 1, y), tx), Color.Lerp(Sample(x, y + 1), Sample(x + 1, y + 1), tx), ty);
-        }
-        public Color[] GetPixels() { Check(); return (Color[])_px.Clone(); }
-        public Color[] GetPixels(int miplevel) => GetPixels();
         public Color[] GetPixels(int x, int y, int blockWidth, int blockHeight)
         {
             Check();
@@ -664,22 +502,12 @@ namespace UnityEngine
             return r;
         }
         public Color32[] GetPixels32() { Check(); return _px.Select(c => (Color32)c).ToArray(); }
-        public Color32[] GetPixels32(int miplevel) => GetPixels32();
         public void SetPixel(int x, int y, Color color) { Check(); if (x >= 0 && y >= 0 && x < _w && y < _h) _px[y * _w + x] = color; }
         public void SetPixels(Color[] colors) { Check(); if (colors.Length < _px.Length) throw new ArgumentException("Array size must be at least width*height"); Array.Copy(colors, _px, _px.Length); }
-        public void SetPixels(Color[] colors, int miplevel) { if (miplevel == 0) SetPixels(colors); }
-        public void SetPixels(int x, int y, int blockWidth, int blockHeight, Color[] colors)
-        {
-            Check();
-            for (int j = 0; j < blockHeight; j++) for (int i = 0; i < blockWidth; i++) SetPixel(x + i, y + j, colors[j * blockWidth + i]);
-        }
         public void SetPixels32(Color32[] colors) { Check(); if (colors.Length < _px.Length) throw new ArgumentException("Array size must be at least width*height"); for (int i = 0; i < _px.Length; i++) _px[i] = colors[i]; }
-        public void SetPixels32(Color32[] colors, int miplevel) { if (miplevel == 0) SetPixels32(colors); }
         public void Apply() => Apply(true, false);
         public void Apply(bool updateMipmaps) => Apply(updateMipmaps, false);
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { if (makeNoLongerReadable) _readable = false; }
-        public void Compress(bool highQuality) { }
-        public byte[] EncodeToPNG() => ImageConversion.EncodeToPNG(this);
 
         /// <summary>Copies from RenderTexture.active's rectangle into this texture at (destX, destY).</summary>
         public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps = true)
@@ -700,9 +528,6 @@ namespace UnityEngine
         public static RenderTexture active { get; set; }
         public RenderTextureFormat format;
         public int depth;
-        public bool useMipMap, autoGenerateMips = true, enableRandomWrite;
-        public int antiAliasing = 1;
-        public RenderTexture(int width, int height, int depth) : this(width, height, depth, RenderTextureFormat.Default) { }
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format) { _w = width; _h = height; this.depth = depth; this.format = format; _px = new Color[width * height]; }
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer = 0, RenderTextureFormat format = RenderTextureFormat.Default, RenderTextureReadWrite readWrite = RenderTextureReadWrite.Default)
         {
@@ -711,10 +536,6 @@ namespace UnityEngine
             return new RenderTexture(width, height, depthBuffer, format) { name = "TempBuffer " + width + "x" + height };
         }
         public static void ReleaseTemporary(RenderTexture temp) { if (temp != null && !_pool.Contains(temp)) _pool.Add(temp); }
-        public bool Create() => true;
-        public void Release() { }
-        public bool IsCreated() => true;
-        public void DiscardContents() { }
     }
 
     public static class Graphics
@@ -729,8 +550,6 @@ namespace UnityEngine
                 for (int x = 0; x < w; x++)
                     dest._px[y * w + x] = source._w > 0 && source._h > 0 ? source.Sample(x * source._w / Math.Max(1, w), y * source._h / Math.Max(1, h)) : Color.white;
         }
-        public static void Blit(Texture source, RenderTexture dest, Material mat) => Blit(source, dest);
-        public static void CopyTexture(Texture src, Texture dst) { dst._w = src._w; dst._h = src._h; dst._px = (Color[])src._px.Clone(); }
     }
 
     public static class ImageConversion
@@ -773,15 +592,6 @@ namespace UnityEngine
             }
             return false;
         }
-        /// <summary>A minimal PNG header carrying the size (no pixel data).</summary>
-        public static byte[] EncodeToPNG(Texture2D tex)
-        {
-            var b = new byte[24];
-            new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G', 13, 10, 26, 10, 0, 0, 0, 13, (byte)'I', (byte)'H', (byte)'D', (byte)'R' }.CopyTo(b, 0);
-            b[16] = (byte)(tex.width >> 24); b[17] = (byte)(tex.width >> 16); b[18] = (byte)(tex.width >> 8); b[19] = (byte)tex.width;
-            b[20] = (byte)(tex.height >> 24); b[21] = (byte)(tex.height >> 16); b[22] = (byte)(tex.height >> 8); b[23] = (byte)tex.height;
-            return b;
-        }
     }
 
     public sealed class Sprite : Object
@@ -791,43 +601,32 @@ namespace UnityEngine
         public Rect textureRect => rect;
         public Vector2 pivot { get; private set; }
         public float pixelsPerUnit { get; private set; }
-        public Bounds bounds => new Bounds(new Vector3((rect.width / 2f - pivot.x) / pixelsPerUnit, (rect.height / 2f - pivot.y) / pixelsPerUnit, 0f), new Vector3(rect.width / pixelsPerUnit, rect.height / pixelsPerUnit, 0f));
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => Create(texture, rect, pivot, 100f);
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit)
         {
             if (texture == null) return null;
             return new Sprite { texture = texture, rect = rect, pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height), pixelsPerUnit = pixelsPerUnit, name = texture.name };
         }
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType) => Create(texture, rect, pivot, pixelsPerUnit);
     }
 
     public sealed class Light : Behaviour
     {
         public LightType type = LightType.Point;
         public Color color = Color.white;
-        public float intensity = 1f, range = 10f, spotAngle = 30f, innerSpotAngle = 21.8f, bounceIntensity = 1f, shadowStrength = 1f, shadowBias = 0.05f, shadowNormalBias = 0.4f, colorTemperature = 6570f;
+        public float intensity = 1f, range = 10f;
         public LightShadows shadows;
-        public LightRenderMode renderMode;
-        public int cullingMask = -1;
-        public bool useColorTemperature;
     }
 
     public class LineRenderer : Renderer
     {
         private Vector3[] _pts = new Vector3[2];
-        public bool useWorldSpace = true, loop, generateLightingData;
-        public float startWidth = 1f, endWidth = 1f, widthMultiplier = 1f;
+        public bool useWorldSpace = true, loop;
+        public float widthMultiplier = 1f;
         public Color startColor = Color.white, endColor = Color.white;
-        public int numCapVertices, numCornerVertices;
+        public int numCapVertices;
         public LineTextureMode textureMode;
-        public LineAlignment alignment;
-        public AnimationCurve widthCurve = new AnimationCurve();
-        public Gradient colorGradient = new Gradient();
         public int positionCount { get => _pts.Length; set { Array.Resize(ref _pts, Math.Max(0, value)); } }
         public void SetPosition(int index, Vector3 position) => _pts[index] = position;
-        public Vector3 GetPosition(int index) => _pts[index];
-        public void SetPositions(Vector3[] positions) { positionCount = positions.Length; Array.Copy(positions, _pts, positions.Length); }
-        public int GetPositions(Vector3[] positions) { int n = Math.Min(positions.Length, _pts.Length); Array.Copy(_pts, positions, n); return n; }
         internal override Bounds LocalBounds
         {
             get { if (_pts.Length == 0) return default; var b = new Bounds(_pts[0], Vector3.zero); foreach (Vector3 p in _pts) b.Encapsulate(p); return b; }
@@ -837,46 +636,11 @@ namespace UnityEngine
 
     public class TrailRenderer : Renderer
     {
-        public float time = 5f, minVertexDistance = 0.1f, startWidth = 1f, endWidth = 1f, widthMultiplier = 1f;
-        public Color startColor = Color.white, endColor = Color.white;
-        public bool emitting = true, autodestruct, generateLightingData;
-        public int numCapVertices, numCornerVertices;
-        public LineTextureMode textureMode;
-        public LineAlignment alignment;
-        public AnimationCurve widthCurve = new AnimationCurve();
-        public Gradient colorGradient = new Gradient();
-        public int positionCount => 0;
-        public void Clear() { }
     }
 
     public enum CameraClearFlags { Skybox = 1, Color = 2, SolidColor = 2, Depth = 3, Nothing = 4 }
     public sealed class Camera : Behaviour
     {
-        public float fieldOfView = 60f, nearClipPlane = 0.3f, farClipPlane = 1000f, depth, aspect = 16f / 9f, orthographicSize = 5f;
-        public bool orthographic;
-        public int cullingMask = -1;
-        public Color backgroundColor = Color.black;
-        public CameraClearFlags clearFlags = CameraClearFlags.Skybox;
-        public RenderTexture targetTexture;
         public static Camera main => StandIn.GameObjects.Where(g => !g._dead && g.activeInHierarchy && g.tag == "MainCamera").Select(g => g.GetComponent<Camera>()).FirstOrDefault(c => c != null && c.enabled);
-        public static Camera current => main;
-        public int pixelWidth => Screen.width;
-        public int pixelHeight => Screen.height;
-        public Vector3 WorldToScreenPoint(Vector3 position)
-        {
-            Vector3 l = transform.InverseTransformPoint(position);
-            float f = Screen.height * 0.5f / Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
-            if (Mathf.Abs(l.z) < 1e-6f) l.z = 1e-6f;
-            return new Vector3(Screen.width * 0.5f + l.x / l.z * f, Screen.height * 0.5f + l.y / l.z * f, l.z);
-        }
-        public Vector3 WorldToViewportPoint(Vector3 position) { Vector3 s = WorldToScreenPoint(position); return new Vector3(s.x / Screen.width, s.y / Screen.height, s.z); }
-        public Ray ScreenPointToRay(Vector3 pos)
-        {
-            float f = Screen.height * 0.5f / Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
-            Vector3 d = new Vector3((pos.x - Screen.width * 0.5f) / f, (pos.y - Screen.height * 0.5f) / f, 1f);
-            return new Ray(transform.position, transform.TransformDirection(d));
-        }
-        public Ray ViewportPointToRay(Vector3 pos) => ScreenPointToRay(new Vector3(pos.x * Screen.width, pos.y * Screen.height, pos.z));
-        public void Render() { }
     }
 }

@@ -21,7 +21,6 @@ namespace UnityEngine
         private static readonly List<(Object obj, float at)> _doomed = new List<(Object, float)>();
         private static readonly Dictionary<Type, Msgs> _msgs = new Dictionary<Type, Msgs>();
         private static readonly List<Behaviour> _pendingAwake = new List<Behaviour>();
-        private static bool _refreshing;
 
         internal sealed class Inv { public MonoBehaviour Owner; public string Method; public float At, Rate; }
         private sealed class Msgs

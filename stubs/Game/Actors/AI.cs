@@ -14,15 +14,12 @@ public class BaseAI : MonoBehaviour
     public bool m_passiveAggresive;
     public EffectList m_alertedEffects = new EffectList();
     public EffectList m_idleSound = new EffectList();
-    public float m_idleSoundInterval = 5f;
 
     protected Character m_character;
     protected ZNetView m_nview;
     protected bool m_alerted;
     private float m_timeSinceHurt = 99999f;
     private float m_senseTimer;
-
-    public static List<BaseAI> GetAllInstances() => s_instances;
 
     protected virtual void Awake()
     {
@@ -114,19 +111,11 @@ public class BaseAI : MonoBehaviour
         if (alert) m_alertedEffects.Create(transform.position, Quaternion.identity);
     }
 
-    public bool IsAlerted() => m_alerted;
-    public float GetTimeSinceHurt() => m_timeSinceHurt;
     public virtual Character GetTargetCreature() => null;
-    public bool HaveTarget() => GetTargetCreature() != null;
-    public void StopMoving() { if (m_character != null) m_character.SetMoveDir(Vector3.zero); }
 }
 
 public class MonsterAI : BaseAI
 {
-    public bool m_attackPlayerObjects = true;
-    public float m_alertRange = 9999f;
-    public bool m_enableHuntPlayer;
-
     private Character m_targetCreature;
     private StaticTarget m_targetStatic;
 
@@ -143,9 +132,7 @@ public class MonsterAI : BaseAI
         if (attacker != null && attacker != m_character && IsEnemy(m_character, attacker)) m_targetCreature = attacker;
     }
 
-    public void SetTarget(Character attacker) { if (attacker != null && !attacker.IsDead()) m_targetCreature = attacker; }
     public override Character GetTargetCreature() => m_targetCreature;
-    public StaticTarget GetStaticTarget() => m_targetStatic;
 }
 
 public class AnimalAI : BaseAI
@@ -162,33 +149,8 @@ public class AnimalAI : BaseAI
     public override Character GetTargetCreature() => m_target;
 }
 
-public class Tameable : MonoBehaviour
-{
-    public float m_tamingTime = 1800f;
-    public float m_fedDuration = 30f;
-    public EffectList m_tamedEffect = new EffectList();
-
-    private Character m_character;
-
-    private void Awake() => m_character = GetComponent<Character>();
-
-    public bool IsTamed() => m_character != null && m_character.IsTamed();
-
-    public void Tame()
-    {
-        if (m_character == null || m_character.IsTamed()) return;
-        m_character.SetTamed(true);
-        m_tamedEffect.Create(transform.position, transform.rotation);
-    }
-}
-
 public class StaticTarget : MonoBehaviour
 {
-    public bool m_primaryTarget = true;
-    public bool m_randomTarget = true;
-
-    public Vector3 GetCenter() => transform.position;
-    public bool IsValid() => this != null && gameObject.activeInHierarchy;
 }
 
 public class CharacterDrop : MonoBehaviour
@@ -202,14 +164,11 @@ public class CharacterDrop : MonoBehaviour
         public float m_chance = 1f;
         public bool m_onePerPlayer;
         public bool m_levelMultiplier = true;
-        public bool m_dontScale;
     }
 
     public Vector3 m_spawnOffset = Vector3.zero;
     public List<Drop> m_drops = new List<Drop>();
     private bool m_dropsEnabled = true;
-
-    public void SetDropsEnabled(bool enabled) => m_dropsEnabled = enabled;
 
     public List<KeyValuePair<GameObject, int>> GenerateDropList()
     {

@@ -19,7 +19,6 @@ public class Attack
     public float m_attackHealthPercentage;
     public float m_speedFactor = 0.2f;
     public float m_speedFactorRotation = 0.2f;
-    public float m_attackStartNoise = 10f;
     public float m_attackHitNoise = 30f;
     public float m_damageMultiplier = 1f;
     public float m_forceMultiplier = 1f;
@@ -39,7 +38,6 @@ public class Attack
     public float m_projectileAccuracyMin = 20f;
     public int m_projectiles = 1;
     public int m_projectileBursts = 1;
-    public float m_burstInterval;
     public EffectList m_startEffect = new EffectList();
     public EffectList m_triggerEffect = new EffectList();
     public EffectList m_hitEffect = new EffectList();
@@ -56,9 +54,7 @@ public class Attack
 
     public Attack Clone() => (Attack)MemberwiseClone();
 
-    public ItemDrop.ItemData GetWeapon() => m_weapon;
     public bool IsDone() => m_abort || m_time >= EndTime;
-    public void Stop() => m_abort = true;
 
     public bool Start(Humanoid character, Rigidbody body, ItemDrop.ItemData weapon, Attack previousAttack, float timeSinceLastAttack, Character target = null)
     {

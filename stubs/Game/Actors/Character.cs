@@ -14,16 +14,9 @@ public class Character : MonoBehaviour
     public string m_group = "";
     public Faction m_faction = Faction.AnimalsVeg;
     public bool m_boss;
-    public bool m_tolerateWater = true;
-    public bool m_tolerateFire;
-    public bool m_tolerateSmoke = true;
-    public bool m_tolerateTar;
     public float m_health = 10f;
-    public float m_walkSpeed = 1.6f;
     public float m_runSpeed = 7f;
     public float m_speed = 4f;
-    public float m_jumpForce = 8f;
-    public float m_staggerWhenBlocked;
     public HitData.DamageModifiers m_damageModifiers;
     public EffectList m_hitEffects = new EffectList();
     public EffectList m_deathEffects = new EffectList();
@@ -236,17 +229,12 @@ public class Character : MonoBehaviour
         if (resetGroundCheck) m_maxAirAltitude = transform.position.y;
     }
 
-    public void SetMoveDir(Vector3 dir) => m_moveDir = new Vector3(dir.x, 0f, dir.z);
-    public void SetRun(bool run) => m_run = run;
-    public Vector3 GetMoveDir() => m_moveDir;
-    public Vector3 GetVelocity() => m_body != null ? m_body.linearVelocity : Vector3.zero;
     public float GetHeight() => m_collider != null ? m_collider.height * transform.localScale.y : 1.8f;
     public float GetRadius() => m_collider != null ? m_collider.radius * transform.localScale.x : 0.4f;
     public Vector3 GetCenterPoint() => transform.position + Vector3.up * (GetHeight() * 0.5f);
     public Vector3 GetTopPoint() => transform.position + Vector3.up * GetHeight();
     public Vector3 GetEyePoint() => m_eye != null ? m_eye.position : transform.position + Vector3.up * (GetHeight() * 0.9f);
     public Vector3 GetLookDir() => m_lookDir;
-    public void SetLookDir(Vector3 dir) { if (dir.sqrMagnitude > 0f) m_lookDir = dir.normalized; }
 
     /// <summary>Direction from a point toward what the eyes look at (the first body hit along the look, else 50 m ahead).</summary>
     public Vector3 GetAimDir(Vector3 fromPoint)
@@ -276,11 +264,9 @@ public class Character : MonoBehaviour
         m_tamed = tamed;
         if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set("tamed", tamed);
     }
-    public string GetHoverName() => Localization.instance != null ? Localization.instance.Localize(m_name) : m_name;
 
     public bool IsOnGround() => m_groundContact;
     public bool IsSwimming() => m_swimming;
-    public bool InWater() => m_swimming;
     public bool IsStaggering() => m_staggerTimer > 0f;
     public bool IsAttached() => m_attached;
     public bool InInterior() => transform.position.y > 3000f;

@@ -67,14 +67,6 @@ public class HitData
             DamageModifier.Ignore => 0f,
             _ => 1f,
         };
-
-        public DamageModifier GetModifier(DamageType type) => type switch
-        {
-            DamageType.Blunt => m_blunt, DamageType.Slash => m_slash, DamageType.Pierce => m_pierce,
-            DamageType.Chop => m_chop, DamageType.Pickaxe => m_pickaxe, DamageType.Fire => m_fire,
-            DamageType.Frost => m_frost, DamageType.Lightning => m_lightning, DamageType.Poison => m_poison,
-            DamageType.Spirit => m_spirit, _ => DamageModifier.Normal,
-        };
     }
 
     [Serializable]
@@ -84,11 +76,6 @@ public class HitData
 
         public DamageTypes Clone() => (DamageTypes)MemberwiseClone();
 
-        public bool HaveDamage() => m_damage > 0f || m_blunt > 0f || m_slash > 0f || m_pierce > 0f || m_chop > 0f || m_pickaxe > 0f
-            || m_fire > 0f || m_frost > 0f || m_lightning > 0f || m_poison > 0f || m_spirit > 0f;
-
-        public float GetTotalPhysicalDamage() => m_blunt + m_slash + m_pierce;
-        public float GetTotalElementalDamage() => m_fire + m_frost + m_lightning;
         public float GetTotalDamage() => m_damage + m_blunt + m_slash + m_pierce + m_fire + m_frost + m_lightning + m_poison + m_spirit;
 
         public void Modify(float multiplier)
@@ -130,7 +117,6 @@ public class HitData
     public bool m_dodgeable = true;
     public bool m_blockable = true;
     public bool m_ranged;
-    public bool m_ignorePVP;
     public short m_toolTier;
     public float m_pushForce;
     public float m_backstabBonus = 1f;
@@ -144,17 +130,12 @@ public class HitData
     public short m_itemLevel;
     public float m_skillRaiseAmount = 1f;
     public HitType m_hitType;
-    public float m_healthReturn;
-    public float m_radius;
 
     public HitData() { }
-    public HitData(float damage) { m_damage.m_damage = damage; }
 
     public HitData Clone() { var h = (HitData)MemberwiseClone(); h.m_damage = m_damage.Clone(); return h; }
 
     public float GetTotalDamage() => m_damage.GetTotalDamage();
-    public float GetTotalPhysicalDamage() => m_damage.GetTotalPhysicalDamage();
-    public float GetTotalElementalDamage() => m_damage.GetTotalElementalDamage();
 
     public void ApplyModifier(float multiplier) => m_damage.Modify(multiplier);
 

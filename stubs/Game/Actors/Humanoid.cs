@@ -69,9 +69,6 @@ public class Humanoid : Character
     }
 
     public Inventory GetInventory() => m_inventory;
-    public VisEquipment GetVisEquipment() => m_visEquipment;
-    public ItemDrop.ItemData GetRightItem() => m_rightItem;
-    public ItemDrop.ItemData GetLeftItem() => m_leftItem;
 
     public override bool InAttack() => m_currentAttack != null;
 
@@ -190,11 +187,6 @@ public class Humanoid : Character
         else return;
         item.m_equipped = false;
         SetupEquipment();
-    }
-
-    public void UnequipAllItems()
-    {
-        foreach (var item in EquippedItems()) UnequipItem(item, false);
     }
 
     public bool IsItemEquiped(ItemDrop.ItemData item) =>

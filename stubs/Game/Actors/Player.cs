@@ -54,8 +54,6 @@ public class Player : Humanoid
         return b.transform;
     }
 
-    public static Player GetPlayer(long playerID) => s_players.Find(p => p.m_playerID == playerID);
-
     /// <summary>Stand-in helper: the inactive "Player" template (body, collider, net view, visuals, skills).</summary>
     public static GameObject StandInPrefab()
     {
@@ -129,9 +127,6 @@ public class Player : Humanoid
     }
 
     public void SetLocalPlayer() => m_localPlayer = this;
-    public void SetPlayerID(long playerID, string name) { m_playerID = playerID; m_playerName = name; }
-    public string GetPlayerName() => m_playerName;
-    public long GetPlayerID() => m_playerID;
     public Skills GetSkills() => m_skills;
     public List<Food> GetFoods() => m_foods;
     public override bool IsPlayer() => true;
@@ -382,7 +377,6 @@ public class Skills : MonoBehaviour
     {
         public SkillType m_skill = SkillType.Swords;
         public Sprite m_icon;
-        public string m_description = "";
         public float m_increseStep = 1f;
     }
 

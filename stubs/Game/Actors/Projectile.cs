@@ -71,8 +71,6 @@ public class Projectile : MonoBehaviour, IProjectile
         if (m_vel.sqrMagnitude > 0f) transform.rotation = Quaternion.LookRotation(m_vel);
     }
 
-    public Vector3 GetVelocity() => m_vel;
-
     private void FixedUpdate()
     {
         if (m_nview != null && (!m_nview.IsValid() || !m_nview.IsOwner())) return;

@@ -8,14 +8,12 @@ public class StatusEffect : ScriptableObject
     public string m_name = "";
     public string m_category = "";
     public Sprite m_icon;
-    public bool m_flashIcon;
     public string m_tooltip = "";
     public string m_startMessage = "";
     public string m_stopMessage = "";
     public MessageHud.MessageType m_startMessageType = MessageHud.MessageType.TopLeft;
     public MessageHud.MessageType m_stopMessageType = MessageHud.MessageType.TopLeft;
     public float m_ttl;
-    public float m_cooldown;
     public EffectList m_startEffects = new EffectList();
     public EffectList m_stopEffects = new EffectList();
 
@@ -70,11 +68,7 @@ public class StatusEffect : ScriptableObject
     }
 
     public void ResetTime() => m_time = 0f;
-    public float GetDuration() => m_time;
     public float GetRemaningTime() => m_ttl - m_time;
-    public Character GetCharacter() => m_character;
-
-    public virtual string GetTooltipString() => m_tooltip;
 
     public virtual void ModifySpeed(float baseSpeed, ref float speed) { }
     public virtual void ModifyFallDamage(float baseDamage, ref float damage) { }
@@ -106,7 +100,6 @@ public class SE_Stats : StatusEffect
     public Skills.SkillType m_modifyAttackSkill;
     public float m_damageModifier = 1f;
     public float m_speedModifier;
-    public float m_maxMaxFallSpeed;
     public float m_fallDamageModifier;
 
     private float m_tickTimer;

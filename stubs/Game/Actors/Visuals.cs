@@ -10,7 +10,6 @@ public class VisEquipment : MonoBehaviour
     public class PlayerModel
     {
         public Mesh m_mesh;
-        public Material m_baseMaterial;
     }
 
     public SkinnedMeshRenderer m_bodyModel;
@@ -145,22 +144,13 @@ public class EffectList
         public bool m_enabled = true;
         public int m_variant = -1;
         public bool m_attach;
-        public bool m_follow;
         public bool m_inheritParentRotation;
-        public bool m_inheritParentScale;
         public bool m_randomRotation;
         public bool m_scale;
         public string m_childTransform = "";
     }
 
     public EffectData[] m_effectPrefabs = new EffectData[0];
-
-    public bool HasEffects()
-    {
-        if (m_effectPrefabs == null) return false;
-        foreach (EffectData e in m_effectPrefabs) if (e.m_enabled && e.m_prefab != null) return true;
-        return false;
-    }
 
     public GameObject[] Create(Vector3 basePos, Quaternion baseRot, Transform baseParent = null, float scale = 1f, int variant = -1)
     {

@@ -407,6 +407,7 @@ public static class Content
         {
             var se = ScriptableObject.CreateInstance<SE_Stats>();
             se.name = n; se.m_name = label; se.m_ttl = ttl;
+            if (n == "Wet") se.m_eitrRegenMultiplier = 0.85f;
             Effects.Add(se);
             Words[label.Substring(1)] = n;
         }

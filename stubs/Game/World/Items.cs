@@ -10,13 +10,10 @@ using UnityEngine;
 public struct Vector2i : IEquatable<Vector2i>
 {
     public int x, y;
-    public static readonly Vector2i zero = new Vector2i(0, 0);
     public Vector2i(int x, int y) { this.x = x; this.y = y; }
     public bool Equals(Vector2i o) => x == o.x && y == o.y;
     public override bool Equals(object obj) => obj is Vector2i o && Equals(o);
     public override int GetHashCode() => x * 73856093 ^ y * 19349663;
-    public static bool operator ==(Vector2i a, Vector2i b) => a.Equals(b);
-    public static bool operator !=(Vector2i a, Vector2i b) => !a.Equals(b);
     public override string ToString() => "(" + x + ", " + y + ")";
 }
 
@@ -24,8 +21,6 @@ public class ItemDrop : MonoBehaviour
 {
     public static readonly List<ItemDrop> s_instances = new List<ItemDrop>();
     public ItemData m_itemData = new ItemData();
-    public bool m_autoPickup = true;
-    public bool m_autoDestroy = true;
     private ZNetView m_nview;
 
     private void Awake()
@@ -65,21 +60,6 @@ public class ItemDrop : MonoBehaviour
         foreach (var kv in m_itemData.m_customData) { z.Set("data_" + i, kv.Key); z.Set("data__" + i, kv.Value); i++; }
     }
 
-    public void SetStack(int stack) { m_itemData.m_stack = Mathf.Clamp(stack, 1, Math.Max(1, m_itemData.m_shared.m_maxStackSize)); Save(); }
-    public string GetHoverName() => m_itemData.m_shared.m_name;
-    public bool CanPickup(bool autoPickupDelay = true) => m_nview == null || m_nview.IsValid();
-
-    public bool Pickup(Humanoid character)
-    {
-        if (!CanPickup()) return false;
-        Inventory inv = character.GetInventory();
-        if (inv == null || !inv.CanAddItem(m_itemData)) return false;
-        m_itemData.m_pickedUp = true;
-        inv.AddItem(m_itemData.Clone());
-        if (m_nview != null && ZNetScene.instance != null) ZNetScene.instance.Destroy(gameObject); else Destroy(gameObject);
-        return true;
-    }
-
     public static ItemDrop DropItem(ItemData item, int amount, Vector3 position, Quaternion rotation)
     {
         if (item.m_dropPrefab == null) return null;
@@ -92,8 +72,6 @@ public class ItemDrop : MonoBehaviour
         drop.Save();
         return drop;
     }
-
-    public static void OnCreateNew(GameObject go) { }
 
     [Serializable]
     public class ItemData
@@ -111,7 +89,6 @@ public class ItemDrop : MonoBehaviour
         [NonSerialized] public Vector2i m_gridPos;
         [NonSerialized] public bool m_equipped;
         [NonSerialized] public GameObject m_dropPrefab;
-        [NonSerialized] public float m_lastAttackTime;
 
         public ItemData Clone()
         {
@@ -120,24 +97,13 @@ public class ItemDrop : MonoBehaviour
             return c;
         }
 
-        public bool IsEquipable()
-        {
-            var t = m_shared.m_itemType;
-            return t == ItemType.Tool || t == ItemType.OneHandedWeapon || t == ItemType.TwoHandedWeapon || t == ItemType.TwoHandedWeaponLeft
-                || t == ItemType.Bow || t == ItemType.Shield || t == ItemType.Helmet || t == ItemType.Chest || t == ItemType.Legs
-                || t == ItemType.Shoulder || t == ItemType.Ammo || t == ItemType.Torch || t == ItemType.Utility || t == ItemType.Trinket;
-        }
         public bool IsWeapon()
         {
             var t = m_shared.m_itemType;
             return t == ItemType.OneHandedWeapon || t == ItemType.Bow || t == ItemType.TwoHandedWeapon || t == ItemType.TwoHandedWeaponLeft || t == ItemType.Torch;
         }
-        public bool IsTwoHanded() => m_shared.m_itemType == ItemType.TwoHandedWeapon || m_shared.m_itemType == ItemType.TwoHandedWeaponLeft || m_shared.m_itemType == ItemType.Bow;
-        public bool HavePrimaryAttack() => m_shared.m_attack != null && !string.IsNullOrEmpty(m_shared.m_attack.m_attackAnimation);
-        public bool HaveSecondaryAttack() => m_shared.m_secondaryAttack != null && !string.IsNullOrEmpty(m_shared.m_secondaryAttack.m_attackAnimation);
         public float GetMaxDurability() => GetMaxDurability(m_quality);
         public float GetMaxDurability(int quality) => m_shared.m_maxDurability + Math.Max(0, quality - 1) * m_shared.m_durabilityPerLevel;
-        public float GetArmor() => GetArmor(m_quality, m_worldLevel);
         public float GetArmor(int quality, float worldLevel) => m_shared.m_armor + Math.Max(0, quality - 1) * m_shared.m_armorPerLevel;
         public HitData.DamageTypes GetDamage() => GetDamage(m_quality, m_worldLevel);
         public HitData.DamageTypes GetDamage(int quality, float worldLevel)
@@ -146,8 +112,6 @@ public class ItemDrop : MonoBehaviour
             if (quality > 1) d.Add(m_shared.m_damagesPerLevel, quality - 1);
             return d;
         }
-        public float GetWeight(int stackOverride = -1) => m_shared.m_weight * (stackOverride >= 0 ? stackOverride : m_stack);
-        public int GetValue() => m_shared.m_value * m_stack;
         public Sprite GetIcon() => m_shared.m_icons != null && m_shared.m_icons.Length > 0 ? m_shared.m_icons[Mathf.Clamp(m_variant, 0, m_shared.m_icons.Length - 1)] : null;
         public string GetTooltip(int stackOverride = -1) => GetTooltip(this, m_quality, false, m_worldLevel, stackOverride, false);
 
@@ -230,20 +194,13 @@ public class ItemDrop : MonoBehaviour
             public string m_dlc = "";
             public ItemType m_itemType = ItemType.Misc;
             public Sprite[] m_icons = new Sprite[0];
-            public ItemType m_attachOverride;
             public string m_description = "";
             public int m_maxStackSize = 1;
-            public bool m_autoStack = true;
             public int m_maxQuality = 1;
-            public bool m_scaleByQuality;
             public float m_weight = 1f;
             public int m_value;
             public bool m_teleportable = true;
-            public bool m_questItem;
-            public float m_equipDuration = 1f;
-            public int m_variants;
             public PieceTable m_buildPieces;
-            public bool m_centerCamera;
             public string m_setName = "";
             public int m_setSize;
             public StatusEffect m_setStatusEffect;
@@ -258,57 +215,26 @@ public class ItemDrop : MonoBehaviour
             public bool m_isDrink;
             public Material m_armorMaterial;
             public HelmetHairType m_helmetHideHair;
-            public HelmetHairType m_helmetHideBeard;
             public float m_armor;
             public float m_armorPerLevel = 1f;
             public List<HitData.DamageModPair> m_damageModifiers = new List<HitData.DamageModPair>();
-            public float m_blockPower = 10f;
-            public float m_blockPowerPerLevel;
-            public float m_deflectionForce;
-            public float m_deflectionForcePerLevel;
-            public float m_timedBlockBonus = 1.5f;
             public AnimationState m_animationState = AnimationState.OneHanded;
             public Skills.SkillType m_skillType = Skills.SkillType.Swords;
-            public int m_toolTier;
             public HitData.DamageTypes m_damages;
             public HitData.DamageTypes m_damagesPerLevel;
             public float m_attackForce = 30f;
             public float m_backstabBonus = 4f;
             public bool m_dodgeable;
             public bool m_blockable;
-            public bool m_tamedOnly;
-            public bool m_alwaysRotate;
-            public StatusEffect m_attackStatusEffect;
-            public float m_attackStatusEffectChance = 1f;
-            public GameObject m_spawnOnHit;
-            public GameObject m_spawnOnHitTerrain;
             public Attack m_attack = new Attack();
             public Attack m_secondaryAttack = new Attack();
             public bool m_useDurability;
-            public bool m_destroyBroken = true;
-            public bool m_canBeReparied = true;
             public float m_maxDurability = 100f;
             public float m_durabilityPerLevel = 50f;
             public float m_useDurabilityDrain = 1f;
-            public float m_durabilityDrain;
-            public float m_aiAttackRange = 2f;
-            public float m_aiAttackRangeMin;
-            public float m_aiAttackInterval = 2f;
-            public float m_aiAttackMaxAngle = 5f;
-            public AiTarget m_aiTargetType;
-            public string m_ammoType = "";
-            public float m_holdDurationMin;
-            public float m_holdStaminaDrain;
-            public string m_holdAnimationState = "";
-            public EffectList m_hitEffect = new EffectList();
-            public EffectList m_hitTerrainEffect = new EffectList();
-            public EffectList m_blockEffect = new EffectList();
             public EffectList m_startEffect = new EffectList();
-            public EffectList m_holdStartEffect = new EffectList();
             public EffectList m_equipEffect = new EffectList();
-            public EffectList m_unequipEffect = new EffectList();
             public EffectList m_triggerEffect = new EffectList();
-            public EffectList m_trailStartEffect = new EffectList();
             public StatusEffect m_consumeStatusEffect;
         }
     }
@@ -325,11 +251,7 @@ public class Inventory
 
     public Inventory(string name, Sprite bkg, int w, int h) { m_name = name; m_bkg = bkg; m_width = w; m_height = h; }
 
-    public int GetWidth() => m_width;
-    public int GetHeight() => m_height;
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
-    public int NrOfItems() => m_inventory.Count;
-    public int GetEmptySlots() => m_width * m_height - m_inventory.Count;
     public bool ContainsItem(ItemDrop.ItemData item) => m_inventory.Contains(item);
     public ItemDrop.ItemData GetItemAt(int x, int y) => m_inventory.Find(i => i.m_gridPos.x == x && i.m_gridPos.y == y);
     public void Changed() => m_onChanged?.Invoke();
@@ -349,21 +271,6 @@ public class Inventory
         foreach (var i in m_inventory)
             if (i.m_shared.m_name == name && i.m_quality == quality && i.m_worldLevel == worldLevel && i.m_stack < i.m_shared.m_maxStackSize) return i;
         return null;
-    }
-
-    public bool CanAddItem(GameObject prefab, int stack = -1)
-    {
-        var drop = prefab != null ? prefab.GetComponent<ItemDrop>() : null;
-        return drop != null && CanAddItem(drop.m_itemData, stack);
-    }
-
-    public bool CanAddItem(ItemDrop.ItemData item, int stack = -1)
-    {
-        if (stack <= 0) stack = item.m_stack;
-        int room = GetEmptySlots() * item.m_shared.m_maxStackSize;
-        foreach (var i in m_inventory)
-            if (i.m_shared.m_name == item.m_shared.m_name && i.m_quality == item.m_quality) room += Math.Max(0, i.m_shared.m_maxStackSize - i.m_stack);
-        return room >= stack;
     }
 
     public bool AddItem(GameObject prefab, int amount)
@@ -484,28 +391,12 @@ public class Inventory
         Changed();
     }
 
-    public void RemoveAll() { m_inventory.Clear(); Changed(); }
-
     public int CountItems(string name, int quality = -1, bool matchWorldLevel = true)
     {
         int n = 0;
         foreach (var i in m_inventory) if ((name == null || i.m_shared.m_name == name) && (quality < 0 || i.m_quality == quality)) n += i.m_stack;
         return n;
     }
-
-    public bool HaveItem(string name, bool matchWorldLevel = true) => m_inventory.Exists(i => i.m_shared.m_name == name);
-
-    public ItemDrop.ItemData GetItem(string name, int quality = -1, bool isPrefabName = false)
-    {
-        foreach (var i in m_inventory)
-        {
-            string n = isPrefabName ? (i.m_dropPrefab != null ? i.m_dropPrefab.name : null) : i.m_shared.m_name;
-            if (n == name && (quality < 0 || i.m_quality == quality)) return i;
-        }
-        return null;
-    }
-
-    public float GetTotalWeight() { float w = 0f; foreach (var i in m_inventory) w += i.GetWeight(); return w; }
 
     public void Save(ZPackage pkg)
     {
@@ -550,22 +441,9 @@ public class Recipe : ScriptableObject
     public ItemDrop m_item;
     public int m_amount = 1;
     public bool m_enabled = true;
-    public float m_qualityResultAmountMultiplier = 1f;
-    public int m_listSortWeight = 100;
     public CraftingStation m_craftingStation;
-    public CraftingStation m_repairStation;
     public int m_minStationLevel = 1;
-    public bool m_requireOnlyOneIngredient;
     public Piece.Requirement[] m_resources = new Piece.Requirement[0];
-
-    public int GetRequiredStationLevel(int quality) => Math.Max(1, m_minStationLevel) + (quality - 1);
-    public CraftingStation GetRequiredStation(int quality) => m_craftingStation;
-    public int GetAmount(int quality, out int need, out ItemDrop.ItemData singleReqItem, int craftMultiplier = 1)
-    {
-        need = 0; singleReqItem = null;
-        foreach (var r in m_resources) if (r.m_resItem != null) need += r.GetAmount(quality) * craftMultiplier;
-        return m_amount * craftMultiplier;
-    }
 }
 
 public class Piece : StaticTarget
@@ -574,40 +452,18 @@ public class Piece : StaticTarget
     public enum ComfortGroup { None, Fire, Bed, Banner, Chair, Table, Carpet }
 
     public static readonly List<Piece> s_allPieces = new List<Piece>();
-    public bool m_targetNonPlayerBuilt = true;
     public Sprite m_icon;
     public string m_name = "";
     public string m_description = "";
-    public bool m_enabled = true;
-    public PieceCategory m_category;
-    public bool m_isUpgrade;
-    public int m_comfort;
-    public ComfortGroup m_comfortGroup;
-    public bool m_groundPiece;
-    public bool m_allowAltGroundPlacement;
     public bool m_groundOnly;
     public bool m_cultivatedGroundOnly;
-    public bool m_waterPiece;
-    public bool m_clipGround;
-    public bool m_clipEverything;
     public bool m_noInWater;
-    public bool m_notOnWood;
-    public bool m_notOnTiltingSurface;
-    public bool m_inCeilingOnly;
-    public bool m_notOnFloor;
-    public bool m_noClipping;
-    public bool m_onlyInTeleportArea;
     public bool m_allowedInDungeons;
-    public float m_spaceRequirement;
-    public bool m_repairPiece;
     public bool m_canBeRemoved = true;
-    public bool m_allowRotatedOverlap;
-    public bool m_vegetationGroundOnly;
     public Heightmap.Biome m_onlyInBiome;
     public EffectList m_placeEffect = new EffectList();
     public CraftingStation m_craftingStation;
     public Requirement[] m_resources = new Requirement[0];
-    public GameObject m_destroyedLootPrefab;
     private ZNetView m_nview;
     private long m_creator;
 
@@ -620,106 +476,29 @@ public class Piece : StaticTarget
 
     private void OnDestroy() => s_allPieces.Remove(this);
 
-    public void SetCreator(long uid)
-    {
-        m_creator = uid;
-        if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set("creator", uid);
-    }
-    public long GetCreator() => m_creator;
-    public bool IsPlacedByPlayer() => m_creator != 0L;
-    public bool IsCreator() => m_creator == Game_PlayerID();
-    private static long Game_PlayerID() => Player.m_localPlayer != null ? Player.m_localPlayer.GetPlayerID() : 0L;
-
-    public void DropResources()
-    {
-        foreach (var r in m_resources)
-            if (r.m_resItem != null && r.m_recover && r.m_amount > 0)
-                ItemDrop.DropItem(r.m_resItem.m_itemData, r.m_amount, transform.position + Vector3.up, Quaternion.identity);
-    }
-
     [Serializable]
     public class Requirement
     {
         public ItemDrop m_resItem;
         public int m_amount = 1;
-        public int m_extraAmountOnlyOneIngredient;
         public int m_amountPerLevel = 1;
         public bool m_recover = true;
-        public int GetAmount(int qualityLevel) => qualityLevel <= 1 ? m_amount : (qualityLevel - 1) * m_amountPerLevel;
     }
 }
 
 public class PieceTable : MonoBehaviour
 {
     public List<GameObject> m_pieces = new List<GameObject>();
-    public bool m_useCategories = true;
-    public bool m_canRemovePieces = true;
-    private int m_selected;
-
-    public void SetSelected(int index) => m_selected = Mathf.Clamp(index, 0, Math.Max(0, m_pieces.Count - 1));
-    public Piece GetSelectedPiece() => m_selected < m_pieces.Count && m_pieces[m_selected] != null ? m_pieces[m_selected].GetComponent<Piece>() : null;
-    public GameObject GetPiece(string name) => m_pieces.Find(p => p != null && p.name == name);
 }
 
 public class CraftingStation : MonoBehaviour
 {
     public static readonly List<CraftingStation> m_allStations = new List<CraftingStation>();
-    /// <summary>Stand-in: the level a placed station has unless its ZDO says otherwise (the game counts extensions).</summary>
-    public static int StandInLevel = 5;
     public string m_name = "";
-    public Sprite m_icon;
-    public float m_discoverRange = 4f;
-    public float m_rangeBuild = 20f;
-    public bool m_craftRequireRoof;
-    public bool m_craftRequireFire;
-    public bool m_showBasicRecipies;
-    public float m_useDistance = 2f;
-    public int m_useAnimation;
-    public EffectList m_craftItemEffects = new EffectList();
-    public EffectList m_craftItemDoneEffects = new EffectList();
-    public EffectList m_repairItemDoneEffects = new EffectList();
     private ZNetView m_nview;
 
     private void Awake() { m_nview = GetComponent<ZNetView>(); m_allStations.Add(this); }
     private void OnDestroy() => m_allStations.Remove(this);
-
-    public int GetLevel(bool checkExtensions = true) => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetInt("level", StandInLevel) : StandInLevel;
-    public bool InUseDistance(Humanoid human) => Vector3.Distance(human.transform.position, transform.position) <= m_rangeBuild;
-    public string GetHoverName() => m_name;
-
-    public static CraftingStation HaveBuildStationInRange(string name, Vector3 point)
-    {
-        foreach (var s in m_allStations)
-            if (s != null && s.m_name == name && Vector3.Distance(s.transform.position, point) <= s.m_rangeBuild) return s;
-        return null;
-    }
-    public static CraftingStation GetCraftingStation(Vector3 point)
-    {
-        CraftingStation best = null; float bd = float.MaxValue;
-        foreach (var s in m_allStations)
-        {
-            if (s == null) continue;
-            float d = Vector3.Distance(s.transform.position, point);
-            if (d <= s.m_rangeBuild && d < bd) { best = s; bd = d; }
-        }
-        return best;
-    }
-    public static void FindStationsInRange(string name, Vector3 point, float range, List<CraftingStation> stations)
-    {
-        foreach (var s in m_allStations)
-            if (s != null && s.m_name == name && Vector3.Distance(s.transform.position, point) <= range) stations.Add(s);
-    }
-    public static CraftingStation FindClosestStationInRange(string name, Vector3 point, float range)
-    {
-        CraftingStation best = null; float bd = float.MaxValue;
-        foreach (var s in m_allStations)
-        {
-            if (s == null || s.m_name != name) continue;
-            float d = Vector3.Distance(s.transform.position, point);
-            if (d <= range && d < bd) { best = s; bd = d; }
-        }
-        return best;
-    }
 }
 
 public class ObjectDB : MonoBehaviour
@@ -760,29 +539,9 @@ public class ObjectDB : MonoBehaviour
         return null;
     }
 
-    public bool TryGetItemPrefab(string name, out GameObject prefab) => (prefab = GetItemPrefab(name)) != null;
-
     public StatusEffect GetStatusEffect(int nameHash)
     {
         foreach (var se in m_StatusEffects) if (se != null && se.NameHash() == nameHash) return se;
         return null;
-    }
-
-    public Recipe GetRecipe(ItemDrop.ItemData item)
-    {
-        foreach (var r in m_recipes)
-            if (r != null && r.m_item != null && r.m_item.m_itemData.m_shared.m_name == item.m_shared.m_name) return r;
-        return null;
-    }
-
-    public List<ItemDrop> GetAllItems(ItemDrop.ItemData.ItemType type, string startWith)
-    {
-        var list = new List<ItemDrop>();
-        foreach (var go in m_items)
-        {
-            var d = go != null ? go.GetComponent<ItemDrop>() : null;
-            if (d != null && d.m_itemData.m_shared.m_itemType == type && go.name.StartsWith(startWith)) list.Add(d);
-        }
-        return list;
     }
 }

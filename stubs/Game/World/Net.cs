@@ -40,7 +40,6 @@ public struct ZDOID : IEquatable<ZDOID>
     public long UserID { get; }
     public uint ID { get; }
     public ZDOID(long userID, uint id) { UserID = userID; ID = id; }
-    public bool IsNone() => UserID == 0L && ID == 0u;
     public bool Equals(ZDOID other) => UserID == other.UserID && ID == other.ID;
     public override bool Equals(object obj) => obj is ZDOID o && Equals(o);
     public override int GetHashCode() => UserID.GetHashCode() ^ ID.GetHashCode();
@@ -57,10 +56,8 @@ public class ZPackage
 
     public ZPackage() { m_writer = new BinaryWriter(m_stream); m_reader = new BinaryReader(m_stream); }
     public ZPackage(byte[] data) : this() { m_writer.Write(data); m_stream.Position = 0; }
-    public ZPackage(string base64) : this(Convert.FromBase64String(base64)) { }
 
     public void Write(int data) => m_writer.Write(data);
-    public void Write(uint data) => m_writer.Write(data);
     public void Write(long data) => m_writer.Write(data);
     public void Write(float data) => m_writer.Write(data);
     public void Write(double data) => m_writer.Write(data);
@@ -86,10 +83,7 @@ public class ZPackage
     public ZPackage ReadPackage() => new ZPackage(ReadByteArray());
 
     public byte[] GetArray() { m_writer.Flush(); return m_stream.ToArray(); }
-    public string GetBase64() => Convert.ToBase64String(GetArray());
     public void SetPos(int pos) => m_stream.Position = pos;
-    public int GetPos() => (int)m_stream.Position;
-    public int Size() { m_writer.Flush(); return (int)m_stream.Length; }
 }
 
 public class ZDO
@@ -123,29 +117,16 @@ public class ZDO
     public void SetRotation(Quaternion rot) => m_rotation = rot;
     public int GetPrefab() => m_prefab;
     public void SetPrefab(int prefab) => m_prefab = prefab;
-    public long GetOwner() => m_owner;
     public void SetOwner(long uid) => m_owner = uid;
     public bool HasOwner() => m_owner != 0L;
     public bool IsOwner() => m_owner == ZDOMan.GetSessionID();
-    public void SetLocal() => SetOwner(ZDOMan.GetSessionID());
-    public Vector2i GetSector() => ZoneSystem.GetZone(m_position);
 
     public void Set(string name, float value) => m_floats[name.GetStableHashCode()] = value;
-    public void Set(int hash, float value) => m_floats[hash] = value;
     public void Set(string name, int value) => m_ints[name.GetStableHashCode()] = value;
-    public void Set(int hash, int value) => m_ints[hash] = value;
     public void Set(string name, bool value) => Set(name, value ? 1 : 0);
-    public void Set(int hash, bool value) => Set(hash, value ? 1 : 0);
     public void Set(string name, long value) => m_longs[name.GetStableHashCode()] = value;
-    public void Set(int hash, long value) => m_longs[hash] = value;
     public void Set(string name, string value) => m_strings[name.GetStableHashCode()] = value;
-    public void Set(int hash, string value) => m_strings[hash] = value;
     public void Set(string name, Vector3 value) => m_vecs[name.GetStableHashCode()] = value;
-    public void Set(int hash, Vector3 value) => m_vecs[hash] = value;
-    public void Set(string name, Quaternion value) => m_quats[name.GetStableHashCode()] = value;
-    public void Set(int hash, Quaternion value) => m_quats[hash] = value;
-    public void Set(string name, byte[] bytes) => m_bytes[name.GetStableHashCode()] = bytes;
-    public void Set(int hash, byte[] bytes) => m_bytes[hash] = bytes;
     public void Set(string name, ZDOID id) { Set(name + "_u", id.UserID); Set(name + "_i", (long)id.ID); }
 
     public float GetFloat(string name, float defaultValue = 0f) => GetFloat(name.GetStableHashCode(), defaultValue);
@@ -153,17 +134,12 @@ public class ZDO
     public int GetInt(string name, int defaultValue = 0) => GetInt(name.GetStableHashCode(), defaultValue);
     public int GetInt(int hash, int defaultValue = 0) => m_ints.TryGetValue(hash, out var v) ? v : defaultValue;
     public bool GetBool(string name, bool defaultValue = false) => GetInt(name, defaultValue ? 1 : 0) != 0;
-    public bool GetBool(int hash, bool defaultValue = false) => GetInt(hash, defaultValue ? 1 : 0) != 0;
     public long GetLong(string name, long defaultValue = 0L) => GetLong(name.GetStableHashCode(), defaultValue);
     public long GetLong(int hash, long defaultValue = 0L) => m_longs.TryGetValue(hash, out var v) ? v : defaultValue;
     public string GetString(string name, string defaultValue = "") => GetString(name.GetStableHashCode(), defaultValue);
     public string GetString(int hash, string defaultValue = "") => m_strings.TryGetValue(hash, out var v) ? v : defaultValue;
     public Vector3 GetVec3(string name, Vector3 defaultValue) => GetVec3(name.GetStableHashCode(), defaultValue);
     public Vector3 GetVec3(int hash, Vector3 defaultValue) => m_vecs.TryGetValue(hash, out var v) ? v : defaultValue;
-    public Quaternion GetQuaternion(string name, Quaternion defaultValue) => GetQuaternion(name.GetStableHashCode(), defaultValue);
-    public Quaternion GetQuaternion(int hash, Quaternion defaultValue) => m_quats.TryGetValue(hash, out var v) ? v : defaultValue;
-    public byte[] GetByteArray(string name, byte[] defaultValue = null) => GetByteArray(name.GetStableHashCode(), defaultValue);
-    public byte[] GetByteArray(int hash, byte[] defaultValue = null) => m_bytes.TryGetValue(hash, out var v) ? v : defaultValue;
     public ZDOID GetZDOID(string name) => new ZDOID(GetLong(name + "_u"), (uint)GetLong(name + "_i"));
 
     public void Save(ZPackage pkg)
@@ -254,38 +230,14 @@ public class ZNet : MonoBehaviour
     private void Awake() { instance = this; }
     private void Update() { m_netTime += Time.deltaTime; }
 
-    public bool IsServer() => true;
-    public bool IsDedicated() => false;
-    public static bool IsSinglePlayer => true;
-    public long GetUID() => ZDOMan.GetSessionID();
     public DateTime GetTime() => new DateTime(2000, 1, 1).AddSeconds(m_netTime);
     public double GetTimeSeconds() => m_netTime;
     public void SetNetTime(double t) => m_netTime = t;
-    public bool IsWorldLoaded() => true;
 }
 
 public class ZRoutedRpc
 {
-    public static ZRoutedRpc instance = new ZRoutedRpc();
     public const long Everybody = 0L;
-    private readonly Dictionary<int, Delegate> m_functions = new();
-
-    public void Register(string name, Action<long> f) => m_functions[name.GetStableHashCode()] = f;
-    public void Register<T>(string name, Action<long, T> f) => m_functions[name.GetStableHashCode()] = f;
-    public void Register<T, U>(string name, Action<long, T, U> f) => m_functions[name.GetStableHashCode()] = f;
-    public void Register<T, U, V>(string name, Action<long, T, U, V> f) => m_functions[name.GetStableHashCode()] = f;
-
-    public void InvokeRoutedRPC(string methodName, params object[] parameters) => InvokeRoutedRPC(Everybody, methodName, parameters);
-    public void InvokeRoutedRPC(long targetPeerID, string methodName, params object[] parameters)
-    {
-        if (m_functions.TryGetValue(methodName.GetStableHashCode(), out var f)) ZNetView.Call(f, parameters);
-    }
-    public void InvokeRoutedRPC(long targetPeerID, ZDOID targetZDO, string methodName, params object[] parameters)
-    {
-        var go = ZNetScene.instance != null ? ZNetScene.instance.FindInstance(targetZDO) : null;
-        var nv = go != null ? go.GetComponent<ZNetView>() : null;
-        if (nv != null) nv.InvokeRPC(targetPeerID, methodName, parameters);
-    }
 }
 
 public class ZNetView : MonoBehaviour
@@ -336,17 +288,11 @@ public class ZNetView : MonoBehaviour
     public ZDO GetZDO() => m_zdo;
     public bool IsValid() => m_zdo != null && m_zdo.IsValid();
     public bool IsOwner() => IsValid() && m_zdo.IsOwner();
-    public bool HasOwner() => IsValid() && m_zdo.HasOwner();
-    public void ClaimOwnership() { if (IsValid()) m_zdo.SetOwner(ZDOMan.GetSessionID()); }
     public void ResetZDO() => m_zdo = null;
     public void SetLocalScale(Vector3 scale) { transform.localScale = scale; if (IsValid()) m_zdo.Set("scale", scale); }
 
     public void Register(string name, Action<long> f) => m_functions[name.GetStableHashCode()] = f;
     public void Register<T>(string name, Action<long, T> f) => m_functions[name.GetStableHashCode()] = f;
-    public void Register<T, U>(string name, Action<long, T, U> f) => m_functions[name.GetStableHashCode()] = f;
-    public void Register<T, U, V>(string name, Action<long, T, U, V> f) => m_functions[name.GetStableHashCode()] = f;
-    public void Register<T, U, V, B>(string name, Action<long, T, U, V, B> f) => m_functions[name.GetStableHashCode()] = f;
-    public void Unregister(string name) => m_functions.Remove(name.GetStableHashCode());
 
     public void InvokeRPC(string method, params object[] parameters) => InvokeRPC(ZRoutedRpc.Everybody, method, parameters);
     public void InvokeRPC(long targetID, string method, params object[] parameters)
@@ -424,9 +370,6 @@ public class ZNetScene : MonoBehaviour
         return null;
     }
 
-    public int GetPrefabHash(GameObject go) => Utils.GetPrefabName(go).GetStableHashCode();
-    public bool IsAreaReady(Vector3 point) => true;
-    public bool HaveInstance(ZDO zdo) => zdo != null && m_instances.ContainsKey(zdo);
     public ZNetView FindInstance(ZDO zdo) => zdo != null && m_instances.TryGetValue(zdo, out var nv) ? nv : null;
     public GameObject FindInstance(ZDOID id)
     {
@@ -434,7 +377,6 @@ public class ZNetScene : MonoBehaviour
         var nv = FindInstance(zdo);
         return nv != null ? nv.gameObject : null;
     }
-    public IEnumerable<ZNetView> Instances() => m_instances.Values;
 
     public void Destroy(GameObject go)
     {
@@ -462,8 +404,6 @@ public class ZSyncTransform : MonoBehaviour
     public bool m_syncPosition = true;
     public bool m_syncRotation = true;
     public bool m_syncScale;
-    public bool m_syncBodyVelocity;
-    public bool m_characterParentSync;
     private ZNetView m_nview;
 
     private void Awake() => m_nview = GetComponent<ZNetView>();
@@ -480,13 +420,8 @@ public class ZSyncTransform : MonoBehaviour
 
 public class ZSyncAnimation : MonoBehaviour
 {
-    public bool m_smoothCharacterSpeeds = true;
     private Animator m_animator;
 
     private void Awake() => m_animator = GetComponentInChildren<Animator>();
     public void SetTrigger(string name) { if (m_animator != null) m_animator.SetTrigger(name); }
-    public void SetBool(string name, bool value) { if (m_animator != null) m_animator.SetBool(name, value); }
-    public void SetFloat(string name, float value) { if (m_animator != null) m_animator.SetFloat(name, value); }
-    public void SetInt(string name, int value) { if (m_animator != null) m_animator.SetInteger(name, value); }
-    public void SetSpeed(float speed) { if (m_animator != null) m_animator.speed = speed; }
 }

@@ -13,10 +13,7 @@ public class Localization
     private static readonly Regex s_token = new Regex(@"\$[A-Za-z0-9_]+", RegexOptions.Compiled);
 
     public void AddWord(string key, string value) => m_translations[key.TrimStart('$')] = value;
-    public bool TryTranslate(string word, out string translated) => m_translations.TryGetValue(word.TrimStart('$'), out translated);
     public string GetSelectedLanguage() => "English";
-    public List<string> GetLanguages() => new List<string> { "English" };
-    public Dictionary<string, string> GetStrings() => m_translations;
 
     public string Localize(string text)
     {
@@ -29,15 +26,6 @@ public class Localization
         }
         return text;
     }
-
-    public string Localize(string text, params string[] words)
-    {
-        text = Localize(text);
-        for (int i = 0; i < words.Length; i++) text = text.Replace("$" + (i + 1), Localize(words[i]));
-        return text;
-    }
-
-    public string TranslateSingleId(string id) => m_translations.TryGetValue(id.TrimStart('$'), out var t) ? t : id;
 }
 
 public abstract class Terminal : MonoBehaviour
@@ -64,16 +52,6 @@ public abstract class Terminal : MonoBehaviour
         }
         public int Length => Args.Length;
         public string this[int i] => Args[i];
-        public bool TryParameterInt(int parameterIndex, out int value, int defaultValue = 0)
-        {
-            value = defaultValue;
-            return parameterIndex < Args.Length && int.TryParse(Args[parameterIndex], NumberStyles.Integer, CultureInfo.InvariantCulture, out value);
-        }
-        public bool TryParameterFloat(int parameterIndex, out float value, float defaultValue = 0f)
-        {
-            value = defaultValue;
-            return parameterIndex < Args.Length && float.TryParse(Args[parameterIndex], NumberStyles.Float, CultureInfo.InvariantCulture, out value);
-        }
     }
 
     public class ConsoleCommand
@@ -99,14 +77,6 @@ public abstract class Terminal : MonoBehaviour
             Set(isCheat, isNetwork, onlyServer, isSecret, allowInDevBuild, optionsFetcher, remoteCommand, onlyAdmin);
         }
 
-        public ConsoleCommand(string command, string description, ConsoleEventFailable action, bool isCheat = false, bool isNetwork = false, bool onlyServer = false,
-            bool isSecret = false, bool allowInDevBuild = false, ConsoleOptionsFetcher optionsFetcher = null, bool alwaysRefreshTabOptions = false,
-            bool remoteCommand = false, bool onlyAdmin = false)
-        {
-            Command = command.ToLowerInvariant(); Description = description; actionFailable = action;
-            Set(isCheat, isNetwork, onlyServer, isSecret, allowInDevBuild, optionsFetcher, remoteCommand, onlyAdmin);
-        }
-
         private void Set(bool isCheat, bool isNetwork, bool onlyServer, bool isSecret, bool allowInDevBuild, ConsoleOptionsFetcher fetcher, bool remote, bool onlyAdmin)
         {
             IsCheat = isCheat; IsNetwork = isNetwork; OnlyServer = onlyServer; IsSecret = isSecret; AllowInDevBuild = allowInDevBuild;
@@ -114,7 +84,6 @@ public abstract class Terminal : MonoBehaviour
             commands[Command] = this;
         }
 
-        public List<string> GetTabOptions() => m_tabOptionsFetcher?.Invoke() ?? new List<string>();
         public bool IsValid(Terminal context, bool skipAllowedCheck = false) => skipAllowedCheck || !IsCheat || IsCheatsEnabled();
 
         public object RunAction(ConsoleEventArgs args)
@@ -172,7 +141,6 @@ public class Console : Terminal
 {
     private static Console m_instance;
     public static Console instance => m_instance;
-    public bool m_consoleEnabled = true;
 
     protected override void Awake() { m_instance = this; base.Awake(); }
     public static bool IsVisible() => false;
@@ -183,11 +151,9 @@ public class Chat : Terminal
 {
     private static Chat m_instance;
     public static Chat instance => m_instance;
-    public float m_hideDelay = 10f;
 
     protected override void Awake() { m_instance = this; base.Awake(); }
     public bool HasFocus() => false;
-    public bool IsChatDialogWindowVisible() => false;
     public override void AddString(string text) { m_chatBuffer.Add(text); System.Console.Out.WriteLine("[Chat] " + text); }
 }
 
@@ -198,8 +164,6 @@ public class Hud : MonoBehaviour
     public bool m_userHidden;
     private void Awake() { instance = this; }
     public static bool IsUserHidden() => instance != null && instance.m_userHidden;
-    public static bool IsPieceSelectionVisible() => false;
-    public static bool InRadial() => false;
 }
 
 public class MessageHud : MonoBehaviour
@@ -222,8 +186,6 @@ public class MessageHud : MonoBehaviour
         if (m_shown.Count > 100) m_shown.RemoveAt(0);
         System.Console.Out.WriteLine("[Message " + type + "] " + msg);
     }
-
-    public void ShowBiomeFoundMsg(string text, bool playStinger) => ShowMessage(MessageType.Center, text);
 }
 
 public class Menu : MonoBehaviour
@@ -242,7 +204,6 @@ public class InventoryGui : MonoBehaviour
     public static bool StandInVisible;
     private void Awake() { instance = this; }
     public static bool IsVisible() => StandInVisible;
-    public bool IsContainerOpen() => false;
 }
 
 public class Minimap : MonoBehaviour
@@ -272,9 +233,6 @@ public class TextInput : MonoBehaviour
 
 public class ZInput
 {
-    private static ZInput m_instance;
-    public static ZInput instance => m_instance ??= new ZInput();
-
     private static readonly Dictionary<string, KeyCode> s_buttons = new Dictionary<string, KeyCode>
     {
         { "Attack", KeyCode.Mouse0 }, { "SecondaryAttack", KeyCode.Mouse2 }, { "Block", KeyCode.Mouse1 }, { "Use", KeyCode.E },
@@ -285,12 +243,4 @@ public class ZInput
 
     public static bool GetButton(string name) => s_buttons.TryGetValue(name, out var k) && Input.GetKey(k);
     public static bool GetButtonDown(string name) => s_buttons.TryGetValue(name, out var k) && Input.GetKeyDown(k);
-    public static bool GetButtonUp(string name) => s_buttons.TryGetValue(name, out var k) && Input.GetKeyUp(k);
-    public static bool IsGamepadActive() => false;
-    public static bool IsMouseActive() => true;
-    public static Vector2 GetMouseDelta() => Vector2.zero;
-    public static float GetMouseScrollWheel() => 0f;
-    public static bool GetKey(KeyCode key, bool logWarning = true) => Input.GetKey(key);
-    public static bool GetKeyDown(KeyCode key, bool logWarning = true) => Input.GetKeyDown(key);
-    public static bool GetKeyUp(KeyCode key, bool logWarning = true) => Input.GetKeyUp(key);
 }

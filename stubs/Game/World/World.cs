@@ -26,7 +26,6 @@ public class DropTable
         public int m_stackMin;
         public int m_stackMax;
         public float m_weight;
-        public bool m_dontScale;
     }
 
     public List<DropData> m_drops = new List<DropData>();
@@ -34,9 +33,6 @@ public class DropTable
     public int m_dropMax = 1;
     public float m_dropChance = 1f;
     public bool m_oneOfEach;
-
-    public DropTable Clone() { var c = (DropTable)MemberwiseClone(); c.m_drops = new List<DropData>(m_drops); return c; }
-    public bool IsEmpty() => m_drops.Count == 0;
 
     public List<GameObject> GetDropList() => GetDropList(UnityEngine.Random.Range(m_dropMin, m_dropMax + 1));
 
@@ -65,7 +61,6 @@ public class Pickable : MonoBehaviour, Hoverable, Interactable
     public GameObject m_hideWhenPicked;
     public GameObject m_itemPrefab;
     public int m_amount = 1;
-    public int m_minAmountScaled = 1;
     public DropTable m_extraDrops = new DropTable();
     public string m_overrideName = "";
     public float m_respawnTimeMinutes;
@@ -73,13 +68,8 @@ public class Pickable : MonoBehaviour, Hoverable, Interactable
     public float m_respawnTimeInitMax;
     public float m_spawnOffset = 0.5f;
     public EffectList m_pickEffector = new EffectList();
-    public bool m_pickEffectAtSpawnPoint;
-    public bool m_useInteractAnimation;
-    public bool m_tarPreventsPicking;
-    public float m_aggravateRange;
     public bool m_defaultPicked;
     public bool m_defaultEnabled = true;
-    public Skills.SkillType m_pickRaiseSkill;
     private ZNetView m_nview;
     private bool m_picked;
     private Humanoid m_picker;
@@ -211,13 +201,9 @@ public class Destructible : MonoBehaviour, IDestructible
     public HitData.DamageModifiers m_damages;
     public float m_minDamageTreshold;
     public int m_minToolTier;
-    public float m_hitNoise;
-    public float m_destroyNoise;
-    public float m_ttl;
     public GameObject m_spawnWhenDestroyed;
     public EffectList m_destroyedEffect = new EffectList();
     public EffectList m_hitEffect = new EffectList();
-    public bool m_autoCreateFragments;
     private ZNetView m_nview;
     private bool m_destroyed;
 
@@ -291,7 +277,6 @@ public class MineRock5 : MonoBehaviour, IDestructible
     }
 
     public DestructibleType GetDestructibleType() => DestructibleType.Default;
-    public string GetHoverName() => m_name;
 
     public void Damage(HitData hit)
     {
@@ -328,7 +313,6 @@ public class MineRock5 : MonoBehaviour, IDestructible
 
 public class MineRock : MonoBehaviour, IDestructible
 {
-    public string m_name = "";
     public float m_health = 2f;
     public DropTable m_dropItems = new DropTable();
     private ZNetView m_nview;
@@ -362,17 +346,12 @@ public class Heightmap : MonoBehaviour
     public static Biome StandInBiome = Biome.Meadows;
 
     public static Biome FindBiome(Vector3 point) => WorldGenerator.instance != null ? WorldGenerator.instance.GetBiome(point) : StandInBiome;
-    public static Heightmap FindHeightmap(Vector3 point) => null;
-    public static bool AtMaxLevelDepth(Vector3 worldPos) => false;
 }
 
 public class WorldGenerator
 {
     public static WorldGenerator instance;
-    public static WorldGenerator Instance => instance;
     public Heightmap.Biome GetBiome(Vector3 point) => Heightmap.StandInBiome;
-    public Heightmap.Biome GetBiome(float wx, float wy) => Heightmap.StandInBiome;
-    public float GetHeight(float wx, float wy) => ZoneSystem.StandInGroundHeight;
 }
 
 public class ZoneSystem : MonoBehaviour
@@ -388,33 +367,19 @@ public class ZoneSystem : MonoBehaviour
         public bool m_forcePlacement;
         public float m_scaleMin = 1f;
         public float m_scaleMax = 1f;
-        public float m_randTilt;
-        public float m_chanceToUseGroundTint;
         public bool m_blockCheck = true;
-        public bool m_snapToStaticSolid;
         public Heightmap.Biome m_biome;
         public Heightmap.BiomeArea m_biomeArea = Heightmap.BiomeArea.Everything;
         public float m_minAltitude = -1000f;
         public float m_maxAltitude = 1000f;
-        public float m_minOceanDepth;
-        public float m_maxOceanDepth;
-        public float m_minVegetation;
-        public float m_maxVegetation;
         public float m_minTilt;
         public float m_maxTilt = 90f;
         public float m_terrainDeltaRadius;
         public float m_maxTerrainDelta = 2f;
-        public float m_minTerrainDelta;
-        public bool m_snapToWater;
         public float m_groundOffset;
         public int m_groupSizeMin = 1;
         public int m_groupSizeMax = 1;
         public float m_groupRadius;
-        public bool m_inForest;
-        public float m_forestTresholdMin;
-        public float m_forestTresholdMax = 1f;
-        public bool m_foldout;
-        public ZoneVegetation Clone() => (ZoneVegetation)MemberwiseClone();
     }
 
     public static ZoneSystem instance;
@@ -484,16 +449,11 @@ public class ZoneSystem : MonoBehaviour
 
     public static Vector2i GetZone(Vector3 point) => new Vector2i(Mathf.FloorToInt((point.x + 32f) / 64f), Mathf.FloorToInt((point.z + 32f) / 64f));
     public static Vector3 GetZonePos(Vector2i id) => new Vector3(id.x * 64f, 0f, id.y * 64f);
-    public bool IsZoneLoaded(Vector3 point) => true;
-    public bool IsZoneLoaded(Vector2i zoneID) => true;
-    public bool IsZoneGenerated(Vector2i zoneID) => m_generatedZones.Contains(zoneID);
     public IEnumerable<Vector2i> GeneratedZones() => m_generatedZones;
     public void SetGenerated(Vector2i zoneID) => m_generatedZones.Add(zoneID);
 
     public float GetGroundHeight(Vector3 p) => StandInGroundHeight;
-    public bool GetGroundHeight(Vector3 p, out float height) { height = StandInGroundHeight; return true; }
 
-    public float GetSolidHeight(Vector3 p) { GetSolidHeight(p, out float h); return h; }
     public bool GetSolidHeight(Vector3 p, out float height, int heightMargin = 1000)
     {
         height = StandInGroundHeight;
@@ -503,7 +463,6 @@ public class ZoneSystem : MonoBehaviour
             height = hit.point.y;
         return true;
     }
-    public bool GetSolidHeight(Vector3 p, float maxUp, out float height, Transform ignore) => GetSolidHeight(p, out height, (int)maxUp);
 }
 
 public class EnvMan : MonoBehaviour
@@ -517,8 +476,6 @@ public class EnvMan : MonoBehaviour
 
     private double Seconds() => ZNet.instance != null ? ZNet.instance.GetTimeSeconds() : Time.time;
     public float GetDayFraction() => m_debugTimeOfDay ? m_debugTime : (float)(Seconds() % m_dayLengthSec / m_dayLengthSec);
-    public int GetDay() => (int)(Seconds() / m_dayLengthSec);
-    public int GetCurrentDay() => GetDay();
 
     /// <summary>Stand-in: moves the clock forward to the given time of day (0..1, 0.5 = noon).</summary>
     public void SetDayFraction(float fraction)
@@ -531,18 +488,10 @@ public class EnvMan : MonoBehaviour
     }
 
     public static bool IsDay() { if (instance == null) return true; float f = instance.GetDayFraction(); return f >= 0.25f && f <= 0.75f; }
-    public static bool IsNight() => !IsDay();
-    public static bool IsDaylight() => IsDay();
-    public static bool IsAfternoon() { if (instance == null) return false; float f = instance.GetDayFraction(); return f > 0.5f && f <= 0.75f; }
-    public bool IsWet() => false;
-    public bool IsCold() => false;
-    public bool IsFreezing() => false;
 }
 
 public class DungeonGenerator : MonoBehaviour
 {
-    public string m_name = "";
-    public float m_zoneSize = 64f;
 }
 
 public class Mister : MonoBehaviour
