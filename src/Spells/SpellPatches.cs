@@ -53,10 +53,6 @@ internal static class SpellPatches
     [HarmonyPatch(typeof(Attack), "OnAttackTrigger")]
     private static class WeaponCast
     {
-        private static readonly AccessTools.FieldRef<Attack, Humanoid> AttackCharacter =
-            AccessTools.FieldRefAccess<Attack, Humanoid>("m_character");
-        private static readonly AccessTools.FieldRef<Attack, ItemDrop.ItemData> AttackWeapon =
-            AccessTools.FieldRefAccess<Attack, ItemDrop.ItemData>("m_weapon");
         private static readonly AccessTools.FieldRef<Humanoid, bool> IsSecondary =
             AccessTools.FieldRefAccess<Humanoid, bool>("m_currentAttackIsSecondary");
         // WeaponTipPatches moves this point to the wand tip and aims from there.
@@ -82,8 +78,8 @@ internal static class SpellPatches
             try
             {
                 if (__instance.m_attackType != Attack.AttackType.None) return;
-                Humanoid caster = AttackCharacter(__instance);
-                ItemDrop.ItemData weapon = AttackWeapon(__instance);
+                Humanoid caster = WeaponTipPatches.AttackCharacter(__instance);
+                ItemDrop.ItemData weapon = WeaponTipPatches.AttackWeapon(__instance);
                 if (caster == null || weapon == null) return;
                 Spell spell = SpellBook.ForWeapon(weapon, IsSecondary(caster));
                 if (spell == null) return;

@@ -110,9 +110,9 @@ internal static class WeaponTipPatches
         catch (System.Exception ex) { Log.WarnOnce("hook:tip", "weapon tip: " + ex.Message); }
     }
 
-    private static readonly AccessTools.FieldRef<Attack, Humanoid> AttackCharacter =
+    internal static readonly AccessTools.FieldRef<Attack, Humanoid> AttackCharacter =
         AccessTools.FieldRefAccess<Attack, Humanoid>("m_character");
-    private static readonly AccessTools.FieldRef<Attack, ItemDrop.ItemData> AttackWeapon =
+    internal static readonly AccessTools.FieldRef<Attack, ItemDrop.ItemData> AttackWeapon =
         AccessTools.FieldRefAccess<Attack, ItemDrop.ItemData>("m_weapon");
     private static readonly AccessTools.FieldRef<Attack, BaseAI> AttackAI =
         AccessTools.FieldRefAccess<Attack, BaseAI>("m_baseAI");
