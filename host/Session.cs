@@ -37,7 +37,9 @@ public sealed class Session
         Chainloader.LoadPlugins(plugins);
         StandInGame.Boot(root);
         s.Frames(1);
+        // As in the game: the mods register on the vanilla prefabs (the main menu), then the world loads.
         PrefabManager.InvokeOnVanillaPrefabsAvailable();
+        StandInGame.LoadWorld();
         StandInGame.SpawnLocalPlayer();
         s.Frames(5);
         Commands.Register(s);

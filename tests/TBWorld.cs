@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using UnityEngine;
 using Xunit;
@@ -311,6 +313,43 @@ public class TBWorld
         Assert.Same(amber, ObjectDB.instance.GetItemPrefab("MagicBurialAmber".GetStableHashCode()));
         Assert.Same(ZNetScene.instance.GetPrefab("Amber"), ZNetScene.instance.GetPrefab("MagicBurialAmber".GetStableHashCode()));
         Assert.Null(ObjectDB.instance.GetItemPrefab("MagicNoSuchWand"));
+    }
+
+    /// <summary>
+    /// A world saved with a formation, a crystal and a wand under its old name, started again by the host in a new process
+    /// under the POV profile: the mod's prefabs are there before the saved objects are made, and the ObjectDB tags the mod's
+    /// armour in its Awake.
+    /// </summary>
+    [Fact]
+    public void W13_SavedModObjects_ComeBackAfterARestart()
+    {
+        Game.Fresh();
+        Game.Run("spawn MagicDawnquartzFormation 1 3", "spawn MagicDawnquartz 1 2");
+        ZDOMan.instance.CreateNewZDO(new Vector3(1f, 0f, 2f), "MagicThistlethornWand".GetStableHashCode()).Persistent = true;
+        Game.S.Frames(1);
+        StandInGame.Save();
+        string root = Path.Combine(Path.GetTempPath(), "telnenia-restart-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(Path.Combine(root, "BepInEx", "config"));
+        Directory.CreateDirectory(Path.Combine(root, "worlds"));
+        File.Copy(Path.Combine(Game.Root, "worlds", "world.zdos"), Path.Combine(root, "worlds", "world.zdos"));
+        File.WriteAllText(Path.Combine(root, "BepInEx", "config", "PeltaLix.Eitrbound.cfg"), "[Balance]\nProfile = POV\n");
+        File.WriteAllText(Path.Combine(root, "script.txt"), "near 4\ngive MagicHerdwardHood\nstatus\nquit\n");
+        foreach (var z in UnityEngine.Object.FindObjectsOfType<ZNetView>().Where(z => z.name.StartsWith("Magic")))
+            ZNetScene.instance.Destroy(z.gameObject);
+
+        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, UseShellExecute = false };
+        foreach (string a in new[] { Path.Combine(AppContext.BaseDirectory, "Host.dll"), root, Path.Combine(root, "script.txt") })
+            start.ArgumentList.Add(a);
+        using var host = Process.Start(start);
+        string output = host.StandardOutput.ReadToEnd();
+        Assert.True(host.WaitForExit(120000));
+        Directory.Delete(root, true);
+
+        Assert.DoesNotContain("no prefab", output);
+        Assert.Contains("MagicDawnquartzFormation at 3 m", output);
+        Assert.Contains("MagicDawnquartz at 2 m", output);
+        Assert.Contains("MagicDawnfeatherWand at", output);
+        Assert.Contains("MagicHerdwardHood x1 q1 pov.defence.base=RuneShield", output);
     }
 
     private static ZPackage Saved(params (string name, int stack)[] items)

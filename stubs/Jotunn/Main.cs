@@ -1,6 +1,7 @@
 // Stand-in for Jotunn (Jotunn.Main, Jotunn.Logger): the Jotunn plug-in, which hands the managers' content to each new game object it sees.
 using BepInEx;
 using BepInEx.Logging;
+using HarmonyLib;
 using Jotunn.Managers;
 
 namespace Jotunn
@@ -11,6 +12,10 @@ namespace Jotunn
         public const string ModGuid = "com.jotunn.jotunn";
         public const string ModName = "Jotunn";
         public const string Version = "2.24.3";
+
+        /// <summary>As Jotunn does: each new ObjectDB gets the mods' items in its Awake, ahead of lower-priority postfixes.</summary>
+        private void Awake() => new Harmony(ModGuid).Patch(AccessTools.Method(typeof(ObjectDB), "Awake"),
+            postfix: new HarmonyMethod(typeof(Main), nameof(SyncAll)) { priority = Priority.High });
 
         private void Update() => SyncAll();
 

@@ -426,7 +426,7 @@ public static class Content
     }
 }
 
-/// <summary>Boots the stand-in game: singletons, content, terrain, the saved world and the local player.</summary>
+/// <summary>Boots the stand-in game: singletons, content and terrain (the main menu), then the saved world and the local player.</summary>
 public static class StandInGame
 {
     public static string Root;
@@ -467,12 +467,17 @@ public static class StandInGame
         Make<StoreGui>("_StoreGui");
         Make<TextInput>("_TextInput");
         Make<GameCamera>("_GameCamera");
-        if (File.Exists(WorldFile)) LoadWorld();
-        else ZNet.instance.SetNetTime(EnvMan.instance.m_dayLengthSec * 0.5);
     }
 
-    private static void LoadWorld()
+    /// <summary>
+    /// The world scene, after the mods registered on the vanilla prefabs: a new ObjectDB wakes (Jotunn adds the mods'
+    /// items in its Awake), then the saved world's objects load.
+    /// </summary>
+    public static void LoadWorld()
     {
+        UnityEngine.Object.DestroyImmediate(ObjectDB.instance.gameObject);
+        Make<ObjectDB>("_ObjectDB", db => { db.m_items.AddRange(Content.Items); db.m_StatusEffects.AddRange(Content.Effects); });
+        if (!File.Exists(WorldFile)) { ZNet.instance.SetNetTime(EnvMan.instance.m_dayLengthSec * 0.5); return; }
         var pkg = new ZPackage(File.ReadAllBytes(WorldFile));
         pkg.ReadInt();
         ZNet.instance.SetNetTime(pkg.ReadDouble());
