@@ -30,6 +30,8 @@ internal static class Commands
         Add("use", "use <item>: eat it, or use a page", a => { var it = Find(a[1]); if (it != null) P.UseItem(P.GetInventory(), it, true); });
         Add("key", "key <KeyCode> down|up", a => Input.SetKey(Key(a[1]), a.Length < 3 || a[2] == "down"));
         Add("tap", "tap <KeyCode>: press and release", a => { var k = Key(a[1]); Input.SetKey(k, true); s.Frames(1); Input.SetKey(k, false); s.Frames(1); });
+        Add("build", "build <piece>: place a piece of the equipped tool's table in front of the player", a => Build(a[1]));
+        Add("remove", "remove: the nearest piece of the tool's table in front of the player, refunded", a => Session.Print(P.RemovePiece() ? "removed" : "remove: no piece in front"));
         Add("look", "look <yaw> <pitch>: turn the view", a => Look(F(a, 1, 0f), F(a, 2, 0f)));
         Add("biome", "biome <name>: the biome under the player", a => StandInGame.SetBiome((Heightmap.Biome)Enum.Parse(typeof(Heightmap.Biome), a[1], true)));
         Add("tod", "tod <0..1>: the time of day", a => StandInGame.SetTimeOfDay(F(a, 1, 0.5f)));
@@ -115,6 +117,13 @@ internal static class Commands
         Session.Print("crafted " + r.m_amount + " " + name);
     }
 
+    private static void Build(string name)
+    {
+        Piece piece = P.GetBuildPieces()?.m_pieces.FirstOrDefault(g => g != null && g.name == name)?.GetComponent<Piece>();
+        if (piece == null) { Session.Print("build: no piece " + name + " in the equipped tool's table"); return; }
+        Session.Print(P.PlacePiece(piece) ? "placed " + name : "build: " + name + " refused");
+    }
+
     private static void Look(float yaw, float pitch)
     {
         Vector3 e = P.GetLookDir();
@@ -156,8 +165,9 @@ internal static class Commands
     {
         var sb = new StringBuilder();
         foreach (var c in Character.GetAllCharacters().Where(c => c != P && Vector3.Distance(c.transform.position, P.transform.position) <= radius))
-            sb.AppendLine(string.Format(Inv, "{0} at {1:0.#} m: health {2:0.#}/{3:0.#}{4} effects: {5}", Name(c.gameObject),
-                Vector3.Distance(c.transform.position, P.transform.position), c.GetHealth(), c.GetMaxHealth(), c.IsDead() ? " (dead)" : "", Effects(c)));
+            sb.AppendLine(string.Format(Inv, "{0} at {1:0.#} m: health {2:0.#}/{3:0.#}{4}{5} effects: {6}", Name(c.gameObject),
+                Vector3.Distance(c.transform.position, P.transform.position), c.GetHealth(), c.GetMaxHealth(), c.IsDead() ? " (dead)" : "",
+                c.GetBaseAI()?.GetTargetCreature() is Character t ? " (targets " + Name(t.gameObject) + ")" : "", Effects(c)));
         foreach (var z in UnityEngine.Object.FindObjectsOfType<ZNetView>().Where(z => z.GetComponent<Character>() == null
                      && Vector3.Distance(z.transform.position, P.transform.position) <= radius))
             sb.AppendLine(string.Format(Inv, "{0} at {1:0.#} m", Name(z.gameObject), Vector3.Distance(z.transform.position, P.transform.position)));

@@ -391,6 +391,9 @@ public class TAStartTests
     public void C3_NetCheckCountsNetworkedSpellObjects()
     {
         Game.Fresh();
+        foreach (var z in UnityEngine.Object.FindObjectsOfType<ZNetView>().Where(z => z.name.StartsWith("Magic")))
+            ZNetScene.instance.Destroy(z.gameObject);
+        Game.S.Frames(1);
         int m = Game.Mark();
         new TelneNia.Fx.NetCheckCommand().Run(new string[0]);
         string o = Game.Printed(m);

@@ -87,6 +87,8 @@ public class TCSpells
     public void P2_HartsBound_LeapsAndLandsAShockwave()
     {
         var (p, w, troll, power) = Setup("MagicStagcrownStaff", "Troll", 25f);
+        // The troll does not strike back at the landing player, so the health below shows the fall alone.
+        troll.GetBaseAI().enabled = false;
         Assert.Equal(Cost(w), Cast(p), 2);
         Game.Wait(0.4f);
         Assert.True(Has(p, "SE_MagicHartsLeap"));

@@ -383,7 +383,7 @@ namespace UnityEngine
 
         private static readonly string[] Lit = { "_Color", "_MainTex", "_Cutoff", "_Glossiness", "_GlossMapScale", "_SmoothnessTextureChannel", "_Metallic", "_MetallicGlossMap", "_SpecularHighlights", "_GlossyReflections", "_BumpScale", "_BumpMap", "_Parallax", "_ParallaxMap", "_OcclusionStrength", "_OcclusionMap", "_EmissionColor", "_EmissionMap", "_DetailMask", "_DetailAlbedoMap", "_DetailNormalMapScale", "_DetailNormalMap", "_UVSec", "_Mode", "_SrcBlend", "_DstBlend", "_ZWrite", "_Cull" };
         private static readonly string[] Particle = { "_MainTex", "_Color", "_TintColor", "_Cutoff", "_BumpScale", "_BumpMap", "_EmissionColor", "_EmissionMap", "_DistortionStrength", "_DistortionBlend", "_SoftParticlesNearFadeDistance", "_SoftParticlesFarFadeDistance", "_CameraNearFadeDistance", "_CameraFarFadeDistance", "_Mode", "_ColorMode", "_FlipbookMode", "_LightingEnabled", "_DistortionEnabled", "_EmissionEnabled", "_BlendOp", "_SrcBlend", "_DstBlend", "_ZWrite", "_Cull", "_SoftParticlesEnabled", "_CameraFadingEnabled", "_SoftParticleFadeParams", "_CameraFadeParams", "_ColorAddSubDiff", "_InvFade" };
-        private static readonly string[] Valheim = { "_Color", "_MainTex", "_Cutoff", "_BumpMap", "_BumpScale", "_MetallicGlossMap", "_Metallic", "_MetalColor", "_MetalGloss", "_Glossiness", "_EmissionColor", "_EmissionMap", "_AddRain", "_AddSnow", "_Cull", "_SrcBlend", "_DstBlend", "_ZWrite", "_Mode" };
+        private static readonly string[] CustomLitProps = { "_Color", "_MainTex", "_Cutoff", "_BumpMap", "_BumpScale", "_MetallicGlossMap", "_Metallic", "_MetalColor", "_MetalGloss", "_Glossiness", "_EmissionColor", "_EmissionMap", "_AddRain", "_AddSnow", "_Cull", "_SrcBlend", "_DstBlend", "_ZWrite", "_Mode" };
         private static readonly string[] PlayerProps = { "_Color", "_MainTex", "_Cutoff", "_BumpMap", "_SkinBumpMap", "_SkinColor", "_MetallicGlossMap", "_Metallic", "_Glossiness", "_ChestTex", "_ChestBumpMap", "_ChestMetal", "_LegsTex", "_LegsBumpMap", "_LegsMetal", "_EmissionColor", "_Cull" };
 
         private static readonly (string name, string[] props)[] Known =
@@ -395,8 +395,8 @@ namespace UnityEngine
             ("Particles/Standard Unlit", Particle), ("Particles/Standard Surface", Particle.Concat(new[] { "_Glossiness", "_Metallic", "_MetallicGlossMap" }).ToArray()),
             ("Unlit/Color", new[] { "_Color" }), ("Unlit/Texture", new[] { "_MainTex" }), ("Unlit/Transparent", new[] { "_MainTex" }),
             ("Sprites/Default", new[] { "_MainTex", "_Color" }), ("UI/Default", new[] { "_MainTex", "_Color" }), ("Hidden/InternalErrorShader", new string[0]),
-            ("Custom/Player", PlayerProps), ("Custom/Creature", Valheim), ("Custom/Piece", Valheim), ("Custom/StaticRock", Valheim), ("Custom/Vegetation", Valheim),
-            ("Custom/Lit", Valheim), ("Custom/LitParticles", Particle), ("Custom/Blob", new[] { "_Color", "_MainTex" }), ("Custom/Distortion", new[] { "_MainTex" }),
+            ("Custom/Player", PlayerProps), ("Custom/Creature", CustomLitProps), ("Custom/Piece", CustomLitProps), ("Custom/StaticRock", CustomLitProps), ("Custom/Vegetation", CustomLitProps),
+            ("Custom/Lit", CustomLitProps), ("Custom/LitParticles", Particle), ("Custom/Blob", new[] { "_Color", "_MainTex" }), ("Custom/Distortion", new[] { "_MainTex" }),
             ("Lux Lit Particles/ Bumped", Particle), ("Lux Lit Particles/ Tess Bumped", Particle), ("Custom/Water", new[] { "_Color", "_MainTex" }),
         };
 

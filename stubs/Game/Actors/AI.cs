@@ -118,12 +118,26 @@ public class MonsterAI : BaseAI
 {
     private Character m_targetCreature;
     private StaticTarget m_targetStatic;
+    private float m_timeSinceAttacking = 99999f;
 
     protected override void UpdateAI(float dt)
     {
+        m_timeSinceAttacking += dt;
         if (m_targetCreature != null && (m_targetCreature.IsDead() || !CanSenseTarget(m_targetCreature))) m_targetCreature = null;
         if (m_targetCreature == null) m_targetCreature = FindEnemy();
-        if (m_targetCreature != null) SetAlerted(true);
+        if (m_targetCreature != null) { SetAlerted(true); UpdateAttack(m_targetCreature); }
+    }
+
+    /// <summary>Creatures do not walk here: a target within the weapon's reach is faced and struck, once per attack interval.</summary>
+    private void UpdateAttack(Character target)
+    {
+        ItemDrop.ItemData weapon = m_character is Humanoid h ? h.GetCurrentWeapon() : null;
+        if (weapon == null || m_timeSinceAttacking < weapon.m_shared.m_aiAttackInterval) return;
+        Vector3 to = target.transform.position - transform.position;
+        Vector3 flat = new Vector3(to.x, 0f, to.z);
+        if (flat.magnitude > weapon.m_shared.m_attack.m_attackRange + target.GetRadius()) return;
+        if (flat.sqrMagnitude > 0.0001f) transform.rotation = Quaternion.LookRotation(flat);
+        if (((Humanoid)m_character).StartAttack(target, false)) m_timeSinceAttacking = 0f;
     }
 
     public override void OnDamaged(float damage, Character attacker)

@@ -141,6 +141,7 @@ public class Attack
             hit.m_skill = s.m_skillType;
             hit.m_pushForce = s.m_attackForce * m_forceMultiplier;
             hit.m_itemLevel = (short)m_weapon.m_quality;
+            hit.m_toolTier = (short)s.m_toolTier;
         }
         hit.m_damage.Modify(m_damageMultiplier);
         hit.m_damage.Modify(m_character.GetRandomSkillFactor(hit.m_skill));
@@ -152,26 +153,37 @@ public class Attack
         return hit;
     }
 
+    /// <summary>Hits every foe, and every rock, tree or other destructible, within reach and the swing's angle.</summary>
     private void DoMeleeAttack()
     {
         Transform t = m_character.transform;
         Vector3 origin = t.position + Vector3.up * m_attackHeight;
         float half = m_attackType == AttackType.Area ? 180f : m_attackType == AttackType.Vertical ? 30f : m_attackAngle * 0.5f;
         bool hitAny = false;
+        bool Swing(Action<HitData> damage, Vector3 point, float radius, float height)
+        {
+            Vector3 to = point - origin;
+            Vector3 flat = new Vector3(to.x, 0f, to.z);
+            if (flat.magnitude > m_attackRange + radius || Mathf.Abs(to.y) > height) return false;
+            if (flat.sqrMagnitude > 0.0001f && Vector3.Angle(t.forward, flat) > half) return false;
+            HitData hit = MakeHitData();
+            hit.m_point = point;
+            hit.m_dir = flat.sqrMagnitude > 0.0001f ? flat.normalized : t.forward;
+            m_hitEffect.Create(hit.m_point, Quaternion.identity);
+            damage(hit);
+            return true;
+        }
         foreach (Character c in Character.GetAllCharacters().ToArray())
         {
             if (c == m_character || c.IsDead()) continue;
             if (!m_character.IsPlayer() && !BaseAI.IsEnemy(m_character, c)) continue;
-            Vector3 to = c.GetCenterPoint() - origin;
-            Vector3 flat = new Vector3(to.x, 0f, to.z);
-            if (flat.magnitude > m_attackRange + c.GetRadius() || Mathf.Abs(to.y) > c.GetHeight()) continue;
-            if (flat.sqrMagnitude > 0.0001f && Vector3.Angle(t.forward, flat) > half) continue;
-            HitData hit = MakeHitData();
-            hit.m_point = c.GetCenterPoint();
-            hit.m_dir = flat.sqrMagnitude > 0.0001f ? flat.normalized : t.forward;
-            m_hitEffect.Create(hit.m_point, Quaternion.identity);
-            c.Damage(hit);
-            hitAny = true;
+            hitAny |= Swing(c.Damage, c.GetCenterPoint(), c.GetRadius(), c.GetHeight());
+        }
+        foreach (MonoBehaviour b in UnityEngine.Object.FindObjectsOfType<MonoBehaviour>())
+        {
+            if (!(b is IDestructible d)) continue;
+            Collider col = b.GetComponentInChildren<Collider>();
+            hitAny |= Swing(d.Damage, b.transform.position, col != null ? col.bounds.extents.x : 0.5f, 2f);
         }
         if (hitAny && m_weapon != null) m_character.RaiseSkill(m_weapon.m_shared.m_skillType, m_raiseSkillAmount);
     }

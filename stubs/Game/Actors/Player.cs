@@ -1,6 +1,7 @@
 // Stand-in for the game's Player: the local player, stamina and eitr, foods, skills, look and the attack buttons.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -27,6 +28,8 @@ public class Player : Humanoid
     public float m_eitrRegen = 2f;
     public float m_eitrRegenDelay = 1f;
     public int m_maxFoods = 3;
+    public float m_maxInteractDistance = 3f;
+    public float m_maxPlaceDistance = 5f;
     public bool m_dodgeInvincible;
     public Dictionary<string, string> m_customData = new Dictionary<string, string>();
 
@@ -69,7 +72,12 @@ public class Player : Humanoid
         col.center = new Vector3(0f, 0.925f, 0f);
         GameObject visual = new GameObject("Visual");
         visual.transform.SetParent(go.transform, false);
-        visual.AddComponent<Animator>();
+        // The game's player controller: a clip for each attack animation the content's weapons name.
+        var controller = new RuntimeAnimatorController { name = "PlayerController" };
+        controller.SetClips(Content.Items.Select(i => i.GetComponent<ItemDrop>().m_itemData.m_shared)
+            .SelectMany(sh => new[] { sh.m_attack?.m_attackAnimation, sh.m_secondaryAttack?.m_attackAnimation })
+            .Where(a => !string.IsNullOrEmpty(a)).Distinct().Select(a => new AnimationClip { name = a }).ToArray());
+        visual.AddComponent<Animator>().runtimeAnimatorController = controller;
         Transform hips = Bone("Hips", visual.transform, 1f), spine = Bone("Spine", hips, 0.3f), neck = Bone("Neck", spine, 0.3f);
         Transform head = Bone("Head", neck, 0.1f);
         Bone("Helmet_attach", head, 0.1f);
@@ -153,9 +161,62 @@ public class Player : Humanoid
         bool secondary = ZInput.GetButton("SecondaryAttack");
         m_attackHold = attack;
         m_secondaryAttackHold = secondary;
+        if (ZInput.GetButtonDown("Use")) (InFront<MonoBehaviour>(m_maxInteractDistance, b => b is Interactable) as Interactable)?.Interact(this, false, false);
         if (InAttack()) return;
         if (attack) StartAttack(null, false);
         else if (secondary) StartAttack(null, true);
+    }
+
+    /// <summary>
+    /// The nearest component of the kind within reach in front of the player. The game finds what the player points at
+    /// with a ray from the eyes; the stand-in's shapes are plain boxes, so it looks by place and direction.
+    /// </summary>
+    private T InFront<T>(float reach, Func<T, bool> match) where T : Component
+    {
+        T best = null;
+        foreach (T c in FindObjectsOfType<T>())
+        {
+            Vector3 to = c.transform.position - transform.position;
+            to.y = 0f;
+            if (to.magnitude > reach || (to.sqrMagnitude > 0.0001f && Vector3.Angle(transform.forward, to) > 60f) || !match(c)) continue;
+            best = c;
+            reach = to.magnitude;
+        }
+        return best;
+    }
+
+    /// <summary>The piece table of the equipped tool (hammer, cultivator, hoe), or null.</summary>
+    public PieceTable GetBuildPieces() => EquippedItems().Select(i => i.m_shared.m_buildPieces).FirstOrDefault(t => t != null);
+
+    /// <summary>Places the piece on the ground in front of the player when its biome and ground rules allow, paying its resources.</summary>
+    public bool PlacePiece(Piece piece)
+    {
+        Vector3 pos = transform.position + transform.forward * 2f;
+        pos.y = ZoneSystem.instance.GetGroundHeight(pos);
+        string refused = piece.m_onlyInBiome != Heightmap.Biome.None && (Heightmap.FindBiome(pos) & piece.m_onlyInBiome) == 0 ? "$msg_wrongbiome"
+            : piece.m_groundOnly && Physics.Raycast(pos + Vector3.up * 10f, Vector3.down, 10f, LayerMask.GetMask("piece", "static_solid")) ? "$msg_notonground"
+            : piece.m_resources.Any(r => m_inventory.CountItems(r.m_resItem.m_itemData.m_shared.m_name) < r.m_amount) ? "$msg_missingrequirement" : null;
+        if (refused != null)
+        {
+            Message(MessageHud.MessageType.Center, refused);
+            return false;
+        }
+        foreach (Piece.Requirement r in piece.m_resources) m_inventory.RemoveItem(r.m_resItem.m_itemData.m_shared.m_name, r.m_amount);
+        Instantiate(piece.gameObject, pos, transform.rotation);
+        piece.m_placeEffect.Create(pos, transform.rotation);
+        return true;
+    }
+
+    /// <summary>Removes the nearest piece of the tool's table in front of the player and gives back the resources it recovers.</summary>
+    public bool RemovePiece()
+    {
+        PieceTable table = GetBuildPieces();
+        Piece piece = table == null ? null : InFront<Piece>(m_maxPlaceDistance,
+            p => p.m_canBeRemoved && table.m_pieces.Any(x => x != null && x.name == Utils.GetPrefabName(p.gameObject)));
+        if (piece == null) return false;
+        foreach (Piece.Requirement r in piece.m_resources) if (r.m_recover) m_inventory.AddItem(r.m_resItem.gameObject, r.m_amount);
+        ZNetScene.instance.Destroy(piece.gameObject);
+        return true;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -99,6 +99,8 @@ public class VisEquipment : MonoBehaviour
         Transform attach = prefab.transform.Find("attach");
         if (attach == null) return null;
         GameObject go = Instantiate(attach.gameObject, joint, false);
+        // As the game does: a worn item keeps no colliders, so it blocks no sight or ray.
+        foreach (Collider c in go.GetComponentsInChildren<Collider>(true)) Destroy(c);
         go.SetActive(true);
         go.transform.localPosition = attach.localPosition;
         go.transform.localRotation = attach.localRotation;

@@ -85,40 +85,40 @@ public static class Content
         "sfx_ghost_alerted", "sfx_hit", "sfx_jump", "sfx_pickup", "sfx_rock_destroyed", "sfx_staff_elder_root_swing", "sfx_tar_hit",
         "sfx_trollfire_attack_slam_impact", "sfx_weapons_nature_root", "sfx_wolf_alerted", "sfx_wolf_haldor_howl", "sfx_build_cultivator",
     };
-    // name, health, faction, boss, undead, drops ("Item:min:max")
-    static readonly (string, float, Character.Faction, bool, bool, string)[] Creatures_ =
+    // name, health, faction, boss, undead, drops ("Item:min:max"), a monster's attack ("damagetype:amount"; animals have none)
+    static readonly (string, float, Character.Faction, bool, bool, string, string)[] Creatures_ =
     {
-        ("Boar", 20, Character.Faction.AnimalsVeg, false, false, "RawMeat:1:2 LeatherScraps:1:2 TrophyBoar:0:1"),
-        ("Deer", 10, Character.Faction.AnimalsVeg, false, false, "DeerHide:1:2 TrophyDeer:0:1"),
-        ("Neck", 5, Character.Faction.AnimalsVeg, false, false, ""),
-        ("Greyling", 20, Character.Faction.ForestMonsters, false, false, "Resin:1:1"),
-        ("Greydwarf", 40, Character.Faction.ForestMonsters, false, false, "Wood:1:2 GreydwarfEye:1:1 TrophyGreydwarf:0:1"),
-        ("Troll", 600, Character.Faction.ForestMonsters, false, false, "TrollHide:5:5 Coins:20:50 TrophyTroll:0:1"),
-        ("Skeleton", 40, Character.Faction.Undead, false, true, "BoneFragments:1:2 TrophySkeleton:0:1"),
-        ("Draugr", 100, Character.Faction.Undead, false, true, "Entrails:1:2"),
-        ("Blob", 50, Character.Faction.Undead, false, false, "Ooze:1:2"),
-        ("Leech", 60, Character.Faction.Undead, false, false, "Bloodbag:1:1"),
-        ("Wraith", 100, Character.Faction.Undead, false, true, "Chain:1:1"),
-        ("Wolf", 80, Character.Faction.MountainMonsters, false, false, "WolfPelt:1:2 WolfFang:1:1 WolfMeat:1:1 TrophyWolf:0:1"),
-        ("Fenring", 200, Character.Faction.MountainMonsters, false, false, "WolfClaw:1:2"),
-        ("Ulv", 120, Character.Faction.MountainMonsters, false, false, "WolfPelt:1:1"),
-        ("Hatchling", 100, Character.Faction.MountainMonsters, false, false, "FreezeGland:1:3"),
-        ("StoneGolem", 800, Character.Faction.MountainMonsters, false, false, "Crystal:3:6 Stone:5:10"),
-        ("Goblin", 150, Character.Faction.PlainsMonsters, false, false, "Coins:5:10"),
-        ("GoblinShaman", 100, Character.Faction.PlainsMonsters, false, false, "GoblinTotem:0:1 TrophyGoblinShaman:0:1"),
-        ("GoblinBrute", 800, Character.Faction.PlainsMonsters, false, false, "Coins:20:30"),
-        ("Deathsquito", 10, Character.Faction.PlainsMonsters, false, false, "Needle:1:2"),
-        ("Lox", 1000, Character.Faction.PlainsMonsters, false, false, "LoxPelt:2:3"),
-        ("Seeker", 180, Character.Faction.MistlandsMonsters, false, false, "Carapace:1:2"),
-        ("SeekerBrute", 2000, Character.Faction.MistlandsMonsters, false, false, "Carapace:5:8"),
-        ("Gjall", 2500, Character.Faction.MistlandsMonsters, false, false, "Bilebag:1:1"),
-        ("Tick", 30, Character.Faction.MistlandsMonsters, false, false, ""),
-        ("Eikthyr", 500, Character.Faction.Boss, true, false, "HardAntler:3:3 TrophyEikthyr:1:1"),
-        ("gd_king", 2500, Character.Faction.Boss, true, false, "TrophyTheElder:1:1 AncientSeed:0:0"),
-        ("Bonemass", 5000, Character.Faction.Boss, true, true, "TrophyBonemass:1:1"),
-        ("Dragon", 7500, Character.Faction.Boss, true, false, "TrophyDragonQueen:1:1"),
-        ("GoblinKing", 10000, Character.Faction.Boss, true, false, "TrophyGoblinKing:1:1"),
-        ("SeekerQueen", 12500, Character.Faction.Boss, true, false, "TrophySeekerQueen:1:1 QueenDrop:1:1"),
+        ("Boar", 20, Character.Faction.AnimalsVeg, false, false, "RawMeat:1:2 LeatherScraps:1:2 TrophyBoar:0:1", ""),
+        ("Deer", 10, Character.Faction.AnimalsVeg, false, false, "DeerHide:1:2 TrophyDeer:0:1", ""),
+        ("Neck", 5, Character.Faction.AnimalsVeg, false, false, "", ""),
+        ("Greyling", 20, Character.Faction.ForestMonsters, false, false, "Resin:1:1", "slash:5"),
+        ("Greydwarf", 40, Character.Faction.ForestMonsters, false, false, "Wood:1:2 GreydwarfEye:1:1 TrophyGreydwarf:0:1", "blunt:10"),
+        ("Troll", 600, Character.Faction.ForestMonsters, false, false, "TrollHide:5:5 Coins:20:50 TrophyTroll:0:1", "blunt:70"),
+        ("Skeleton", 40, Character.Faction.Undead, false, true, "BoneFragments:1:2 TrophySkeleton:0:1", "slash:20"),
+        ("Draugr", 100, Character.Faction.Undead, false, true, "Entrails:1:2", "slash:35"),
+        ("Blob", 50, Character.Faction.Undead, false, false, "Ooze:1:2", "poison:20"),
+        ("Leech", 60, Character.Faction.Undead, false, false, "Bloodbag:1:1", "poison:25"),
+        ("Wraith", 100, Character.Faction.Undead, false, true, "Chain:1:1", "slash:40"),
+        ("Wolf", 80, Character.Faction.MountainMonsters, false, false, "WolfPelt:1:2 WolfFang:1:1 WolfMeat:1:1 TrophyWolf:0:1", "slash:30"),
+        ("Fenring", 200, Character.Faction.MountainMonsters, false, false, "WolfClaw:1:2", "slash:45"),
+        ("Ulv", 120, Character.Faction.MountainMonsters, false, false, "WolfPelt:1:1", "slash:40"),
+        ("Hatchling", 100, Character.Faction.MountainMonsters, false, false, "FreezeGland:1:3", "frost:30"),
+        ("StoneGolem", 800, Character.Faction.MountainMonsters, false, false, "Crystal:3:6 Stone:5:10", "blunt:80"),
+        ("Goblin", 150, Character.Faction.PlainsMonsters, false, false, "Coins:5:10", "slash:40"),
+        ("GoblinShaman", 100, Character.Faction.PlainsMonsters, false, false, "GoblinTotem:0:1 TrophyGoblinShaman:0:1", "fire:25"),
+        ("GoblinBrute", 800, Character.Faction.PlainsMonsters, false, false, "Coins:20:30", "blunt:90"),
+        ("Deathsquito", 10, Character.Faction.PlainsMonsters, false, false, "Needle:1:2", "pierce:10"),
+        ("Lox", 1000, Character.Faction.PlainsMonsters, false, false, "LoxPelt:2:3", "blunt:80"),
+        ("Seeker", 180, Character.Faction.MistlandsMonsters, false, false, "Carapace:1:2", "pierce:12"),
+        ("SeekerBrute", 2000, Character.Faction.MistlandsMonsters, false, false, "Carapace:5:8", "slash:100"),
+        ("Gjall", 2500, Character.Faction.MistlandsMonsters, false, false, "Bilebag:1:1", "blunt:60"),
+        ("Tick", 30, Character.Faction.MistlandsMonsters, false, false, "", "pierce:8"),
+        ("Eikthyr", 500, Character.Faction.Boss, true, false, "HardAntler:3:3 TrophyEikthyr:1:1", "lightning:20"),
+        ("gd_king", 2500, Character.Faction.Boss, true, false, "TrophyTheElder:1:1 AncientSeed:0:0", "blunt:60"),
+        ("Bonemass", 5000, Character.Faction.Boss, true, true, "TrophyBonemass:1:1", "poison:80"),
+        ("Dragon", 7500, Character.Faction.Boss, true, false, "TrophyDragonQueen:1:1", "frost:90"),
+        ("GoblinKing", 10000, Character.Faction.Boss, true, false, "TrophyGoblinKing:1:1", "fire:110"),
+        ("SeekerQueen", 12500, Character.Faction.Boss, true, false, "TrophySeekerQueen:1:1 QueenDrop:1:1", "pierce:120"),
     };
 
     public static GameObject Get(string name) => s_byName.TryGetValue(name, out var go) ? go : null;
@@ -203,11 +203,25 @@ public static class Content
         return t;
     }
 
+    /// <summary>A monster's own weapon ("&lt;creature&gt;_attack"): its damage, a swing of the default reach every two seconds.</summary>
+    private static GameObject CreatureWeapon(string creature, string spec)
+    {
+        var s = Item(creature + "_attack", IT.OneHandedWeapon, 1, 1f);
+        var f = spec.Split(':');
+        object damage = new HitData.DamageTypes();
+        typeof(HitData.DamageTypes).GetField("m_" + f[0]).SetValue(damage, float.Parse(f[1]));
+        s.m_damages = (HitData.DamageTypes)damage;
+        s.m_skillType = Skills.SkillType.None;
+        s.m_attack = Atk(Attack.AttackType.Horizontal, "attack", 0f, 0f);
+        return Get(creature + "_attack");
+    }
+
     public static void Build()
     {
         if (Holder != null) return;
         foreach (var (k, v) in new[] { ("msg_added", "Added"), ("msg_cantconsume", "You can't eat that right now"), ("msg_eitrrequired", "Not enough eitr"),
-                     ("msg_isfull", "is full"), ("msg_nomore", "No more"), ("msg_skillup", "Skill improved"), ("msg_staminarequired", "Not enough stamina"), ("msg_youdied", "You died") })
+                     ("msg_isfull", "is full"), ("msg_nomore", "No more"), ("msg_skillup", "Skill improved"), ("msg_staminarequired", "Not enough stamina"), ("msg_youdied", "You died"),
+                     ("msg_wrongbiome", "Can't be placed in this biome"), ("msg_notonground", "Must be placed on the ground"), ("msg_missingrequirement", "Missing requirements") })
             Words[k] = v;
         foreach (Skills.SkillType t in Enum.GetValues(typeof(Skills.SkillType)))
             Words["skill_" + t.ToString().ToLowerInvariant()] = Regex.Replace(t.ToString(), "(?<=[a-z])(?=[A-Z])", " ");
@@ -306,6 +320,13 @@ public static class Content
             s.m_attack = Atk(Attack.AttackType.Horizontal, "swing_axe", 6f, 0f);
             s.m_secondaryAttack = Atk(Attack.AttackType.Vertical, "axe_secondary", 12f, 0f);
         });
+        foreach (var (n, pierce, pickaxe, tier) in new[] { ("PickaxeAntler", 10f, 20f, 0), ("PickaxeIron", 20f, 35f, 2) })
+            Weapon(n, IT.TwoHandedWeapon, AS.TwoHandedClub, Skills.SkillType.Pickaxes, s =>
+            {
+                s.m_damages = new HitData.DamageTypes { m_pierce = pierce, m_pickaxe = pickaxe }; s.m_toolTier = tier;
+                s.m_attack = Atk(Attack.AttackType.Vertical, "swing_pickaxe", 6f, 0f);
+                s.m_secondaryAttack = Atk(Attack.AttackType.None, "", 0f, 0f);
+            });
         Weapon("Cultivator", IT.Tool, AS.OneHanded, Skills.SkillType.Swords, s => { s.m_buildPieces = cultTable; s.m_attack = Atk(Attack.AttackType.None, "", 0f, 0f); });
         Weapon("Hammer", IT.Tool, AS.OneHanded, Skills.SkillType.Swords, s => { s.m_buildPieces = hammerTable; s.m_attack = Atk(Attack.AttackType.None, "", 0f, 0f); });
         Weapon("Hoe", IT.Tool, AS.OneHanded, Skills.SkillType.Swords, s => { s.m_buildPieces = hoeTable; s.m_attack = Atk(Attack.AttackType.None, "", 0f, 0f); });
@@ -384,11 +405,12 @@ public static class Content
             go.AddComponent<Mister>().m_radius = 0f;
         }
 
-        foreach (var (n, hp, faction, boss, undead, drops) in Creatures_)
+        foreach (var (n, hp, faction, boss, undead, drops, attack) in Creatures_)
         {
             GameObject go = Creatures.Make(n, hp, faction, boss, undead);
             if (go == null) continue;
             Register(go, true);
+            if (attack.Length > 0) go.GetComponent<Humanoid>().m_defaultItems = new[] { CreatureWeapon(n, attack) };
             var cd = go.GetComponent<CharacterDrop>();
             if (cd != null)
                 foreach (var part in drops.Split(' ', StringSplitOptions.RemoveEmptyEntries))

@@ -157,7 +157,7 @@ public class ItemDrop : MonoBehaviour
                 sb.AppendFormat(ci, "\n$item_backstab: <color=orange>{0:0}x</color>", s.m_backstabBonus);
             }
             float armor = item.GetArmor(qualityLevel, worldLevel);
-            if (armor > 0f || s.m_itemType == ItemType.Helmet || s.m_itemType == ItemType.Chest || s.m_itemType == ItemType.Legs || s.m_itemType == ItemType.Shoulder)
+            if (s.m_itemType == ItemType.Helmet || s.m_itemType == ItemType.Chest || s.m_itemType == ItemType.Legs || s.m_itemType == ItemType.Shoulder)
                 sb.AppendFormat(ci, "\n$item_armor: <color=orange>{0:0}</color>", armor);
             if (s.m_movementModifier != 0f) sb.AppendFormat(ci, "\n$item_movement_modifier: <color=orange>{0:+0;-0}%</color>", s.m_movementModifier * 100f);
             if (s.m_eitrRegenModifier != 0f) sb.AppendFormat(ci, "\n$item_eitrregen_modifier: <color=orange>{0:+0;-0}%</color>", s.m_eitrRegenModifier * 100f);
@@ -222,6 +222,8 @@ public class ItemDrop : MonoBehaviour
             public Skills.SkillType m_skillType = Skills.SkillType.Swords;
             public HitData.DamageTypes m_damages;
             public HitData.DamageTypes m_damagesPerLevel;
+            public int m_toolTier;
+            public float m_aiAttackInterval = 2f;
             public float m_attackForce = 30f;
             public float m_backstabBonus = 4f;
             public bool m_dodgeable;

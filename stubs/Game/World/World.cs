@@ -424,8 +424,8 @@ public class ZoneSystem : MonoBehaviour
         {
             if (!veg.m_enable || veg.m_prefab == null || (veg.m_biome & biome) == 0) continue;
             float max = veg.m_max;
-            if (max < 1f) { if (R() > max) continue; max = 1f; }
-            int count = rnd.Next((int)veg.m_min, (int)(max + 1f));
+            if (max < 1f && R() > max) continue;
+            int count = max < 1f ? 1 : rnd.Next((int)veg.m_min, (int)(max + 1f));
             for (int i = 0; i < count; i++)
             {
                 var gc = new Vector3(center.x + (R() - 0.5f) * m_zoneSize, 0f, center.z + (R() - 0.5f) * m_zoneSize);
