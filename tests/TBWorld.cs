@@ -56,10 +56,10 @@ public class TBWorld
 
     private static T Spawned<T>(string prefab, float distance = 30f) where T : Component
     {
+        var before = UnityEngine.Object.FindObjectsOfType<T>();
         Game.Run($"spawn {prefab} 1 {distance}");
         Game.S.Frames(1);
-        return UnityEngine.Object.FindObjectsOfType<T>().Where(c => Utils.GetPrefabName(c.gameObject) == prefab)
-            .OrderByDescending(c => c.GetInstanceID()).First();
+        return UnityEngine.Object.FindObjectsOfType<T>().Except(before).First(c => Utils.GetPrefabName(c.gameObject) == prefab);
     }
 
     private static HitData Hit(Component at) => new HitData { m_damage = new HitData.DamageTypes { m_blunt = 500f }, m_toolTier = 4, m_point = at.transform.position };
@@ -114,11 +114,12 @@ public class TBWorld
         => With(() =>
         {
             Game.Fresh();
-            var pile = Spawned<MineRock5>("mudpile");
-            pile.Damage(Hit(pile));
+            Game.Equip("PickaxeIron");
+            var pile = Spawned<MineRock5>("mudpile", 1.5f);
+            Game.Run("tap Mouse0", "wait 0.5");
             Assert.Equal(0, Lying("MagicMireglass"));
-            for (int i = 0; i < 10 && pile != null; i++) pile.Damage(Hit(pile));
-            Game.S.Frames(1);
+            Game.Run("key Mouse0 down", "wait 10", "key Mouse0 up");
+            Assert.True(pile == null);
             Assert.InRange(Lying("MagicMireglass"), 1, 2);
             ClearLying();
 
@@ -143,11 +144,13 @@ public class TBWorld
         => With(() =>
         {
             Game.Fresh();
-            var vein = Spawned<MineRock5>("silvervein");
-            vein.Damage(Hit(vein));
-            Assert.Equal(0, Lying("MagicSkyfrostShard"));
-            for (int i = 0; i < 10 && vein != null; i++) vein.Damage(Hit(vein));
-            Game.S.Frames(1);
+            Game.Equip("PickaxeAntler");
+            var vein = Spawned<MineRock5>("silvervein", 1.5f);
+            Game.Run("tap Mouse0", "wait 1", "tap Mouse0", "wait 1");
+            Assert.Equal(0, Lying("SilverOre") + Lying("MagicSkyfrostShard"));
+            Game.Equip("PickaxeIron");
+            Game.Run("key Mouse0 down", "wait 10", "key Mouse0 up");
+            Assert.True(vein == null);
             Assert.InRange(Lying("MagicSkyfrostShard"), 1, 3);
             ClearLying();
 
@@ -181,7 +184,7 @@ public class TBWorld
         }
         var f = Spawned<Pickable>("MagicDawnquartzFormation", 2f);
         Assert.False(f.GetPicked());
-        Assert.True(f.Interact(p, false, false));
+        Game.Run("tap E", "tap E");
         Assert.Equal(4, p.GetInventory().CountItems("$item_magicdawnquartz"));
         Game.Wait(1.1f);
         Assert.True(f.GetPicked());
@@ -228,23 +231,33 @@ public class TBWorld
     }
 
     [Fact]
-    public void W9_GrownFormation_StartsEmptyAndGrowsIn180Minutes()
+    public void W9_GrownFormation_PlantedInItsBiome_StartsEmpty_GrowsIn180Minutes_RemovalRefunds()
     {
         var p = Game.Fresh();
-        var f = Spawned<Pickable>("MagicSunglassFormationGrown", 2f);
+        int Sunglass() => p.GetInventory().CountItems("$item_magicsunglass");
         try
         {
+            Game.Run("give MagicSunglass 25", "give Cultivator", "equip Cultivator", "build MagicSunglassFormationGrown");
+            Assert.Equal(25, Sunglass());
+            Game.Run("biome Plains", "build MagicSunglassFormationGrown");
+            Assert.Equal(15, Sunglass());
+            var f = UnityEngine.Object.FindObjectsOfType<Pickable>().Single(x => Utils.GetPrefabName(x.gameObject) == "MagicSunglassFormationGrown");
             Game.Wait(1.1f);
             Assert.True(f.GetPicked());
-            Assert.False(f.Interact(p, false, false));
+            Game.Run("tap E");
+            Assert.Equal(15, Sunglass());
             AdvanceMinutes(150f);
             Assert.True(f.GetPicked());
             AdvanceMinutes(30f);
             Assert.False(f.GetPicked());
-            Assert.True(f.Interact(p, false, false));
-            Assert.Equal(4, p.GetInventory().CountItems("$item_magicsunglass"));
+            Game.Run("tap E");
+            Assert.Equal(19, Sunglass());
+            Game.Run("remove");
+            Game.S.Frames(1);
+            Assert.True(f == null);
+            Assert.Equal(29, Sunglass());
         }
-        finally { ZNetScene.instance.Destroy(f.gameObject); }
+        finally { Game.Run("biome Meadows"); }
     }
 
     [Fact]

@@ -37,6 +37,59 @@ public class TCSetsControls
     }
 
     [Fact]
+    public void B1_GentleWilds_AnimalsIgnoreTheArmedWearerBeyondSixMetresUnlessHurt()
+    {
+        var p = Game.Fresh();
+        Game.Equip("Club");
+        var far = Game.Spawn("Deer", 10f);
+        Game.Wait(1f);
+        Assert.Same(p, far.GetBaseAI().GetTargetCreature());
+        Wear("MagicHerdward", "Tunic");
+        var near = Game.Spawn("Deer", 4f);
+        Game.Wait(1f);
+        Assert.Null(far.GetBaseAI().GetTargetCreature());
+        Assert.Same(p, near.GetBaseAI().GetTargetCreature());
+        var hit = new HitData();
+        hit.m_damage.m_blunt = 1f;
+        hit.SetAttacker(p);
+        far.Damage(hit);
+        Game.Wait(1f);
+        Assert.Same(p, far.GetBaseAI().GetTargetCreature());
+    }
+
+    /// <summary>A pest next to the player strikes it for six seconds, with and without the set worn.</summary>
+    [Theory]
+    [InlineData("B6", "MagicSunscorchedHood", "MagicSunscorchedRobe", "MagicSunscorchedLeggings", "Deathsquito", 0.5f)]
+    [InlineData("B7", "MagicMistseerCowl", "MagicMistseerRobe", "MagicMistseerLeggings", "Seeker", 0.7f)]
+    public void B6_B7_SetCutsThePestsHits(string job, string hood, string chest, string legs, string pest, float share)
+    {
+        float Lost(bool worn)
+        {
+            var p = Game.Fresh();
+            if (worn) foreach (var piece in new[] { hood, chest, legs }) Game.Equip(piece);
+            Game.Spawn(pest, 1.5f);
+            Game.Wait(6f);
+            return p.GetMaxHealth() - p.GetHealth();
+        }
+        float bare = Lost(false);
+        Assert.True(bare > 0f, job);
+        Assert.Equal(bare * share, Lost(true), 2);
+    }
+
+    [Fact]
+    public void B7_ClearSight_TheSeekerQueensHitsAreNotCut()
+    {
+        var p = Game.Fresh();
+        foreach (var piece in new[] { "MagicMistseerCowl", "MagicMistseerRobe", "MagicMistseerLeggings" }) Game.Equip(piece);
+        var queen = Game.Spawn("SeekerQueen", 30f);
+        var hit = new HitData();
+        hit.m_damage.m_pierce = 10f;
+        hit.SetAttacker(queen);
+        p.Damage(hit);
+        Assert.Equal(p.GetMaxHealth() - 10f, p.GetHealth(), 2);
+    }
+
+    [Fact]
     public void B3_BogBlooded_BloodSpellHitsHealAShareCapped()
     {
         var p = Game.Fresh();

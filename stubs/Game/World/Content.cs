@@ -320,7 +320,7 @@ public static class Content
             s.m_attack = Atk(Attack.AttackType.Horizontal, "swing_axe", 6f, 0f);
             s.m_secondaryAttack = Atk(Attack.AttackType.Vertical, "axe_secondary", 12f, 0f);
         });
-        foreach (var (n, pierce, pickaxe, tier) in new[] { ("PickaxeAntler", 10f, 20f, 0), ("PickaxeIron", 20f, 35f, 2) })
+        foreach (var (n, pierce, pickaxe, tier) in new[] { ("PickaxeAntler", 15f, 30f, 0), ("PickaxeIron", 30f, 60f, 2) })
             Weapon(n, IT.TwoHandedWeapon, AS.TwoHandedClub, Skills.SkillType.Pickaxes, s =>
             {
                 s.m_damages = new HitData.DamageTypes { m_pierce = pierce, m_pickaxe = pickaxe }; s.m_toolTier = tier;
