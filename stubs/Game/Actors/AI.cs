@@ -131,13 +131,13 @@ public class MonsterAI : BaseAI
     /// <summary>Creatures do not walk here: a target within the weapon's reach is faced and struck, once per attack interval.</summary>
     private void UpdateAttack(Character target)
     {
-        ItemDrop.ItemData weapon = m_character is Humanoid h ? h.GetCurrentWeapon() : null;
-        if (weapon == null || m_timeSinceAttacking < weapon.m_shared.m_aiAttackInterval) return;
+        if (!(m_character is Humanoid h) || !(h.GetCurrentWeapon() is ItemDrop.ItemData weapon)
+            || m_timeSinceAttacking < weapon.m_shared.m_aiAttackInterval) return;
         Vector3 to = target.transform.position - transform.position;
         Vector3 flat = new Vector3(to.x, 0f, to.z);
         if (flat.magnitude > weapon.m_shared.m_attack.m_attackRange + target.GetRadius()) return;
         if (flat.sqrMagnitude > 0.0001f) transform.rotation = Quaternion.LookRotation(flat);
-        if (((Humanoid)m_character).StartAttack(target, false)) m_timeSinceAttacking = 0f;
+        if (h.StartAttack(target, false)) m_timeSinceAttacking = 0f;
     }
 
     public override void OnDamaged(float damage, Character attacker)
