@@ -93,11 +93,13 @@ namespace UnityEngine
         public void SetPropertyBlock(MaterialPropertyBlock properties) { _block = new MaterialPropertyBlock(); if (properties != null) foreach (var kv in properties._p) _block._p[kv.Key] = kv.Value; }
         public void GetPropertyBlock(MaterialPropertyBlock dest) { dest.Clear(); if (_block != null) foreach (var kv in _block._p) dest._p[kv.Key] = kv.Value; }
         internal virtual Bounds LocalBounds => new Bounds(Vector3.zero, Vector3.zero);
+        /// <summary>The space the local bounds are given in: the renderer's own, or a skinned mesh's root bone.</summary>
+        internal virtual Matrix4x4 BoundsSpace => transform.localToWorldMatrix;
         public virtual Bounds bounds
         {
             get
             {
-                Bounds l = LocalBounds; Matrix4x4 m = transform.localToWorldMatrix;
+                Bounds l = LocalBounds; Matrix4x4 m = BoundsSpace;
                 var b = new Bounds(m.MultiplyPoint3x4(l.center), Vector3.zero);
                 Vector3 e = l.extents;
                 for (int i = 0; i < 8; i++) b.Encapsulate(m.MultiplyPoint3x4(l.center + new Vector3((i & 1) == 0 ? -e.x : e.x, (i & 2) == 0 ? -e.y : e.y, (i & 4) == 0 ? -e.z : e.z)));
@@ -122,19 +124,7 @@ namespace UnityEngine
         public bool updateWhenOffscreen;
         public SkinQuality quality;
         internal override Bounds LocalBounds => _localBounds ?? sharedMesh?.bounds ?? new Bounds(Vector3.zero, Vector3.zero);
-        public override Bounds bounds
-        {
-            get
-            {
-                if (rootBone == null) return base.bounds;
-                Bounds l = LocalBounds; Matrix4x4 m = rootBone.localToWorldMatrix;
-                var b = new Bounds(m.MultiplyPoint3x4(l.center), Vector3.zero);
-                Vector3 e = l.extents;
-                for (int i = 0; i < 8; i++) b.Encapsulate(m.MultiplyPoint3x4(l.center + new Vector3((i & 1) == 0 ? -e.x : e.x, (i & 2) == 0 ? -e.y : e.y, (i & 4) == 0 ? -e.z : e.z)));
-                return b;
-            }
-            set { }
-        }
+        internal override Matrix4x4 BoundsSpace => rootBone != null ? rootBone.localToWorldMatrix : base.BoundsSpace;
 
         /// <summary>Skins the mesh with the current bone poses into mesh, in this renderer's local space.</summary>
         public void BakeMesh(Mesh mesh) => BakeMesh(mesh, false);

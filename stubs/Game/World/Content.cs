@@ -476,7 +476,7 @@ public static class StandInGame
         WorldGenerator.instance = new WorldGenerator();
         Make<ZNet>("_ZNet");
         Make<ZNetScene>("_ZNetScene", s => { s.m_prefabs.AddRange(Content.Net); s.m_nonNetViewPrefabs.AddRange(Content.NonNet); });
-        Make<ObjectDB>("_ObjectDB", db => { db.m_items.AddRange(Content.Items); db.m_StatusEffects.AddRange(Content.Effects); });
+        MakeObjectDB();
         Make<ZoneSystem>("_ZoneSystem");
         Make<EnvMan>("_EnvMan");
         Make<Console>("_Console");
@@ -491,6 +491,9 @@ public static class StandInGame
         Make<GameCamera>("_GameCamera");
     }
 
+    /// <summary>The ObjectDB with the game's own items and effects; the menu and the world scene each have one.</summary>
+    private static void MakeObjectDB() => Make<ObjectDB>("_ObjectDB", db => { db.m_items.AddRange(Content.Items); db.m_StatusEffects.AddRange(Content.Effects); });
+
     /// <summary>
     /// The world scene, after the mods registered on the vanilla prefabs: a new ObjectDB wakes (Jotunn adds the mods'
     /// items in its Awake), then the saved world's objects load.
@@ -498,7 +501,7 @@ public static class StandInGame
     public static void LoadWorld()
     {
         UnityEngine.Object.DestroyImmediate(ObjectDB.instance.gameObject);
-        Make<ObjectDB>("_ObjectDB", db => { db.m_items.AddRange(Content.Items); db.m_StatusEffects.AddRange(Content.Effects); });
+        MakeObjectDB();
         if (!File.Exists(WorldFile)) { ZNet.instance.SetNetTime(EnvMan.instance.m_dayLengthSec * 0.5); return; }
         var pkg = new ZPackage(File.ReadAllBytes(WorldFile));
         pkg.ReadInt();
