@@ -31,7 +31,7 @@ internal static class Commands
         Add("key", "key <KeyCode> down|up", a => Input.SetKey(Key(a[1]), a.Length < 3 || a[2] == "down"));
         Add("tap", "tap <KeyCode>: press and release", a => { var k = Key(a[1]); Input.SetKey(k, true); s.Frames(1); Input.SetKey(k, false); s.Frames(1); });
         Add("build", "build <piece>: place a piece of the equipped tool's table in front of the player", a => Build(a[1]));
-        Add("remove", "remove: the nearest piece of the tool's table in front of the player, refunded", a => Session.Print(P.RemovePiece() ? "removed" : "remove: no piece in front"));
+        Add("remove", "remove: the nearest piece of the tool's table in front of the player, refunded", a => { Session.Print(P.RemovePiece() ? "removed" : "remove: no piece in front"); s.Frames(1); });
         Add("look", "look <yaw> <pitch>: turn the view", a => Look(F(a, 1, 0f), F(a, 2, 0f)));
         Add("biome", "biome <name>: the biome under the player", a => StandInGame.SetBiome((Heightmap.Biome)Enum.Parse(typeof(Heightmap.Biome), a[1], true)));
         Add("tod", "tod <0..1>: the time of day", a => StandInGame.SetTimeOfDay(F(a, 1, 0.5f)));

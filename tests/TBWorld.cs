@@ -252,8 +252,7 @@ public class TBWorld
             Assert.False(f.GetPicked());
             Game.Run("tap E");
             Assert.Equal(19, Sunglass());
-            Game.Run("remove");
-            Game.S.Frames(1);
+            Game.Run("remove", "remove");
             Assert.True(f == null);
             Assert.Equal(29, Sunglass());
         }
