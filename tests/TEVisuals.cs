@@ -177,6 +177,37 @@ public class TEVisuals
             specs.Remove(mesh);
             ArmorCloth.ClearCaches();
         }
+
+        // A piece of two submeshes: each keeps its own triangles, less those that became cloth.
+        Game.Run("unequip MagicMistseerRobe");
+        Game.S.Frames(2);
+        var shared = Item("MagicMistseerRobe").transform.Find("attach_skin").GetComponent<SkinnedMeshRenderer>().sharedMesh;
+        var (verts, weights) = (shared.vertices, shared.boneWeights);
+        var subs = Enumerable.Range(0, shared.subMeshCount).Select(shared.GetTriangles).ToArray();
+        specs[mesh] = new ArmorCloth.Spec { ClothFile = "arm_te_cloth.gz", MeshName = mesh };
+        Field<Dictionary<string, byte[]>>(typeof(ArmorCloth), "Attrs")[mesh] = new byte[] { 0, 0, 0, 2, 2, 2 };
+        shared.vertices = new Vector3[6];
+        shared.boneWeights = new BoneWeight[6];
+        shared.subMeshCount = 2;
+        shared.SetTriangles(new[] { 0, 1, 2 }, 0);
+        shared.SetTriangles(new[] { 3, 4, 5, 0, 1, 3 }, 1);
+        try
+        {
+            Game.Equip("MagicMistseerRobe");
+            Game.S.Frames(2);
+            var main = Worn(p).OfType<SkinnedMeshRenderer>().Single(r => r.sharedMesh != null && r.sharedMesh.name == mesh + "_nocloth").sharedMesh;
+            Assert.Equal(new[] { 0, 1, 2 }, main.GetTriangles(0));
+            Assert.Equal(new[] { 0, 1, 3 }, main.GetTriangles(1));
+        }
+        finally
+        {
+            Game.Run("unequip MagicMistseerRobe");
+            shared.subMeshCount = System.Math.Max(1, subs.Length);
+            for (int s = 0; s < subs.Length; s++) shared.SetTriangles(subs[s], s);
+            (shared.vertices, shared.boneWeights) = (verts, weights);
+            specs.Remove(mesh);
+            ArmorCloth.ClearCaches();
+        }
     }
 
     [Fact]

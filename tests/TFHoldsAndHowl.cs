@@ -16,6 +16,14 @@ public class TFHoldsAndHowl
     private static void Kill(Player p, Character c) =>
         Combat.Hit(p, c, new HitData.DamageTypes { m_damage = 1000f }, c.GetCenterPoint(), Vector3.forward, 0f, 0f, Skills.SkillType.ElementalMagic);
 
+    /// <summary>Lands the killing blow in its own update, after the plugin's, as a spell or weapon does.</summary>
+    private class Blow : MonoBehaviour
+    {
+        public Player By;
+        public Character On;
+        private void Update() { if (On != null) Kill(By, On); On = null; }
+    }
+
     private static float MoveFactor(Player p) => (float)typeof(Humanoid)
         .GetMethod("GetAttackSpeedFactorMovement", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(p, null);
 
@@ -23,7 +31,8 @@ public class TFHoldsAndHowl
     public void B5_PackHowl_KillHowlsForTheWearerAndNearbyPlayersThenCoolsDown()
     {
         var p = Game.Fresh();
-        foreach (var piece in new[] { "MagicPeakhowlHood", "MagicPeakhowlTunic", "MagicPeakhowlLeggings" }) Game.Equip(piece);
+        var set = new[] { "MagicPeakhowlHood", "MagicPeakhowlTunic", "MagicPeakhowlLeggings" };
+        foreach (var piece in set) Game.Equip(piece);
         var near = (Player)Game.Spawn("Player", 5f);
         var far = (Player)Game.Spawn("Player", 12f);
         var troll = Game.Spawn("Troll", 20f);
@@ -47,6 +56,17 @@ public class TFHoldsAndHowl
         Kill(p, Game.Spawn("Neck", 3f));
         Game.S.Frames(3);
         Assert.False(TCSpells.Has(p, Howl));
+
+        // A creature far above 60 health, felled by one blow that lands inside a frame (so it is
+        // gone before the next update sees it dead), howls too.
+        p = Game.Fresh();
+        foreach (var piece in set) Game.Equip(piece);
+        Game.Wait(10f);
+        var blow = new GameObject("te_blow").AddComponent<Blow>();
+        (blow.By, blow.On) = (p, Game.Spawn("Troll", 3f));
+        Game.S.Frames(3);
+        Object.Destroy(blow.gameObject);
+        Assert.True(TCSpells.Has(p, Howl));
     }
 
     [Fact]

@@ -442,25 +442,32 @@ namespace TelneNia.Fx
 				remap[i] = -1;
 			var keep = new List<int>();
 			var keepTris = new List<int>();
-			var mainTris = new List<int>();
+			// mesh.triangles lists the submeshes one after another; the main mesh keeps each
+			// triangle in its own submesh, so it keeps that submesh's material.
+			var mainTris = new List<int>[src.subMeshCount];
+			for (int s = 0; s < mainTris.Length; s++)
+				mainTris[s] = new List<int>();
+			int sub = -1, subEnd = 0;
 			for (int i = 0; i + 2 < tris.Length; i += 3)
 			{
+				while (i >= subEnd)
+					subEnd += src.GetTriangles(++sub).Length;
 				int x = tris[i], y = tris[i + 1], z = tris[i + 2];
 				// A triangle with any skin corner stays in the main mesh; only triangles fully
 				// flagged as cloth move to the part, so pinned vertices are the ones shared along
 				// the cut.
 				if (a[x] == 0 || a[y] == 0 || a[z] == 0)
 				{
-					mainTris.Add(x);
-					mainTris.Add(y);
-					mainTris.Add(z);
+					mainTris[sub].Add(x);
+					mainTris[sub].Add(y);
+					mainTris[sub].Add(z);
 					continue;
 				}
 				if (overlap && a[x] == 1 && a[y] == 1 && a[z] == 1)
 				{
-					mainTris.Add(x);
-					mainTris.Add(y);
-					mainTris.Add(z);
+					mainTris[sub].Add(x);
+					mainTris[sub].Add(y);
+					mainTris[sub].Add(z);
 				}
 				foreach (int v in new[] { x, y, z })
 				{
@@ -512,8 +519,9 @@ namespace TelneNia.Fx
 			part.RecalculateBounds();
 			var main = UnityEngine.Object.Instantiate(src);
 			main.name = src.name + "_nocloth";
-			main.SetTriangles(mainTris, 0);
-			sp = new Split { Main = main, Part = part, Attrs = mat, MainEmpty = mainTris.Count == 0 };
+			for (int s = 0; s < mainTris.Length; s++)
+				main.SetTriangles(mainTris[s], s);
+			sp = new Split { Main = main, Part = part, Attrs = mat, MainEmpty = mainTris.All(t => t.Count == 0) };
 			Splits[src] = sp;
 			return sp;
 		}

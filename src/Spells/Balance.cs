@@ -129,7 +129,7 @@ namespace TelneNia.Spells
             // Quality below 1 counts as 1, so only levels above the first add damage: quality 3 at
             // 0.12 per level gives x1.24.
             int q = item != null ? Mathf.Max(1, item.m_quality) : 1;
-            float perLevel = QualityBonus != null ? QualityBonus.Value : 0.20f;
+            float perLevel = QualityBonus != null ? QualityBonus.Value : 0.12f;
             return skillFactor * (1f + perLevel * (q - 1));
         }
 

@@ -8,8 +8,7 @@ namespace TelneNia.Util
     {
         /// <summary>
         /// Shared by every Tint call and never cleared. The key is the source material's instance
-        /// id, the colour and the glow, so a later call that differs only in glowStrength gets the
-        /// earlier material back.
+        /// id, the colour, the glow and its strength.
         /// </summary>
         private static readonly Dictionary<string, Material> Cache = new Dictionary<string, Material>();
 
@@ -28,7 +27,7 @@ namespace TelneNia.Util
                 for (int i = 0; i < mats.Length; i++)
                 {
                     if (mats[i] == null) continue;
-                    string key = mats[i].GetInstanceID() + "|" + color + "|" + glow;
+                    string key = mats[i].GetInstanceID() + "|" + color + "|" + glow + "|" + glowStrength;
                     if (!Cache.TryGetValue(key, out Material m))
                     {
                         // Cloning keeps the vanilla shared material untouched for every other

@@ -79,13 +79,23 @@ namespace TelneNia.Biomes.Mountain
                     return;
                 }
                 Mark m;
-                // LastHealth is read in a prefix, so it is the health before this hit lands. A
-                // repeat hit only refreshes the time.
+                // A repeat hit keeps its mark and only refreshes the time here.
                 if (!Marks.TryGetValue(__instance, out m))
                 {
                     Marks[__instance] = m = new Mark { LastHealth = __instance.GetHealth() };
                 }
                 m.Time = Time.time;
+            }
+
+            // The health after the hit has landed, so a creature that this hit kills and that is
+            // destroyed before the next update still counts.
+            private static void Postfix(Character __instance)
+            {
+                Mark m;
+                if (Marks.TryGetValue(__instance, out m))
+                {
+                    m.LastHealth = __instance.GetHealth();
+                }
             }
         }
 
@@ -191,8 +201,8 @@ namespace TelneNia.Biomes.Mountain
         {
             public float Time;
             /// <summary>
-            /// The health seen on the last update. It decides the case where the creature is
-            /// destroyed before it is seen dying.
+            /// The health seen on the last update or after the last marking hit. It decides the
+            /// case where the creature is destroyed before it is seen dying.
             /// </summary>
             public float LastHealth;
         }
