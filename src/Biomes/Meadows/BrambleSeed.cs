@@ -44,7 +44,8 @@ namespace TelneNia.Biomes.Meadows
         public void Setup(Character owner, Vector3 velocity, float hitNoise, HitData hitData, ItemDrop.ItemData item, ItemDrop.ItemData ammo)
         {
             _owner = owner;
-            _power = SpellBook.PowerFor(owner, Skills.SkillType.ElementalMagic, item);
+            // The damage factor as for every spell, so the burst lands as the tooltip shows it.
+            _power = SpellBook.PowerFor(owner, Skills.SkillType.ElementalMagic, item) * Balance.DamageFactor("meadows_brambledart");
 
             if (_nview == null || !_nview.IsValid())
             {
