@@ -451,7 +451,7 @@ namespace TelneNia.Fx
 			for (int i = 0; i + 2 < tris.Length; i += 3)
 			{
 				while (i >= subEnd)
-					subEnd += src.GetTriangles(++sub).Length;
+					subEnd += src.GetSubMesh(++sub).indexCount;
 				int x = tris[i], y = tris[i + 1], z = tris[i + 2];
 				// A triangle with any skin corner stays in the main mesh; only triangles fully
 				// flagged as cloth move to the part, so pinned vertices are the ones shared along

@@ -15,7 +15,7 @@ namespace TelneNia.Spells;
 internal static class SpellStats
 {
     private const string DawnfeatherName = "$item_magicdawnfeatherwand";
-    private const string DartId = "meadows_brambledart";
+    internal const string DartId = "meadows_brambledart";
 
     // Half a digit is enough; whole numbers stay whole.
     private static string N(float v) => v.ToString(v >= 10f ? "0" : "0.#",

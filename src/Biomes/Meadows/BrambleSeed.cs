@@ -45,7 +45,7 @@ namespace TelneNia.Biomes.Meadows
         {
             _owner = owner;
             // The damage factor as for every spell, so the burst lands as the tooltip shows it.
-            _power = SpellBook.PowerFor(owner, Skills.SkillType.ElementalMagic, item) * Balance.DamageFactor("meadows_brambledart");
+            _power = SpellBook.PowerFor(owner, Skills.SkillType.ElementalMagic, item) * Balance.DamageFactor(SpellStats.DartId);
 
             if (_nview == null || !_nview.IsValid())
             {
