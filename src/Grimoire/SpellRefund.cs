@@ -58,9 +58,8 @@ internal static class EitrRefund
         var back = amount * UnityEngine.Mathf.Clamp01(tier.RefundShare);
         if (back <= 0f) return;
 
-        Character c = caster;
-        c.AddEitr(back);
-        c.Message(MessageHud.MessageType.TopLeft, "$magic_refund");
+        caster.AddEitr(back);
+        caster.Message(MessageHud.MessageType.TopLeft, "$magic_refund");
     }
 }
 
