@@ -327,11 +327,11 @@ namespace TelneNia.Grimoire
             if (p == null || key == null || p.IsDead() || UiBlocks() || CycleCast.Enabled)
             { _pressedAt = -1f; GrimoireHud.CloseWheel(); return; }
 
-            var due = key.Value;
+            var shortcut = key.Value;
             // Defaults to a 0.25 s hold when the setting is missing.
             float hold = MagicPlugin.GrimoireWheelHold != null ? MagicPlugin.GrimoireWheelHold.Value : 0.25f;
 
-            if (Keys.Down(due))
+            if (Keys.Down(shortcut))
             {
                 // Returning before _pressedAt is set means the later release does nothing.
                 if (hold <= 0f)   // wheel disabled: cast on press
@@ -345,7 +345,7 @@ namespace TelneNia.Grimoire
             }
             if (_pressedAt < 0f) return;              // idle frame
 
-            bool held = Keys.Held(due);
+            bool held = Keys.Held(shortcut);
             // The wheel opens once per hold, only after the key has been down for the full hold
             // time.
             if (held && hold > 0f && !GrimoireHud.WheelOpen && Time.time - _pressedAt >= hold)
