@@ -336,9 +336,9 @@ namespace TelneNia.Grimoire
                 // Returning before _pressedAt is set means the later release does nothing.
                 if (hold <= 0f)   // wheel disabled: cast on press
                 {
-                    var now = Equipped(p);
-                    if (now == null) { p.Message(MessageHud.MessageType.Center, "$magic_need_grimoire_worn"); return; }
-                    CastSlot(p, now, SelectedSlot(now));
+                    var book = Equipped(p);
+                    if (book == null) { p.Message(MessageHud.MessageType.Center, "$magic_need_grimoire_worn"); return; }
+                    CastSlot(p, book, SelectedSlot(book));
                     return;
                 }
                 _pressedAt = Time.time;
