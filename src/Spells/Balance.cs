@@ -117,7 +117,7 @@ namespace TelneNia.Spells
             get { return Profile != null && (Profile.Value == BalanceProfile.POV || (Profile.Value == BalanceProfile.Auto && PovLoaded)); }
         }
 
-        /// <summary>Beregner både skill og quality.</summary>
+        /// <summary>Spell power from both skill and quality.</summary>
         public static float Power(Character caster, Skills.SkillType skill, ItemDrop.ItemData item)
         {
             float lo = PowerAtSkill0 != null ? PowerAtSkill0.Value : 0.55f;
