@@ -115,7 +115,7 @@ internal static class LegacyNames
         /// Yields every instance method named Load, public or not, so each overload gets the
         /// postfix.
         /// </summary>
-        private static System.Collections.Generic.IEnumerable<System.Reflection.MethodBase> TargetMethods()
+        private static IEnumerable<System.Reflection.MethodBase> TargetMethods()
         {
             foreach (var m in typeof(Inventory).GetMethods(
                 System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance))

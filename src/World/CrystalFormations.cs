@@ -153,7 +153,7 @@ internal static class CrystalFormations
             Name = label,
             Description = label + "_desc",
             PieceTable = PieceTables.Cultivator,
-            Icon = Util.EmbeddedAssets.LoadSprite(k.Stem + "_icon.png"),
+            Icon = EmbeddedAssets.LoadSprite(k.Stem + "_icon.png"),
             AllowedInDungeons = false,
             Requirements = new[] { new RequirementConfig { Item = k.Crystal, Amount = k.GrowCost.Value, Recover = true } },
         };
@@ -257,7 +257,7 @@ internal static class CrystalFormations
         if (!ok || !crystalOk)
         {
             Log.Warn(p.name + ": formation model '" + k.Stem + "' missing, using a tinted placeholder");
-            global::TelneNia.Util.Placeholder.Tint(p.transform, k.Glow, k.Glow, 1.5f);
+            Placeholder.Tint(p.transform, k.Glow, k.Glow, 1.5f);
         }
         else
         {
@@ -281,7 +281,7 @@ internal static class CrystalFormations
         if (MagicPlugin.CrystalsGlow.Value)
         {
             // Light on the crystals object: a light at the pivot sat at the ground and was mostly blocked by the rock.
-            UnityEngine.Light litem = global::TelneNia.Util.Placeholder.AddLight(crystals.transform, k.Glow, 6f, LightIntensity * GlowStrength.Value, new UnityEngine.Vector3(0f, LightIntensity, 0f));
+            UnityEngine.Light litem = Placeholder.AddLight(crystals.transform, k.Glow, 6f, LightIntensity * GlowStrength.Value, new UnityEngine.Vector3(0f, LightIntensity, 0f));
             if (litem != null)
                 GlowLights.Add(litem);
         }

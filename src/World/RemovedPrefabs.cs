@@ -19,16 +19,16 @@ internal static class RemovedPrefabs
         "MagicSunglassCluster", "MagicSunglassClusterSmall",
         "MagicMistheartCluster", "MagicMistheartClusterSmall",
     };
-    private static System.Collections.Generic.HashSet<int> _hashes;
+    private static HashSet<int> _hashes;
     private static int _removed;
 
-    private static System.Collections.Generic.HashSet<int> Hashes
+    private static HashSet<int> Hashes
     {
         get
         {
             if (_hashes != null)
                 return _hashes;
-            _hashes = new System.Collections.Generic.HashSet<int>();
+            _hashes = new HashSet<int>();
             foreach (string n in Names)
                 _hashes.Add(n.GetStableHashCode());
             return _hashes;
