@@ -1,8 +1,10 @@
+using System.Collections.Generic;
 using BepInEx.Configuration;
 using Jotunn.Configs;
 using Jotunn.Entities;
 using Jotunn.Managers;
 using TelneNia.Util;
+using UnityEngine;
 
 namespace TelneNia.World;
 
@@ -17,7 +19,7 @@ internal static class CrystalFormations
         public string Key, Biome, Crystal, Name, Stem;
         public string Prefab;                      // prefab name; defaults to Crystal + "Formation"
         public Heightmap.Biome HeightmapBiome;     // where it spawns and can be planted
-        public UnityEngine.Color Glow;
+        public Color Glow;
         public ConfigEntry<int> Yield, GrowCost;
         public ConfigEntry<float> PerZone, RegrowMinutes, GrowMinutes;
         /// <summary>
@@ -31,17 +33,17 @@ internal static class CrystalFormations
     private static readonly Kind[] Kinds =
     {
         new Kind { Key = "Meadows", Biome = "Meadows", Crystal = "MagicDawnquartz", Name = "Dawnquartz", Stem = "obj_dawnquartzformation",
-                   HeightmapBiome = Heightmap.Biome.Meadows, Glow = new UnityEngine.Color(1f, 0.72f, 0.6f) },
+                   HeightmapBiome = Heightmap.Biome.Meadows, Glow = new Color(1f, 0.72f, 0.6f) },
         new Kind { Key = "BlackForest", Biome = "Black Forest", Crystal = "Amber", Name = "Amber", Prefab = "MagicBurialAmberFormation", Stem = "obj_burialamberformation",
-                   HeightmapBiome = Heightmap.Biome.BlackForest, Glow = new UnityEngine.Color(1f, 0.55f, 0.14f) },
+                   HeightmapBiome = Heightmap.Biome.BlackForest, Glow = new Color(1f, 0.55f, 0.14f) },
         new Kind { Key = "Swamp", Biome = "Swamp", Crystal = "MagicMireglass", Name = "Mireglass", Stem = "obj_mireglassformation",
-                   HeightmapBiome = Heightmap.Biome.Swamp, Glow = new UnityEngine.Color(0.6f, 0.95f, 0.35f), MinAltitude = 0f },
+                   HeightmapBiome = Heightmap.Biome.Swamp, Glow = new Color(0.6f, 0.95f, 0.35f), MinAltitude = 0f },
         new Kind { Key = "Mountain", Biome = "Mountain", Crystal = "MagicSkyfrostShard", Name = "Skyfrost", Stem = "obj_skyfrostformation",
-                   HeightmapBiome = Heightmap.Biome.Mountain, Glow = new UnityEngine.Color(0.55f, 0.82f, 1f), MaxTilt = 20f },
+                   HeightmapBiome = Heightmap.Biome.Mountain, Glow = new Color(0.55f, 0.82f, 1f), MaxTilt = 20f },
         new Kind { Key = "Plains", Biome = "Plains", Crystal = "MagicSunglass", Name = "Sunglass", Stem = "obj_sunglassformation",
-                   HeightmapBiome = Heightmap.Biome.Plains, Glow = new UnityEngine.Color(1f, 0.55f, 0.18f) },
+                   HeightmapBiome = Heightmap.Biome.Plains, Glow = new Color(1f, 0.55f, 0.18f) },
         new Kind { Key = "Mistlands", Biome = "Mistlands", Crystal = "MagicMistheart", Name = "Mistheart", Stem = "obj_mistheartformation",
-                   HeightmapBiome = Heightmap.Biome.Mistlands, Glow = new UnityEngine.Color(0.7f, 0.45f, 1f), MaxTilt = 20f },
+                   HeightmapBiome = Heightmap.Biome.Mistlands, Glow = new Color(0.7f, 0.45f, 1f), MaxTilt = 20f },
     };
     /// <summary>
     /// Base emission strengths, multiplied by GlowStrength in ApplyGlow. For example, 1.6 × 0.8 =
@@ -58,10 +60,10 @@ internal static class CrystalFormations
     /// Shared materials, each paired with its base emission, so ApplyGlow can rescale them at any
     /// time without finding the prefabs again.
     /// </summary>
-    private static readonly System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<UnityEngine.Material, float>> GlowMats
-        = new System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<UnityEngine.Material, float>>();
-    private static readonly System.Collections.Generic.List<UnityEngine.Light> GlowLights = new System.Collections.Generic.List<UnityEngine.Light>();
-    private static UnityEngine.Shader _shader;
+    private static readonly List<KeyValuePair<Material, float>> GlowMats
+        = new List<KeyValuePair<Material, float>>();
+    private static readonly List<Light> GlowLights = new List<Light>();
+    private static Shader _shader;
     private static bool _shaderLogged;
 
     public static void Register()
@@ -70,14 +72,14 @@ internal static class CrystalFormations
         // Registered before any material exists. Build calls ApplyGlow again for each new prefab.
         Cfg.Live(ApplyGlow);
         SpawnFrequency = Cfg.F("Formations", "SpawnFrequency", 0.5f, "How often wild crystal formations spawn, for all biomes. Multiplies each biome's PerZone: 1 = the 0.8.65 rate, 0.5 = half as many, 0 = no wild formations. Only affects zones generated after the change; formations already in explored areas stay.", 0f, 5f, true, true);
-        var translations = new System.Collections.Generic.Dictionary<string, string>();
+        var translations = new Dictionary<string, string>();
         foreach (Kind k in Kinds)
         {
             // Has to come before Bind and the ids below. For example, "MagicDawnquartz" becomes
             // "MagicDawnquartzFormation".
             k.Prefab = k.Prefab ?? k.Crystal + "Formation";
             Bind(k);
-            UnityEngine.GameObject crystal = SafePrefab(k.Crystal);
+            GameObject crystal = SafePrefab(k.Crystal);
             // A missing crystal item skips the whole biome: no prefab, no piece and no strings.
             if (crystal == null)
             {
@@ -107,9 +109,9 @@ internal static class CrystalFormations
         k.GrowMinutes = Cfg.F(sec, "GrowMinutes", 180f, "In-game minutes a seeded " + k.Biome + " formation takes to grow its crystals, and to regrow them after each picking.", 1, 100000f);
     }
 
-    private static void MakeWorld(Kind k, UnityEngine.GameObject crystal)
+    private static void MakeWorld(Kind k, GameObject crystal)
     {
-        UnityEngine.GameObject formation = PrefabManager.Instance.CreateClonedPrefab(k.Prefab, "Pickable_Flint");
+        GameObject formation = PrefabManager.Instance.CreateClonedPrefab(k.Prefab, "Pickable_Flint");
         if (formation == null)
         {
             Log.Error("Crystal formations: Pickable_Flint not found");
@@ -142,7 +144,7 @@ internal static class CrystalFormations
         }));
     }
 
-    private static void MakeGrown(Kind k, UnityEngine.GameObject crystal)
+    private static void MakeGrown(Kind k, GameObject crystal)
     {
         // For example, "MagicDawnquartzFormationGrown" with the label
         // "$piece_magicdawnquartzformationgrown", which matches the translation key.
@@ -157,7 +159,7 @@ internal static class CrystalFormations
             AllowedInDungeons = false,
             Requirements = new[] { new RequirementConfig { Item = k.Crystal, Amount = k.GrowCost.Value, Recover = true } },
         };
-        UnityEngine.GameObject grown = PrefabManager.Instance.CreateClonedPrefab(name, "Pickable_Flint");
+        GameObject grown = PrefabManager.Instance.CreateClonedPrefab(name, "Pickable_Flint");
         if (grown == null)
         {
             Log.Error("Crystal formations: could not make " + name);
@@ -193,7 +195,7 @@ internal static class CrystalFormations
         });
     }
 
-    private static UnityEngine.GameObject SafePrefab(string name)
+    private static GameObject SafePrefab(string name)
     {
         // Any exception counts as "not found", so callers only need to handle null.
         try { return PrefabManager.Instance.GetPrefab(name); }
@@ -204,13 +206,13 @@ internal static class CrystalFormations
     {
         // Borrows the beech sapling's placement effect. If it is missing, an empty list means no
         // effect plays.
-        UnityEngine.GameObject wood = SafePrefab("sapling_beech");
+        GameObject wood = SafePrefab("sapling_beech");
         Piece p = wood != null ? wood.GetComponent<Piece>() : null;
         return p != null ? p.m_placeEffect : new EffectList();
     }
 
     // Build the formation on a cloned pickable: the base model at the pivot, the crystals under a MagicCrystals child that is hidden while picked.
-    private static Pickable Build(UnityEngine.GameObject p, Kind k, UnityEngine.GameObject crystal)
+    private static Pickable Build(GameObject p, Kind k, GameObject crystal)
     {
         Pickable pick = p.GetComponent<Pickable>();
         if (pick == null)
@@ -231,13 +233,13 @@ internal static class CrystalFormations
         if (nview != null)
             nview.m_persistent = true;
 
-        int solid = UnityEngine.LayerMask.NameToLayer("static_solid");
+        int solid = LayerMask.NameToLayer("static_solid");
         // Created before the model calls, because the second ApplyRigid finds its parent by the
         // name "MagicCrystals".
-        var crystals = new UnityEngine.GameObject("MagicCrystals");
+        var crystals = new GameObject("MagicCrystals");
         crystals.transform.SetParent(p.transform, false);
         ModelSwap.Matte.Add(k.Stem);
-        UnityEngine.Shader shader = OwnShader(crystal);
+        Shader shader = OwnShader(crystal);
         // The base model goes at the root, replacing the flint's visuals and colliders.
         bool ok = ModelSwap.ApplyRigid(p, k.Stem, new ModelSwap.Rigid
         {
@@ -262,35 +264,35 @@ internal static class CrystalFormations
         else
         {
             // Replace the base model's box colliders with a MeshCollider on its own mesh.
-            UnityEngine.Transform clusterModel = p.transform.Find("MagicModel");
+            Transform clusterModel = p.transform.Find("MagicModel");
             // The base model is found by the name "MagicModel". The same name selects its material
             // for GlowMats below.
             if (clusterModel != null)
             {
-                foreach (UnityEngine.BoxCollider col in clusterModel.GetComponents<UnityEngine.BoxCollider>())
-                    UnityEngine.Object.DestroyImmediate(col);
-                var mc = clusterModel.gameObject.AddComponent<UnityEngine.MeshCollider>();
-                mc.sharedMesh = clusterModel.GetComponent<UnityEngine.MeshFilter>().sharedMesh;     // no convex: the cluster is a hollow ring of crystals
+                foreach (BoxCollider col in clusterModel.GetComponents<BoxCollider>())
+                    Object.DestroyImmediate(col);
+                var mc = clusterModel.gameObject.AddComponent<MeshCollider>();
+                mc.sharedMesh = clusterModel.GetComponent<MeshFilter>().sharedMesh;     // no convex: the cluster is a hollow ring of crystals
             }
         }
 
         // Everything on the static_solid layer.
-        foreach (UnityEngine.Transform t in p.GetComponentsInChildren<UnityEngine.Transform>(true))
+        foreach (Transform t in p.GetComponentsInChildren<Transform>(true))
             t.gameObject.layer = solid;
         // With CrystalsGlow off, no light is added, but GlowStrength still scales the emission.
         if (MagicPlugin.CrystalsGlow.Value)
         {
             // Light on the crystals object: a light at the pivot sat at the ground and was mostly blocked by the rock.
-            UnityEngine.Light litem = Placeholder.AddLight(crystals.transform, k.Glow, 6f, LightIntensity * GlowStrength.Value, new UnityEngine.Vector3(0f, LightIntensity, 0f));
+            Light litem = Placeholder.AddLight(crystals.transform, k.Glow, 6f, LightIntensity * GlowStrength.Value, new Vector3(0f, LightIntensity, 0f));
             if (litem != null)
                 GlowLights.Add(litem);
         }
         // sharedMaterial means one change reaches every instance using that material.
-        foreach (UnityEngine.MeshRenderer mr in p.GetComponentsInChildren<UnityEngine.MeshRenderer>(true))
+        foreach (MeshRenderer mr in p.GetComponentsInChildren<MeshRenderer>(true))
             if (mr.name == "MagicModel")
-                GlowMats.Add(new System.Collections.Generic.KeyValuePair<UnityEngine.Material, float>(mr.sharedMaterial, BaseEmission));
+                GlowMats.Add(new KeyValuePair<Material, float>(mr.sharedMaterial, BaseEmission));
             else if (mr.name == "MagicCrystalModel")
-                GlowMats.Add(new System.Collections.Generic.KeyValuePair<UnityEngine.Material, float>(mr.sharedMaterial, CrystalEmission));
+                GlowMats.Add(new KeyValuePair<Material, float>(mr.sharedMaterial, CrystalEmission));
         // Called after each Build, so new materials start at the current strength.
         ApplyGlow();
         pick.m_hideWhenPicked = crystals;                     // inactive root hides them, re-enabled on respawn
@@ -302,33 +304,33 @@ internal static class CrystalFormations
     {
         // Before Register binds the entry, 0.8 is used, which equals the config default.
         float s = GlowStrength != null ? GlowStrength.Value : 0.8f;
-        foreach (System.Collections.Generic.KeyValuePair<UnityEngine.Material, float> m in GlowMats)
+        foreach (KeyValuePair<Material, float> m in GlowMats)
             if (m.Key != null && m.Key.HasProperty("_EmissionColor") && m.Key.IsKeywordEnabled("_EMISSION"))
-                m.Key.SetColor("_EmissionColor", UnityEngine.Color.white * m.Value * s);
+                m.Key.SetColor("_EmissionColor", Color.white * m.Value * s);
         // Only prefab lights are in this list. Spawned instances carry their own copies, so loaded
         // formations change only when they reload.
-        foreach (UnityEngine.Light l in GlowLights)
+        foreach (Light l in GlowLights)
             if (l != null)
                 l.intensity = LightIntensity * s;
     }
 
     // The shader for the formation's materials: Standard if it can be found, else the crystal's own shader unless it is a rock, vegetation or grass shader. The choice is logged once.
-    private static UnityEngine.Shader OwnShader(UnityEngine.GameObject crystal)
+    private static Shader OwnShader(GameObject crystal)
     {
         // Cached, so the first Register call picks the shader for every kind.
         if (_shader == null)
         {
             // Shader.Find can miss a shader that is loaded but not registered by name, so loaded
             // shaders are searched as well.
-            _shader = UnityEngine.Shader.Find("Standard");
+            _shader = Shader.Find("Standard");
             if (_shader == null)
-                foreach (UnityEngine.Shader s in UnityEngine.Resources.FindObjectsOfTypeAll<UnityEngine.Shader>())
+                foreach (Shader s in Resources.FindObjectsOfTypeAll<Shader>())
                     if (s != null && s.name == "Standard") { _shader = s; break; }
             // If nothing fits, null is returned. The log then reports "flint clone".
             if (_shader == null && crystal != null)
-                foreach (UnityEngine.Renderer r in crystal.GetComponentsInChildren<UnityEngine.Renderer>(true))
+                foreach (Renderer r in crystal.GetComponentsInChildren<Renderer>(true))
                 {
-                    UnityEngine.Shader s = r.sharedMaterial != null ? r.sharedMaterial.shader : null;
+                    Shader s = r.sharedMaterial != null ? r.sharedMaterial.shader : null;
                     string n = s != null ? s.name : "";
                     if (s != null && n.IndexOf("Rock", System.StringComparison.OrdinalIgnoreCase) < 0
                         && n.IndexOf("Vegetation", System.StringComparison.OrdinalIgnoreCase) < 0
@@ -343,8 +345,8 @@ internal static class CrystalFormations
         if (!_shaderLogged)
         {
             _shaderLogged = true;
-            UnityEngine.GameObject flint = SafePrefab("Pickable_Flint");
-            UnityEngine.Renderer fr = flint != null ? flint.GetComponentInChildren<UnityEngine.Renderer>(true) : null;
+            GameObject flint = SafePrefab("Pickable_Flint");
+            Renderer fr = flint != null ? flint.GetComponentInChildren<Renderer>(true) : null;
             string fs = fr != null && fr.sharedMaterial != null && fr.sharedMaterial.shader != null ? fr.sharedMaterial.shader.name : "?";
             Log.Verbose("Crystal formations: shader '" + (_shader != null ? _shader.name : "flint clone") + "' (the flint's is '" + fs + "')");
         }
@@ -352,11 +354,11 @@ internal static class CrystalFormations
     }
 
     // Make the crystals glassy instead of metallic: no metallic map, mid gloss, highlights and reflections on.
-    private static void Glassy(UnityEngine.Transform crystals)
+    private static void Glassy(Transform crystals)
     {
-        foreach (UnityEngine.MeshRenderer mr in crystals.GetComponentsInChildren<UnityEngine.MeshRenderer>(true))
+        foreach (MeshRenderer mr in crystals.GetComponentsInChildren<MeshRenderer>(true))
         {
-            UnityEngine.Material m = mr.sharedMaterial;
+            Material m = mr.sharedMaterial;
             if (m == null)
                 continue;
             // The keyword, texture and float are all cleared, so no metallic source remains.
@@ -377,7 +379,7 @@ internal static class CrystalFormations
 }
 
 // Settles a formation onto the ground under it: the ground is probed at the center and on a ring around it, and the pivot is set a little below the lowest hit. Runs once per instance on the owner, retrying while the ground is not loaded yet.
-internal class GroundSnap : UnityEngine.MonoBehaviour
+internal class GroundSnap : MonoBehaviour
 {
     // Probe ring radius and how far the pivot sits below the ground, both scaled by the transform.
     public float Radius = 0.7f, Sink = 0.07f;
@@ -398,7 +400,7 @@ internal class GroundSnap : UnityEngine.MonoBehaviour
             return;
         }
         if (_mask == 0)
-            _mask = UnityEngine.LayerMask.GetMask("terrain", "Default", "static_solid", "piece");
+            _mask = LayerMask.GetMask("terrain", "Default", "static_solid", "piece");
         // Retries every 0.5 s because the ground may not be loaded when the instance starts.
         InvokeRepeating("Try", 0.2f, 0.5f);
     }
@@ -427,12 +429,12 @@ internal class GroundSnap : UnityEngine.MonoBehaviour
         float scale = transform.localScale.y;
         // For example, at scale 1.15 the ring is 0.805 m and the sink is about 0.08 m.
         float ring = Radius * scale;
-        UnityEngine.Vector3 c = transform.position;
-        UnityEngine.Vector3[] pts =
+        Vector3 c = transform.position;
+        Vector3[] pts =
         {
-            UnityEngine.Vector3.zero,
-            new UnityEngine.Vector3(ring, 0f, 0f), new UnityEngine.Vector3(-ring, 0f, 0f),
-            new UnityEngine.Vector3(0f, 0f, ring), new UnityEngine.Vector3(0f, 0f, -ring),
+            Vector3.zero,
+            new Vector3(ring, 0f, 0f), new Vector3(-ring, 0f, 0f),
+            new Vector3(0f, 0f, ring), new Vector3(0f, 0f, -ring),
         };
         float lowest = float.MaxValue;
         int hits = 0;
@@ -444,7 +446,7 @@ internal class GroundSnap : UnityEngine.MonoBehaviour
                 hits++;
                 if (i == 0)
                     centerHit = true;
-                lowest = UnityEngine.Mathf.Min(lowest, y);
+                lowest = Mathf.Min(lowest, y);
             }
         }
         // The centre plus at least two ring points must hit. After about 20 s it stops without
@@ -458,7 +460,7 @@ internal class GroundSnap : UnityEngine.MonoBehaviour
         // For example, hits at 10.2, 10.0 and 10.4 at scale 1 give 10.0 − 0.07 = 9.93.
         float target = lowest - Sink * scale;
         // Moves of 2 cm or less are skipped, but the instance is still marked done.
-        if (UnityEngine.Mathf.Abs(target - c.y) > 0.02f)
+        if (Mathf.Abs(target - c.y) > 0.02f)
         {
             c.y = target;
             transform.position = c;
@@ -470,15 +472,15 @@ internal class GroundSnap : UnityEngine.MonoBehaviour
     }
 
     // Highest surface under a point, ignoring triggers and the formation's own colliders.
-    private bool Ground(UnityEngine.Vector3 p, out float y)
+    private bool Ground(Vector3 p, out float y)
     {
         y = 0f;
         // Starts 1.2 m above the point and reaches 40 m down. Ground more than 1.2 m above the
         // pivot is missed.
-        UnityEngine.RaycastHit[] hits = UnityEngine.Physics.RaycastAll(p + UnityEngine.Vector3.up * 1.2f, UnityEngine.Vector3.down, 40f, _mask, UnityEngine.QueryTriggerInteraction.Ignore);
+        RaycastHit[] hits = Physics.RaycastAll(p + Vector3.up * 1.2f, Vector3.down, 40f, _mask, QueryTriggerInteraction.Ignore);
         float best = float.MaxValue;
         bool found = false;
-        foreach (UnityEngine.RaycastHit h in hits)
+        foreach (RaycastHit h in hits)
         {
             // The formation's own colliders are on static_solid, which the mask includes, so they
             // must be skipped.
