@@ -10,7 +10,7 @@ namespace TelneNia.Util
     /// </summary>
     internal static class VanillaRecolor
     {
-        internal static VanillaRecolor.Profile ProfileFor(string prefab)
+        internal static Profile ProfileFor(string prefab)
         {
             // A null name falls through to Generic.
             string p = prefab ?? "";
@@ -23,7 +23,7 @@ namespace TelneNia.Util
             return Generic;
         }
 
-        public static void ApplyRenderers(Transform root, VanillaRecolor.Palette p, VanillaRecolor.Profile f)
+        public static void ApplyRenderers(Transform root, Palette p, Profile f)
         {
             if (root == null || p == null) return;
             foreach (Renderer r in root.GetComponentsInChildren<Renderer>(true))
@@ -42,27 +42,27 @@ namespace TelneNia.Util
         /// The tint is part of the key because the source _Color is baked into the pixels, so the
         /// same texture under two tints gives two results.
         /// </summary>
-        private static string Key(UnityEngine.Object o, VanillaRecolor.Palette p, VanillaRecolor.Profile f, Color tint) =>
+        private static string Key(UnityEngine.Object o, Palette p, Profile f, Color tint) =>
             p.Name + ":" + f.Name + ":" + o.GetInstanceID() + ":" + tint;
 
-        private static Material Mesh(Material src, VanillaRecolor.Palette p, VanillaRecolor.Profile f)
+        private static Material Mesh(Material src, Palette p, Profile f)
         {
             // The tint is baked into the repainted texture here, and _Color is reset to white
             // below so it is not applied twice.
             Color tint = src.HasProperty("_Color") ? src.GetColor("_Color") : Color.white;
             string key = Key(src, p, f, tint);
-            if (VanillaRecolor.Mats.TryGetValue(key, out Material cached)) return cached;
+            if (Mats.TryGetValue(key, out Material cached)) return cached;
             var m = new Material(src) { name = src.name + "_" + p.Name };
             // Materials whose shader name contains "Player" are cloned and cached but not
             // repainted.
             if (m.shader != null && m.shader.name.Contains("Player"))
             {
-                VanillaRecolor.Mats[key] = m;
+                Mats[key] = m;
                 return m;
             }
             foreach (string prop in m.GetTexturePropertyNames())
             {
-                if (!VanillaRecolor.IsColourTexture(prop)) continue;
+                if (!IsColourTexture(prop)) continue;
                 Texture2D t = Repaint(m.GetTexture(prop), p, f, tint);
                 if (t != null) m.SetTexture(prop, t);
             }
@@ -77,17 +77,17 @@ namespace TelneNia.Util
                 if (lum > 0.01f) m.SetColor("_EmissionColor", p.Glow * Mathf.Min(lum, 2f));
             }
             ModelSwap.MakeMatte(m);
-            VanillaRecolor.Mats[key] = m;
+            Mats[key] = m;
             return m;
         }
 
-        public static Material Paint(Material src, VanillaRecolor.Palette p, VanillaRecolor.Profile f)
+        public static Material Paint(Material src, Palette p, Profile f)
         {
             if (src == null || p == null) return src;
             // The "paint:" prefix keeps these entries apart from Mesh results for the same
             // material. The source _Color is not baked in here.
             string key = "paint:" + Key(src, p, f, Color.white);
-            if (VanillaRecolor.Mats.TryGetValue(key, out Material cached)) return cached;
+            if (Mats.TryGetValue(key, out Material cached)) return cached;
             // Only repaint the chest and legs colour maps.
             var m = new Material(src) { name = src.name + "_" + p.Name };
             foreach (string prop in m.GetTexturePropertyNames())
@@ -95,12 +95,12 @@ namespace TelneNia.Util
                 string low = prop.ToLowerInvariant();
                 // Only texture properties whose names contain "chest" or "legs" are touched.
                 if (!low.Contains("chest") && !low.Contains("legs")) continue;
-                if (!VanillaRecolor.IsColourTexture(prop)) continue;
+                if (!IsColourTexture(prop)) continue;
                 Texture2D t = Repaint(m.GetTexture(prop), p, f, Color.white);
                 if (t != null) m.SetTexture(prop, t);
             }
             ModelSwap.MakeMatte(m);
-            VanillaRecolor.Mats[key] = m;
+            Mats[key] = m;
             return m;
         }
 
@@ -112,7 +112,7 @@ namespace TelneNia.Util
                 || low.Contains("ramp") || low.Contains("detail") || low.Contains("occlusion"));
         }
 
-        public static void Icons(ItemDrop.ItemData.SharedData s, VanillaRecolor.Palette p, VanillaRecolor.Profile f)
+        public static void Icons(ItemDrop.ItemData.SharedData s, Palette p, Profile f)
         {
             if (s?.m_icons == null || p == null) return;
             for (int i = 0; i < s.m_icons.Length; i++)
@@ -132,7 +132,7 @@ namespace TelneNia.Util
                     t.SetPixels(src.GetPixels(x, y, w, h));
                     UnityEngine.Object.Destroy(src);
                     Color32[] px = t.GetPixels32();
-                    VanillaRecolor.Map(px, p, f, Color.white);
+                    Map(px, p, f, Color.white);
                     t.SetPixels32(px);
                     t.Apply();
                     // On any exception the slot keeps the vanilla sprite.
@@ -163,11 +163,11 @@ namespace TelneNia.Util
             return t;
         }
 
-        private static Texture2D Repaint(Texture src, VanillaRecolor.Palette p, VanillaRecolor.Profile f, Color tint)
+        private static Texture2D Repaint(Texture src, Palette p, Profile f, Color tint)
         {
             if (src == null) return null;
             string key = Key(src, p, f, tint);
-            if (VanillaRecolor.Done.TryGetValue(key, out Texture2D cached)) return cached;
+            if (Done.TryGetValue(key, out Texture2D cached)) return cached;
             try
             {
                 Texture2D t = Read(src);
@@ -176,7 +176,7 @@ namespace TelneNia.Util
                 Map(px, p, f, tint);
                 t.SetPixels32(px);
                 t.Apply(updateMipmaps: true);
-                VanillaRecolor.Done[key] = t;
+                Done[key] = t;
                 return t;
             }
             catch (Exception ex)
@@ -184,22 +184,22 @@ namespace TelneNia.Util
                 Log.Warn(p.Name + ": could not repaint " + src.name + ", keeping vanilla. " + ex.Message);
                 // A failure is cached as null, so that texture is never retried and callers keep
                 // the vanilla map.
-                VanillaRecolor.Done[key] = null;
+                Done[key] = null;
                 return null;
             }
         }
 
         // ---------------------------------------------------------------- mapper
 
-        private static readonly VanillaRecolor.Profile Mage = new VanillaRecolor.Profile { Name = "mage", Hue = 0f, Width = 0.05f, MinSat = 0.45f, Contrast = 0.85f };
+        private static readonly Profile Mage = new Profile { Name = "mage", Hue = 0f, Width = 0.05f, MinSat = 0.45f, Contrast = 0.85f };
         /// <summary>
         /// Hues are fractions of the colour wheel from 0 to 1, as Color.RGBToHSV reports them.
         /// GreyCloth also counts unsaturated pixels as cloth.
         /// </summary>
-        private static readonly VanillaRecolor.Profile AshMage = new VanillaRecolor.Profile { Name = "ashmage", Hue = 0.56f, Width = 0.08f, MinSat = 0.15f, Hue2 = 0.12f, Width2 = 0.04f, Contrast = 0.55f, GreyCloth = true };
-        private static readonly VanillaRecolor.Profile Troll = new VanillaRecolor.Profile { Name = "troll", Hue = 0.57f, Width = 0.08f, MinSat = 0.2f };
-        private static readonly VanillaRecolor.Profile Fenring = new VanillaRecolor.Profile { Name = "fenring", Hue = 0.57f, Width = 0.08f, MinSat = 0.2f, DarkLo = 0.03f, DarkHi = 0.07f };
-        private static readonly VanillaRecolor.Profile Generic = new VanillaRecolor.Profile { Name = "generic", Hue = 0f, Width = 0.5f, MinSat = 0.2f, Contrast = 0.85f };
+        private static readonly Profile AshMage = new Profile { Name = "ashmage", Hue = 0.56f, Width = 0.08f, MinSat = 0.15f, Hue2 = 0.12f, Width2 = 0.04f, Contrast = 0.55f, GreyCloth = true };
+        private static readonly Profile Troll = new Profile { Name = "troll", Hue = 0.57f, Width = 0.08f, MinSat = 0.2f };
+        private static readonly Profile Fenring = new Profile { Name = "fenring", Hue = 0.57f, Width = 0.08f, MinSat = 0.2f, DarkLo = 0.03f, DarkHi = 0.07f };
+        private static readonly Profile Generic = new Profile { Name = "generic", Hue = 0f, Width = 0.5f, MinSat = 0.2f, Contrast = 0.85f };
 
         internal sealed class Profile
         {
@@ -272,7 +272,7 @@ namespace TelneNia.Util
             if (hi - lo < 0.25f) { float m = (hi + lo) * 0.5f; lo = m - 0.125f; hi = m + 0.125f; }
         }
 
-        internal static void Map(Color32[] px, VanillaRecolor.Palette p, VanillaRecolor.Profile f, Color tint)
+        internal static void Map(Color32[] px, Palette p, Profile f, Color tint)
         {
             int n = px.Length;
             // Two passes are needed because the stretch windows depend on the histograms of the
