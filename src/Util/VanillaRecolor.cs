@@ -230,7 +230,7 @@ namespace TelneNia.Util
             public Color Metal, Accent, Glow;
         }
 
-        private static float Ss(float e0, float e1, float x)
+        private static float SmoothStep(float e0, float e1, float x)
         {
             // This is a smoothstep that needs e0 < e1. Every call here passes distinct edges.
             float t = Mathf.Clamp01((x - e0) / (e1 - e0));
@@ -248,7 +248,7 @@ namespace TelneNia.Util
         /// 0.03 and gone past 0.08.
         /// </summary>
         private static float Band(float h, float s, float hue, float width, float minSat) =>
-            Ss(minSat - 0.08f, minSat + 0.04f, s) * (1f - Ss(width - 0.02f, width + 0.03f, HueDist(h, hue)));
+            SmoothStep(minSat - 0.08f, minSat + 0.04f, s) * (1f - SmoothStep(width - 0.02f, width + 0.03f, HueDist(h, hue)));
 
         /// <summary>Stretch window from the 5th to the 95th percentile of a value histogram,
         /// widened to at least a quarter of the range.</summary>
@@ -286,13 +286,13 @@ namespace TelneNia.Util
                 Color.RGBToHSV(t, out float h, out float s, out float v);
                 val[i] = v;
                 // drk is 1 below DarkLo and 0 above DarkHi, so near-black pixels become metal.
-                drk[i] = 1f - Ss(f.DarkLo, f.DarkHi, v);
+                drk[i] = 1f - SmoothStep(f.DarkLo, f.DarkHi, v);
                 // This weight is 1 for low-saturation (below 0.14), bright (above 0.72) pixels,
                 // which receive the trim colour.
-                lea[i] = (1f - Ss(0.14f, 0.26f, s)) * Ss(0.58f, 0.72f, v);
+                lea[i] = (1f - SmoothStep(0.14f, 0.26f, s)) * SmoothStep(0.58f, 0.72f, v);
                 float cl = Band(h, s, f.Hue, f.Width, f.MinSat);
                 if (f.Width2 > 0f) cl = Mathf.Max(cl, Band(h, s, f.Hue2, f.Width2, f.MinSat));
-                if (f.GreyCloth) cl = Mathf.Max(cl, 1f - Ss(0.1f, 0.22f, s));
+                if (f.GreyCloth) cl = Mathf.Max(cl, 1f - SmoothStep(0.1f, 0.22f, s));
                 cloth[i] = cl;
                 acc[i] = f.AccentHue >= 0f ? Band(h, s, f.AccentHue, f.AccentWidth, 0.45f) : 0f;
                 // Only opaque pixels that are not metal or trim feed the histograms, split into
