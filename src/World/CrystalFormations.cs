@@ -283,9 +283,9 @@ internal static class CrystalFormations
         if (MagicPlugin.CrystalsGlow.Value)
         {
             // Light on the crystals object: a light at the pivot sat at the ground and was mostly blocked by the rock.
-            Light litem = Placeholder.AddLight(crystals.transform, k.Glow, 6f, LightIntensity * GlowStrength.Value, new Vector3(0f, LightIntensity, 0f));
-            if (litem != null)
-                GlowLights.Add(litem);
+            Light light = Placeholder.AddLight(crystals.transform, k.Glow, 6f, LightIntensity * GlowStrength.Value, new Vector3(0f, LightIntensity, 0f));
+            if (light != null)
+                GlowLights.Add(light);
         }
         // sharedMaterial means one change reaches every instance using that material.
         foreach (MeshRenderer mr in p.GetComponentsInChildren<MeshRenderer>(true))
