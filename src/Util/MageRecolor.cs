@@ -561,7 +561,7 @@ namespace TelneNia.Util
             if (mat.HasProperty("_MetalColor")) m.Add("_MetalColor=" + mat.GetColor("_MetalColor"));
             Log.Verbose($"{who}: material values {(m.Count == 0 ? "none" : string.Join(", ", m))}; swapped={recoloured}, matte={Matte.Contains(stem)}, keywords: {string.Join(" ", mat.shaderKeywords)}");
             if (stem.StartsWith("arm_"))
-                TelneNia.Fx.ArmorDiagCommand.LogAtLoad(mat);
+                Fx.ArmorDiagCommand.LogAtLoad(mat);
             return mat;
         }
 
@@ -584,7 +584,7 @@ namespace TelneNia.Util
             if (armorShaderMaterial != null) return armorShaderMaterial;
             foreach (var n in new[] { "ArmorIronLegs", "ArmorIronChest", "ArmorBronzeLegs", "ArmorPaddedGreaves", "ArmorWolfLegs" })
             {
-                var go = TelneNia.Fx.SpellFx.Vanilla(n);
+                var go = Fx.SpellFx.Vanilla(n);
                 var att = go?.transform.Find("attach_skin");
                 if (att == null) continue;
                 foreach (var smr in att.GetComponentsInChildren<SkinnedMeshRenderer>(true))
