@@ -159,20 +159,20 @@ namespace TelneNia.Fx
         private static List<SkinnedMeshRenderer> Worn()
         {
             Player p = Player.m_localPlayer;
-            // The cast uses Unity's overloaded equality, which also treats a destroyed player as
+            // The test uses Unity's overloaded equality, which also treats a destroyed player as
             // null.
-            if (p == (UnityEngine.Object)null)
+            if (p == null)
             {
                 return new List<SkinnedMeshRenderer>();
             }
             // Inactive children are included, so hidden armor pieces are found too.
             return p.GetComponentsInChildren<SkinnedMeshRenderer>(true).Where(r =>
-                r.sharedMaterials.Any(m => m != (UnityEngine.Object)null && m.name.StartsWith("Magic") && m.name.Contains("_mat"))).ToList();
+                r.sharedMaterials.Any(m => m != null && m.name.StartsWith("Magic") && m.name.Contains("_mat"))).ToList();
         }
 
         private static IEnumerable<Material> Mats(List<SkinnedMeshRenderer> rs)
         {
-            return rs.SelectMany(r => r.sharedMaterials).Where(m => m != (UnityEngine.Object)null).Distinct();
+            return rs.SelectMany(r => r.sharedMaterials).Where(m => m != null).Distinct();
         }
 
         private static string Dump(List<SkinnedMeshRenderer> rs)
@@ -184,10 +184,10 @@ namespace TelneNia.Fx
                 MagicaCloth mc = r.GetComponent<MagicaCloth>() ?? r.GetComponentInParent<MagicaCloth>();
                 // The search runs from the hierarchy root for cloth components that list this
                 // renderer as a source, even when they sit elsewhere in the hierarchy.
-                List<MagicaCloth> clothes = (r.transform.root).GetComponentsInChildren<MagicaCloth>(true)
+                List<MagicaCloth> clothes = r.transform.root.GetComponentsInChildren<MagicaCloth>(true)
                     .Where(c => c.SerializeData?.sourceRenderers != null && c.SerializeData.sourceRenderers.Contains(r)).ToList();
                 sb.Append($"renderer {r.name} ({r.gameObject.activeInHierarchy}): " +
-                    $"mesh {(r.sharedMesh != (UnityEngine.Object)null ? r.sharedMesh.name + " " + r.sharedMesh.vertexCount + " v" : "none")}, " +
+                    $"mesh {(r.sharedMesh != null ? r.sharedMesh.name + " " + r.sharedMesh.vertexCount + " v" : "none")}, " +
                     $"shadows cast {r.shadowCastingMode} receive {r.receiveShadows}, " +
                     $"MagicaCloth {(clothes.Count == 0 ? "none" : string.Join(",", clothes.Select(c => c.name + (c.isActiveAndEnabled ? " on" : " off"))))}\n");
                 sb.Append($"  {NormalStats(r)}\n");
@@ -205,7 +205,7 @@ namespace TelneNia.Fx
         // vertex normal and its summed face normal (sampled over every third vertex)
         internal static string NormalStats(SkinnedMeshRenderer r)
         {
-            if (r.sharedMesh == (UnityEngine.Object)null)
+            if (r.sharedMesh == null)
             {
                 return "no mesh";
             }
@@ -275,8 +275,8 @@ namespace TelneNia.Fx
         {
             StringBuilder sb = new StringBuilder();
             Shader sh = m.shader;
-            sb.Append($"material {m.name}: shader {(sh != (UnityEngine.Object)null ? sh.name : "null")}, queue {m.renderQueue}, keywords [{string.Join(" ", m.shaderKeywords)}]\n");
-            if (sh == (UnityEngine.Object)null)
+            sb.Append($"material {m.name}: shader {(sh != null ? sh.name : "null")}, queue {m.renderQueue}, keywords [{string.Join(" ", m.shaderKeywords)}]\n");
+            if (sh == null)
             {
                 return sb.ToString();
             }
@@ -300,7 +300,7 @@ namespace TelneNia.Fx
                     case ShaderPropertyType.Texture:
                     {
                         Texture t = m.GetTexture(pn);
-                        props.Add(pn + "=" + (t != (UnityEngine.Object)null ? t.name : "none"));
+                        props.Add(pn + "=" + (t != null ? t.name : "none"));
                         break;
                     }
                     // Other property types are listed with "?" and not read.
@@ -325,15 +325,15 @@ namespace TelneNia.Fx
             foreach (string name in new[] { "ArmorIronLegs", "ArmorMageChest", "CapeLinen" })
             {
                 GameObject pf = SpellFx.Vanilla(name);
-                if (pf == (UnityEngine.Object)null)
+                if (pf == null)
                 {
                     sb.Append($"vanilla {name}: not found\n");
                     continue;
                 }
                 // Only the first skinned renderer with a material is compared, and only its first
                 // material slot.
-                Renderer vr = pf.GetComponentsInChildren<Renderer>(true).FirstOrDefault(x => x is SkinnedMeshRenderer && x.sharedMaterial != (UnityEngine.Object)null);
-                if (vr == (UnityEngine.Object)null)
+                Renderer vr = pf.GetComponentsInChildren<Renderer>(true).FirstOrDefault(x => x is SkinnedMeshRenderer && x.sharedMaterial != null);
+                if (vr == null)
                 {
                     sb.Append($"vanilla {name}: no skinned renderer\n");
                     continue;
