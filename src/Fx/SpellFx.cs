@@ -336,15 +336,15 @@ namespace TelneNia.Fx
             // A plain Instantiate, so unlike the local copies the carrier keeps its networking.
             GameObject go = UnityEngine.Object.Instantiate(_carrier, pos, rot);
             FxCarrier car = go.GetComponent<FxCarrier>();
-            ZDOID follow2 = ZDOID.None;
+            ZDOID followId = ZDOID.None;
             if (follow != null)
             {
                 ZNetView nv = follow.GetComponent<ZNetView>();
                 // Only a valid net view yields an id. Otherwise the carrier stays where it was
                 // spawned.
-                if (nv != null && nv.IsValid()) follow2 = nv.GetZDO().m_uid;
+                if (nv != null && nv.IsValid()) followId = nv.GetZDO().m_uid;
             }
-            car.Init(key, scale, life, follow2, followOffset);
+            car.Init(key, scale, life, followId, followOffset);
             return go;
         }
     }
