@@ -11,7 +11,7 @@ namespace TelneNia.Fx
 {
     // Console command 'magic_cloth': shows and retunes the cloth setup of the robe sets.
     // Every change rebuilds the cloth on what the local player wears.
-    internal class ClothCommand : Jotunn.Entities.ConsoleCommand
+    internal class ClothCommand : ConsoleCommand
     {
         public override string Name { get { return "magic_cloth"; } }
         public override string Help

@@ -275,7 +275,7 @@ namespace TelneNia.Fx
         }
 
         /// <summary>A local, non-networked instance of a prefab, destroyed after 12 s.</summary>
-        public static UnityEngine.GameObject SpawnPrefabLocal(UnityEngine.GameObject p, Vector3 pos, Quaternion rot, Transform parent = null)
+        public static GameObject SpawnPrefabLocal(GameObject p, Vector3 pos, Quaternion rot, Transform parent = null)
         {
             if (p == null) return null;
             ZNetView.m_forceDisableInit = true;
@@ -304,7 +304,7 @@ namespace TelneNia.Fx
         }
 
         /// <summary>A local clone of a vanilla prefab, optionally parented and scaled, destroyed after 12 s.</summary>
-        public static UnityEngine.GameObject SpawnVanillaLocal(string name, Vector3 pos, Quaternion rot, float scale = 1f, Transform parent = null)
+        public static GameObject SpawnVanillaLocal(string name, Vector3 pos, Quaternion rot, float scale = 1f, Transform parent = null)
         {
             GameObject v = Vanilla(name);
             if (v == null) return null;
