@@ -233,7 +233,7 @@ namespace TelneNia.Fx
 					a[i] = 1;
 					st.HoodPinned++;
 				}
-			var uf = new UF(n);
+			var uf = new UnionFind(n);
 			var onTris = new bool[n];
 			// Only triangles with all three corners flagged build islands; a triangle touching a
 			// skin vertex links nothing.
@@ -380,11 +380,11 @@ namespace TelneNia.Fx
 			var src = mf.sharedMesh;
 			if (Refined.TryGetValue(src, out var done))
 				return done;
-			var radius = src.vertices;
+			var local = src.vertices;
 			var tr = mf.transform.localToWorldMatrix;
-			var world = new Vector3[radius.Length];
-			for (int i = 0; i < radius.Length; i++)
-				world[i] = tr.MultiplyPoint3x4(radius[i]);
+			var world = new Vector3[local.Length];
+			for (int i = 0; i < local.Length; i++)
+				world[i] = tr.MultiplyPoint3x4(local[i]);
 			float freeAbove = float.PositiveInfinity;
 			if (spec.Hood)
 			{
@@ -497,11 +497,11 @@ namespace TelneNia.Fx
 			var u0 = src.uv;
 			var bw = src.boneWeights;
 			var mv = new Vector3[m];
-			var mat = new VertexAttribute[m];
+			var attrs = new VertexAttribute[m];
 			for (int i = 0; i < m; i++)
 			{
 				mv[i] = v0[keep[i]];
-				mat[i] = ToAttr(a[keep[i]]);
+				attrs[i] = ToAttr(a[keep[i]]);
 			}
 			part.vertices = mv;
 			if (n0 != null && n0.Length == n)
@@ -521,7 +521,7 @@ namespace TelneNia.Fx
 			main.name = src.name + "_nocloth";
 			for (int s = 0; s < mainTris.Length; s++)
 				main.SetTriangles(mainTris[s], s);
-			sp = new Split { Main = main, Part = part, Attrs = mat, MainEmpty = mainTris.All(t => t.Count == 0) };
+			sp = new Split { Main = main, Part = part, Attrs = attrs, MainEmpty = mainTris.All(t => t.Count == 0) };
 			Splits[src] = sp;
 			return sp;
 		}
@@ -555,7 +555,7 @@ namespace TelneNia.Fx
 			smr.sharedMesh = sp.Main;
 			// the part split into body, sleeves and mantle where those are on
 			var parts = new List<KeyValuePair<Mesh, VertexAttribute[]>>();
-			Spec spec2 = null;
+			Spec sleeveSpec = null;
 			if (MantleOn(spec))
 				parts = SplitMantle(sp, smr.bones, SleeveOn(spec));
 			else if (SleeveOn(spec))
@@ -563,7 +563,7 @@ namespace TelneNia.Fx
 			// Fewer than two parts means no usable split, so the whole cut-off part hangs as one
 			// cloth with the robe's own spec.
 			if (parts.Count >= 2)
-				spec2 = spec.ForSleeve();
+				sleeveSpec = spec.ForSleeve();
 			else
 				parts = new List<KeyValuePair<Mesh, VertexAttribute[]>> { new KeyValuePair<Mesh, VertexAttribute[]>(sp.Part, sp.Attrs) };
 			// Index 0 is the body part, 1 the sleeves, 2 the mantle; the object names and specs
@@ -586,7 +586,7 @@ namespace TelneNia.Fx
 				var pos = SkinnedPositions(parts[pi].Key, part.bones, part.transform);
 				if (pos == null)
 					throw new Exception("could not place the vertices");
-				var ps = pi == 0 ? spec : pi == 1 ? spec2 : spec.ForMantle();
+				var ps = pi == 0 ? spec : pi == 1 ? sleeveSpec : spec.ForMantle();
 				var at = parts[pi].Value;
 				var pn = src.name + (pi == 1 ? "_sleeves" : "_mantle");
 				// The body part builds outside Safe, so its failure reaches the caller's Safe and
@@ -1538,10 +1538,10 @@ namespace TelneNia.Fx
 		private static readonly Dictionary<Mesh, byte[]> Refined =
 			new Dictionary<Mesh, byte[]>();
 
-		private class UF
+		private class UnionFind
 		{
 			private readonly int[] p;
-			public UF(int n)
+			public UnionFind(int n)
 			{
 				p = new int[n];
 				for (int i = 0; i < n; i++)
