@@ -821,11 +821,10 @@ namespace TelneNia.Fx
 				// renderer's life and visibility over to it.
 				smr.gameObject.AddComponent<ClothPartLink>().Part = pgo;
 				var pos = parts[pi].Value.vertices.Select(p => new float3(p.x, p.y, p.z)).ToArray();
-				var pr = r;
 				var at = pa[pi];
 				// Forearm parts of robes get the shorter sleeve distance as their hem.
 				var ps = spec.Robe && bone.name.Contains("ForeArm") ? spec.WithHem(Tuning.Get("sleevemaxdist")) : spec;
-				Safe(() => Build(pr, pos, at, vis, ps, all, src.name), src.name + "_b" + b);
+				Safe(() => Build(r, pos, at, vis, ps, all, src.name), src.name + "_b" + b);
 			}
 		}
 
