@@ -156,8 +156,8 @@ namespace TelneNia.Fx
                     foreach (var t in types)
                     {
                         if (t == null || t.Name != "BodyCut") continue;
-                        var m2 = t.GetMethod("Original", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic, null, new[] { typeof(Mesh) }, null);
-                        if (m2 != null && m2.ReturnType == typeof(Mesh)) { foreignOriginal = m2; break; }
+                        var method = t.GetMethod("Original", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic, null, new[] { typeof(Mesh) }, null);
+                        if (method != null && method.ReturnType == typeof(Mesh)) { foreignOriginal = method; break; }
                     }
                     if (foreignOriginal != null) break;
                 }
@@ -504,7 +504,7 @@ namespace TelneNia.Fx
                 Console.instance?.Print(s);
                 Log.Info(s);
             }
-            private static string M(Mesh m)
+            private static string Describe(Mesh m)
             {
                 // "?" means the other mod reports no original, or no other mod is present.
                 return m == null ? "none" : $"'{m.name}' id {m.GetInstanceID()} v{m.vertexCount} readable {m.isReadable} " + (OriginalOf.ContainsKey(m) ? "[our cut]" : (GameMeshes.Contains(m) ? "[game]" : "[other mod: built from " + ((ForeignOriginal(m) == m) ? "?" : ForeignOriginal(m).name) + "]"));
@@ -518,9 +518,9 @@ namespace TelneNia.Fx
                 var body = bodyModel(vis);
                 sb.Append($"  chest item hash {chestHash(vis)} ours {ChestItems.Contains(chestHash(vis))}, legs hash {legHash(vis)} ours {LegItems.Contains(legHash(vis))}, want {Want(vis)}\n");
                 sb.Append("  registered chests: " + string.Join(", ", ChestNames) + "; legs: " + string.Join(", ", LegNames) + "\n");
-                sb.Append("  body renderer mesh: " + M(body != null ? body.sharedMesh : null) + "\n");
+                sb.Append("  body renderer mesh: " + Describe(body != null ? body.sharedMesh : null) + "\n");
                 var n = 0;
-                foreach (var m in ModelMeshes(vis)) sb.Append($"  m_models[{n++}]: {M(m)}\n");
+                foreach (var m in ModelMeshes(vis)) sb.Append($"  m_models[{n++}]: {Describe(m)}\n");
                 sb.Append($"  game meshes known: {GameMeshes.Count}, our cuts: {OriginalOf.Count}, other mod hiding: {(foreignOriginal != null ? foreignOriginal.DeclaringType.Assembly.GetName().Name : "none")}\n");
                 if (body != null)
                     foreach (var mat in body.sharedMaterials)
