@@ -83,7 +83,6 @@ namespace TelneNia.Fx
 
         private static void Rescale()
         {
-            int n = 0;
             foreach (GameObject prefab in Seen)
             {
                 if (prefab == null) continue;
@@ -108,7 +107,6 @@ namespace TelneNia.Fx
                 // really carry.
                 Applied[prefab] = target;
                 Log.Verbose("weapon size: " + prefab.name + " at x" + target.x.ToString("0.##") + " across, x" + target.z.ToString("0.##") + " along");
-                n++;
             }
         }
 
