@@ -56,7 +56,7 @@ namespace TelneNia.Biomes.Meadows
             {
                 if (!__result || item == null) return;
                 // The name compared is "$item_" followed by the lower-cased prefab name.
-                if (item.m_shared.m_name != "$item_" + "MagicHoneyedTea".ToLowerInvariant()) return;
+                if (item.m_shared.m_name != "$item_" + Meadows.Tea.ToLowerInvariant()) return;
                 SpellFx.Burst("honeyedtea_drink", __instance.transform.position + Vector3.up * 1.5f, Quaternion.identity, 1f, 2f, __instance, Vector3.up * 1.5f);
             }
         }
