@@ -21,8 +21,8 @@ namespace TelneNia.Biomes.Meadows
     {
         public const string Dawnquartz = "MagicDawnquartz";
         public const string Wand = "MagicDawnfeatherWand";
-        public const string LegacyWand = "MagicThistlethornWand";
-        public const string LegacyWand2 = "MagicDawnbriarWand";
+        public const string LegacyThistlethornWand = "MagicThistlethornWand";
+        public const string LegacyDawnbriarWand = "MagicDawnbriarWand";
         public const string Staff = "MagicStagcrownStaff";
         public const string Tea = "MagicHoneyedTea";
         public const string Hood = "MagicHerdwardHood";
@@ -226,8 +226,8 @@ namespace TelneNia.Biomes.Meadows
             });
 
             // Both older prefab names resolve to this wand.
-            LegacyNames.Add(LegacyWand, Wand);
-            LegacyNames.Add(LegacyWand2, Wand);
+            LegacyNames.Add(LegacyThistlethornWand, Wand);
+            LegacyNames.Add(LegacyDawnbriarWand, Wand);
 
             // Must run before TipLight and WeaponFx. It disables every Light in the prefab, so
             // lights added earlier would be switched off too.
