@@ -109,7 +109,6 @@ namespace TelneNia.Biomes.Meadows
 
                 HitData.DamageTypes dmg = new HitData.DamageTypes();
                 dmg.m_blunt = MeadowsConfig.HartsBlunt.Value * power * falloff * damageMul;
-                Character foeRef = foe;
                 Vector3 kick = away + Vector3.up * 0.3f;
                 // The push gets half the damage bonus: damageMul 3 gives Lerp(1, 3, 0.5) = 2.
                 float pushMul = MeadowsConfig.HartsPush.Value * Mathf.Lerp(1f, damageMul, 0.5f);
@@ -119,8 +118,8 @@ namespace TelneNia.Biomes.Meadows
                 {
                     // This is checked again when the delayed hit fires, because the foe may have
                     // died or been removed during a delay of up to 0.55 s.
-                    if (foeRef == null || foeRef.IsDead()) { return; }
-                    Combat.Hit(caster, foeRef, dmg, foeRef.GetCenterPoint(), kick, pushMul, 2.5f, Skills.SkillType.BloodMagic);
+                    if (foe == null || foe.IsDead()) { return; }
+                    Combat.Hit(caster, foe, dmg, foe.GetCenterPoint(), kick, pushMul, 2.5f, Skills.SkillType.BloodMagic);
                 });
             }
         }

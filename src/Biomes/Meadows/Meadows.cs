@@ -492,14 +492,12 @@ namespace TelneNia.Biomes.Meadows
                 Cfg.BindRecipe(item, recipe);
 
                 ItemDrop.ItemData.SharedData shared = item.ItemDrop.m_itemData.m_shared;
-                // Captured per piece so each Live closure reads its own config entry.
-                Piece piece = p;
                 Cfg.Live(() =>
                 {
-                    shared.m_armor = piece.Armor.Value;
+                    shared.m_armor = p.Armor.Value;
                     // Helmets get half the per-level armor. For example, a setting of 2 gives the
                     // hood 1 per level.
-                    shared.m_armorPerLevel = MeadowsConfig.ArmorPerLevel.Value * (piece.Helmet ? 0.5f : 1f);
+                    shared.m_armorPerLevel = MeadowsConfig.ArmorPerLevel.Value * (p.Helmet ? 0.5f : 1f);
                     shared.m_eitrRegenModifier = MeadowsConfig.PieceEitrRegen.Value;
                     shared.m_movementModifier = MeadowsConfig.MovementModifier.Value;
                 });
@@ -605,7 +603,6 @@ namespace TelneNia.Biomes.Meadows
             Cfg.BindRecipe(item, recipe);
 
             ItemDrop.ItemData.SharedData shared = item.ItemDrop.m_itemData.m_shared;
-            CustomItem tea = item;
             Cfg.Live(() =>
             {
                 shared.m_food = MeadowsConfig.TeaHealth.Value;
@@ -615,9 +612,9 @@ namespace TelneNia.Biomes.Meadows
                 shared.m_foodRegen = MeadowsConfig.TeaRegen.Value;
                 // The recipe object may not exist yet when this runs. The craft amount is applied
                 // only once it does.
-                if (tea.Recipe != null && tea.Recipe.Recipe != null)
+                if (item.Recipe != null && item.Recipe.Recipe != null)
                 {
-                    tea.Recipe.Recipe.m_amount = MeadowsConfig.TeaCraftAmount.Value;
+                    item.Recipe.Recipe.m_amount = MeadowsConfig.TeaCraftAmount.Value;
                 }
             });
 
