@@ -24,7 +24,7 @@ namespace TelneNia.Biomes.Meadows
         private static readonly AccessTools.FieldRef<BaseAI, float> TimeSinceHurt = AccessTools.FieldRefAccess<BaseAI, float>("m_timeSinceHurt");
         private static readonly AccessTools.FieldRef<Humanoid, Attack> CurrentAttack = AccessTools.FieldRefAccess<Humanoid, Attack>("m_currentAttack");
 
-        // (1) calmer animals: passive animals no longer sense a wearer who is farther away than
+        // Calmer animals: passive animals no longer sense a wearer who is farther away than
         // CalmRange. Animals hurt within the last 20 seconds still react.
         [HarmonyPatch]
         private static class CalmAnimals
@@ -47,7 +47,7 @@ namespace TelneNia.Biomes.Meadows
             }
         }
 
-        // (2) drinking the Honeyed Tea plays its effect at the mouth. The item name arrives as
+        // Drinking the Honeyed Tea plays its effect at the mouth. The item name arrives as
         // "$item_" + prefab name, lower-cased.
         [HarmonyPatch(typeof(Player), nameof(Player.ConsumeItem))]
         private static class TeaSound
@@ -61,7 +61,7 @@ namespace TelneNia.Biomes.Meadows
             }
         }
 
-        // (3) casting in motion: while wearing the set, a humanoid casting a mod staff or wand
+        // Casting in motion: while wearing the set, a humanoid casting a mod staff or wand
         // keeps CastMoveBonus more of its movement speed.
         [HarmonyPatch(typeof(Humanoid), nameof(Humanoid.StartAttack))]
         private static class CastingStride
