@@ -8,7 +8,7 @@ using TelneNia.Spells;
 namespace TelneNia.Biomes.Meadows
 {
     /// <summary>
-    /// Stag Leap: the caster bounds into the air, and where they come down a ring of force throws everything away
+    /// Hart's Bound: the caster bounds into the air, and where they come down a ring of force throws everything away
     /// (bigger the further you fell). Cast while swimming for a shockwave where you are; cast in the air to dive
     /// (or get a shockwave where you are if diving is turned off).
     /// </summary>

@@ -43,7 +43,7 @@ internal static class MeadowsSpells
             var p = DartProjectile.GetComponent<Projectile>();
             // The Wand fires a Dawnfeather thorn, not a metal arrow: a clean shape, a flatter line, a brief range,
             // the seed mounting where it strikes, a short fall before the seed drops it. Damage comes from the seed
-            // burst (DartSpell.OnCollisionHit), where the spell's power and the cast Eitr live.
+            // burst (BrambleSeed.Burst), where the spell's power and the cast Eitr live.
             p.m_gravity = 2.5f;
             p.m_ttl = 3f;
             p.m_aoe = 0f;
@@ -57,7 +57,7 @@ internal static class MeadowsSpells
             p.m_spawnItem = null; // no arrow item back (Elridor arrows return)
             p.m_randomSpawnOnHit?.Clear();
             // The point-cloud shaft (0.9.8): the invisible vanilla carrier stays (flight, hit, the seed it spawns) but
-            // its meshes are hidden and the little glowing-reed bundle (VfxSiteDress.BrambleDartProjectile) rides on
+            // its meshes are hidden and the little glowing-reed bundle (vfx_brambledart_projectile) rides on
             // top. Without the asset, the old forest-green capsule placeholder fires exactly as before.
             bool vfxAsset = TelneNia.Fx.Bundles.Get<GameObject>("vfx_brambledart_projectile") != null;
             if (vfxAsset)
