@@ -151,7 +151,7 @@ namespace TelneNia.Biomes.Meadows
                 dmg.m_slash = MeadowsConfig.DartSlash.Value * _power;
                 dmg.m_pierce = MeadowsConfig.DartBurstPierce.Value * _power;
 
-                Combat.Hit(this._owner, foe, dmg, foe.GetCenterPoint(), foe.GetCenterPoint() - pos, 5f, 0.6f, Skills.SkillType.ElementalMagic);
+                Combat.Hit(_owner, foe, dmg, foe.GetCenterPoint(), foe.GetCenterPoint() - pos, 5f, 0.6f, Skills.SkillType.ElementalMagic);
                 // Every foe the burst hits also gets Bleed.
                 foe.GetSEMan().AddStatusEffect(Meadows.Bleed.NameHash(), true, 0, 0f, -1);
             }
