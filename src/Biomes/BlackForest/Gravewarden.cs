@@ -44,7 +44,7 @@ internal static class Gravewarden
         {
             // The check fails when the item was not consumed, so the flash plays only for a broth
             // actually drunk.
-            if (!__result || item == null || item.m_shared.m_name != ("$item_" + "MagicWispEyeBroth".ToLowerInvariant()))
+            if (!__result || item == null || item.m_shared.m_name != ("$item_" + BlackForest.Broth.ToLowerInvariant()))
                 return;
 
             // A flash where you drink it; the status icon does the explaining.
