@@ -6,7 +6,7 @@ using TelneNia.Items;
 using TelneNia.Util;
 using System;
 using UnityEngine;
-using BalanceApi = TelneNia.Spells.Balance;
+using Balance = TelneNia.Spells.Balance;
 using GrimoireBook = TelneNia.Grimoire.GrimoireBook;
 using ItemKit = TelneNia.Items.ItemKit;
 using ModelSwap = TelneNia.Util.ModelSwap;
@@ -689,7 +689,7 @@ namespace TelneNia.Biomes.BlackForest
                 fs.m_food = BlackForestConfig.BrothHealth.Value;
                 fs.m_foodStamina = BlackForestConfig.BrothStamina.Value;
                 // The eitr value goes through Balance.FoodEitr instead of being used directly.
-                fs.m_foodEitr = BalanceApi.FoodEitr(BlackForestConfig.BrothEitr.Value);
+                fs.m_foodEitr = Balance.FoodEitr(BlackForestConfig.BrothEitr.Value);
                 fs.m_foodBurnTime = BlackForestConfig.BrothDuration.Value;
                 fs.m_foodRegen = BlackForestConfig.BrothRegen.Value;
                 // The recipe may be absent, so the craft amount is only set when one exists.
