@@ -346,7 +346,7 @@ namespace TelneNia.Biomes.BlackForest
         {
             // This is true when the config keeps a vanilla look. The text names the vanilla pieces
             // used.
-            var leave = ArmorVisuals.UseVanilla("Barrowgrove", false, "Ashlands mage hood, mage robe, troll-leather trousers");
+            var vanilla = ArmorVisuals.UseVanilla("Barrowgrove", false, "Ashlands mage hood, mage robe, troll-leather trousers");
             // This is set when any piece takes its own mesh or the tinted placeholder. Cloth
             // registration below depends on it.
             var armorFx = false;
@@ -382,11 +382,11 @@ namespace TelneNia.Biomes.BlackForest
             Sprite setIcon = null;
             foreach (var p in pieces)
             {
-                var clothShape = p.Helmet ? ModelSwap.HasRigid(p.Stem) : ModelSwap.HasSkinned(p.Stem);
+                var hasMesh = p.Helmet ? ModelSwap.HasRigid(p.Stem) : ModelSwap.HasSkinned(p.Stem);
                 // The mage placeholder is used only when the vanilla look is off, the piece has no
                 // mesh of its own, and the vanilla mage base exists.
                 var mageLook =
-                    !leave && !clothShape && SpellFx.Vanilla(p.PlaceholderBase) != null;
+                    !vanilla && !hasMesh && SpellFx.Vanilla(p.PlaceholderBase) != null;
                 // Every piece is crafted at workbench level 2.
                 var r = Cfg.Recipe(p.Section, CraftingStations.Workbench, 2, p.Recipe, true);
                 var item = ItemKit.Clone(p.Prefab, mageLook ? p.PlaceholderBase : p.Base, r.Station, r.Level.Value, r.Requirements,
@@ -422,7 +422,7 @@ namespace TelneNia.Biomes.BlackForest
                 ModelSwap.Matte.Add(p.Stem);
                 // Apply is only called when the vanilla look is on. If it is off, or Apply returns
                 // false, the piece takes the custom path.
-                if (!(leave && ArmorVisuals.Apply(item, p.Look, VanillaPalette, p.Helmet, "keeping the custom look")))
+                if (!(vanilla && ArmorVisuals.Apply(item, p.Look, VanillaPalette, p.Helmet, "keeping the custom look")))
                 {
                     if (mageLook)
                     {
@@ -444,7 +444,7 @@ namespace TelneNia.Biomes.BlackForest
                         // A piece counts as shaped only if its mesh exists and applying it
                         // succeeded. Helmets take a rigid mesh, body pieces a skinned one. Only
                         // the tunic passes a robe mesh, gated by ClothOn.
-                        var shaped = clothShape && (p.Helmet
+                        var shaped = hasMesh && (p.Helmet
                             ? ModelSwap.ApplyRigid(item.ItemPrefab, p.Stem, new ModelSwap.Rigid { Emission = 1.5f })
                             : ModelSwap.ApplySkinned(item.ItemPrefab, p.Stem, 1.5f,
                                 p.Prefab == Tunic ? CleanArmor.RobeMesh(p.Stem, ClothOn) : null));
@@ -751,9 +751,9 @@ namespace TelneNia.Biomes.BlackForest
             RequirementConfig[] recipe, string icon)
         {
             // Each page is crafted at workbench level 3.
-            var forge = Cfg.Recipe(section, CraftingStations.Workbench, 3, recipe, false);
-            Cfg.BindRecipe(GrimoireBook.AddPage(prefab, spell, forge.Station, forge.Level.Value,
-                forge.Requirements, icon), forge);
+            var rc = Cfg.Recipe(section, CraftingStations.Workbench, 3, recipe, false);
+            Cfg.BindRecipe(GrimoireBook.AddPage(prefab, spell, rc.Station, rc.Level.Value,
+                rc.Requirements, icon), rc);
         }
 
         internal static readonly Color AmberColor = new Color(1f, 0.62f, 0.2f);
