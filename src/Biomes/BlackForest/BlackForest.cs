@@ -409,13 +409,12 @@ namespace TelneNia.Biomes.BlackForest
                 }
                 Cfg.BindRecipe(item, r);
                 var shared = item.ItemDrop.m_itemData.m_shared;
-                var piece = p;
                 Cfg.Live(() =>
                 {
-                    shared.m_armor = piece.Armor.Value;
+                    shared.m_armor = p.Armor.Value;
                     // Helmets get half the per-level armor: an ArmorPerLevel of 2 gives the hood 1
                     // and the tunic and leggings 2.
-                    shared.m_armorPerLevel = BlackForestConfig.ArmorPerLevel.Value * (piece.Helmet ? 0.5f : 1f);
+                    shared.m_armorPerLevel = BlackForestConfig.ArmorPerLevel.Value * (p.Helmet ? 0.5f : 1f);
                     shared.m_eitrRegenModifier = BlackForestConfig.PieceEitrRegen.Value;
                     shared.m_movementModifier = BlackForestConfig.MovementModifier.Value;
                 });
@@ -683,7 +682,6 @@ namespace TelneNia.Biomes.BlackForest
             }
             Cfg.BindRecipe(broth, cauldron);
             var fs = broth.ItemDrop.m_itemData.m_shared;
-            var drink = broth;
             Cfg.Live(() =>
             {
                 fs.m_food = BlackForestConfig.BrothHealth.Value;
@@ -693,9 +691,9 @@ namespace TelneNia.Biomes.BlackForest
                 fs.m_foodBurnTime = BlackForestConfig.BrothDuration.Value;
                 fs.m_foodRegen = BlackForestConfig.BrothRegen.Value;
                 // The recipe may be absent, so the craft amount is only set when one exists.
-                if (drink.Recipe != null && drink.Recipe.Recipe != null)
+                if (broth.Recipe != null && broth.Recipe.Recipe != null)
                 {
-                    drink.Recipe.Recipe.m_amount = BlackForestConfig.BrothCraftAmount.Value;
+                    broth.Recipe.Recipe.m_amount = BlackForestConfig.BrothCraftAmount.Value;
                 }
             });
             if (!ModelSwap.ApplyRigid(broth.ItemPrefab, "itm_wispeyebroth",
