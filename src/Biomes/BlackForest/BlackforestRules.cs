@@ -2,7 +2,7 @@ using UnityEngine;
 
 namespace TelneNia.Biomes.BlackForest
 {
-    internal static class Blackforest
+    internal static class BlackForestSections
     {
         /// <summary>
         /// These strings are config section names. Changing one moves its settings to a new
