@@ -19,7 +19,7 @@ namespace TelneNia.Biomes.BlackForest
             SpellFx.Define(new SpellFx.Def
             {
                 Key = "wispseeker_cast",
-                VanillaSfx = new[] { ConstantsShared.SfxGhostAlerted },
+                VanillaSfx = new[] { AssetNames.SfxGhostAlerted },
                 Life = 1.2f,
                 Procedural = t => Light(t, wisp, 3f, 1.2f),
             });
@@ -43,7 +43,7 @@ namespace TelneNia.Biomes.BlackForest
             SpellFx.Define(new SpellFx.Def
             {
                 Key = "wispseeker_split",
-                VanillaFx = new[] { ConstantsShared.VfxCreatureSoothed },
+                VanillaFx = new[] { AssetNames.VfxCreatureSoothed },
                 Life = 1.2f,
                 Procedural = t => Light(t, wisp, 4f, 1.5f),
             });
@@ -51,7 +51,7 @@ namespace TelneNia.Biomes.BlackForest
             SpellFx.Define(new SpellFx.Def
             {
                 Key = "wispseeker_hit",
-                VanillaFx = new[] { ConstantsShared.VfxCreatureSoothed },
+                VanillaFx = new[] { AssetNames.VfxCreatureSoothed },
                 Life = 1f,
             });
 
@@ -59,7 +59,7 @@ namespace TelneNia.Biomes.BlackForest
             SpellFx.Define(new SpellFx.Def
             {
                 Key = "amberentomb_cast",
-                VanillaSfx = new[] { ConstantsShared.SfxElderRootSwing },
+                VanillaSfx = new[] { AssetNames.SfxElderRootSwing },
                 Life = 1.5f,
                 Procedural = t => Light(t, amber, 3f, 1.2f),
             });
@@ -73,14 +73,14 @@ namespace TelneNia.Biomes.BlackForest
             SpellFx.Define(new SpellFx.Def
             {
                 Key = "amberentomb_shell",
-                Clip = ConstantsShared.SfxAmberClip, Life = 6f,
+                Clip = AssetNames.SfxAmberClip, Life = 6f,
                 Procedural = t => Light(t, amber, 3.5f, 0.9f, y: 0.6f),
             });
 
             SpellFx.Define(new SpellFx.Def
             {
                 Key = "amberentomb_shatter",
-                VanillaFx = new[] { ConstantsShared.VfxHitSparks }, Life = 2f,
+                VanillaFx = new[] { AssetNames.VfxHitSparks }, Life = 2f,
                 Shake = 0.4f, ShakeRange = 9f,
                 Procedural = t => Light(t, amber, 5f, 2f, y: 0.6f),
             });
@@ -88,7 +88,7 @@ namespace TelneNia.Biomes.BlackForest
             SpellFx.Define(new SpellFx.Def
             {
                 Key = "amberentomb_slow",
-                Clip = ConstantsShared.SfxAmberClip, Life = 7f,
+                Clip = AssetNames.SfxAmberClip, Life = 7f,
                 Procedural = t => Light(t, amber, 2.5f, 0.6f, y: 0.5f),
             });
 
@@ -97,7 +97,7 @@ namespace TelneNia.Biomes.BlackForest
             SpellFx.Define(new SpellFx.Def
             {
                 Key = "amberentomb_splat",
-                Clip = ConstantsShared.SfxAmberClip, Volume = 0.6f, Life = 2f,
+                Clip = AssetNames.SfxAmberClip, Volume = 0.6f, Life = 2f,
                 Procedural = t => Copy(t, "vfx_amberentomb_shatter", 0.3f),
             });
 
@@ -112,7 +112,7 @@ namespace TelneNia.Biomes.BlackForest
             SpellFx.Define(new SpellFx.Def
             {
                 Key = "barrowlantern",
-                Clip = ConstantsShared.SfxLanternClip, LoopSound = true,
+                Clip = AssetNames.SfxLanternClip, LoopSound = true,
                 Procedural = t =>
                 {
                     // Procedural returns one object, so only the amber light is returned. The wisp
@@ -131,21 +131,21 @@ namespace TelneNia.Biomes.BlackForest
             {
                 Key = "barrowlantern_expire",
                 Life = 2.5f,
-                VanillaFx = new[] { ConstantsShared.VfxCreatureSoothed },
+                VanillaFx = new[] { AssetNames.VfxCreatureSoothed },
             });
 
             // ---- Gravewarden set ----
             SpellFx.Define(new SpellFx.Def { Key = "gravewarden_aura" });
             // Definitions without Procedural or Life still need a key, so lookups by these names
             // find an entry.
-            SpellFx.Define(new SpellFx.Def { Key = "burialamber_glow", Clip = ConstantsShared.SfxBurialAmberHum, LoopSound = true });
+            SpellFx.Define(new SpellFx.Def { Key = "burialamber_glow", Clip = AssetNames.SfxBurialAmberHum, LoopSound = true });
 
             // ---- Wisp Eye Broth ----
             SpellFx.Define(new SpellFx.Def
             {
                 Key = "wispeyebroth_drink",
-                Clip = ConstantsShared.SfxBrothDrink,
-                VanillaSfx = new[] { ConstantsShared.SfxEat }, Life = 2.5f,
+                Clip = AssetNames.SfxBrothDrink,
+                VanillaSfx = new[] { AssetNames.SfxEat }, Life = 2.5f,
             });
         }
 

@@ -21,7 +21,7 @@ namespace TelneNia.Biomes.BlackForest
     /// Asset names looked up by string. They must match exactly, including case, as in
     /// "vfx_HitSparks".
     /// </summary>
-    internal static class ConstantsShared
+    internal static class AssetNames
     {
         public const string SfxElderRootSwing = "sfx_staff_elder_root_swing";
         public const string SfxGhostAlerted = "sfx_ghost_alerted";
