@@ -5,7 +5,7 @@ using TelneNia.Util;
 
 namespace TelneNia.Biomes.Meadows;
 
-/// <summary>0.5.0 realisation for the Meadows ring.</summary>
+/// <summary>Effect definitions for the Meadows ring.</summary>
 internal static class MeadowsFx
 {
     /// <summary>

@@ -7,7 +7,7 @@ using UnityEngine;
 
 namespace TelneNia.Biomes.Meadows;
 
-/// <summary>0.5.0 assemblies for the red ring: the Dawnfeather Wand (Bramble Dart) and the Stagcrown Staff (Hart's Bound, Hivecall).</summary>
+/// <summary>The spells of the Meadows ring: the Dawnfeather Wand (Bramble Dart) and the Stagcrown Staff (Hart's Bound, Hivecall).</summary>
 internal static class MeadowsSpells
 {
     public static GameObject DartProjectile;
