@@ -22,10 +22,10 @@ namespace TelneNia.Biomes.Swamp
             AccessTools.FieldRefAccess<StatusEffect, Character>("m_character");
 
         /// <summary>
-        /// The casts to UnityEngine.Object use Unity's equality, so destroyed objects count as
+        /// The null checks use Unity's equality, so destroyed objects count as
         /// null.
         /// </summary>
-        internal static bool Wearing(Character c) => (UnityEngine.Object)c != (UnityEngine.Object)null && (UnityEngine.Object)Swamp.SetBonus != (UnityEngine.Object)null && c.GetSEMan() != null && c.GetSEMan().HaveStatusEffect(((StatusEffect)Swamp.SetBonus).NameHash());
+        internal static bool Wearing(Character c) => c != null && Swamp.SetBonus != null && c.GetSEMan() != null && c.GetSEMan().HaveStatusEffect(Swamp.SetBonus.NameHash());
 
         public static void Hook() { TelneNia.Spells.Combat.OnSpellHit += Lifesteal; }
 
@@ -35,7 +35,7 @@ namespace TelneNia.Biomes.Swamp
         {
             // Only blood-magic hits by the local player count. Each client heals only its own
             // player.
-            if (skill != Skills.SkillType.BloodMagic || (UnityEngine.Object)caster == (UnityEngine.Object)null
+            if (skill != Skills.SkillType.BloodMagic || caster == null
                 || caster != Player.m_localPlayer || caster.IsDead() || !Wearing(caster)) return;
             // For example, 40 damage at a Lifesteal of 0.1 gives 4, capped at LifestealMax.
             float amount = Mathf.Min(SwampConfig.LifestealMax.Value, dmg.GetTotalDamage() * SwampConfig.Lifesteal.Value);
@@ -81,7 +81,7 @@ namespace TelneNia.Biomes.Swamp
             {
                 // Compares against "$item_" plus the lower-cased item name, and only when the item
                 // was actually consumed.
-                if (__result && (object)item != null && item.m_shared.m_name == "$item_" + "MagicMireTurnipBrew".ToLowerInvariant())
+                if (__result && item != null && item.m_shared.m_name == "$item_" + Swamp.Brew.ToLowerInvariant())
                     Fx.SpellFx.Burst("mirebrew_drink", __instance.transform.position, __instance.transform.rotation, 1f, 2.5f, __instance, default);
             }
         }
