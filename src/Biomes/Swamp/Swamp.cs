@@ -708,7 +708,6 @@ namespace TelneNia.Biomes.Swamp
 
             Cfg.BindRecipe(brew, recipe);
             var ds = brew.ItemDrop.m_itemData.m_shared;
-            var item = brew;
             Cfg.Live(() =>
             {
                 ds.m_food = SwampConfig.BrewHealth.Value;
@@ -718,9 +717,9 @@ namespace TelneNia.Biomes.Swamp
                 ds.m_foodRegen = SwampConfig.BrewRegen.Value;
                 // The recipe may not exist yet when config first applies. The craft amount is set
                 // only once it does.
-                if (item.Recipe != null && item.Recipe.Recipe != null)
+                if (brew.Recipe != null && brew.Recipe.Recipe != null)
                 {
-                    item.Recipe.Recipe.m_amount = SwampConfig.BrewCraftAmount.Value;
+                    brew.Recipe.Recipe.m_amount = SwampConfig.BrewCraftAmount.Value;
                 }
             });
 
