@@ -385,7 +385,7 @@ namespace TelneNia.Biomes.Swamp
         static void RegisterArmor()
         {
             bool converted = ArmorVisuals.UseVanilla("Mirebound", true, "troll-leather hood, Ashlands mage robe, troll-leather trousers");
-            bool wornItIn = false;
+            bool needsCloth = false;
 
             var pieces = new[]
             {
@@ -420,10 +420,10 @@ namespace TelneNia.Biomes.Swamp
             {
                 // Helmets use a rigid model, body pieces a skinned one, so each is checked in its
                 // own asset set.
-                bool skinned = piece.Helmet ? ModelSwap.HasRigid(piece.Stem) : ModelSwap.HasSkinned(piece.Stem);
+                bool meshed = piece.Helmet ? ModelSwap.HasRigid(piece.Stem) : ModelSwap.HasSkinned(piece.Stem);
                 // The mage piece is borrowed only when the converted look is off, no own mesh
                 // exists and that vanilla prefab is present. Otherwise the clone starts from Base.
-                bool borrowed = !converted && !skinned
+                bool borrowed = !converted && !meshed
                                 && piece.PlaceholderBase != null && SpellFx.Vanilla(piece.PlaceholderBase) != null;
                 string vanilla = borrowed ? piece.PlaceholderBase : piece.Base;
 
@@ -475,9 +475,9 @@ namespace TelneNia.Biomes.Swamp
                 {
                     // Marks that at least one piece took the own-mesh path, which is what the leg
                     // cloth below depends on.
-                    wornItIn = true;
+                    needsCloth = true;
                     bool fitted = false;
-                    if (skinned)
+                    if (meshed)
                     {
                         fitted = piece.Helmet
                             ? ModelSwap.ApplyRigid(armor.ItemPrefab, piece.Stem, new ModelSwap.Rigid { Emission = 1.5f })
@@ -529,7 +529,7 @@ namespace TelneNia.Biomes.Swamp
             }
 
             // Skipped on the converted build, where no piece wears its own mesh.
-            if (wornItIn && ModelSwap.HasSkinned("arm_mireboundleggings"))
+            if (needsCloth && ModelSwap.HasSkinned("arm_mireboundleggings"))
             {
                 // Registered with RobeClothOn, which is false, so the skirt cloth is set up but
                 // passed as off.
