@@ -533,7 +533,7 @@ namespace TelneNia.Biomes.Swamp
             {
                 // Registered with RobeClothOn, which is false, so the skirt cloth is set up but
                 // passed as off.
-                ArmorCloth.Register("MagicMireboundLeggings_skin", CleanArmor.RobeSkirt(
+                ArmorCloth.Register(Leggings + "_skin", CleanArmor.RobeSkirt(
                     "arm_mireboundleggings_cloth.gz", 1.7f, 0.165f, 0.125f,
                     false, 0.075f, 0.012f, CleanArmor.MageTune(0.025f)), RobeClothOn);
             }
@@ -799,7 +799,7 @@ namespace TelneNia.Biomes.Swamp
         private static class MireboundArmorGuard
         {
             // Only our own meshes stay drawn; every other renderer on the attached armour is switched off.
-            static readonly string[] Ours = { "MagicMireboundTunic_skin", "MagicMireboundLeggings_skin" };
+            static readonly string[] Ours = { Tunic + "_skin", Leggings + "_skin" };
 
             static bool logged;
 
