@@ -111,11 +111,11 @@ namespace TelneNia.Biomes.Swamp
                 if (!SwampSpells.Sees(center, foe.GetCenterPoint())) continue;
 
                 _hit.Add(foe);
-                Vector3 hp = foe.GetCenterPoint();
+                Vector3 hitPoint = foe.GetCenterPoint();
                 Combat.Hit(_caster, foe, new HitData.DamageTypes { m_blunt = SwampConfig.TideBlunt.Value * _power },
-                    hp, _dir, SwampConfig.TidePush.Value, 1f, Skills.SkillType.ElementalMagic);
+                    hitPoint, _dir, SwampConfig.TidePush.Value, 1f, Skills.SkillType.ElementalMagic);
                 GraveTideSpell.Soak(foe, _power);
-                SpellFx.Burst("gravetide_splash", hp, Quaternion.LookRotation(_dir), 1f, 1.5f);
+                SpellFx.Burst("gravetide_splash", hitPoint, Quaternion.LookRotation(_dir), 1f, 1.5f);
             }
         }
     }
