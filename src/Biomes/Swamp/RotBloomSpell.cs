@@ -184,7 +184,7 @@ namespace TelneNia.Biomes.Swamp
                     // If the totem is gone before the delay ends, the hit is skipped. The pull
                     // aims at the totem's position at hit time.
                     if (target == null || target.IsDead() || this == null) return;
-                    Vector3 dir = ((Component)this).transform.position - target.transform.position;
+                    Vector3 dir = transform.position - target.transform.position;
                     dir.y = 0f;
                     Combat.Hit(caster, target, dmg, target.GetCenterPoint(), dir, pull, stagger, Skills.SkillType.BloodMagic);
                 });
