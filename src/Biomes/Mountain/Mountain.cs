@@ -294,10 +294,10 @@ namespace TelneNia.Biomes.Mountain
                     attack.m_raiseSkillAmount = 0f;
 
                     // Gale Step on the right-click, with the shield staff's swing
-                    var block = attack.Clone();
-                    block.m_attackAnimation = shieldAnim;
-                    block.m_attackEitr = MountainSpells.GaleStep.Eitr;
-                    shared.m_secondaryAttack = block;
+                    var secondary = attack.Clone();
+                    secondary.m_attackAnimation = shieldAnim;
+                    secondary.m_attackEitr = MountainSpells.GaleStep.Eitr;
+                    shared.m_secondaryAttack = secondary;
                 });
             if (staff == null) return;
 
