@@ -396,7 +396,6 @@ namespace TelneNia.Biomes.Mountain
 
             foreach (var a in pieces)
             {
-                string prefab = a.Prefab;
                 // Helmets use a rigid mesh, and body pieces use a skinned mesh.
                 bool meshed = a.Helmet ? ModelSwap.HasRigid(a.Stem) : ModelSwap.HasSkinned(a.Stem);
                 // The recoloured mage piece is used only when vanilla looks are off, no custom
@@ -405,7 +404,7 @@ namespace TelneNia.Biomes.Mountain
                                       && Fx.SpellFx.Vanilla(a.PlaceholderBase) != null;
                 string baseName = placeholderKit ? a.PlaceholderBase : a.Base;
                 var cfg = Cfg.Recipe(a.Section, CraftingStations.Forge, 2, a.Recipe, true);
-                var item = Items.ItemKit.Clone(prefab, baseName, cfg.Station, cfg.Level.Value,
+                var item = Items.ItemKit.Clone(a.Prefab, baseName, cfg.Station, cfg.Level.Value,
                     cfg.Requirements, shared =>
                     {
                         shared.m_weight = a.Weight;
@@ -425,12 +424,11 @@ namespace TelneNia.Biomes.Mountain
                 Cfg.BindRecipe(item, cfg);
                 var itemShared = item.ItemDrop.m_itemData.m_shared;
                 // The live callback reads this piece's own config entries.
-                var piece = a;
                 Cfg.Live(() =>
                 {
-                    itemShared.m_armor = piece.Armor.Value;
+                    itemShared.m_armor = a.Armor.Value;
                     // Helmets gain half as much per level
-                    itemShared.m_armorPerLevel = MountainConfig.ArmorPerLevel.Value * (piece.Helmet ? 0.5f : 1f);
+                    itemShared.m_armorPerLevel = MountainConfig.ArmorPerLevel.Value * (a.Helmet ? 0.5f : 1f);
                     // Summed per piece, on top of the set bonus
                     itemShared.m_eitrRegenModifier = MountainConfig.PieceEitrRegen.Value;
                     itemShared.m_movementModifier = MountainConfig.MovementModifier.Value;
