@@ -573,12 +573,12 @@ namespace TelneNia.Biomes.Mountain
                 // ReadPixels reads from whichever render texture is active, so rt must be active
                 // at this point. The previous one is restored before rt is released.
                 RenderTexture.active = rt;
-                var fair = new Texture2D(w, h, TextureFormat.RGBA32, true) { name = src.name + "_peakhowl_dark", wrapMode = src.wrapMode };
-                fair.ReadPixels(new Rect(0, 0, w, h), 0, 0);
+                var copy = new Texture2D(w, h, TextureFormat.RGBA32, true) { name = src.name + "_peakhowl_dark", wrapMode = src.wrapMode };
+                copy.ReadPixels(new Rect(0, 0, w, h), 0, 0);
                 RenderTexture.active = prev;
                 RenderTexture.ReleaseTemporary(rt);
 
-                var pixels = fair.GetPixels32();
+                var pixels = copy.GetPixels32();
                 var cloth = DarkCloth().GetPixels32();
                 const int n = 64;
                 for (int i = 0; i < pixels.Length; i++)
@@ -592,9 +592,9 @@ namespace TelneNia.Biomes.Mountain
                     // in the original texture remain cut-outs.
                     pixels[i] = new Color32(c.r, c.g, c.b, pixels[i].a);
                 }
-                fair.SetPixels32(pixels);
-                fair.Apply(updateMipmaps: true);
-                return fair;
+                copy.SetPixels32(pixels);
+                copy.Apply(updateMipmaps: true);
+                return copy;
             }
             catch (System.Exception error)
             {
