@@ -189,7 +189,7 @@ namespace TelneNia.Biomes.Mountain
                 // The shared name is matched against a key built at run time. If __result is false
                 // the item was not consumed, so no burst plays.
                 if (__result && item != null
-                    && item.m_shared.m_name == "$item_" + "MagicSkyfrostChowder".ToLowerInvariant())
+                    && item.m_shared.m_name == "$item_" + Mountain.Chowder.ToLowerInvariant())
                 {
                     SpellFx.Burst("skyfrostchowder_drink", __instance.transform.position,
                         __instance.transform.rotation, 1f, 2.5f, __instance);
