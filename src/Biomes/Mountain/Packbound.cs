@@ -7,7 +7,7 @@ using UnityEngine;
 
 namespace TelneNia.Biomes.Mountain
 {
-    /// <summary>Mark pulse + the howl.</summary>
+    /// <summary>The Packbound set bonus: spells cast at full health hit harder, and a marked kill starts the howl.</summary>
     internal static class Packbound
     {
         /// <summary>
