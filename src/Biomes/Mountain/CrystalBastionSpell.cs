@@ -225,16 +225,15 @@ namespace TelneNia.Biomes.Mountain
                 HitData.DamageTypes dmg = new HitData.DamageTypes();
                 dmg.m_pierce = MountainConfig.ShatterPierce.Value * _power;
                 dmg.m_blunt = MountainConfig.ShatterBlunt.Value * _power;
-                // Copies for the delayed hit. The foe is checked again when the hit lands.
-                Character caster2 = _caster;
-                Character foe2 = foe;
+                // The caster is copied for the delayed hit; the foe is checked again when it lands.
+                Character caster = _caster;
                 Vector3 dir = outward.normalized + Vector3.up * 0.2f;
                 // The delay grows with distance, capped at 8: 8 ahead waits 0.4 s, so the break
                 // travels outward at 20 per second.
                 Spells.Later.Run(FxConfig.TimedHits ? Mathf.Clamp(along, 0f, 8f) / 20f : 0f, () =>
                 {
-                    if (foe2 == null || foe2.IsDead()) return;
-                    Spells.Combat.Hit(caster2, foe2, dmg, foe2.GetCenterPoint(), dir,
+                    if (foe == null || foe.IsDead()) return;
+                    Spells.Combat.Hit(caster, foe, dmg, foe.GetCenterPoint(), dir,
                         MountainConfig.ShatterPush.Value, 1.5f, Skills.SkillType.ElementalMagic);
                 });
             }
