@@ -253,14 +253,14 @@ namespace TelneNia.Biomes.Mountain
             }
             // A separate, unparented object, so the effect outlives the wall's removal 0.5 s
             // later. It is cleared after 4 s.
-            GameObject iw = new GameObject("MagicBastionShatter");
-            iw.transform.SetPositionAndRotation(transform.position, transform.rotation);
-            GameObject bb = SpellFx.BuildLocal("crystalbastion_shatter", iw.transform, 1f);
-            bb.transform.localScale = new Vector3(_width / 4f, 1f, 1f);
+            GameObject shatter = new GameObject("MagicBastionShatter");
+            shatter.transform.SetPositionAndRotation(transform.position, transform.rotation);
+            GameObject visual = SpellFx.BuildLocal("crystalbastion_shatter", shatter.transform, 1f);
+            visual.transform.localScale = new Vector3(_width / 4f, 1f, 1f);
             if (Bundles.Get<GameObject>("vfx_crystalbastion_shatter") == null)
                 SpellFx.SpawnVanillaLocal("vfx_RockDestroyed", transform.position + Vector3.up,
-                    transform.rotation, 1f, iw.transform);
-            Destroy(iw, 4f);
+                    transform.rotation, 1f, shatter.transform);
+            Destroy(shatter, 4f);
         }
 
         private void OnDestroy()
