@@ -8,10 +8,6 @@ namespace TelneNia.Biomes.Mountain
     /// <summary>A spectral wolf that runs a line, biting foes it passes.</summary>
     internal class SpiritWolf : MonoBehaviour
     {
-        /// <summary>
-        /// Replicated bite count last seen here. Each rise in the shared counter plays one lunge,
-        /// on every peer.
-        /// </summary>
         private ZNetView _nview;
         private Character _caster;
         private float _power = 1f;
@@ -23,6 +19,10 @@ namespace TelneNia.Biomes.Mountain
             new System.Collections.Generic.HashSet<Character>();
         private bool _active;
         private bool _ended;
+        /// <summary>
+        /// Replicated bite count last seen here. Each rise in the shared counter plays one lunge,
+        /// on every peer.
+        /// </summary>
         private int _seenBites;
         private SpiritWolfLook _look;
 
