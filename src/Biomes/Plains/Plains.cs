@@ -177,15 +177,15 @@ namespace TelneNia.Biomes.Plains
                     s.m_maxDurability = 350f;
                     s.m_durabilityPerLevel = 50f;
                     s.m_useDurabilityDrain = 1f;
-                    // `siege` is the same object as s.m_attack, so these writes change the clone's
+                    // `attack` is the same object as s.m_attack, so these writes change the clone's
                     // primary attack directly. Type None and a null projectile stop the base
                     // staff's fireball from firing.
-                    Attack siege = s.m_attack;
-                    siege.m_attackType = Attack.AttackType.None;
-                    siege.m_attackProjectile = null;
-                    siege.m_speedFactor = 0.7f;
+                    Attack attack = s.m_attack;
+                    attack.m_attackType = Attack.AttackType.None;
+                    attack.m_attackProjectile = null;
+                    attack.m_speedFactor = 0.7f;
                     // The swing itself gives no skill.
-                    siege.m_raiseSkillAmount = 0f;
+                    attack.m_raiseSkillAmount = 0f;
                     // The base item may have no secondary attack. One is created before its
                     // animation is written.
                     s.m_secondaryAttack = s.m_secondaryAttack ?? new Attack();
@@ -266,8 +266,8 @@ namespace TelneNia.Biomes.Plains
             // This is the fallback when the vanilla shield staff is missing or has an empty attack
             // animation.
             string shieldAnim = "staff_fireball";
-            GameObject pa = SpellFx.Vanilla("StaffShield");
-            ItemDrop shield = pa != null ? pa.GetComponent<ItemDrop>() : null;
+            GameObject shieldStaff = SpellFx.Vanilla("StaffShield");
+            ItemDrop shield = shieldStaff != null ? shieldStaff.GetComponent<ItemDrop>() : null;
             if (shield != null && !string.IsNullOrEmpty(shield.m_itemData.m_shared.m_attack.m_attackAnimation))
             {
                 shieldAnim = shield.m_itemData.m_shared.m_attack.m_attackAnimation;
@@ -294,10 +294,10 @@ namespace TelneNia.Biomes.Plains
                                 // The secondary is a clone, so changing its animation and eitr
                                 // cost leaves the primary attack as it is. Assigning `a` itself
                                 // would make both slots one object.
-                                Attack shield2 = a.Clone();
-                                shield2.m_attackAnimation = shieldAnim;
-                                shield2.m_attackEitr = PlainsSpells.Kingbrand.Eitr;
-                                s.m_secondaryAttack = shield2;
+                                Attack secondary = a.Clone();
+                                secondary.m_attackAnimation = shieldAnim;
+                                secondary.m_attackEitr = PlainsSpells.Kingbrand.Eitr;
+                                s.m_secondaryAttack = secondary;
                             });
             if (staff == null) return;
 
