@@ -28,22 +28,22 @@ namespace TelneNia.Biomes.Plains
             // It lands where the caster looks, snapped to a foe near that spot.
             // A man dead on their aim still gets it.
             float range = PlainsConfig.GeyserRange.Value;
-            Vector3 aim = caster.GetEyePoint();
+            Vector3 eye = caster.GetEyePoint();
             Vector3 dir = ctx.Aim;
             // If the ray hits nothing within range, the spot is the floor below the point at full
             // range.
-            Vector3 spot = Physics.Raycast(aim, dir, out RaycastHit sight, range, BlackForestSpells.SolidMask)
+            Vector3 spot = Physics.Raycast(eye, dir, out RaycastHit sight, range, BlackForestSpells.SolidMask)
                 ? sight.point
-                : BlackForestSpells.Floor(aim + dir * range, 2f, 30f);
+                : BlackForestSpells.Floor(eye + dir * range, 2f, 30f);
 
             // The first choice is a foe within snap distance plus 1 m of where the aim lands.
             Character under = Combat.BestFoe(caster, spot, PlainsConfig.GeyserSnap.Value + 1f, null, 40f);
-            Character close = Combat.BestFoe(caster, aim, range, dir, 4f);
+            Character close = Combat.BestFoe(caster, eye, range, dir, 4f);
             // A foe within 4° of the aim, and no more than 1 m beyond the landing spot, overrides
             // that pick. A foe standing in front of the wall the ray hit still gets it.
-            if (close != null && Vector3.Angle(dir, close.GetCenterPoint() - aim) <= 4f
-                && (close.transform.position - aim).magnitude <
-                    (spot - aim).magnitude + 1f)
+            if (close != null && Vector3.Angle(dir, close.GetCenterPoint() - eye) <= 4f
+                && (close.transform.position - eye).magnitude <
+                    (spot - eye).magnitude + 1f)
                 under = close;
 
             if (under != null)
