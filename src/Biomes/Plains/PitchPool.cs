@@ -237,7 +237,6 @@ namespace TelneNia.Biomes.Plains
             if (_burningHash == 0)
                 _burningHash = "Burning".GetStableHashCode();
 
-            float r = Radius;
             foreach (Character c in Character.GetAllCharacters())
             {
                 if (c == null)

@@ -147,7 +147,7 @@ namespace TelneNia.Biomes.Plains
                 Vector3 s = Vector3.Lerp(a, b, i / 4f);
                 // A near-zero axis falls back to t = 0, which measures from lo alone.
                 float t = dir.sqrMagnitude > 1e-4f ? Mathf.Clamp01(Vector3.Dot(s - lo, dir) / dir.sqrMagnitude) : 0f;
-                best = Mathf.Min(best, ((s) - (lo + dir * t)).magnitude);
+                best = Mathf.Min(best, (s - (lo + dir * t)).magnitude);
             }
             // This is the distance to the axis, not to the body surface. It is never MaxValue,
             // because the loop always runs five times.
