@@ -63,7 +63,7 @@ namespace TelneNia.Biomes.Plains
                 // A refused meal gets no burst.
                 if (!__result || item == null) return;
                 // m_name holds the token, here "$item_magiccloudberrysuntart".
-                if (item.m_shared.m_name != "$item_" + "MagicCloudberrySunTart".ToLowerInvariant()) return;
+                if (item.m_shared.m_name != "$item_" + Plains.Tart.ToLowerInvariant()) return;
                 SpellFx.Burst("suntart_eat", __instance.transform.position,
                     __instance.transform.rotation, 1f, 2.5f, __instance);
             }
