@@ -246,18 +246,18 @@ namespace TelneNia.Biomes.Plains
             // becomes metal, not wheat. The grey branch only sees pixels with v ≤ 0.62, because
             // brighter greys were already gilded. "Warm" is hue below 0.11 or above 0.86, reds
             // wrapping round 0.
-            Color neutral;
+            Color mapped;
             // For example, v = 0.1 gives Metal × 0.87, and v just under 0.14 gives about Metal ×
             // 1.0. For the pale branch, v = 0.81 lands halfway between GoldDark and GoldLight.
-            if (v < 0.14f) neutral = Metal * (0.55f + 3.2f * v);             // dark hardware, the quilting, the tassel
-            else if (s < 0.24f && v > 0.62f) neutral = Color.Lerp(GoldDark, GoldLight, Mathf.Clamp01((v - 0.62f) / 0.38f)); // vanilla's own gold and bone
-            else if (warm && s >= 0.24f) neutral = Color.Lerp(Wheat, Cream, Mathf.Clamp01((v - 0.12f) / 0.62f)); // red: ruddy wheat
-            else if (s < 0.24f) neutral = (v < 0.38f ? Metal * (0.7f + 1.8f * v) : Color.Lerp(Wheat, Cream, Mathf.Clamp01((v - 0.38f) / 0.5f)) * 0.9f); // vanilla's near-black and near-white accessory hardware
-            else neutral = Color.Lerp(Wheat, Cream, Mathf.Clamp01((v - 0.15f) / 0.7f)) * 0.95f;  // the cloth: wheat to cream
+            if (v < 0.14f) mapped = Metal * (0.55f + 3.2f * v);             // dark hardware, the quilting, the tassel
+            else if (s < 0.24f && v > 0.62f) mapped = Color.Lerp(GoldDark, GoldLight, Mathf.Clamp01((v - 0.62f) / 0.38f)); // vanilla's own gold and bone
+            else if (warm && s >= 0.24f) mapped = Color.Lerp(Wheat, Cream, Mathf.Clamp01((v - 0.12f) / 0.62f)); // red: ruddy wheat
+            else if (s < 0.24f) mapped = (v < 0.38f ? Metal * (0.7f + 1.8f * v) : Color.Lerp(Wheat, Cream, Mathf.Clamp01((v - 0.38f) / 0.5f)) * 0.9f); // vanilla's near-black and near-white accessory hardware
+            else mapped = Color.Lerp(Wheat, Cream, Mathf.Clamp01((v - 0.15f) / 0.7f)) * 0.95f;  // the cloth: wheat to cream
 
             // Alpha is kept, so cut-out and transparent edges stay where they were.
-            neutral.a = c.a;
-            return neutral;
+            mapped.a = c.a;
+            return mapped;
         }
     }
 }
