@@ -446,7 +446,6 @@ namespace TelneNia.Biomes.Mistlands
 
             Cfg.BindRecipe(custard, rc);
             ItemDrop.ItemData.SharedData shared = custard.ItemDrop.m_itemData.m_shared;
-            Jotunn.Entities.CustomItem dish = custard;
             Cfg.Live(() =>
             {
                 shared.m_food = MistlandsConfig.CustardHealth.Value;
@@ -456,7 +455,7 @@ namespace TelneNia.Biomes.Mistlands
                 shared.m_foodRegen = MistlandsConfig.CustardRegen.Value;
                 // The recipe may not exist yet, so the craft amount is set only once both the
                 // custard recipe and its inner Recipe are present.
-                if (dish.Recipe != null && dish.Recipe.Recipe != null) dish.Recipe.Recipe.m_amount = MistlandsConfig.CustardCraftAmount.Value;
+                if (custard.Recipe != null && custard.Recipe.Recipe != null) custard.Recipe.Recipe.m_amount = MistlandsConfig.CustardCraftAmount.Value;
             });
 
             ModelSwap.Matte.Add("itm_royalmistcustard");
