@@ -344,8 +344,8 @@ namespace TelneNia.Biomes.Mistlands
                 // our own ships, and that base prefab exists; otherwise the piece clones its plain
                 // Base.
                 bool placeholder = !useVanilla && !mesh && Fx.SpellFx.Vanilla(p.PlaceholderBase) != null;
-                var sec = Cfg.Recipe(p.Section, CraftingStations.GaldrTable, 1, p.Recipe);
-                var item = ItemKit.Clone(p.Prefab, placeholder ? p.PlaceholderBase : p.Base, sec.Station, sec.Level.Value, sec.Requirements, (s) =>
+                var rc = Cfg.Recipe(p.Section, CraftingStations.GaldrTable, 1, p.Recipe);
+                var item = ItemKit.Clone(p.Prefab, placeholder ? p.PlaceholderBase : p.Base, rc.Station, rc.Level.Value, rc.Requirements, (s) =>
                 {
                     s.m_weight = p.Weight;
                     s.m_maxQuality = 4;
@@ -360,7 +360,7 @@ namespace TelneNia.Biomes.Mistlands
                 });
                 if (item == null) continue;
 
-                Cfg.BindRecipe(item, sec);
+                Cfg.BindRecipe(item, rc);
                 ItemDrop.ItemData.SharedData shared = item.ItemDrop.m_itemData.m_shared;
                 // Per-piece copies, so each closure keeps reading its own armour entry and slot
                 // type whenever it runs.
