@@ -93,7 +93,7 @@ internal static class ClearSight
         {
             // Fires only when eating succeeded. The name is compared with the lower-cased "$item_"
             // token built from the prefab name.
-            if (!__result || item == null || item.m_shared.m_name != "$item_" + "MagicRoyalMistCustard".ToLowerInvariant()) return;
+            if (!__result || item == null || item.m_shared.m_name != "$item_" + Mistlands.Custard.ToLowerInvariant()) return;
             SpellFx.Burst("mistcustard_eat", __instance.transform.position, __instance.transform.rotation, 1f, 2.5f, __instance);
         }
     }
