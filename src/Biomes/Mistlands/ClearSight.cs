@@ -24,12 +24,12 @@ internal static class ClearSight
 
     private static void Cost(Player p, ref float k)
     {
-        SEMan semans = p.GetSEMan();
-        if (semans == null) return;
+        SEMan seMan = p.GetSEMan();
+        if (seMan == null) return;
         // The two reductions multiply rather than add. With 0.2 and 0.1, k becomes 0.8 × 0.9 =
         // 0.72, not 0.7. The set bonus counts only in mist; the food counts anywhere.
-        if (Mistlands.SetBonus != null && semans.HaveStatusEffect(Mistlands.SetBonus.NameHash()) && InMist(p)) k *= (1f - MistlandsConfig.MistCostReduction.Value);
-        if (Mistlands.Mistfed != null && semans.HaveStatusEffect(Mistlands.Mistfed.NameHash())) k *= (1f - MistlandsConfig.MistfedCostReduction.Value);
+        if (Mistlands.SetBonus != null && seMan.HaveStatusEffect(Mistlands.SetBonus.NameHash()) && InMist(p)) k *= (1f - MistlandsConfig.MistCostReduction.Value);
+        if (Mistlands.Mistfed != null && seMan.HaveStatusEffect(Mistlands.Mistfed.NameHash())) k *= (1f - MistlandsConfig.MistfedCostReduction.Value);
     }
 
     internal static GameObject MakeDemister(Transform parent)
