@@ -245,8 +245,8 @@ namespace TelneNia.Biomes.Mistlands
             Vector3 dir = ctx.Aim;
             // Out to the point where the well is aimed, by ray to terrain
             // first, then snapped to a foe near that point.
-            Vector3 endPoint = Physics.Raycast(eye, dir, out var fit, range, BlackForestSpells.SolidMask)
-                ? fit.point
+            Vector3 endPoint = Physics.Raycast(eye, dir, out var hit, range, BlackForestSpells.SolidMask)
+                ? hit.point
                 : BlackForestSpells.Floor(eye + dir * range, 2f, 30f);
             // First candidate is a foe close to where the aim landed, widened by 1 m past the snap
             // setting.
