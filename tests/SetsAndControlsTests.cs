@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Tests;
 
-public class TCSetsControls
+public class SetsAndControlsTests
 {
     private static void Wear(string set, string chest)
     {
@@ -27,13 +27,13 @@ public class TCSetsControls
         var p = Game.Fresh();
         Game.Run($"give {set}{hood}", $"equip {set}{hood}", $"give {set}{chest}", $"equip {set}{chest}");
         Game.S.Frames(2);
-        Assert.False(TCSpells.Has(p, se), job);
+        Assert.False(SpellTests.Has(p, se), job);
         Game.Equip(set + "Leggings");
         Game.S.Frames(2);
-        Assert.True(TCSpells.Has(p, se), job);
+        Assert.True(SpellTests.Has(p, se), job);
         Game.Run($"unequip {set}Leggings");
         Game.S.Frames(2);
-        Assert.False(TCSpells.Has(p, se), job);
+        Assert.False(SpellTests.Has(p, se), job);
     }
 
     [Fact]
@@ -143,11 +143,11 @@ public class TCSetsControls
         Assert.Equal(SpellBook.ForWeapon(w, true).Eitr, e0 - p.GetEitr(), 2);
         Game.Wait(0.7f);
         Assert.Single(UnityEngine.Object.FindObjectsOfType<TelneNia.Biomes.Meadows.HiveBomb>());
-        Assert.False(TCSpells.Has(p, "SE_MagicHartsLeap"));
+        Assert.False(SpellTests.Has(p, "SE_MagicHartsLeap"));
         Game.Run("tap G");
         Assert.Equal(0, CycleCast.Active(CycleCast.Options(p, out _), w));
         Game.Run("tap Mouse0", "wait 0.4");
-        Assert.True(TCSpells.Has(p, "SE_MagicHartsLeap"));
+        Assert.True(SpellTests.Has(p, "SE_MagicHartsLeap"));
         Game.Wait(3f);
         Game.Equip("MagicDawnfeatherWand");
         int m = Game.Mark();

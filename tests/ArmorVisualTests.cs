@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Tests;
 
-public class TEVisuals
+public class ArmorVisualTests
 {
     private static T Field<T>(System.Type t, string name) =>
         (T)t.GetField(name, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Static).GetValue(null);

@@ -8,30 +8,30 @@ using TelneNia;
 using TelneNia.Spells;
 using UnityEngine;
 using Xunit;
-using static Tests.TAStartTests;
+using static Tests.StartTests;
 
 namespace Tests;
 
 [BepInPlugin("ta.fake.pov", "Path of Valheiman", "1.0.0")]
-public class TAFakePov : BaseUnityPlugin { }
+public class FakePov : BaseUnityPlugin { }
 
 /// <summary>Balance jobs (L1–L8): the profile, the POV numbers read live and from POV's file, power, migration, cost.</summary>
-public class TABalanceTests
+public class BalanceTests
 {
     /// <summary>A Path of Valheiman that is installed (plug-in) and/or only has its settings file; undone on dispose.</summary>
     private sealed class Pov : IDisposable
     {
         private readonly GameObject _go;
         private readonly string _file = Path.Combine(Paths.ConfigPath, "ta.PathOfValheiman.cfg");
-        public readonly TAFakePov Plugin;
+        public readonly FakePov Plugin;
 
         public Pov(bool plugin, string file = null)
         {
             if (file != null) File.WriteAllText(_file, file);
             if (plugin)
             {
-                _go = new GameObject("TAFakePov");
-                Plugin = _go.AddComponent<TAFakePov>();
+                _go = new GameObject("FakePov");
+                Plugin = _go.AddComponent<FakePov>();
                 Chainloader.PluginInfos["ta.fake.pov"] = Plugin.Info;
             }
             Reset();

@@ -30,7 +30,7 @@ internal static class Hits
     private static void Prefix(Character __instance, HitData hit) { if (hit != null) Log.Add((__instance, hit.Clone())); }
 }
 
-public class TCSpells
+public class SpellTests
 {
     /// <summary>Spell power the mod gives the player for this weapon's spell now.</summary>
     internal static float Power(Player p, ItemDrop.ItemData w, bool secondary = false)

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Tests;
 
-public class TDGrimoireTests
+public class GrimoireTests
 {
     private const string Staff = "MagicBogtideStaff", Tide = "swamp_gravetide", TidePage = "MagicPageGraveTide";
     private const float TideCost = 26f;

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Tests;
 
-public class TBItems
+public class ItemTests
 {
     private static ItemDrop.ItemData.SharedData S(string prefab)
     {
@@ -109,7 +109,7 @@ public class TBItems
             Assert.Equal(1, inv.CountItems("$item_magicdawnquartz"));
             Assert.Equal(0, inv.CountItems(S("Wood").m_name));
         }
-        finally { TBFoods.RemoveStations(); }
+        finally { FoodTests.RemoveStations(); }
     }
 
     [Fact]

@@ -12,7 +12,7 @@ using Xunit;
 namespace Tests;
 
 /// <summary>Start, configuration, log and console-command jobs (S1–S11, C1–C6).</summary>
-public class TAStartTests
+public class StartTests
 {
     internal static T Get<T>(Type t, string field, object on = null) =>
         (T)t.GetField(field, BindingFlags.Static | BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).GetValue(on);

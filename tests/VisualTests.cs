@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Tests;
 
-public class TBVisuals
+public class VisualTests
 {
     private static Light Glow(string prefab) => ObjectDB.instance.GetItemPrefab(prefab).transform.Find("attach/MagicGlow").GetComponent<Light>();
 

@@ -7,7 +7,7 @@ using TelneNia.Grimoire;
 using TelneNia.Spells;
 using UnityEngine;
 using Xunit;
-using static Tests.TDGrimoireTests;
+using static Tests.GrimoireTests;
 
 namespace PassiveTree.Gear
 {
@@ -21,7 +21,7 @@ namespace PassiveTree.Gear
 
 namespace Tests
 {
-    public class TDHudTests
+    public class HudTests
     {
         private static string Tooltip(string item)
         {

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Tests;
 
-public class TBWorld
+public class WorldTests
 {
     private static readonly string[] Formations = { "MagicDawnquartzFormation", "MagicBurialAmberFormation", "MagicMireglassFormation",
         "MagicSkyfrostShardFormation", "MagicSunglassFormation", "MagicMistheartFormation" };

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Tests;
 
-public class TFHoldsAndHowl
+public class HoldsAndHowlTests
 {
     private const string Howl = "SE_MagicPackHowl";
 
@@ -40,7 +40,7 @@ public class TFHoldsAndHowl
         Game.Wait(1.7f);
         troll.SetHealth(0f);
         Game.S.Frames(3);
-        Assert.False(TCSpells.Has(p, Howl));
+        Assert.False(SpellTests.Has(p, Howl));
 
         var neck = Game.Spawn("Neck", 3f);
         Kill(p, neck);
@@ -48,14 +48,14 @@ public class TFHoldsAndHowl
         var se = p.GetSEMan().GetStatusEffects().Single(e => e.name == Howl);
         Assert.Equal(8f, se.m_ttl);
         Assert.Equal(0.15f, ((SE_Stats)se).m_speedModifier, 3);
-        Assert.True(TCSpells.Has(near, Howl));
-        Assert.False(TCSpells.Has(far, Howl));
+        Assert.True(SpellTests.Has(near, Howl));
+        Assert.False(SpellTests.Has(far, Howl));
 
         p.GetSEMan().RemoveAllStatusEffects();
         Game.Wait(0.5f);
         Kill(p, Game.Spawn("Neck", 3f));
         Game.S.Frames(3);
-        Assert.False(TCSpells.Has(p, Howl));
+        Assert.False(SpellTests.Has(p, Howl));
 
         // A creature far above 60 health, felled by one blow that lands inside a frame (so it is
         // gone before the next update sees it dead), howls too.
@@ -66,7 +66,7 @@ public class TFHoldsAndHowl
         (blow.By, blow.On) = (p, Game.Spawn("Troll", 3f));
         Game.S.Frames(3);
         Object.Destroy(blow.gameObject);
-        Assert.True(TCSpells.Has(p, Howl));
+        Assert.True(SpellTests.Has(p, Howl));
     }
 
     [Fact]

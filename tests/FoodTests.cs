@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Tests;
 
-public class TBFoods
+public class FoodTests
 {
     internal static void RemoveStations()
     {
