@@ -29,7 +29,7 @@ public class ArmorVisualTests
     }
 
     [Fact]
-    public void V1_ArmourLook_VanillaSetsWearTheLentRecolouredLook_OthersTheirPlaceholders()
+    public void ArmourLook_VanillaSetsWearTheLentRecolouredLook_OthersTheirPlaceholders()
     {
         Game.Fresh();
         foreach (var (item, look, palette, helmet) in new[]
@@ -76,7 +76,7 @@ public class ArmorVisualTests
     }
 
     [Fact]
-    public void V2_BodyHide_RegisteredChestCutsCoveredTriangles_UnequipRestores()
+    public void BodyHide_RegisteredChestCutsCoveredTriangles_UnequipRestores()
     {
         var p = Game.Fresh();
         var vis = p.GetComponent<VisEquipment>();
@@ -120,7 +120,7 @@ public class ArmorVisualTests
     }
 
     [Fact]
-    public void V3_RobeCloth_PerSetSwitchReadLive_AFailedClothKeepsPlainSkinningWithOneWarning()
+    public void RobeCloth_PerSetSwitchReadLive_AFailedClothKeepsPlainSkinningWithOneWarning()
     {
         var p = Game.Fresh();
         const string section = "Mountain.PeakhowlRegalia";
@@ -211,7 +211,7 @@ public class ArmorVisualTests
     }
 
     [Fact]
-    public void V4_MireboundGuard_OwnMeshSwitchesTheOtherWornRenderersOff()
+    public void MireboundGuard_OwnMeshSwitchesTheOtherWornRenderersOff()
     {
         var p = Game.Fresh();
         const string tunic = "MagicMireboundTunic";
@@ -240,7 +240,7 @@ public class ArmorVisualTests
     }
 
     [Fact]
-    public void V7_Bundles_MissesAreNull_BrokenShadersMoveToGameShadersOnEveryEnable()
+    public void Bundles_MissesAreNull_BrokenShadersMoveToGameShadersOnEveryEnable()
     {
         Game.Fresh();
         var cache = Field<Dictionary<string, Object>>(typeof(Bundles), "Cache");
@@ -281,7 +281,7 @@ public class ArmorVisualTests
     }
 
     [Fact]
-    public void V11_HitsFollowEffects_OnTheRingHitsWhenItArrives_OffAllOnTheCastFrame()
+    public void HitsFollowEffects_OnTheRingHitsWhenItArrives_OffAllOnTheCastFrame()
     {
         var p = Game.Fresh();
         var foe = Game.Spawn("Troll", 4f);
@@ -301,7 +301,7 @@ public class ArmorVisualTests
     }
 
     [Fact]
-    public void V12_SetAuras_GravewardenBurstAndLightStartWithTheFullSet()
+    public void SetAuras_GravewardenBurstAndLightStartWithTheFullSet()
     {
         var p = Game.Fresh();
         var se = ObjectDB.instance.GetStatusEffect("SE_MagicBarrowgrove".GetStableHashCode());
@@ -318,7 +318,7 @@ public class ArmorVisualTests
     }
 
     [Fact]
-    public void V13_WandAnimation_SwappedClipOnlyWhenOnAndAvailable_StaffsKeepTheGames()
+    public void WandAnimation_SwappedClipOnlyWhenOnAndAvailable_StaffsKeepTheGames()
     {
         var p = Game.Fresh();
         var anim = p.GetComponentInChildren<Animator>();

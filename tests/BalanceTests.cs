@@ -15,7 +15,7 @@ namespace Tests;
 [BepInPlugin("ta.fake.pov", "Path of Valheiman", "1.0.0")]
 public class FakePov : BaseUnityPlugin { }
 
-/// <summary>Balance jobs (L1–L8): the profile, the POV numbers read live and from POV's file, power, migration, cost.</summary>
+/// <summary>Balance: the profile, the POV numbers read live and from POV's file, power, migration, cost.</summary>
 public class BalanceTests
 {
     /// <summary>A Path of Valheiman that is installed (plug-in) and/or only has its settings file; undone on dispose.</summary>
@@ -66,7 +66,7 @@ public class BalanceTests
     private const System.Reflection.BindingFlags F = System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic;
 
     [Fact]
-    public void L1_ProfileChoosesPovRulesWhenPovIsInstalled()
+    public void ProfileChoosesPovRulesWhenPovIsInstalled()
     {
         Game.Fresh();
         Assert.False(Balance.PovLoaded);
@@ -94,7 +94,7 @@ public class BalanceTests
     }
 
     [Fact]
-    public void L2_PowerGrowsWithQualityAndReachesTheSkill100Value()
+    public void PowerGrowsWithQualityAndReachesTheSkill100Value()
     {
         var p = Game.Fresh();
         var wand = Game.Equip("MagicDawnfeatherWand", 3);
@@ -108,7 +108,7 @@ public class BalanceTests
     }
 
     [Fact]
-    public void L2_PowerFollowsSkillAndItsThreeSettings()
+    public void PowerFollowsSkillAndItsThreeSettings()
     {
         var p = Game.Fresh();
         var wand = Game.Equip("MagicDawnfeatherWand", 3);
@@ -125,7 +125,7 @@ public class BalanceTests
     }
 
     [Fact]
-    public void L3_ModFoodsKeepTheirEitrUnderPovFromItsFile()
+    public void ModFoodsKeepTheirEitrUnderPovFromItsFile()
     {
         Game.Fresh();
         var tea = Shared("MagicHoneyedTea");
@@ -149,7 +149,7 @@ public class BalanceTests
     }
 
     [Fact]
-    public void L4_SpellDamageFollowsPovBiomeHealth()
+    public void SpellDamageFollowsPovBiomeHealth()
     {
         Game.Fresh();
         Assert.Equal(1f, Balance.DamageFactor("mountain_spirithowl"));
@@ -177,7 +177,7 @@ public class BalanceTests
     }
 
     [Fact]
-    public void L4_PovFactorReachesTheHitAndTheTooltip()
+    public void PovFactorReachesTheHitAndTheTooltip()
     {
         var p = Game.Fresh();
         Game.Wait(0.7f);
@@ -196,7 +196,7 @@ public class BalanceTests
     }
 
     [Fact]
-    public void L5_ModArmourIsTaggedRuneShieldUnderPov()
+    public void ModArmourIsTaggedRuneShieldUnderPov()
     {
         Game.Fresh();
         try
@@ -220,7 +220,7 @@ public class BalanceTests
     }
 
     [Fact]
-    public void L6_PovSettingChangesReapplyAtOnce()
+    public void PovSettingChangesReapplyAtOnce()
     {
         Game.Fresh();
         var tea = Shared("MagicHoneyedTea");
@@ -243,7 +243,7 @@ public class BalanceTests
     }
 
     [Fact]
-    public void L7_BalancePassMovesOnlyOldDefaultsOnce()
+    public void BalancePassMovesOnlyOldDefaultsOnce()
     {
         Game.Fresh();
         var pass = (BepInEx.Configuration.ConfigEntry<int>)typeof(Balance).GetField("AppliedPass", F).GetValue(null);
@@ -272,7 +272,7 @@ public class BalanceTests
     }
 
     [Fact]
-    public void L8_WeaponCastPaysMistfedAndClearSightInMist()
+    public void WeaponCastPaysMistfedAndClearSightInMist()
     {
         var p = Game.Fresh();
         var was = Heightmap.StandInBiome;

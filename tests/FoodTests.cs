@@ -31,7 +31,7 @@ public class FoodTests
     }
 
     [Fact]
-    public void F1_HoneyedTea_FoodWarmHoneyDrinkSoundAndCraftsTwo()
+    public void HoneyedTea_FoodWarmHoneyDrinkSoundAndCraftsTwo()
     {
         var p = Game.Fresh();
         var se = Eat(p, "MagicHoneyedTea", 8, 10, 30, 1200, 1, "SE_MagicWarmHoney");
@@ -48,7 +48,7 @@ public class FoodTests
     }
 
     [Fact]
-    public void F2_WispEyeBroth_FoodWispSightElementalPlus5()
+    public void WispEyeBroth_FoodWispSightElementalPlus5()
     {
         var p = Game.Fresh();
         var se = Eat(p, "MagicWispEyeBroth", 10, 12, 40, 1500, 1, "SE_MagicWispSight");
@@ -58,7 +58,7 @@ public class FoodTests
     }
 
     [Fact]
-    public void F3_MireTurnipBrew_FoodLeechbloodBloodPlus5()
+    public void MireTurnipBrew_FoodLeechbloodBloodPlus5()
     {
         var p = Game.Fresh();
         var se = Eat(p, "MagicMireTurnipBrew", 14, 10, 50, 1800, 1, "SE_MagicLeechblood");
@@ -68,7 +68,7 @@ public class FoodTests
     }
 
     [Fact]
-    public void F4_SkyfrostChowder_FoodSkywarmthEitrAndStaminaRegen()
+    public void SkyfrostChowder_FoodSkywarmthEitrAndStaminaRegen()
     {
         var p = Game.Fresh();
         var se = Eat(p, "MagicSkyfrostChowder", 20, 15, 65, 1800, 2, "SE_MagicSkywarmth");
@@ -77,7 +77,7 @@ public class FoodTests
     }
 
     [Fact]
-    public void F5_CloudberrySunTart_FoodSunlitEitrRegen25()
+    public void CloudberrySunTart_FoodSunlitEitrRegen25()
     {
         var p = Game.Fresh();
         var se = Eat(p, "MagicCloudberrySunTart", 25, 15, 75, 1800, 3, "SE_MagicSunlit");
@@ -85,7 +85,7 @@ public class FoodTests
     }
 
     [Fact]
-    public void F6_RoyalMistCustard_FoodMistfedSpellsCostTenPercentLess()
+    public void RoyalMistCustard_FoodMistfedSpellsCostTenPercentLess()
     {
         var p = Game.Fresh();
         Assert.Equal(100f, SpellCost.Apply(p, 100f), 3);
@@ -94,7 +94,7 @@ public class FoodTests
     }
 
     [Fact]
-    public void F1_F2_F3_F4_F5_F6_RecipesAtTheirStationsWithTheirIngredientsMakeTwo()
+    public void RecipesAtTheirStationsWithTheirIngredientsMakeTwo()
     {
         Game.Fresh();
         foreach (var (food, station, level, needs) in new[]

@@ -57,7 +57,7 @@ public class GrimoireTests
         string.Join(" ", r.m_resources.Where(q => q.m_amount > 0).Select(q => q.m_resItem.name + ":" + q.m_amount));
 
     [Fact]
-    public void G1_G2_G3_G4_G5_G6_Tiers_UtilityBooksWithSlotsRegenAndRecipe()
+    public void Tiers_UtilityBooksWithSlotsRegenAndRecipe()
     {
         var p = Game.Fresh();
         var tiers = new (string prefab, int slots, float regen, string station, int level, string recipe)[]
@@ -84,7 +84,7 @@ public class GrimoireTests
     }
 
     [Fact]
-    public void G7_Pages_TwelveStaffSpellPages()
+    public void Pages_TwelveStaffSpellPages()
     {
         Game.Fresh();
         var pages = new (string prefab, string spell, string station, int level, string staff)[]
@@ -118,7 +118,7 @@ public class GrimoireTests
     }
 
     [Fact]
-    public void G8_Inscribe_AddsToTheBookUsesOnePageAndAFullBookDropsItsOldest()
+    public void Inscribe_AddsToTheBookUsesOnePageAndAFullBookDropsItsOldest()
     {
         var p = Start();
         var book = Game.Equip("MagicGrimoire3");
@@ -137,7 +137,7 @@ public class GrimoireTests
     }
 
     [Fact]
-    public void G8_Inscribe_WithoutBookOrAlreadyInscribed_KeepsThePage()
+    public void Inscribe_WithoutBookOrAlreadyInscribed_KeepsThePage()
     {
         var p = Start();
         Game.Run($"give {TidePage} 2");
@@ -153,7 +153,7 @@ public class GrimoireTests
     }
 
     [Fact]
-    public void G9_DirectCast_ChecksInOrderThenPaysCoolsDownAndHits() => Direct(() =>
+    public void DirectCast_ChecksInOrderThenPaysCoolsDownAndHits() => Direct(() =>
     {
         var p = Start();
         var book = Game.Equip("MagicGrimoire3");
@@ -207,7 +207,7 @@ public class GrimoireTests
     });
 
     [Fact]
-    public void G10_Wheel_HoldOpensItSteersWithTheMouseAndReleaseSelects() => Direct(() =>
+    public void Wheel_HoldOpensItSteersWithTheMouseAndReleaseSelects() => Direct(() =>
     {
         var p = Start();
         var book = Book("MagicGrimoire3", TidePage, "MagicPageRotBloom");
@@ -227,7 +227,7 @@ public class GrimoireTests
     });
 
     [Fact]
-    public void G11_Cooldowns_PerSpellSharedByEveryBook() => Direct(() =>
+    public void Cooldowns_PerSpellSharedByEveryBook() => Direct(() =>
     {
         var p = Start();
         Book("MagicGrimoire3", TidePage, "MagicPageRotBloom");
@@ -248,7 +248,7 @@ public class GrimoireTests
     });
 
     [Fact]
-    public void G6_MistwovenGrimoire_CooldownsTwentyPercentShorter() => Direct(() =>
+    public void MistwovenGrimoire_CooldownsTwentyPercentShorter() => Direct(() =>
     {
         Start();
         Book("MagicGrimoire6", TidePage);
@@ -257,7 +257,7 @@ public class GrimoireTests
     });
 
     [Fact]
-    public void G2_BarkboundFolio_AfterTenQuietSecondsTheNextSpellIsFree() => Direct(() =>
+    public void BarkboundFolio_AfterTenQuietSecondsTheNextSpellIsFree() => Direct(() =>
     {
         var p = Start();
         Book("MagicGrimoire2", TidePage);
@@ -280,7 +280,7 @@ public class GrimoireTests
     });
 
     [Fact]
-    public void G2_FreeCast_DamageDealtOrTakenRestartsTheQuietWindow() => Direct(() =>
+    public void FreeCast_DamageDealtOrTakenRestartsTheQuietWindow() => Direct(() =>
     {
         var p = Start();
         Book("MagicGrimoire2", TidePage);
@@ -306,7 +306,7 @@ public class GrimoireTests
     });
 
     [Fact]
-    public void G3_BonewritCodex_ASpellKillHealsSixPlusTwoPercent() => Direct(() =>
+    public void BonewritCodex_ASpellKillHealsSixPlusTwoPercent() => Direct(() =>
     {
         var p = Start();
         Book("MagicGrimoire3", TidePage);
@@ -347,7 +347,7 @@ public class GrimoireTests
     }
 
     [Fact]
-    public void G4_FrostclaspTome_CastingDoesNotSlow() => Direct(() =>
+    public void FrostclaspTome_CastingDoesNotSlow() => Direct(() =>
     {
         var p = Start();
         var attack = typeof(Humanoid).GetField("m_currentAttack", BindingFlags.NonPublic | BindingFlags.Instance)!;
@@ -364,7 +364,7 @@ public class GrimoireTests
     });
 
     [Fact]
-    public void G5_SunscribedLedger_FirstHitReturnsTheListedEitrOncePerCast() => Direct(() =>
+    public void SunscribedLedger_FirstHitReturnsTheListedEitrOncePerCast() => Direct(() =>
     {
         var p = Start();
         Game.Run("config Grimoire.Tier5 RefundChance 1");

@@ -28,7 +28,7 @@ public class HoldsAndHowlTests
         .GetMethod("GetAttackSpeedFactorMovement", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(p, null);
 
     [Fact]
-    public void B5_PackHowl_KillHowlsForTheWearerAndNearbyPlayersThenCoolsDown()
+    public void PackHowl_KillHowlsForTheWearerAndNearbyPlayersThenCoolsDown()
     {
         var p = Game.Fresh();
         var set = new[] { "MagicPeakhowlHood", "MagicPeakhowlTunic", "MagicPeakhowlLeggings" };
@@ -70,7 +70,7 @@ public class HoldsAndHowlTests
     }
 
     [Fact]
-    public void K5_Mistwalk_HoldChargesSlowedBlocksAttacksAndReleaseDashesFarther()
+    public void Mistwalk_HoldChargesSlowedBlocksAttacksAndReleaseDashesFarther()
     {
         var p = Game.Fresh();
         Game.Wait(0.7f);
@@ -110,7 +110,7 @@ public class HoldsAndHowlTests
     }
 
     [Fact]
-    public void K1_G9_CycleStepsOntoAnInscribedSpellAndLeftClickCastsItFromTheBook()
+    public void CycleStepsOntoAnInscribedSpellAndLeftClickCastsItFromTheBook()
     {
         var p = Game.Fresh();
         Game.Equip("MagicGrimoire1");
@@ -147,7 +147,7 @@ public class HoldsAndHowlTests
     }
 
     [Fact]
-    public void K5_Mistwalk_NoChargeWithoutEitrOrWhenTurnedOffAndASwitchedWeaponDropsIt()
+    public void Mistwalk_NoChargeWithoutEitrOrWhenTurnedOffAndASwitchedWeaponDropsIt()
     {
         var p = Game.Fresh();
         Game.Wait(0.7f);

@@ -49,7 +49,7 @@ namespace Tests
         }
 
         [Fact]
-        public void G12_BookInAnotherModsSlot_CountsForRegenInscribingAndCasting() => Direct(() =>
+        public void BookInAnotherModsSlot_CountsForRegenInscribingAndCasting() => Direct(() =>
         {
             var p = Start();
             Game.Run("give MagicGrimoire4");
@@ -71,7 +71,7 @@ namespace Tests
         });
 
         [Fact]
-        public void T1_SpellNumbersInWeaponAndPageTooltips()
+        public void SpellNumbersInWeaponAndPageTooltips()
         {
             var p = Game.Fresh();
             Game.Run("give MagicBogtideStaff");
@@ -96,7 +96,7 @@ namespace Tests
         }
 
         [Fact]
-        public void T2_GrimoireTooltip_PassiveSlotsSelectionAndKeyHint()
+        public void GrimoireTooltip_PassiveSlotsSelectionAndKeyHint()
         {
             Game.Fresh();
             var book = Game.Equip("MagicGrimoire3");
@@ -113,7 +113,7 @@ namespace Tests
         }
 
         [Fact]
-        public void T3_SelectedSpellPanel_DirectScheme() => Direct(() =>
+        public void SelectedSpellPanel_DirectScheme() => Direct(() =>
         {
             Start();
             Game.Equip("MagicGrimoire3");
@@ -134,7 +134,7 @@ namespace Tests
         });
 
         [Fact]
-        public void T4_CycleSchemeSpellList_WeaponAndGrimoireRows()
+        public void CycleSchemeSpellList_WeaponAndGrimoireRows()
         {
             Start();
             Game.Equip("MagicGrimoire3");
@@ -156,7 +156,7 @@ namespace Tests
         }
 
         [Fact]
-        public void T5_SpellsLeaveFromTheWandTip() => Direct(() =>
+        public void SpellsLeaveFromTheWandTip() => Direct(() =>
         {
             var p = Start();
             Game.Equip("MagicGrimoire3");

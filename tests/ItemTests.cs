@@ -83,14 +83,14 @@ public class ItemTests
     }
 
     [Fact]
-    public void I1_Dawnquartz_Stack50Weight05NotCraftable()
+    public void Dawnquartz_Stack50Weight05NotCraftable()
     {
         Crystal("MagicDawnquartz");
         Assert.Equal(0.5f, S("MagicDawnquartz").m_weight);
     }
 
     [Fact]
-    public void I2_DawnfeatherWand_RecipeStatsDartAndCraftsAtWorkbench()
+    public void DawnfeatherWand_RecipeStatsDartAndCraftsAtWorkbench()
     {
         var p = Game.Fresh();
         Recipe("MagicDawnfeatherWand", "piece_workbench", 1, "Wood 6 3", "MagicDawnquartz 3 2", "Flint 3 1", "Feathers 2 1");
@@ -113,19 +113,19 @@ public class ItemTests
     }
 
     [Fact]
-    public void I3_StagcrownStaff_RecipeBloodMagicHartsBoundHivecall()
+    public void StagcrownStaff_RecipeBloodMagicHartsBoundHivecall()
     {
         Recipe("MagicStagcrownStaff", "piece_workbench", 2, "Wood 10 5", "HardAntler 1 1", "MagicDawnquartz 6 3", "LeatherScraps 2 1");
         Staff("MagicStagcrownStaff", Skills.SkillType.BloodMagic, "meadows_hartsbound", "meadows_hivecall");
     }
 
     [Fact]
-    public void I4_HerdwardSet_Armour2RegenFivePercentWorkbench1()
+    public void HerdwardSet_Armour2RegenFivePercentWorkbench1()
         => Armor(new[] { "MagicHerdwardHood", "MagicHerdwardTunic", "MagicHerdwardLeggings" }, new[] { 2f, 2f, 2f }, 0.05f, "piece_workbench", 1, "SE_MagicHerdward",
             new[] { new[] { "DeerHide", "LeatherScraps", "MagicDawnquartz" }, new[] { "DeerHide", "LeatherScraps", "Feathers", "MagicDawnquartz" }, new[] { "DeerHide", "LeatherScraps", "MagicDawnquartz" } });
 
     [Fact]
-    public void I5_Amber_IsTheBlackForestCrystal_NoNewItem()
+    public void Amber_IsTheBlackForestCrystal_NoNewItem()
     {
         _ = Game.S;
         Assert.DoesNotContain(ObjectDB.instance.m_items, i => i.name == "MagicBurialAmber");
@@ -135,109 +135,109 @@ public class ItemTests
     }
 
     [Fact]
-    public void I6_WispwoodWand_RecipeElementalWispSeeker()
+    public void WispwoodWand_RecipeElementalWispSeeker()
     {
         Recipe("MagicWispwoodWand", "forge", 1, "FineWood 6 3", "GreydwarfEye 4 2", "Amber 3 2", "Bronze 1 1");
         Wand("MagicWispwoodWand", Skills.SkillType.ElementalMagic, "blackforest_wispseeker");
     }
 
     [Fact]
-    public void I7_AmbersapStaff_RecipeBloodAmberEntombBarrowLantern()
+    public void AmbersapStaff_RecipeBloodAmberEntombBarrowLantern()
     {
         Recipe("MagicAmbersapStaff", "forge", 1, "FineWood 4 2", "Resin 8 4", "Amber 8 4", "Bronze 2 1");
         Staff("MagicAmbersapStaff", Skills.SkillType.BloodMagic, "blackforest_amberentomb", "blackforest_barrowlantern");
     }
 
     [Fact]
-    public void I8_BarrowgroveSet_Armour344Regen7Workbench2()
+    public void BarrowgroveSet_Armour344Regen7Workbench2()
         => Armor(new[] { "MagicBarrowgroveHood", "MagicBarrowgroveTunic", "MagicBarrowgroveLeggings" }, new[] { 3f, 4f, 4f }, 0.07f, "piece_workbench", 2, "SE_MagicBarrowgrove",
             new[] { new[] { "TrollHide", "Bronze", "Amber" }, new[] { "TrollHide", "Bronze", "Amber", "LeatherScraps" }, new[] { "TrollHide", "Bronze", "Amber", "BoneFragments" } });
 
     [Fact]
-    public void I9_Mireglass_CloneOfAmberNotCraftable() => Crystal("MagicMireglass");
+    public void Mireglass_CloneOfAmberNotCraftable() => Crystal("MagicMireglass");
 
     [Fact]
-    public void I10_LeechfangWand_RecipeBloodSiphonTether()
+    public void LeechfangWand_RecipeBloodSiphonTether()
     {
         Recipe("MagicLeechfangWand", "piece_workbench", 3, "ElderBark 6 3", "Bloodbag 4 2", "MagicMireglass 3 2", "WitheredBone 2 1");
         Wand("MagicLeechfangWand", Skills.SkillType.BloodMagic, "swamp_siphontether");
     }
 
     [Fact]
-    public void I11_BogtideStaff_RecipeElementalGraveTideRotBloom()
+    public void BogtideStaff_RecipeElementalGraveTideRotBloom()
     {
         Recipe("MagicBogtideStaff", "piece_workbench", 3, "ElderBark 10 5", "WitheredBone 6 3", "Ooze 4 2", "MagicMireglass 8 4");
         Staff("MagicBogtideStaff", Skills.SkillType.ElementalMagic, "swamp_gravetide", "swamp_rotbloom");
     }
 
     [Fact]
-    public void I12_MireboundSet_Armour688Regen9Workbench3()
+    public void MireboundSet_Armour688Regen9Workbench3()
         => Armor(new[] { "MagicMireboundHood", "MagicMireboundTunic", "MagicMireboundLeggings" }, new[] { 6f, 8f, 8f }, 0.09f, "piece_workbench", 3, "SE_MagicMirebound",
             new[] { new[] { "Root", "Bloodbag", "Guck", "MagicMireglass" }, new[] { "Root", "ElderBark", "Ooze", "MagicMireglass" }, new[] { "Root", "ElderBark", "Guck", "MagicMireglass" } });
 
     [Fact]
-    public void I13_SkyfrostShard_Stack50NotCraftable() => Crystal("MagicSkyfrostShard");
+    public void SkyfrostShard_Stack50NotCraftable() => Crystal("MagicSkyfrostShard");
 
     [Fact]
-    public void I14_WolfcallWand_RecipeBloodSpiritHowl()
+    public void WolfcallWand_RecipeBloodSpiritHowl()
     {
         Recipe("MagicWolfcallWand", "forge", 2, "Silver 4 2", "WolfFang 4 2", "WolfPelt 2 1", "MagicSkyfrostShard 3 2");
         Wand("MagicWolfcallWand", Skills.SkillType.BloodMagic, "mountain_spirithowl");
     }
 
     [Fact]
-    public void I15_GolemheartStaff_RecipeElementalBlunt20BastionGaleStep()
+    public void GolemheartStaff_RecipeElementalBlunt20BastionGaleStep()
     {
         Recipe("MagicGolemheartStaff", "forge", 2, "Silver 8 4", "Obsidian 6 3", "Crystal 4 2", "MagicSkyfrostShard 8 4");
         Staff("MagicGolemheartStaff", Skills.SkillType.ElementalMagic, "mountain_crystalbastion", "mountain_galestep", 20f);
     }
 
     [Fact]
-    public void I16_PeakhowlSet_Armour12_14_14Regen11Forge2()
+    public void PeakhowlSet_Armour12_14_14Regen11Forge2()
         => Armor(new[] { "MagicPeakhowlHood", "MagicPeakhowlTunic", "MagicPeakhowlLeggings" }, new[] { 12f, 14f, 14f }, 0.11f, "forge", 2, "SE_MagicPeakhowl",
             new[] { new[] { "WolfPelt", "TrophyWolf", "Silver", "MagicSkyfrostShard" }, new[] { "WolfPelt", "Silver", "WolfFang", "MagicSkyfrostShard" }, new[] { "WolfPelt", "Silver", "WolfClaw", "MagicSkyfrostShard" } });
 
     [Fact]
-    public void I17_Sunglass_CrystalNotCraftable() => Crystal("MagicSunglass");
+    public void Sunglass_CrystalNotCraftable() => Crystal("MagicSunglass");
 
     [Fact]
-    public void I18_SquitoneedleWand_RecipeElementalNeedleVolley()
+    public void SquitoneedleWand_RecipeElementalNeedleVolley()
     {
         Recipe("MagicSquitoneedleWand", "forge", 3, "BlackMetal 4 2", "Needle 6 3", "LinenThread 2 1", "MagicSunglass 3 2");
         Wand("MagicSquitoneedleWand", Skills.SkillType.ElementalMagic, "plains_needlevolley");
     }
 
     [Fact]
-    public void I19_KingbrandStaff_RecipeBlunt30PitchGeyserKingbrand()
+    public void KingbrandStaff_RecipeBlunt30PitchGeyserKingbrand()
     {
         Recipe("MagicKingbrandStaff", "forge", 3, "BlackMetal 10 5", "Tar 6 3", "GoblinTotem 2 1", "MagicSunglass 8 4");
         Staff("MagicKingbrandStaff", null, "plains_pitchgeyser", "plains_kingbrand", 30f);
     }
 
     [Fact]
-    public void I20_SunscorchedSet_Armour12_18_16Regen6Forge3()
+    public void SunscorchedSet_Armour12_18_16Regen6Forge3()
         => Armor(new[] { "MagicSunscorchedHood", "MagicSunscorchedRobe", "MagicSunscorchedLeggings" }, new[] { 12f, 18f, 16f }, 0.06f, "forge", 3, "SE_MagicSunsworn",
             new[] { new[] { "LinenThread", "LoxPelt", "BlackMetal", "MagicSunglass" }, new[] { "LinenThread", "LoxPelt", "BlackMetal", "MagicSunglass" }, new[] { "LinenThread", "LoxPelt", "BlackMetal", "MagicSunglass" } });
 
     [Fact]
-    public void I21_Mistheart_CrystalNotCraftable() => Crystal("MagicMistheart");
+    public void Mistheart_CrystalNotCraftable() => Crystal("MagicMistheart");
 
     [Fact]
-    public void I22_EchochitinWand_RecipeGaldrElementalEchoPulse()
+    public void EchochitinWand_RecipeGaldrElementalEchoPulse()
     {
         Recipe("MagicEchochitinWand", "piece_magetable", 1, "Carapace 6 3", "YggdrasilWood 4 2", "ScaleHide 2 1", "MagicMistheart 3 2");
         Wand("MagicEchochitinWand", Skills.SkillType.ElementalMagic, "mistlands_echopulse");
     }
 
     [Fact]
-    public void I23_RunelanternStaff_RecipeBlunt34GravityWellMistwalk()
+    public void RunelanternStaff_RecipeBlunt34GravityWellMistwalk()
     {
         Recipe("MagicRunelanternStaff", "piece_magetable", 1, "YggdrasilWood 6 3", "BlackCore 2 1", "Eitr 6 3", "MagicMistheart 8 4");
         Staff("MagicRunelanternStaff", null, "mistlands_gravitywell", "mistlands_mistwalk", 34f);
     }
 
     [Fact]
-    public void I24_MistseerSet_Armour14_22_20Regen8Galdr1()
+    public void MistseerSet_Armour14_22_20Regen8Galdr1()
         => Armor(new[] { "MagicMistseerCowl", "MagicMistseerRobe", "MagicMistseerLeggings" }, new[] { 14f, 22f, 20f }, 0.08f, "piece_magetable", 1, "SE_MagicClearSight",
             new[] { new[] { "ScaleHide", "Carapace", "Eitr", "MagicMistheart" }, new[] { "ScaleHide", "Carapace", "Eitr", "MagicMistheart" }, new[] { "ScaleHide", "Carapace", "Eitr", "MagicMistheart" } });
 }

@@ -16,28 +16,28 @@ public class SetsAndControlsTests
     }
 
     [Theory]
-    [InlineData("B1", "MagicHerdward", "Hood", "Tunic", "SE_MagicHerdward")]
-    [InlineData("B2", "MagicBarrowgrove", "Hood", "Tunic", "SE_MagicBarrowgrove")]
-    [InlineData("B3", "MagicMirebound", "Hood", "Tunic", "SE_MagicMirebound")]
-    [InlineData("B4", "MagicPeakhowl", "Hood", "Tunic", "SE_MagicPeakhowl")]
-    [InlineData("B6", "MagicSunscorched", "Hood", "Robe", "SE_MagicSunsworn")]
-    [InlineData("B7", "MagicMistseer", "Cowl", "Robe", "SE_MagicClearSight")]
-    public void B1_B2_B3_B4_B6_B7_FullSetGivesItsEffect(string job, string set, string hood, string chest, string se)
+    [InlineData("MagicHerdward", "Hood", "Tunic", "SE_MagicHerdward")]
+    [InlineData("MagicBarrowgrove", "Hood", "Tunic", "SE_MagicBarrowgrove")]
+    [InlineData("MagicMirebound", "Hood", "Tunic", "SE_MagicMirebound")]
+    [InlineData("MagicPeakhowl", "Hood", "Tunic", "SE_MagicPeakhowl")]
+    [InlineData("MagicSunscorched", "Hood", "Robe", "SE_MagicSunsworn")]
+    [InlineData("MagicMistseer", "Cowl", "Robe", "SE_MagicClearSight")]
+    public void FullSetGivesItsEffect(string set, string hood, string chest, string se)
     {
         var p = Game.Fresh();
         Game.Run($"give {set}{hood}", $"equip {set}{hood}", $"give {set}{chest}", $"equip {set}{chest}");
         Game.S.Frames(2);
-        Assert.False(SpellTests.Has(p, se), job);
+        Assert.False(SpellTests.Has(p, se));
         Game.Equip(set + "Leggings");
         Game.S.Frames(2);
-        Assert.True(SpellTests.Has(p, se), job);
+        Assert.True(SpellTests.Has(p, se));
         Game.Run($"unequip {set}Leggings");
         Game.S.Frames(2);
-        Assert.False(SpellTests.Has(p, se), job);
+        Assert.False(SpellTests.Has(p, se));
     }
 
     [Fact]
-    public void B1_GentleWilds_AnimalsIgnoreTheArmedWearerBeyondSixMetresUnlessHurt()
+    public void GentleWilds_AnimalsIgnoreTheArmedWearerBeyondSixMetresUnlessHurt()
     {
         var p = Game.Fresh();
         Game.Equip("Club");
@@ -59,9 +59,9 @@ public class SetsAndControlsTests
 
     /// <summary>A pest next to the player strikes it for six seconds, with and without the set worn.</summary>
     [Theory]
-    [InlineData("B6", "MagicSunscorchedHood", "MagicSunscorchedRobe", "MagicSunscorchedLeggings", "Deathsquito", 0.5f)]
-    [InlineData("B7", "MagicMistseerCowl", "MagicMistseerRobe", "MagicMistseerLeggings", "Seeker", 0.7f)]
-    public void B6_B7_SetCutsThePestsHits(string job, string hood, string chest, string legs, string pest, float share)
+    [InlineData("MagicSunscorchedHood", "MagicSunscorchedRobe", "MagicSunscorchedLeggings", "Deathsquito", 0.5f)]
+    [InlineData("MagicMistseerCowl", "MagicMistseerRobe", "MagicMistseerLeggings", "Seeker", 0.7f)]
+    public void SetCutsThePestsHits(string hood, string chest, string legs, string pest, float share)
     {
         float Lost(bool worn)
         {
@@ -72,12 +72,12 @@ public class SetsAndControlsTests
             return p.GetMaxHealth() - p.GetHealth();
         }
         float bare = Lost(false);
-        Assert.True(bare > 0f, job);
+        Assert.True(bare > 0f);
         Assert.Equal(bare * share, Lost(true), 2);
     }
 
     [Fact]
-    public void B7_ClearSight_TheSeekerQueensHitsAreNotCut()
+    public void ClearSight_TheSeekerQueensHitsAreNotCut()
     {
         var p = Game.Fresh();
         foreach (var piece in new[] { "MagicMistseerCowl", "MagicMistseerRobe", "MagicMistseerLeggings" }) Game.Equip(piece);
@@ -90,7 +90,7 @@ public class SetsAndControlsTests
     }
 
     [Fact]
-    public void B3_BogBlooded_BloodSpellHitsHealAShareCapped()
+    public void BogBlooded_BloodSpellHitsHealAShareCapped()
     {
         var p = Game.Fresh();
         Wear("MagicMirebound", "Tunic");
@@ -105,7 +105,7 @@ public class SetsAndControlsTests
     }
 
     [Fact]
-    public void B3_BogBlooded_WetDoesNotLowerTheWearersEitrRegen()
+    public void BogBlooded_WetDoesNotLowerTheWearersEitrRegen()
     {
         var p = Game.Fresh();
         int wet = "Wet".GetStableHashCode();
@@ -128,7 +128,7 @@ public class SetsAndControlsTests
     }
 
     [Fact]
-    public void K1_K4_CycleKeyStepsToTheSecondaryAndLeftClickCastsIt()
+    public void CycleKeyStepsToTheSecondaryAndLeftClickCastsIt()
     {
         var p = Game.Fresh();
         Assert.Equal("Cycle", TelneNia.MagicPlugin.Scheme.Value.ToString());
@@ -156,7 +156,7 @@ public class SetsAndControlsTests
     }
 
     [Fact]
-    public void K2_K3_DirectScheme_SecondaryCastKeyAndGrimoireKeyWithoutABook()
+    public void DirectScheme_SecondaryCastKeyAndGrimoireKeyWithoutABook()
     {
         var p = Game.Fresh();
         try

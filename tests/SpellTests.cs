@@ -62,7 +62,7 @@ public class SpellTests
     private static float Cost(ItemDrop.ItemData w, bool secondary = false) => SpellBook.ForWeapon(w, secondary).Eitr;
 
     [Fact]
-    public void P1_BrambleDart_SeedBurstsPushesStaggersAndBleeds()
+    public void BrambleDart_SeedBurstsPushesStaggersAndBleeds()
     {
         var (p, w, troll, power) = Setup("MagicDawnfeatherWand", "Troll", 6f);
         int mark = Hits.Mark();
@@ -84,7 +84,7 @@ public class SpellTests
     }
 
     [Fact]
-    public void P2_HartsBound_LeapsAndLandsAShockwave()
+    public void HartsBound_LeapsAndLandsAShockwave()
     {
         var (p, w, troll, power) = Setup("MagicStagcrownStaff", "Troll", 25f);
         // The troll does not strike back at the landing player, so the health below shows the fall alone.
@@ -100,7 +100,7 @@ public class SpellTests
     }
 
     [Fact]
-    public void P3_Hivecall_StingsFoesNearTheLandedHive()
+    public void Hivecall_StingsFoesNearTheLandedHive()
     {
         var (p, w, troll, power) = Setup("MagicStagcrownStaff", "Troll", 12f, true);
         Assert.Equal(Cost(w, true), Cast(p, true), 2);
@@ -111,7 +111,7 @@ public class SpellTests
     }
 
     [Fact]
-    public void P4_WispSeeker_HomesOnTheFoe()
+    public void WispSeeker_HomesOnTheFoe()
     {
         var (p, w, troll, power) = Setup("MagicWispwoodWand", "Troll", 8f);
         Assert.Equal(Cost(w), Cast(p), 2);
@@ -120,7 +120,7 @@ public class SpellTests
     }
 
     [Fact]
-    public void P5_AmberEntomb_EntombsAndTheNextBlowShattersItBossesAndPlayersAreSapBound()
+    public void AmberEntomb_EntombsAndTheNextBlowShattersItBossesAndPlayersAreSapBound()
     {
         var (p, w, troll, power) = Setup("MagicAmbersapStaff", "Troll", 10f);
         Assert.Equal(Cost(w), Cast(p), 2);
@@ -150,7 +150,7 @@ public class SpellTests
     }
 
     [Fact]
-    public void P6_BarrowLantern_DrainsUndeadAndHealsTheCaster()
+    public void BarrowLantern_DrainsUndeadAndHealsTheCaster()
     {
         var (p, w, skel, power) = Setup("MagicAmbersapStaff", "Skeleton", 8f, true);
         var troll = Game.Spawn("Troll", 11f);
@@ -163,7 +163,7 @@ public class SpellTests
     }
 
     [Fact]
-    public void P7_K5_SiphonTether_DrainsWhileHeldAndEndsOnRelease()
+    public void SiphonTether_DrainsWhileHeldAndEndsOnRelease()
     {
         var (p, w, troll, power) = Setup("MagicLeechfangWand", "Troll", 6f);
         p.SetHealth(5f);
@@ -184,7 +184,7 @@ public class SpellTests
     }
 
     [Fact]
-    public void P8_GraveTide_HitsEachFoeOnceAndSoaksIt()
+    public void GraveTide_HitsEachFoeOnceAndSoaksIt()
     {
         var (p, w, troll, power) = Setup("MagicBogtideStaff", "Troll", 5f);
         int mark = Hits.Mark();
@@ -201,7 +201,7 @@ public class SpellTests
     }
 
     [Fact]
-    public void P9_RotBloom_PulsesDamageAndPullsFoes()
+    public void RotBloom_PulsesDamageAndPullsFoes()
     {
         var (p, w, troll, power) = Setup("MagicBogtideStaff", "Troll", 14f, true);
         Assert.Equal(Cost(w, true), Cast(p, true), 2);
@@ -212,7 +212,7 @@ public class SpellTests
     }
 
     [Fact]
-    public void P10_SpiritHowl_WolfBitesEachFoeOnce()
+    public void SpiritHowl_WolfBitesEachFoeOnce()
     {
         var (p, w, troll, power) = Setup("MagicWolfcallWand", "Troll", 6f);
         Assert.Equal(Cost(w), Cast(p), 2);
@@ -221,7 +221,7 @@ public class SpellTests
     }
 
     [Fact]
-    public void P11_CrystalBastion_WallShattersAtFiveSecondsIntoTheFan()
+    public void CrystalBastion_WallShattersAtFiveSecondsIntoTheFan()
     {
         var (p, w, troll, power) = Setup("MagicGolemheartStaff", "Troll", 6f);
         var side = Game.Spawn("Troll", 5f);
@@ -252,7 +252,7 @@ public class SpellTests
     }
 
     [Fact]
-    public void P12_GaleStep_GustsFoesAndThrowsTheCasterBack()
+    public void GaleStep_GustsFoesAndThrowsTheCasterBack()
     {
         var (p, w, troll, power) = Setup("MagicGolemheartStaff", "Troll", 4f, true);
         Assert.Equal(Cost(w, true), Cast(p, true), 2);
@@ -266,7 +266,7 @@ public class SpellTests
     }
 
     [Fact]
-    public void P13_NeedleVolley_ThreeStingersHit()
+    public void NeedleVolley_ThreeStingersHit()
     {
         var (p, w, troll, power) = Setup("MagicSquitoneedleWand", "Troll", 5f);
         Assert.Equal(Cost(w), Cast(p), 2);
@@ -275,7 +275,7 @@ public class SpellTests
     }
 
     [Fact]
-    public void P14_PitchGeyser_EruptsUnderTheFoeAndGluesIt()
+    public void PitchGeyser_EruptsUnderTheFoeAndGluesIt()
     {
         var (p, w, troll, power) = Setup("MagicKingbrandStaff", "Troll", 10f);
         Game.Run("look 0 5");
@@ -286,7 +286,7 @@ public class SpellTests
     }
 
     [Fact]
-    public void P15_Kingbrand_NoFoeMessageThenFlaresOnDeath()
+    public void Kingbrand_NoFoeMessageThenFlaresOnDeath()
     {
         var (p, w, neck, power) = Setup("MagicKingbrandStaff", "Neck", 8f, true);
         Game.Run("look 180 0");
@@ -307,7 +307,7 @@ public class SpellTests
     }
 
     [Fact]
-    public void P16_EchoPulse_WaveHitsAlongTheAim()
+    public void EchoPulse_WaveHitsAlongTheAim()
     {
         var (p, w, troll, power) = Setup("MagicEchochitinWand", "Troll", 8f);
         Assert.Equal(Cost(w), Cast(p), 2);
@@ -316,7 +316,7 @@ public class SpellTests
     }
 
     [Fact]
-    public void P17_GravityWell_PullsThenCollapses()
+    public void GravityWell_PullsThenCollapses()
     {
         var (p, w, troll, power) = Setup("MagicRunelanternStaff", "Troll", 12f);
         Game.Run("look 0 5");
@@ -327,7 +327,7 @@ public class SpellTests
     }
 
     [Fact]
-    public void P18_Mistwalk_TapDashesAndShovesFoesOnThePath()
+    public void Mistwalk_TapDashesAndShovesFoesOnThePath()
     {
         var (p, w, troll, power) = Setup("MagicRunelanternStaff", "Troll", 5f, true);
         Assert.Equal(Cost(w, true), Cast(p, true), 2);

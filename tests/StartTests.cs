@@ -11,7 +11,7 @@ using Xunit;
 
 namespace Tests;
 
-/// <summary>Start, configuration, log and console-command jobs (S1–S11, C1–C6).</summary>
+/// <summary>Start, configuration, log and console commands.</summary>
 public class StartTests
 {
     internal static T Get<T>(Type t, string field, object on = null) =>
@@ -28,7 +28,7 @@ public class StartTests
     private static ConfigFile File_ => MagicPlugin.Instance.Config;
 
     [Fact]
-    public void S1_LoaderFindsThePluginWithItsIdentityAndGate()
+    public void LoaderFindsThePluginWithItsIdentityAndGate()
     {
         Game.Fresh();
         var info = Chainloader.PluginInfos["PeltaLix.Eitrbound"];
@@ -43,7 +43,7 @@ public class StartTests
     }
 
     [Fact]
-    public void S2_LegacySettingsAreCopiedOnFirstStart()
+    public void LegacySettingsAreCopiedOnFirstStart()
     {
         Game.Fresh();
         Assert.Contains("copied settings from PeltaLix.MagicalAdditions.cfg to PeltaLix.Eitrbound.cfg", Game.Printed(0));
@@ -54,7 +54,7 @@ public class StartTests
     }
 
     [Fact]
-    public void S2_FirstLegacyIdInOrderWins()
+    public void FirstLegacyIdInOrderWins()
     {
         Game.Fresh();
         string dir = Path.GetDirectoryName(File_.ConfigFilePath);
@@ -79,7 +79,7 @@ public class StartTests
     }
 
     [Fact]
-    public void S3_ClientSettingsAreBoundOutsideCfgWithTheirDefaults()
+    public void ClientSettingsAreBoundOutsideCfgWithTheirDefaults()
     {
         Game.Fresh();
         (ConfigEntryBase e, object def)[] client =
@@ -102,7 +102,7 @@ public class StartTests
     }
 
     [Fact]
-    public void S4_RegistrationRunsInOrderAndReportsItsCounts()
+    public void RegistrationRunsInOrderAndReportsItsCounts()
     {
         Game.Fresh();
         string all = Game.Printed(0);
@@ -136,7 +136,7 @@ public class StartTests
     }
 
     [Fact]
-    public void S4_AFailingStepIsLoggedAndTheNextRuns()
+    public void AFailingStepIsLoggedAndTheNextRuns()
     {
         Game.Fresh();
         int m = Game.Mark();
@@ -148,7 +148,7 @@ public class StartTests
     }
 
     [Fact]
-    public void S5_EntriesCarryRangeSyncAndRestartMarks()
+    public void EntriesCarryRangeSyncAndRestartMarks()
     {
         Game.Fresh();
         var tea = TelneNia.Biomes.Meadows.MeadowsConfig.TeaEitr;
@@ -174,7 +174,7 @@ public class StartTests
     }
 
     [Fact]
-    public void S6_ChangedSettingsApplyAtOnceOnChangeSyncAndReload()
+    public void ChangedSettingsApplyAtOnceOnChangeSyncAndReload()
     {
         Game.Fresh();
         var tea = Shared("MagicHoneyedTea");
@@ -194,7 +194,7 @@ public class StartTests
     }
 
     [Fact]
-    public void S7_RecipesFollowTheirSettings()
+    public void RecipesFollowTheirSettings()
     {
         Game.Fresh();
         Recipe tea = RecipeOf("MagicHoneyedTea"), wand = RecipeOf("MagicDawnfeatherWand");
@@ -226,7 +226,7 @@ public class StartTests
     }
 
     [Fact]
-    public void S8_LogWritesOnceUnlessVerbose()
+    public void LogWritesOnceUnlessVerbose()
     {
         Game.Fresh();
         string key = "ta-warn-" + Guid.NewGuid().ToString("N");
@@ -252,7 +252,7 @@ public class StartTests
     }
 
     [Fact]
-    public void S8_Log_StopsRecordingNewWarningsAfter2000Keys()
+    public void Log_StopsRecordingNewWarningsAfter2000Keys()
     {
         Game.Fresh();
         var seen = Get<System.Collections.Generic.HashSet<string>>(typeof(Log), "Seen");
@@ -271,7 +271,7 @@ public class StartTests
     }
 
     [Fact]
-    public void S9_EveryTokenOfTheModHasEnglishText()
+    public void EveryTokenOfTheModHasEnglishText()
     {
         Game.Fresh();
         var loc = Localization.instance;
@@ -292,7 +292,7 @@ public class StartTests
     }
 
     [Fact]
-    public void S10_EveryHarmonyPatchClassIsLive()
+    public void EveryHarmonyPatchClassIsLive()
     {
         Game.Fresh();
         var live = Harmony.GetAllPatchedMethods().Select(Harmony.GetPatchInfo)
@@ -309,7 +309,7 @@ public class StartTests
     }
 
     [Fact]
-    public void S11_ItemKitClonesWithTokensAndLogsAMissingBase()
+    public void ItemKitClonesWithTokensAndLogsAMissingBase()
     {
         Game.Fresh();
         var crystal = Shared("MagicMireglass");
@@ -330,7 +330,7 @@ public class StartTests
     }
 
     [Fact]
-    public void C1_ConfigDocWritesTheReferenceTable()
+    public void ConfigDocWritesTheReferenceTable()
     {
         Game.Fresh();
         string path = Path.ChangeExtension(File_.ConfigFilePath, ".reference.md");
@@ -355,7 +355,7 @@ public class StartTests
     }
 
     [Fact]
-    public void C2_C6_TestCommandsAreAbsentWhileTheSettingIsOff()
+    public void TestCommandsAreAbsentWhileTheSettingIsOff()
     {
         Game.Fresh();
         Assert.False(MagicPlugin.EnableTestCommands.Value);
@@ -367,7 +367,7 @@ public class StartTests
     }
 
     [Fact]
-    public void C2_FxTestBuildsTheFilteredRowForEightSeconds()
+    public void FxTestBuildsTheFilteredRowForEightSeconds()
     {
         Game.Fresh();
         int m = Game.Mark();
@@ -388,7 +388,7 @@ public class StartTests
     }
 
     [Fact]
-    public void C3_NetCheckCountsNetworkedSpellObjects()
+    public void NetCheckCountsNetworkedSpellObjects()
     {
         Game.Fresh();
         foreach (var z in UnityEngine.Object.FindObjectsOfType<ZNetView>().Where(z => z.name.StartsWith("Magic")))
@@ -410,7 +410,7 @@ public class StartTests
     }
 
     [Fact]
-    public void C4_BodyCheckReportsTheWornChestAndWhetherItIsOurs()
+    public void BodyCheckReportsTheWornChestAndWhetherItIsOurs()
     {
         Game.Fresh();
         Game.Equip("MagicHerdwardTunic");
@@ -437,7 +437,7 @@ public class StartTests
     }
 
     [Fact]
-    public void C5_ClothSetsAndResetsTuningOverrides()
+    public void ClothSetsAndResetsTuningOverrides()
     {
         Game.Fresh();
         var tuning = typeof(TelneNia.Fx.ArmorCloth).GetNestedType("Tuning", BindingFlags.NonPublic | BindingFlags.Public);
@@ -466,7 +466,7 @@ public class StartTests
     }
 
     [Fact]
-    public void C6_ArmorDiagTogglesShadowsAndTintOnWornArmor()
+    public void ArmorDiagTogglesShadowsAndTintOnWornArmor()
     {
         var p = Game.Fresh();
         var cmd = new TelneNia.Fx.ArmorDiagCommand();

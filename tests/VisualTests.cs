@@ -14,7 +14,7 @@ public class VisualTests
     private static void Set(string section, string key, string value) => Game.Run($"config {section} {key} {value}");
 
     [Fact]
-    public void V5_WandSize_ScalesWandsAndAmbersapFromTheirSettings_StaffsKept()
+    public void WandSize_ScalesWandsAndAmbersapFromTheirSettings_StaffsKept()
     {
         _ = Game.S;
         float w0 = Glow("MagicWispwoodWand").range, s0 = Glow("MagicStagcrownStaff").range, a0 = Glow("MagicAmbersapStaff").range;
@@ -36,7 +36,7 @@ public class VisualTests
     }
 
     [Fact]
-    public void V6_Weapons_CarryATipLight()
+    public void Weapons_CarryATipLight()
     {
         _ = Game.S;
         foreach (var w in new[] { "MagicDawnfeatherWand", "MagicStagcrownStaff" })
@@ -44,7 +44,7 @@ public class VisualTests
     }
 
     [Fact]
-    public void V8_SpellFxCarrier_BuildsTheEffectFollowsItsCharacterAndExpires()
+    public void SpellFxCarrier_BuildsTheEffectFollowsItsCharacterAndExpires()
     {
         var p = Game.Fresh();
         var go = SpellFx.Burst("honeyedtea_drink", p.transform.position, Quaternion.identity, 1f, 1f, p, Vector3.up * 1.5f);
@@ -59,7 +59,7 @@ public class VisualTests
     }
 
     [Fact]
-    public void V9_EmbeddedIcons_UsedByGrownFormations_MissingModelsGiveTintedPlaceholders()
+    public void EmbeddedIcons_UsedByGrownFormations_MissingModelsGiveTintedPlaceholders()
     {
         _ = Game.S;
         var piece = ZNetScene.instance.GetPrefab("MagicDawnquartzFormationGrown").GetComponent<Piece>();
@@ -87,7 +87,7 @@ public class VisualTests
     }
 
     [Fact]
-    public void V10_CameraShake_ScaledBySetting_ZeroTurnsItOff()
+    public void CameraShake_ScaledBySetting_ZeroTurnsItOff()
     {
         var p = Game.Fresh();
         Game.Wait(1.5f);

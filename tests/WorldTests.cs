@@ -71,7 +71,7 @@ public class WorldTests
     }
 
     [Fact]
-    public void W1_Eikthyr_AlwaysDrops5To7Dawnquartz_NotScaledByLevel()
+    public void Eikthyr_AlwaysDrops5To7Dawnquartz_NotScaledByLevel()
     {
         try
         {
@@ -82,7 +82,7 @@ public class WorldTests
     }
 
     [Fact]
-    public void W2_Troll_DropsAmberWithLevelMultiplier()
+    public void Troll_DropsAmberWithLevelMultiplier()
         => With(() =>
         {
             Assert.Contains(Kill("Troll", 2, "Amber"), new[] { 2, 4 });
@@ -90,11 +90,11 @@ public class WorldTests
         }, ("Resources", "TrollAmberChance", "1"));
 
     [Fact]
-    public void W2_Troll_ChanceZeroDropsNoAmber()
+    public void Troll_ChanceZeroDropsNoAmber()
         => With(() => Assert.Equal(0, Kill("Troll", 3, "Amber")), ("Resources", "TrollAmberChance", "0"));
 
     [Fact]
-    public void W4_StoneGolem_Drops2To4SkyfrostShards()
+    public void StoneGolem_Drops2To4SkyfrostShards()
         => With(() =>
         {
             Assert.InRange(Kill("StoneGolem", 1, "MagicSkyfrostShard"), 2, 4);
@@ -102,15 +102,15 @@ public class WorldTests
         }, ("Resources", "StoneGolemSkyfrostChance", "1"));
 
     [Fact]
-    public void W6_GoblinShaman_Drops1To2Sunglass()
+    public void GoblinShaman_Drops1To2Sunglass()
         => With(() => Assert.InRange(Kill("GoblinShaman", 1, "MagicSunglass"), 1, 2), ("Plains.Sunglass", "ShamanDropChance", "1"));
 
     [Fact]
-    public void W7_SeekerSoldier_Drops1To2Mistheart()
+    public void SeekerSoldier_Drops1To2Mistheart()
         => With(() => Assert.InRange(Kill("SeekerBrute", 1, "MagicMistheart"), 1, 2), ("Mistlands.Mistheart", "SeekerSoldierDropChance", "1"));
 
     [Fact]
-    public void W3_MudPile_DropsMireglassOnlyWhenFinished_AndOncePerPile()
+    public void MudPile_DropsMireglassOnlyWhenFinished_AndOncePerPile()
         => With(() =>
         {
             Game.Fresh();
@@ -140,7 +140,7 @@ public class WorldTests
         }, ("Resources", "MudPileMireglassChance", "1"));
 
     [Fact]
-    public void W5_SilverVeinAndObsidian_DropSkyfrostShards()
+    public void SilverVeinAndObsidian_DropSkyfrostShards()
         => With(() =>
         {
             Game.Fresh();
@@ -167,7 +167,7 @@ public class WorldTests
         }, ("Resources", "SilverVeinSkyfrostChance", "1"), ("Resources", "ObsidianSkyfrostChance", "1"));
 
     [Fact]
-    public void W8_Formations_OnePerBiome_SpawnInNewZones_Pick4_Regrow240Minutes()
+    public void Formations_OnePerBiome_SpawnInNewZones_Pick4_Regrow240Minutes()
     {
         var p = Game.Fresh();
         var biomes = new[] { Heightmap.Biome.Meadows, Heightmap.Biome.BlackForest, Heightmap.Biome.Swamp, Heightmap.Biome.Mountain, Heightmap.Biome.Plains, Heightmap.Biome.Mistlands };
@@ -198,7 +198,7 @@ public class WorldTests
     }
 
     [Fact]
-    public void W8_Formations_YieldAndRegrowFollowTheirSettings()
+    public void Formations_YieldAndRegrowFollowTheirSettings()
         => With(() =>
         {
             var pick = ZNetScene.instance.GetPrefab("MagicMistheartFormation").GetComponent<Pickable>();
@@ -208,7 +208,7 @@ public class WorldTests
         }, ("Formations.Mistlands", "Yield", "7"), ("Formations.Mistlands", "RegrowMinutes", "60"));
 
     [Fact]
-    public void W9_GrownFormation_CultivatorPieceCostsTenInItsBiomeOnGround()
+    public void GrownFormation_CultivatorPieceCostsTenInItsBiomeOnGround()
     {
         Game.Fresh();
         var table = ObjectDB.instance.GetItemPrefab("Cultivator").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces;
@@ -231,7 +231,7 @@ public class WorldTests
     }
 
     [Fact]
-    public void W9_GrownFormation_PlantedInItsBiome_StartsEmpty_GrowsIn180Minutes_RemovalRefunds()
+    public void GrownFormation_PlantedInItsBiome_StartsEmpty_GrowsIn180Minutes_RemovalRefunds()
     {
         var p = Game.Fresh();
         int Sunglass() => p.GetInventory().CountItems("$item_magicsunglass");
@@ -260,7 +260,7 @@ public class WorldTests
     }
 
     [Fact]
-    public void W10_FormationGlow_LightSixMetresScaledByGlowStrength()
+    public void FormationGlow_LightSixMetresScaledByGlowStrength()
     {
         Light L(string f) => ZNetScene.instance.GetPrefab(f).transform.Find("MagicCrystals").GetComponentInChildren<Light>(true);
         _ = Game.S;
@@ -274,7 +274,7 @@ public class WorldTests
     }
 
     [Fact]
-    public void W11_GroundSnap_SettlesAFormationOnTheGroundOnce()
+    public void GroundSnap_SettlesAFormationOnTheGroundOnce()
     {
         Game.Fresh();
         var prefab = ZNetScene.instance.GetPrefab("MagicSkyfrostShardFormation");
@@ -291,7 +291,7 @@ public class WorldTests
     }
 
     [Fact]
-    public void W12_OldCrystalClusters_AreDeletedNotSpawned()
+    public void OldCrystalClusters_AreDeletedNotSpawned()
     {
         Game.Fresh();
         string[] old = { "MagicDawnquartzCluster", "MagicBurialAmberCluster", "MagicBurialAmberClusterSmall", "MagicMireglassCluster",
@@ -312,7 +312,7 @@ public class WorldTests
     }
 
     [Fact]
-    public void W13_LegacyNames_OldWandsAndBurialAmberLoadAsTheirNewItems()
+    public void LegacyNames_OldWandsAndBurialAmberLoadAsTheirNewItems()
     {
         _ = Game.S;
         var wand = ObjectDB.instance.GetItemPrefab("MagicDawnfeatherWand");
@@ -333,7 +333,7 @@ public class WorldTests
     /// armour in its Awake.
     /// </summary>
     [Fact]
-    public void W13_SavedModObjects_ComeBackAfterARestart()
+    public void SavedModObjects_ComeBackAfterARestart()
     {
         Game.Fresh();
         Game.Run("spawn MagicDawnquartzFormation 1 3", "spawn MagicDawnquartz 1 2");
@@ -384,7 +384,7 @@ public class WorldTests
     }
 
     [Fact]
-    public void W14_OversizedLegacyStacks_SplitAfterLoad_OverflowLostWithWarning()
+    public void OversizedLegacyStacks_SplitAfterLoad_OverflowLostWithWarning()
     {
         _ = Game.S;
         int max = ObjectDB.instance.GetItemPrefab("Amber").GetComponent<ItemDrop>().m_itemData.m_shared.m_maxStackSize;
