@@ -25,7 +25,7 @@ public class StartTests
 
     internal static Recipe RecipeOf(string prefab) => ObjectDB.instance.m_recipes.First(r => r.m_item != null && r.m_item.name == prefab);
 
-    private static ConfigFile File_ => MagicPlugin.Instance.Config;
+    private static ConfigFile Config => MagicPlugin.Instance.Config;
 
     [Fact]
     public void LoaderFindsThePluginWithItsIdentityAndGate()
@@ -57,8 +57,8 @@ public class StartTests
     public void FirstLegacyIdInOrderWins()
     {
         Game.Fresh();
-        string dir = Path.GetDirectoryName(File_.ConfigFilePath);
-        string own = File_.ConfigFilePath, backup = own + ".ta-bak", second = Path.Combine(dir, "PeltaLix.MagicalEditions.cfg");
+        string dir = Path.GetDirectoryName(Config.ConfigFilePath);
+        string own = Config.ConfigFilePath, backup = own + ".ta-bak", second = Path.Combine(dir, "PeltaLix.MagicalEditions.cfg");
         File.Copy(own, backup, true);
         try
         {
@@ -74,7 +74,7 @@ public class StartTests
             File.Copy(backup, own, true);
             File.Delete(backup);
             File.Delete(second);
-            File_.Reload();
+            Config.Reload();
         }
     }
 
@@ -129,8 +129,8 @@ public class StartTests
             "Meadows Meadows.Register", "Black Forest BlackForest.Register", "Swamp Swamp.Register", "Mountain Mountain.Register", "Plains Plains.Register",
             "Mistlands Mistlands.Register", "wand size WandSize.Apply", "crystal formations CrystalFormations.Register", "Grimoire GrimoireBook.Register",
             "balance Balance.Register" }, steps);
-        Assert.True(File_.SaveOnConfigSet);
-        string file = File.ReadAllText(File_.ConfigFilePath);
+        Assert.True(Config.SaveOnConfigSet);
+        string file = File.ReadAllText(Config.ConfigFilePath);
         Assert.Contains("AppliedBalancePass = 1", file);
         Assert.Contains("[Mistlands.RoyalMistCustard]", file);
     }
@@ -186,7 +186,7 @@ public class StartTests
             Game.Run("sync");
             Assert.Equal(45f, tea.m_foodEitr);
             tea.m_foodEitr = 1f;
-            File_.Reload();
+            Config.Reload();
             Assert.Equal(45f, tea.m_foodEitr);
         }
         finally { Game.Run("config Meadows.HoneyedTea Eitr 30"); }
@@ -333,7 +333,7 @@ public class StartTests
     public void ConfigDocWritesTheReferenceTable()
     {
         Game.Fresh();
-        string path = Path.ChangeExtension(File_.ConfigFilePath, ".reference.md");
+        string path = Path.ChangeExtension(Config.ConfigFilePath, ".reference.md");
         try
         {
             int m = Game.Mark();
