@@ -288,7 +288,7 @@ namespace BepInEx.Configuration
             if (valueType == typeof(string)) return Escape((string)value ?? "");
             if (valueType == typeof(bool)) return ((bool)value) ? "true" : "false";
             if (valueType == typeof(KeyboardShortcut)) return ((KeyboardShortcut)value).Serialize();
-            if (value is IFormattable f2) return f2.ToString(null, CultureInfo.InvariantCulture);
+            if (value is IFormattable f) return f.ToString(null, CultureInfo.InvariantCulture);
             if (valueType.IsEnum || CanConvert(valueType)) return value?.ToString() ?? "";
             throw new InvalidOperationException("Cannot convert from type " + valueType);
         }
