@@ -40,109 +40,109 @@ namespace TelneNia.Biomes.Swamp
 
         public static void Bind()
         {
-            const string T = "Swamp.LeechfangWand";
-            TetherStartEitr = Cfg.F(T, "SiphonTetherEitr", 3f, "Eitr paid when the tether is cast.", 0f, 200f);
-            TetherEitrPerSecond = Cfg.F(T, "EitrPerSecond", 5f, "Eitr drained from you per second while the tether holds.", 0f, 200f);
-            TetherDamagePerSecond = Cfg.F(T, "DrainPerSecond", 14f,
+            const string wand = "Swamp.LeechfangWand";
+            TetherStartEitr = Cfg.F(wand, "SiphonTetherEitr", 3f, "Eitr paid when the tether is cast.", 0f, 200f);
+            TetherEitrPerSecond = Cfg.F(wand, "EitrPerSecond", 5f, "Eitr drained from you per second while the tether holds.", 0f, 200f);
+            TetherDamagePerSecond = Cfg.F(wand, "DrainPerSecond", 14f,
                 "Health drained from the foe per second (true damage, times skill/quality power).", 0f, 500f);
-            TetherHealFraction = Cfg.F(T, "HealFraction", 0.5f,
+            TetherHealFraction = Cfg.F(wand, "HealFraction", 0.5f,
                 "Share of the drained health you get back (0.5 = half).", 0f, 5f);
-            TetherRange = Cfg.F(T, "CastRange", 16f, "How far the tether reaches when cast (m).", 1f, 60f);
+            TetherRange = Cfg.F(wand, "CastRange", 16f, "How far the tether reaches when cast (m).", 1f, 60f);
             // This is a half-angle. It is compared with Vector3.Angle from the aim, so 20 gives a
             // cone 40° across, and the cap of 90 allows the whole forward half.
-            TetherCone = Cfg.F(T, "AimCone", 20f, "Half-angle of the aim cone the target is picked in (degrees).", 1f, 90f);
+            TetherCone = Cfg.F(wand, "AimCone", 20f, "Half-angle of the aim cone the target is picked in (degrees).", 1f, 90f);
             // The default sits 4 m past CastRange, so a foe picked near the rim can step back a
             // little before the tether snaps.
-            TetherBreakRange = Cfg.F(T, "BreakRange", 20f, "The tether snaps when the foe gets further away than this (m).", 1f, 80f);
+            TetherBreakRange = Cfg.F(wand, "BreakRange", 20f, "The tether snaps when the foe gets further away than this (m).", 1f, 80f);
             // At the default costs, a tether held the full 10 s costs 3 + 10 × 5 = 53 eitr and
             // drains 140 health before power, 70 of it returned.
-            TetherMaxDuration = Cfg.F(T, "MaxDuration", 10f, "Longest a tether can be held (s).", 0.5f, 60f);
-            TetherMinDuration = Cfg.F(T, "MinDuration", 0.75f,
+            TetherMaxDuration = Cfg.F(wand, "MaxDuration", 10f, "Longest a tether can be held (s).", 0.5f, 60f);
+            TetherMinDuration = Cfg.F(wand, "MinDuration", 0.75f,
                 "A tether always lasts at least this long, even on a quick click (s).", 0f, 10f);
-            TetherTick = Cfg.F(T, "Tick", 0.25f, "Seconds between drain ticks.", 0.05f, 2f);
-            TetherSightGrace = Cfg.F(T, "LineOfSightGrace", 0.5f,
+            TetherTick = Cfg.F(wand, "Tick", 0.25f, "Seconds between drain ticks.", 0.05f, 2f);
+            TetherSightGrace = Cfg.F(wand, "LineOfSightGrace", 0.5f,
                 "Seconds the foe may be out of sight (behind a wall) before the tether snaps.", 0f, 10f);
 
-            const string B = "Swamp.BogtideStaff";
-            TideEitr = Cfg.F(B, "GraveTideEitr", 26f, "Eitr cost of Grave Tide (primary).", 0f, 200f);
+            const string staff = "Swamp.BogtideStaff";
+            TideEitr = Cfg.F(staff, "GraveTideEitr", 26f, "Eitr cost of Grave Tide (primary).", 0f, 200f);
             // Per its key, this only limits Grave Tide casts made from the Grimoire.
-            TideCooldown = Cfg.F(B, "GraveTideGrimoireCooldown", 8f, "Seconds between Grave Tide casts from the Grimoire.", 0f, 120f);
-            TideRange = Cfg.F(B, "WaveRange", 10f, "How far the wave travels (m). The wave's look scales with it.", 2f, 40f);
-            TideWidth = Cfg.F(B, "WaveWidth", 5f, "Width of the wave (m).", 1f, 30f);
-            TideBlunt = Cfg.F(B, "WaveBlunt", 26f, "Blunt damage to each foe the wave hits (times power).", 0f, 500f);
-            TidePush = Cfg.F(B, "WavePush", 70f, "How hard the wave pushes foes forward.", 0f, 500f);
-            SoakDuration = Cfg.F(B, "SoakedDuration", 6f, "Seconds a foe stays Soaked.", 0f, 60f);
+            TideCooldown = Cfg.F(staff, "GraveTideGrimoireCooldown", 8f, "Seconds between Grave Tide casts from the Grimoire.", 0f, 120f);
+            TideRange = Cfg.F(staff, "WaveRange", 10f, "How far the wave travels (m). The wave's look scales with it.", 2f, 40f);
+            TideWidth = Cfg.F(staff, "WaveWidth", 5f, "Width of the wave (m).", 1f, 30f);
+            TideBlunt = Cfg.F(staff, "WaveBlunt", 26f, "Blunt damage to each foe the wave hits (times power).", 0f, 500f);
+            TidePush = Cfg.F(staff, "WavePush", 70f, "How hard the wave pushes foes forward.", 0f, 500f);
+            SoakDuration = Cfg.F(staff, "SoakedDuration", 6f, "Seconds a foe stays Soaked.", 0f, 60f);
             // This is a share from 0 to 1. SwampSpells negates it into the status effect's speed
             // modifier, so 0.35 becomes -0.35.
-            SoakSlow = Cfg.F(B, "SoakedSlow", 0.35f, "How much Soaked cuts movement speed (0.35 = 35% slower).", 0f, 1f);
-            TideWet = Cfg.B(B, "SoakedAddsWet", true, "Soaked foes also get the game's Wet status.");
-            BloomEitr = Cfg.F(B, "RotBloomEitr", 32f, "Eitr cost of Rot Bloom (secondary).", 0f, 200f);
-            BloomCooldown = Cfg.F(B, "RotBloomGrimoireCooldown", 25f, "Seconds between Rot Bloom casts from the Grimoire.", 0f, 300f);
+            SoakSlow = Cfg.F(staff, "SoakedSlow", 0.35f, "How much Soaked cuts movement speed (0.35 = 35% slower).", 0f, 1f);
+            TideWet = Cfg.B(staff, "SoakedAddsWet", true, "Soaked foes also get the game's Wet status.");
+            BloomEitr = Cfg.F(staff, "RotBloomEitr", 32f, "Eitr cost of Rot Bloom (secondary).", 0f, 200f);
+            BloomCooldown = Cfg.F(staff, "RotBloomGrimoireCooldown", 25f, "Seconds between Rot Bloom casts from the Grimoire.", 0f, 300f);
             // With the defaults, a totem standing 20 s and pulsing every 1.5 s gets about 13
             // pulses.
-            BloomDuration = Cfg.F(B, "BloomDuration", 20f, "Seconds the totem stands.", 1f, 300f);
-            BloomRadius = Cfg.F(B, "PullRadius", 8f, "Radius of the pull and the cleanse (m). The vine ring and the pulse look scale with it.", 1f, 30f);
-            BloomInterval = Cfg.F(B, "PulseSeconds", 1.5f, "Seconds between pulses.", 0.5f, 30f);
-            BloomPull = Cfg.F(B, "PullStrength", 55f,
+            BloomDuration = Cfg.F(staff, "BloomDuration", 20f, "Seconds the totem stands.", 1f, 300f);
+            BloomRadius = Cfg.F(staff, "PullRadius", 8f, "Radius of the pull and the cleanse (m). The vine ring and the pulse look scale with it.", 1f, 30f);
+            BloomInterval = Cfg.F(staff, "PulseSeconds", 1.5f, "Seconds between pulses.", 0.5f, 30f);
+            BloomPull = Cfg.F(staff, "PullStrength", 55f,
                 "How hard each pulse pulls foes toward the totem (full at the rim, 60% close in; none within PullDeadZone).", 0f, 500f);
             // Keep this below PullRadius: by the descriptions, a dead zone as wide as the ring
             // leaves no foe that a pulse can pull.
-            BloomCenter = Cfg.F(B, "PullDeadZone", 1.2f,
+            BloomCenter = Cfg.F(staff, "PullDeadZone", 1.2f,
                 "Foes this close to the totem are not pulled any more (stops them bouncing around the stalk), but still build stagger (m).", 0f, 10f);
-            BloomBlunt = Cfg.F(B, "PullBlunt", 2f,
+            BloomBlunt = Cfg.F(staff, "PullBlunt", 2f,
                 "Blunt damage of each pull (times power). It carries the stagger, so a foe immune to blunt is not staggered.", 0f, 200f);
             // The nth pull in a chain fills 0.25 + (n − 1) × 0.15 of the bar, capped by
             // PullStaggerMax. With the defaults the share reaches 1.0 on the sixth pull.
-            BloomStaggerFirst = Cfg.F(B, "PullStaggerFirst", 0.25f,
+            BloomStaggerFirst = Cfg.F(staff, "PullStaggerFirst", 0.25f,
                 "Share of a foe's stagger bar the first pull fills (0.25 = a quarter).", 0f, 2f);
-            BloomStaggerStep = Cfg.F(B, "PullStaggerStep", 0.15f,
+            BloomStaggerStep = Cfg.F(staff, "PullStaggerStep", 0.15f,
                 "Each further pull in a row fills this much more than the one before (0.25, 0.40, 0.55, ...). Most foes stagger on the 4th pull.", 0f, 2f);
-            BloomStaggerMax = Cfg.F(B, "PullStaggerMax", 1f,
+            BloomStaggerMax = Cfg.F(staff, "PullStaggerMax", 1f,
                 "Most of the stagger bar a single pull can fill.", 0f, 3f);
             // The reset covers two cases: a gap in pulls longer than this, and a stagger.
-            BloomStackReset = Cfg.F(B, "PullChainReset", 3.5f,
+            BloomStackReset = Cfg.F(staff, "PullChainReset", 3.5f,
                 "The chain starts over when a foe goes this long without being pulled (left the ring), and after it staggers (s).", 0.5f, 30f);
-            BloomPoison = Cfg.F(B, "PulsePoison", 3f, "Poison damage of each pulse on foes in range (times power, 0 = none).", 0f, 500f);
-            BloomCleanse = Cfg.B(B, "CleansePoison", true, "Each pulse removes poison from you and other players in range.");
+            BloomPoison = Cfg.F(staff, "PulsePoison", 3f, "Poison damage of each pulse on foes in range (times power, 0 = none).", 0f, 500f);
+            BloomCleanse = Cfg.B(staff, "CleansePoison", true, "Each pulse removes poison from you and other players in range.");
 
-            const string M = "Swamp.Mirebound";
-            HoodArmor = Cfg.F(M, "HoodArmor", 6f, "Armor of the Mirebound Cowl.", 0f, 200f);
-            TunicArmor = Cfg.F(M, "TunicArmor", 8f, "Armor of the Mirebound Shroud.", 0f, 200f);
-            LeggingsArmor = Cfg.F(M, "LeggingsArmor", 8f, "Armor of the Mirebound Wraps.", 0f, 200f);
+            const string set = "Swamp.Mirebound";
+            HoodArmor = Cfg.F(set, "HoodArmor", 6f, "Armor of the Mirebound Cowl.", 0f, 200f);
+            TunicArmor = Cfg.F(set, "TunicArmor", 8f, "Armor of the Mirebound Shroud.", 0f, 200f);
+            LeggingsArmor = Cfg.F(set, "LeggingsArmor", 8f, "Armor of the Mirebound Wraps.", 0f, 200f);
             // The hood gets half, so at the default of 2 the hood gains 1 armor per upgrade and
             // the other two pieces 2.
-            ArmorPerLevel = Cfg.F(M, "ArmorPerLevel", 2f, "Armor per upgrade (the hood gets half).", 0f, 50f);
+            ArmorPerLevel = Cfg.F(set, "ArmorPerLevel", 2f, "Armor per upgrade (the hood gets half).", 0f, 50f);
             // Three pieces give 0.27 from this alone. The set bonus is a separate setting.
-            PieceEitrRegen = Cfg.F(M, "EitrRegenPerPiece", 0.09f, "Eitr regen per piece (0.09 = +9%).", 0f, 2f);
+            PieceEitrRegen = Cfg.F(set, "EitrRegenPerPiece", 0.09f, "Eitr regen per piece (0.09 = +9%).", 0f, 2f);
             // Negative values slow and positive values speed up, by up to 50% either way.
-            MovementModifier = Cfg.F(M, "MovementModifier", 0f,
+            MovementModifier = Cfg.F(set, "MovementModifier", 0f,
                 "Movement speed modifier of each piece, like vanilla armor (-0.05 = 5% slower; 0 = no penalty, as before 0.8.4).",
                 -0.5f, 0.5f);
 
-            const string S = "Swamp.BogBlooded";
-            SetEitrRegen = Cfg.F(S, "SetEitrRegenBonus", 0.18f,
+            const string bonus = "Swamp.BogBlooded";
+            SetEitrRegen = Cfg.F(bonus, "SetEitrRegenBonus", 0.18f,
                 "Bog-blooded set bonus eitr regen (0.18 = +18%).", 0f, 5f);
-            PoisonVeryResistant = Cfg.B(S, "PoisonVeryResistant", false,
+            PoisonVeryResistant = Cfg.B(bonus, "PoisonVeryResistant", false,
                 "Poison resistance of the set bonus: false = resistant, true = very resistant.");
             // A 60-damage blood magic hit heals 9. A 200-damage hit would give 30 but is held to
             // LifestealMax, 12 by default.
-            Lifesteal = Cfg.F(S, "BloodMagicLifesteal", 0.15f,
+            Lifesteal = Cfg.F(bonus, "BloodMagicLifesteal", 0.15f,
                 "Share of your blood magic spell damage you heal (0.15 = 15%).", 0f, 2f);
-            LifestealMax = Cfg.F(S, "LifestealMaxPerHit", 12f, "Most health one hit can heal you.", 0f, 500f);
-            IgnoreWetEitr = Cfg.B(S, "NoWetEitrPenalty", true,
+            LifestealMax = Cfg.F(bonus, "LifestealMaxPerHit", 12f, "Most health one hit can heal you.", 0f, 500f);
+            IgnoreWetEitr = Cfg.B(bonus, "NoWetEitrPenalty", true,
                 "While the set is worn, being Wet never lowers your eitr regen.");
 
-            const string C = "Swamp.MireTurnipBrew";
-            BrewHealth = Cfg.F(C, "Health", 14f, "Health from the brew.", 0f, 200f);
-            BrewStamina = Cfg.F(C, "Stamina", 10f, "Stamina from the brew.", 0f, 200f);
-            BrewEitr = Cfg.F(C, "Eitr", 50f, "Eitr from the brew.", 0f, 300f);
-            BrewDuration = Cfg.F(C, "Duration", 1800f, "How long the food lasts (s).", 60f, 7200f);
-            BrewRegen = Cfg.F(C, "HealthRegen", 1f, "Health regen per tick while the food lasts.", 0f, 20f);
-            LeechbloodDuration = Cfg.F(C, "LeechbloodDuration", 600f, "Seconds of the Leechblood buff.", 0f, 7200f);
-            LeechbloodEitrRegen = Cfg.F(C, "LeechbloodEitrRegen", 0.15f,
+            const string brew = "Swamp.MireTurnipBrew";
+            BrewHealth = Cfg.F(brew, "Health", 14f, "Health from the brew.", 0f, 200f);
+            BrewStamina = Cfg.F(brew, "Stamina", 10f, "Stamina from the brew.", 0f, 200f);
+            BrewEitr = Cfg.F(brew, "Eitr", 50f, "Eitr from the brew.", 0f, 300f);
+            BrewDuration = Cfg.F(brew, "Duration", 1800f, "How long the food lasts (s).", 60f, 7200f);
+            BrewRegen = Cfg.F(brew, "HealthRegen", 1f, "Health regen per tick while the food lasts.", 0f, 20f);
+            LeechbloodDuration = Cfg.F(brew, "LeechbloodDuration", 600f, "Seconds of the Leechblood buff.", 0f, 7200f);
+            LeechbloodEitrRegen = Cfg.F(brew, "LeechbloodEitrRegen", 0.15f,
                 "Leechblood eitr regen (0.15 = +15%).", 0f, 5f);
-            LeechbloodBlood = Cfg.F(C, "LeechbloodBloodMagicLevels", 5f, "Blood Magic skill levels Leechblood adds.", 0f, 50f);
-            BrewCraftAmount = Cfg.I(C, "CraftAmount", 2, "Brews made per craft.", 1, 20);
+            LeechbloodBlood = Cfg.F(brew, "LeechbloodBloodMagicLevels", 5f, "Blood Magic skill levels Leechblood adds.", 0f, 50f);
+            BrewCraftAmount = Cfg.I(brew, "CraftAmount", 2, "Brews made per craft.", 1, 20);
 
             // The chance is from 0 to 1. MudPileMin and MudPileMax set how many drop when it
             // succeeds.
@@ -151,13 +151,13 @@ namespace TelneNia.Biomes.Swamp
             MudPileMin = Cfg.I("Resources", "MudPileMireglassMin", 1, "Fewest Mireglass from a muddy scrap pile.", 0, 50);
             MudPileMax = Cfg.I("Resources", "MudPileMireglassMax", 2, "Most Mireglass from a muddy scrap pile.", 0, 50);
 
-            const string G = "Grimoire";
-            Tier3EitrRegen = Cfg.F(G, "Tier3EitrRegen", 0.2f, "Bonewrit Codex eitr regen (0.2 = +20%).", 0f, 5f);
-            Tier3Slots = Cfg.I(G, "Tier3Slots", 2, "Spell slots of the Bonewrit Codex.", 1, 4);
+            const string grimoire = "Grimoire";
+            Tier3EitrRegen = Cfg.F(grimoire, "Tier3EitrRegen", 0.2f, "Bonewrit Codex eitr regen (0.2 = +20%).", 0f, 5f);
+            Tier3Slots = Cfg.I(grimoire, "Tier3Slots", 2, "Spell slots of the Bonewrit Codex.", 1, 4);
             // The kill heal is a flat amount plus a share of max health: at 200 max health the
             // defaults give 6 + 4 = 10 per kill.
-            Tier3KillHeal = Cfg.F(G, "Tier3KillHeal", 6f, "Bonewrit Codex: health you get back when one of your spells kills a foe.", 0f, 500f);
-            Tier3KillHealFraction = Cfg.F(G, "Tier3KillHealMaxHealthShare", 0.02f,
+            Tier3KillHeal = Cfg.F(grimoire, "Tier3KillHeal", 6f, "Bonewrit Codex: health you get back when one of your spells kills a foe.", 0f, 500f);
+            Tier3KillHealFraction = Cfg.F(grimoire, "Tier3KillHealMaxHealthShare", 0.02f,
                 "Bonewrit Codex: extra kill heal as a share of your max health (0.02 = 2%).", 0f, 1f);
 
             AuraVisible = Cfg.B("Visuals", "BogBloodedAura", true,
