@@ -721,7 +721,7 @@ namespace TelneNia.Biomes.BlackForest
             // only once GrimoireBook calls OnRegistered.
             var tier = new GrimoireBook.Tier
             {
-                Prefab = "MagicGrimoire2", Stem = "itm_grimoire2", Level = 2,
+                Prefab = GrimoireBook.Tier2, Stem = "itm_grimoire2", Level = 2,
                 PassiveText = "$magic_grimoire2_passive",
                 Station = grimoire.Station, StationLevel = grimoire.Level.Value,
                 Recipe = grimoire.Requirements,

@@ -642,7 +642,7 @@ namespace TelneNia.Biomes.Meadows
                 }, false);
             GrimoireBook.Tier tier = new GrimoireBook.Tier
             {
-                Prefab = "MagicGrimoire1",
+                Prefab = GrimoireBook.Tier1,
                 Stem = "itm_grimoire1",
                 Level = 1,
                 Station = rc.Station,

@@ -479,7 +479,7 @@ namespace TelneNia.Biomes.Mistlands
             ModelSwap.Matte.Add("itm_grimoire6");
             var tier = new GrimoireBook.Tier
             {
-                Prefab = "MagicGrimoire6",
+                Prefab = GrimoireBook.Tier6,
                 Stem = "itm_grimoire6",
                 Level = 6,
                 PassiveText = "$magic_grimoire6_passive",

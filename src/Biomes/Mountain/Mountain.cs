@@ -674,7 +674,7 @@ namespace TelneNia.Biomes.Mountain
             ModelSwap.Matte.Add("itm_grimoire4");
             var tier = new Grimoire.GrimoireBook.Tier
             {
-                Prefab = "MagicGrimoire4",
+                Prefab = Grimoire.GrimoireBook.Tier4,
                 Stem = "itm_grimoire4",
                 Level = 4,
                 PassiveText = "$magic_grimoire4_passive",

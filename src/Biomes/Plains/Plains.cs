@@ -565,7 +565,7 @@ namespace TelneNia.Biomes.Plains
             ModelSwap.Matte.Add("itm_grimoire5");
             GrimoireBook.Tier tier = new GrimoireBook.Tier
             {
-                Prefab = "MagicGrimoire5",
+                Prefab = GrimoireBook.Tier5,
                 Stem = "itm_grimoire5",
                 Level = 5,
                 PassiveText = "$magic_grimoire5_passive",

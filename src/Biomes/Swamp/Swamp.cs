@@ -750,7 +750,7 @@ namespace TelneNia.Biomes.Swamp
 
             var tier = new GrimoireBook.Tier
             {
-                Prefab = "MagicGrimoire3",
+                Prefab = GrimoireBook.Tier3,
                 Stem = "itm_grimoire3",
                 Level = 3,
                 PassiveText = "$magic_grimoire3_passive",
