@@ -54,7 +54,8 @@ public static class Game
     {
         Player p = P;
         foreach (KeyCode k in Enum.GetValues(typeof(KeyCode))) Input.SetKey(k, false);
-        S.Frames(2);
+        // The HUD and the grimoire hold back a repeated message for up to 2 s; the last test's must not swallow this one's.
+        S.Wait(2.1f);
         foreach (var c in Character.GetAllCharacters().Where(c => c != p).ToList())
             ZNetScene.instance.Destroy(c.gameObject);
         // Spell objects (hives, lanterns, walls, pools, tethers, effect carriers) outlive their cast.
