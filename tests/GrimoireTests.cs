@@ -26,11 +26,10 @@ public class GrimoireTests
 
     internal static string Plain(string s) => Regex.Replace(s, "<[^>]+>", "");
 
-    // Fresh, plus a pause so the same centre message printed by an earlier test is not held back.
+    // Fresh, with no grimoire cooldown left from an earlier test.
     internal static Player Start(float eitr = 200f)
     {
         var p = Game.Fresh(eitr);
-        Game.Wait(2.1f);
         ClearCooldowns();
         return p;
     }
